@@ -1,0 +1,405 @@
+namespace Galtario.Data.ODataDB {
+    using System;
+    using System.Collections;
+    using System.Collections.Generic;
+    using System.Data.Odbc;
+    using System.Diagnostics;
+    using System.Globalization;
+    using System.Linq;
+    using System.Text;
+    using Galtario.Data.ODataLib;
+
+    internal class ODataRequestProcessor {
+        private readonly RequestState state;
+        private readonly DatabaseConnector connector;
+        private readonly IODataMessage RequestMessage;
+        private readonly IODataMessage ResponseMessage;
+
+        internal static void HandleQuery(RequestState context, IODataMessage requestMessage, IODataMessage responseMessage) {
+            var instance = new ODataRequestProcessor(context, requestMessage, responseMessage);
+            instance.Process();
+        }
+
+        private ODataRequestProcessor(RequestState context, IODataMessage requestMessage, IODataMessage responseMessage) {
+            this.state = context;
+            this.connector = context.Handler;
+            this.RequestMessage = requestMessage;
+            this.ResponseMessage = responseMessage;
+        }
+
+        private void Process() {
+            var dax = new QueryRequest(this.RequestMessage.Method, this.RequestMessage.Url, this.RequestMessage.Content, this.state);
+            new ODataRequestTranslator(dax);
+
+            var baseUrl = this.connector.GetParameterPrefix();
+            // Counts and raw values skip feed writing and come back as plain text from a single
+            // scalar.
+            if (dax.IsCount || dax.IsRawValue) {
+                WriteScalarResult(dax);
+            } else if (!this.connector.ExecuteScalar(string.Empty, System.Data.CommandType.Text, false, this.WriteFeed<QueryRequest>, ref dax)) {
+                throw new HttpStatusException(System.Net.HttpStatusCode.InternalServerError, this.connector.LastError);
+            }
+
+            // A status set during processing is kept; OK is applied only when none was set.
+            if (this.ResponseMessage.StatusCode == 0) {
+                this.ResponseMessage.StatusCode = (int)System.Net.HttpStatusCode.OK;
+            }
+        }
+
+        private void WriteScalarResult(QueryRequest request) {
+            string contentType = null;
+            object results = null;
+            if (!connector.ExecuteScalar(request.CommandText, request.CommandType, ref results, request.Parameters)) {
+                throw new HttpStatusException(System.Net.HttpStatusCode.InternalServerError, connector.LastError);
+            }
+            // A scalar that is image data gets its detected content type; otherwise the header is
+            // left unset.
+            ImageFormatDetector.SniffImage(ref results, ref contentType);
+            if (!string.IsNullOrEmpty(contentType)) {
+                ResponseMessage.SetHeader("Content-Type", contentType);
+            }
+            var writer = new ODataJsonWriter(ResponseMessage);
+            writer.WritePlainText(results);
+        }
+
+        private void WriteFeed<T0>(System.Data.Common.DbCommand command, ref T0 context) {
+            QueryRequest request = (QueryRequest)(object)context;
+
+            // Expanded rows are loaded and grouped before the main reader opens, since the same
+            // command object is reused and only one reader can be open on it.
+            LoadChildren(command, request.Children);
+
+            string collectionPath = request.EntitySet != null ? state.Address.ToString() + request.EntitySet.ResourceName + "({0})" : null;
+            string contextUrl = request.NavigationSource?.ResourceName ?? request.EntitySet?.ResourceName;
+
+            FeedPage result = new FeedPage();
+            result.Id = new Uri(state.Address, contextUrl);
+
+            // The metadata context link is written only when a comment is present and does not ask
+            // for odata.metadata=none.
+            if (state.Comment != null && state.Comment.IndexOf("odata.metadata=none", StringComparison.InvariantCulture) < 0) {
+                string typeName = request.NavigationSource?.TargetSet?.ResourceName ?? request.NavigationSource?.Declaration?.PropertyType?.Definition?.ElementType?.QualifiedName ?? request.EntitySet?.ResourceName;
+                result.NextPageLink = new Uri(state.Address, "$metadata#" + typeName);
+            }
+
+            var writer = new ODataJsonWriter(ResponseMessage);
+            writer.WriteFeedStart(result);
+            try {
+                connector.PrepareCommand(command, request.CommandText, request.CommandType, request.Parameters);
+
+                using (var reader = command.ExecuteReader()) {
+                    long recordCount = result.ItemCount;
+                    // ReadRows returns false only when a next link was requested and rows remain
+                    // past the page, so SelfLink is set only then.
+                    if (!ReadRows(reader, writer, request.EntityType, request.Columns, collectionPath, request.Top, request.NextLink != null, request.Children, request.IsReference, ref recordCount)) {
+                        result.SelfLink = request.NextLink;
+                    }
+                    result.ItemCount = recordCount;
+                }
+            } finally {
+                // Scopes are closed and output flushed even if the query fails, so the opened feed
+                // is always ended.
+                writer.CloseScope();
+                writer.FlushToMessage();
+            }
+        }
+
+        private void LoadChildren(System.Data.Common.DbCommand command, IList<ChildRequest> children) {
+            foreach (var item in children) {
+                connector.PrepareCommand(command, item.CommandText, item.CommandType, item.Parameters);
+
+                using (var reader = command.ExecuteReader()) {
+                    ReadChildRows(reader, item);
+                }
+
+                // Nested expansions load depth-first, after their parent level, reusing the same
+                // command.
+                LoadChildren(command, item.Children);
+            }
+        }
+
+        private static void ReadChildRows(System.Data.IDataReader reader, ChildRequest child) {
+            string expandPath = child.Url.ToString() + "({0})";
+            IList<int> keyIndexes = new List<int>();
+
+            bool firstRow = true;
+            HashSet<string> targetNames = new HashSet<string>();
+
+            foreach (var item in child.Navigation.Ends) {
+                targetNames.Add(item.Target.Name);
+            }
+
+            while (reader.Read()) {
+                var expand = new FeedEntry();
+
+                string id = null;
+                ReadProperties(reader, child.EntityType, child.Columns, expand.Properties, ref id);
+                if (child.IsReference) {
+                    expand.EditLink = new Uri(string.Format(CultureInfo.InvariantCulture, expandPath, id), UriKind.Absolute);
+                }
+
+                // Join-column positions are worked out from the first row only; every later row of
+                // the same result shares its column order.
+                if (firstRow) {
+                    keyIndexes = GetKeyIndexes(expand, targetNames);
+                    firstRow = false;
+                }
+
+                // Rows are grouped by their target join values joined with tabs; a null value adds
+                // an empty segment, so null and empty string give the same key.
+                var key = BuildKey(expand, keyIndexes);
+                IList<FeedEntry> expands;
+
+                if (child.Results.TryGetValue(key, out expands) == false) {
+                    expands = new List<FeedEntry>();
+                    child.Results[key] = expands;
+                }
+
+                // For reference expansions, properties are dropped only after the join key has
+                // been built from them, so the order of these steps matters.
+                if (child.IsReference) {
+                    expand.Properties = null;
+                }
+
+                expands.Add(expand);
+            }
+        }
+
+        private static void ReadProperties(System.Data.IDataReader reader, DerivedEntityType entityType, IList<NavigationMapping> columns, IList<ODataProperty> properties, ref string key) {
+            StringBuilder id = new StringBuilder();
+            properties.Clear();
+            for (int i = 0; i < reader.FieldCount; i++) {
+                NavigationMapping item = columns[i];
+                if (item.IsSealed) {
+                    continue;
+                }
+                // Database nulls become null property values and add nothing between the quotes or
+                // commas of the key text.
+                object value = reader.IsDBNull(i) ? null : EdmTypeMapper.ConvertValue(reader.GetValue(i), item.Facets.Kind);
+                properties.Add(new ODataProperty { Name = item.Name, Value = value });
+                // Only mappings marked IsOptional contribute to the entity key text; every other
+                // unsealed column is just a property.
+                if (!item.IsOptional) {
+                    continue;
+                }
+                if (id.Length > 0) {
+                    id.Append(",");
+                }
+                // A compound key is written as Name=value pairs and a single key as the bare
+                // value; e.g. keys A=1 and B='x' give "A=1,B='x'", a single key 5 gives "5".
+                if (entityType.OwnedProperties.Count > 1) {
+                    id.Append(item.Name);
+                    id.Append("=");
+                }
+                if (value is string) {
+                    id.Append("'");
+                    id.Append(value);
+                    id.Append("'");
+                } else {
+                    id.Append(value);
+                }
+            }
+            key = id.ToString();
+        }
+
+        /// <summary>
+        /// Public overload with top 1 and no next link, which reads and writes at most one row.
+        /// </summary>
+        internal static bool ReadRows(System.Data.IDataReader reader, ODataJsonWriter writer, DerivedEntityType entityType, IList<NavigationMapping> columns, string pathFormat) {
+            long recordCount = 0L;
+            return ReadRows(reader, writer, entityType, columns, pathFormat, 1L, false, null, false, ref recordCount);
+        }
+
+        private static bool ReadRows(System.Data.IDataReader reader, ODataJsonWriter writer, DerivedEntityType entityType, IList<NavigationMapping> columns, string pathFormat, long top, bool hasNextLink, IList<ChildRequest> children, bool isReference, ref long recordCount) {
+            bool hasKeys = false;
+            string name;
+            NavigationMapping type;
+            Type netType;
+            int index;
+            FeedEntry meta;
+            string path;
+
+            // Entry links are written only when the entity has key properties, has no ToEnd, and
+            // every key property is among the selected columns; otherwise hasKeys stays false and
+            // entries get no edit link.
+            if (pathFormat != null && entityType.OwnedProperties.Count > 0 && entityType.ToEnd == null) {
+                hasKeys = true;
+                foreach (var item in entityType.OwnedProperties) {
+                    if (!columns.Contains(item)) {
+                        hasKeys = false;
+                        break;
+                    }
+                }
+            }
+
+            // Columns already mapped by the caller keep their positions; only result fields beyond
+            // columns.Count get a mapping appended, so columns[i] lines up with reader field i for
+            // ReadProperties.
+            for (index = 0; index < reader.FieldCount; index++) {
+                if (index < columns.Count) {
+                    continue;
+                }
+                name = reader.GetName(index);
+                if (entityType != null && entityType.TryGetAssociation(name, out type)) {
+                } else if (entityType != null && entityType.ParentType != null && entityType.ParentType.TryGetAssociation(name, out type)) {
+                } else {
+                    type = new NavigationMapping() { Name = System.Xml.XmlConvert.EncodeName(name) };
+                    netType = reader.GetFieldType(index);
+                    type.Facets.Kind = EdmTypeMapper.GetEdmKind(netType);
+                    // A field type with no EDM kind is sealed and left out of the written
+                    // properties, except plain object fields, which are still written.
+                    if (type.Facets.Kind == EdmPrimitiveTypeKind.None && netType != typeof(object)) {
+                        type.IsSealed = true;
+                    }
+                }
+                columns.Add(type);
+            }
+
+            // Reads top rows when a next link is requested, otherwise top - 1 rows; e.g. top 10
+            // with a next link reads up to 11 rows (index 0..10), top 10 without reads up to 10.
+            for (index = 0; index <= top + (hasNextLink ? 0 : -1) && reader.Read(); index++) {
+                meta = new FeedEntry();
+
+                // Reference-only feeds skip property reading unless keys are available to build
+                // the edit link.
+                if (!isReference | hasKeys) {
+                    path = null;
+                    ReadProperties(reader, entityType, columns, meta.Properties, ref path);
+                    if (hasKeys) {
+                        meta.EditLink = new Uri(string.Format(CultureInfo.InvariantCulture, pathFormat, path), UriKind.Absolute);
+                    }
+                }
+
+                writer.WriteEntry(meta);
+                WriteExpansions(writer, children, meta);
+                writer.CloseScope();
+                recordCount = recordCount + 1;
+            }
+
+            if (!hasNextLink) {
+                return true;
+            }
+            // Fewer rows than top - 1 means the result ran out before the page limit, so no
+            // next-page link is needed.
+            if (recordCount < top - 1L) {
+                return true;
+            }
+            // One more readable row means more data remains; returning false makes the caller set
+            // the next-page link.
+            return !reader.Read();
+        }
+
+        private static void WriteExpansions(ODataJsonWriter writer, IList<ChildRequest> children, FeedEntry entry) {
+            if (children == null) {
+                return;
+            }
+            foreach (var item in children) {
+                string key = BuildKey(entry, item);
+                IList<FeedEntry> exList;
+                // A parent with no matching child rows writes no navigation link at all.
+                if (!item.Results.TryGetValue(key, out exList) || exList.Count == 0) {
+                } else if (!item.IsCollection) {
+                    // A single-valued navigation writes only the first matching row, even if
+                    // several rows match.
+                    WriteSingleExpansion(writer, item, exList[0]);
+                } else {
+                    WriteExpansionFeed(writer, item, exList);
+                }
+            }
+        }
+
+        private static void WriteSingleExpansion(ODataJsonWriter writer, ChildRequest child, FeedEntry entry) {
+            if (entry == null) {
+                return;
+            }
+
+            // Two CloseScope calls follow: one for the entry and one for the link.
+            writer.WriteLinkStart(new NamedUri() { Name = child.Navigation.Name, IsEnabled = false, Url = new Uri(child.Url) });
+            writer.WriteEntry(entry);
+            WriteExpansions(writer, child.Children, entry);
+            writer.CloseScope();
+            writer.CloseScope();
+        }
+
+        private static void WriteExpansionFeed(ODataJsonWriter writer, ChildRequest child, IList<FeedEntry> entries) {
+            if (entries == null) {
+                return;
+            }
+
+            writer.WriteLinkStart(new NamedUri() { Name = child.Navigation.Name, IsEnabled = true, Url = new Uri(child.Url) });
+            writer.WriteFeedStart(new FeedPage() { Id = new Uri(child.Url) });
+            int index = 0;
+            while (index < entries.Count) {
+                writer.WriteEntry(entries[index]);
+                WriteExpansions(writer, child.Children, entries[index]);
+                writer.CloseScope();
+                index++;
+            }
+            // Closes the nested feed, then the navigation link, in reverse order of opening.
+            writer.CloseScope();
+            writer.CloseScope();
+        }
+
+        private static IList<int> GetKeyIndexes(FeedEntry entry, ISet<string> names) {
+            var keys = new List<int>();
+            for (int i = 0; i < entry.Properties.Count; i++) {
+                if (names.Contains(entry.Properties[i].Name)) {
+                    keys.Add(i);
+                }
+            }
+            return keys;
+        }
+
+        private static string BuildKey(FeedEntry entry, IList<int> indexes) {
+            int index;
+            StringBuilder idA = new StringBuilder();
+
+            using (var iterator = indexes.GetEnumerator()) {
+                while (iterator.MoveNext()) {
+                    index = iterator.Current;
+                    if (idA.Length > 0) {
+                        idA.Append('\t');
+                    }
+                    if (entry.Properties[index].Value != null) {
+                        idA.Append(entry.Properties[index].Value.ToString());
+                    }
+                }
+            }
+
+            return idA.ToString();
+        }
+
+        /// <summary>
+        /// Source-side join column positions are found once per child from the first parent entry
+        /// and cached in KeyIndexes; later entries must have the same property order.
+        /// </summary>
+        private static string BuildKey(FeedEntry entry, ChildRequest child) {
+            if (child.KeyIndexes.Count == 0) {
+                var sourceNames = new HashSet<string>();
+                foreach (var item in child.Navigation.Ends) {
+                    sourceNames.Add(item.Source.Name);
+                }
+
+                for (int i = 0; i < entry.Properties.Count; i++) {
+                    if (sourceNames.Contains(entry.Properties[i].Name)) {
+                        child.KeyIndexes.Add(i);
+                    }
+                }
+            }
+
+            // The key text is built the same way as the child row keys, with tabs between values,
+            // so a parent entry finds the child rows that share its join values.
+            var idA = new StringBuilder();
+            foreach (var element in child.KeyIndexes) {
+                int index = element;
+                if (idA.Length > 0) {
+                    idA.Append('\t');
+                }
+                if (entry.Properties[index].Value != null) {
+                    idA.Append(entry.Properties[index].Value.ToString());
+                }
+            }
+            return idA.ToString();
+        }
+    }
+}

@@ -1,0 +1,432 @@
+using System;
+
+
+/// <summary>
+/// Symbols of the SQL grammar, each a production named after its rule and the terminals it
+/// contains. The numbers are the indices the parse tables use, so an entry must keep its value;
+/// renumbering or inserting in the middle makes every table that refers to later symbols point at
+/// the wrong production.
+/// </summary>
+enum SqlParseSymbol
+{
+  /// <summary>
+  /// Values start at zero and run without gaps, so a symbol can serve directly as an array index up
+  /// to 333.
+  /// </summary>
+  Objectname_Id = 0,
+  Objectname_Quotedid = 1,
+  Schemaname = 2,
+  /// <summary>
+  /// The Dot, Dot_Dot and Dot_Dot_Dot variants stand for the same name with one, two or three
+  /// qualifiers, so a three-part name reduces through the Dot_Dot form.
+  /// </summary>
+  Objectnamequalified = 3,
+  Objectnamequalified_Dot = 4,
+  Objectnamequalified_Dot_Dot = 5,
+  Tablenamequalified = 6,
+  Functionnamequalified = 7,
+  /// <summary>
+  /// Aliases, columns and objects each have an Id and a Quotedid form, so a bracketed or quoted
+  /// identifier takes a different production from a plain one.
+  /// </summary>
+  Aliasname_Id = 8,
+  Aliasname_Quotedid = 9,
+  Columnname_Id = 10,
+  Columnname_Quotedid = 11,
+  Columnnamequalified = 12,
+  Columnnamequalified_Dot = 13,
+  Columnnamequalified_Dot_Dot = 14,
+  Columnnamequalified_Dot_Dot_Dot = 15,
+  Columnnamelist_Comma = 16,
+  Columnnamelist = 17,
+  Columnwild_Times = 18,
+  Columnwildqualified = 19,
+  Columnwildqualified_Dot = 20,
+  Columnwildqualified_Dot_Dot = 21,
+  Columnwildqualified_Dot_Dot_Dot = 22,
+  Columnwildqualified_Dot2 = 23,
+  Variablename_Varid = 24,
+  Systemvariablename_Systemvarid = 25,
+  Literal = 26,
+  Literal2 = 27,
+  Literal_Collate = 28,
+  Literal_Null = 29,
+  Numberliteral = 30,
+  Numberliteral_Realliteral = 31,
+  Integerliteral_Integerliteral = 32,
+  Integerliteral_Hexliteral = 33,
+  Stringliteral_Stringliteral = 34,
+  Collationname_Id = 35,
+  Toggle_On = 36,
+  Toggle_Off = 37,
+  Typename_Id = 38,
+  Typename_Id_Lparen_Id_Rparen = 39,
+  Typename_Quotedid_Lparen_Id_Rparen = 40,
+  Typename_Id_Lparen_Rparen = 41,
+  Typename_Quotedid_Lparen_Rparen = 42,
+  Typename_Id_Lparen_Comma_Rparen = 43,
+  Typename_Quotedid_Lparen_Comma_Rparen = 44,
+  Typenamequalified = 45,
+  Typenamequalified_Dot = 46,
+  /// <summary>
+  /// A trailing digit marks a second or later alternative of the same rule that has no terminal to
+  /// tell it apart, so Sql and Sql2 are separate productions of one rule.
+  /// </summary>
+  Sql = 47,
+  Sql2 = 48,
+  Declaration_Create_View_As = 49,
+  Declaration_Create_Procedure_As = 50,
+  /// <summary>
+  /// A function declaration needs its parenthesised parameter list, RETURNS and a RETURN body in
+  /// this order; a declaration without them does not match this production.
+  /// </summary>
+  Declaration_Create_Function_Lparen_Rparen_Returns_As_Return = 51,
+  Parameterlist_Comma = 52,
+  Parameterlist = 53,
+  Parameterlist2 = 54,
+  Parameteritem = 55,
+  Defaultvalue_Eq = 56,
+  Defaultvalue = 57,
+  Resulttype = 58,
+  Resulttype_Table = 59,
+  Executeasclause_With_Execute_As = 60,
+  Executeasclause_With_Exec_As = 61,
+  Executeasclause = 62,
+  Executeasclausecontext_Caller = 63,
+  Executeasclausecontext_Self = 64,
+  Executeasclausecontext_Owner = 65,
+  Executeasclausecontext = 66,
+  Statementlistblock_Begin_End = 67,
+  Statementlistblock = 68,
+  Statementblock_Begin_End = 69,
+  Statementblock = 70,
+  Statementlist = 71,
+  Statementlist2 = 72,
+  Statement = 73,
+  Statement2 = 74,
+  Statement3 = 75,
+  Statement4 = 76,
+  Statement5 = 77,
+  Statement6 = 78,
+  Statement7 = 79,
+  Statement8 = 80,
+  Statement9 = 81,
+  Terminator_Semi = 82,
+  Terminator = 83,
+  Ifstatement_If_Else = 84,
+  Ifstatement_If = 85,
+  Whilestatement_While = 86,
+  Commandstatement_Return = 87,
+  Commandstatement_Raiserror_Lparen_Rparen = 88,
+  Commandstatement_Print = 89,
+  Executeasstatement_Execute_As = 90,
+  Executeasstatement_Exec_As = 91,
+  Executeasstatement_Revert = 92,
+  Executeascontext_Caller = 93,
+  Executeascontext_Login_Eq = 94,
+  Executeascontext_User_Eq = 95,
+  Executeascontext_Login_Eq2 = 96,
+  Executeascontext_User_Eq2 = 97,
+  Executecodestatement_Execute_Lparen_Rparen = 98,
+  Executecodestatement_Exec_Lparen_Rparen = 99,
+  Executecode = 100,
+  Executecode2 = 101,
+  Declarestatement_Declare = 102,
+  Declareitemlist_Comma = 103,
+  Declareitemlist = 104,
+  Declareitem_As = 105,
+  Declareitem = 106,
+  Declareitem_As_Eq = 107,
+  Declareitem_Eq = 108,
+  Declareitem_As_Table_Lparen_Rparen = 109,
+  Declareitem_Table_Lparen_Rparen = 110,
+  Declarecolumnlist_Comma = 111,
+  Declarecolumnlist = 112,
+  Declarecolumn = 113,
+  Setstatement = 114,
+  Setstatement2 = 115,
+  Setvariablestatement_Set_Eq = 116,
+  Setoptionstatement_Set_Id = 117,
+  Setvaluelist = 118,
+  Setvaluelist2 = 119,
+  Setvalue_Id = 120,
+  Setvalue = 121,
+  Setvalue2 = 122,
+  Setvalue3 = 123,
+  Setvalue4 = 124,
+  Insertstatement_Insert_Lparen_Rparen = 125,
+  Insertstatement_Insert_Into_Lparen_Rparen = 126,
+  Insertstatement_Insert_Lparen_Rparen2 = 127,
+  Insertstatement_Insert_Into_Lparen_Rparen2 = 128,
+  Selectstatement = 129,
+  Withclause_With = 130,
+  Withclause = 131,
+  Ctelist_Comma = 132,
+  Ctelist = 133,
+  Cte_As_Lparen_Rparen = 134,
+  Columnnamegroup_Lparen_Rparen = 135,
+  Columnnamegroup = 136,
+  Queryhint_Option_Lparen_Rparen = 137,
+  Queryhint = 138,
+  Queryhintoptionlist_Comma = 139,
+  Queryhintoptionlist = 140,
+  Queryhintoption_Maxrecursion_Integerliteral = 141,
+  Queryhintoption_Recompile = 142,
+  Selectquery_Select = 143,
+  Selectquery_Select2 = 144,
+  Restriction_All = 145,
+  Restriction_Distinct = 146,
+  Restriction = 147,
+  Toplegacy_Top_Integerliteral = 148,
+  Toplegacy_Top_Lparen_Rparen = 149,
+  Toplegacy = 150,
+  Optionalpercent_Percent = 151,
+  Optionalpercent = 152,
+  Optionalwithties_With_Ties = 153,
+  Optionalwithties = 154,
+  Columnitemlist_Comma = 155,
+  Columnitemlist = 156,
+  Columnitem = 157,
+  Columnitem2 = 158,
+  Columnitem3 = 159,
+  Columnitem_As = 160,
+  Columnitem_Eq = 161,
+  Columnitem_Eq2 = 162,
+  Fromclause_From = 163,
+  Source = 164,
+  Source_Lparen_Rparen = 165,
+  Sourcerowset = 166,
+  Sourcerowset2 = 167,
+  Sourcerowset_Lparen_Rparen = 168,
+  Sourcerowset_Lparen_Rparen2 = 169,
+  /// <summary>
+  /// This member carries a long suffix because the alternative spells out every terminal in the
+  /// VALUES list or PIVOT form it covers.
+  /// </summary>
+  Sourcerowset_Lparen_Values_Rparen_Lparen_Rparen = 170,
+  Sourcerowset_Lparen_Rparen_Pivot_Lparen_Lparen_Rparen_For_In_Lparen_Rparen_Rparen = 171,
+  Sourcerowset_Lparen_Rparen3 = 172,
+  Rowsetalias_As = 173,
+  Rowsetalias = 174,
+  Rowsetalias2 = 175,
+  Valueslist_Lparen_Rparen_Comma = 176,
+  Valueslist_Lparen_Rparen = 177,
+  Joinchain = 178,
+  Joinchain2 = 179,
+  Join_On = 180,
+  Join = 181,
+  Jointype_Join = 182,
+  Jointype_Inner_Join = 183,
+  Jointype_Left_Join = 184,
+  Jointype_Left_Outer_Join = 185,
+  Jointype_Right_Join = 186,
+  Jointype_Right_Outer_Join = 187,
+  Jointype_Full_Join = 188,
+  Jointype_Full_Outer_Join = 189,
+  Crossjointype_Cross_Join = 190,
+  Crossjointype_Cross_Apply = 191,
+  Crossjointype_Outer_Apply = 192,
+  Crossjointype_Comma = 193,
+  /// <summary>
+  /// Join hints stand apart from join types, so a hinted join is reduced as a type followed by a
+  /// hint, not as one combined symbol.
+  /// </summary>
+  Joinhint_Merge = 194,
+  Joinhint_Hash = 195,
+  Joinhint_Loop = 196,
+  Joinhint = 197,
+  Whereclause_Where = 198,
+  Whereclause = 199,
+  Groupclause_Group_By = 200,
+  Groupclause = 201,
+  Havingclause_Having = 202,
+  Havingclause = 203,
+  Orderclause_Order_By = 204,
+  Orderclause = 205,
+  Orderlist_Comma = 206,
+  Orderlist = 207,
+  Order = 208,
+  Ordertype_Asc = 209,
+  Ordertype_Desc = 210,
+  Ordertype = 211,
+  Rowsetcombineclause = 212,
+  Rowsetcombineclause2 = 213,
+  Rowsetcombinetype_Union = 214,
+  Rowsetcombinetype_Union_All = 215,
+  Rowsetcombinetype_Except = 216,
+  Rowsetcombinetype_Intersect = 217,
+  Forxmlclause_For_Browse = 218,
+  Forxmlclause_For_Xml = 219,
+  Forxmlclause = 220,
+  Xmlspec_Raw = 221,
+  Xmlspec_Raw2 = 222,
+  Xmlspec_Raw3 = 223,
+  Xmlspec_Raw_Xmldata = 224,
+  Xmlspec_Raw_Xmlschema = 225,
+  Xmlspec_Raw_Xmlschema_Lparen_Rparen = 226,
+  Xmlspec_Raw_Lparen_Rparen = 227,
+  Xmlspec_Raw_Lparen_Rparen2 = 228,
+  Xmlspec_Raw_Lparen_Rparen3 = 229,
+  Xmlspec_Raw_Lparen_Rparen_Xmldata = 230,
+  Xmlspec_Raw_Lparen_Rparen_Xmlschema = 231,
+  Xmlspec_Raw_Lparen_Rparen_Xmlschema_Lparen_Rparen = 232,
+  Xmlspec_Auto = 233,
+  Xmlspec_Auto2 = 234,
+  Xmlspec_Auto3 = 235,
+  Xmlspec_Auto_Xmldata = 236,
+  Xmlspec_Auto_Xmlschema = 237,
+  Xmlspec_Auto_Xmlschema_Lparen_Rparen = 238,
+  Xmlspec_Explicit = 239,
+  Xmlspec_Explicit2 = 240,
+  Xmlspec_Explicit_Comma_Xmldata = 241,
+  /// <summary>
+  /// The predicate chain goes from Or to And to Not to Compare, so OR binds loosest and a
+  /// comparison binds tightest.
+  /// </summary>
+  Xmlspec_Path_Lparen_Rparen = 242,
+  Xmlspec_Path_Lparen_Rparen2 = 243,
+  Xmlspec_Path_Lparen_Rparen3 = 244,
+  Xmlcommondirectives_Comma_Binary_Base64 = 245,
+  Xmlcommondirectives_Comma_Type = 246,
+  Xmlcommondirectives_Comma_Root = 247,
+  Xmlcommondirectives_Comma_Root_Lparen_Rparen = 248,
+  Xmlelementsdirectives_Comma_Elements = 249,
+  Xmlelementsdirectives_Comma_Elements_Xsinil = 250,
+  Xmlelementsdirectives_Comma_Elements_Absent = 251,
+  /// <summary>
+  /// Each spelling of a comparison has its own symbol, so less-than-or-equal and not-greater-than
+  /// are never merged here even when they mean the same.
+  /// </summary>
+  Predicate = 252,
+  Predicateor_Or = 253,
+  Predicateor = 254,
+  Predicateand_And = 255,
+  Predicateand = 256,
+  Predicatenot_Not = 257,
+  Predicatenot = 258,
+  Predicatecompare_Eq = 259,
+  Predicatecompare_Gt = 260,
+  Predicatecompare_Lt = 261,
+  Predicatecompare_Gteq = 262,
+  Predicatecompare_Lteq = 263,
+  Predicatecompare_Ltgt = 264,
+  Predicatecompare_Exclameq = 265,
+  Predicatecompare_Exclamlt = 266,
+  Predicatecompare_Exclamgt = 267,
+  Predicatecompare_Between_And = 268,
+  Predicatecompare_Not_Between_And = 269,
+  Predicatecompare_Is_Null = 270,
+  Predicatecompare_Is_Not_Null = 271,
+  Predicatecompare_Like = 272,
+  Predicatecompare_Like_Escape_Stringliteral = 273,
+  /// <summary>
+  /// Expressions are layered as add, mult, negate, case and value, so multiplication binds tighter
+  /// than addition, and the bitwise operators share the additive level.
+  /// </summary>
+  Predicatecompare_Not_Like = 274,
+  Predicatecompare_Not_Like_Escape_Stringliteral = 275,
+  Predicatecompare_In = 276,
+  Predicatecompare_Not_In = 277,
+  Predicatecompare_Exists_Lparen_Rparen = 278,
+  Predicatecompare_Lparen_Rparen = 279,
+  Tuple_Lparen_Rparen = 280,
+  Tuple_Lparen_Rparen2 = 281,
+  Expressionlist_Comma = 282,
+  Expressionlist = 283,
+  Expression = 284,
+  Expressionadd = 285,
+  Expressionadd2 = 286,
+  Expressionaddsign_Plus = 287,
+  Expressionaddsign_Minus = 288,
+  Expressionaddsign_Amp = 289,
+  Expressionaddsign_Pipe = 290,
+  Expressionaddsign_Caret = 291,
+  /// <summary>
+  /// The trailing 2 forms are the searched-case alternatives built on the predicate list, while the
+  /// plain forms match the simple case built on the expression list.
+  /// </summary>
+  Expressionmult = 292,
+  Expressionmult2 = 293,
+  Expressionmultsign_Times = 294,
+  Expressionmultsign_Div = 295,
+  Expressionmultsign_Percent = 296,
+  Expressionnegate = 297,
+  Expressionnegate2 = 298,
+  Expressionnegatesign_Minus = 299,
+  Expressionnegatesign_Plus = 300,
+  Expressionnegatesign_Tilde = 301,
+  Expressioncase_Case_Else_End = 302,
+  Expressioncase_Case_End = 303,
+  Expressioncase_Case_Else_End2 = 304,
+  Expressioncase_Case_End2 = 305,
+  Expressioncase_Collate = 306,
+  Expressioncase = 307,
+  Expressioncase2 = 308,
+  Casewhenexpressionlist = 309,
+  Casewhenexpressionlist2 = 310,
+  Casewhenexpression_When_Then = 311,
+  Casewhenpredicatelist = 312,
+  Casewhenpredicatelist2 = 313,
+  Casewhenpredicate_When_Then = 314,
+  Value = 315,
+  Value2 = 316,
+  Value3 = 317,
+  Value4 = 318,
+  Value5 = 319,
+  Expressionparens_Lparen_Rparen = 320,
+  Expressionparens_Lparen_Rparen2 = 321,
+  Functioncall_Cast_Lparen_As_Rparen = 322,
+  Functioncall_Convert_Lparen_Comma_Rparen = 323,
+  Functioncall_Convert_Lparen_Comma_Comma_Integerliteral_Rparen = 324,
+  Functioncall_Count_Lparen_Rparen = 325,
+  Functioncall_Count_Lparen_Rparen2 = 326,
+  Functioncall_Left_Lparen_Comma_Rparen = 327,
+  Functioncall_Right_Lparen_Comma_Rparen = 328,
+  Functioncall_Lparen_Rparen = 329,
+  Functioncall_Lparen_Rparen_Over_Lparen_Rparen = 330,
+  Functioncall_Lparen_Rparen2 = 331,
+  Rankingarguments_Partition_By_Order_By = 332,
+  /// <summary>
+  /// This is the last symbol; a table sized for the grammar needs 334 entries.
+  /// </summary>
+  Rankingarguments_Order_By = 333,
+}
+
+/// <summary>
+/// Callback run for a parse node, given the object being built from the statement.
+/// </summary>
+delegate void ParseNodeHandler(DbObject2 obj);
+
+/// <summary>
+/// Sections of the workbook configuration. Unknonwn is the zero value, so a section that was never
+/// read or assigned falls into it.
+/// </summary>
+enum WorkbookSection
+{
+  Unknonwn = 0,
+  Objects = 1,
+  QueryLists = 2,
+  Handlers = 3,
+  Translations = 4,
+  Formats = 5,
+  FormatUpdates = 6,
+  Workbooks = 7,
+}
+
+/// <summary>
+/// Kinds of entry in the LR parse table. Values start at 1, so a zero entry matches none of them.
+/// </summary>
+enum ParseAction
+{
+  /// <summary>
+  /// Shift pushes the next token and its state.
+  /// </summary>
+  Shift = 1,
+  /// <summary>
+  /// Reduce pops one production's symbols and takes a Goto from the state that is then on top.
+  /// </summary>
+  Reduce = 2,
+  Goto = 3,
+  Accept = 4,
+  Error = 5,
+}

@@ -1,0 +1,229 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Text.RegularExpressions;
+
+/// <summary>
+/// Pull-style reader: each Advance call moves one step, and after an entry has been read GetResult
+/// holds the top-level FeedEntry.
+/// </summary>
+internal class JsonPayloadReader
+{
+    internal ODataReaderState GetState()
+    {
+        return this.state;
+    }
+
+    internal object GetResult()
+    {
+        return this.result;
+    }
+
+    internal JsonPayloadReader(Galtario.Data.ODataLib.IODataMessage message)
+    {
+        this.tokenizer = new Tokenizer2(message.Content);
+    }
+
+    internal JsonPayloadReader(string x)
+    {
+        this.tokenizer = new Tokenizer2(x);
+    }
+
+    /// <summary>
+    /// Returns false only once the tokenizer runs out. An open brace moves to EntryStart, and the
+    /// next call reads the whole entry in one go.
+    /// </summary>
+    internal bool Advance()
+    {
+        switch (this.state)
+        {
+            case ODataReaderState.Completed:
+                return false;
+            case ODataReaderState.EntryStart:
+                this.result = this.ReadEntry(this.tokenizer);
+                this.state = ODataReaderState.EntryEnd;
+                return true;
+            default:
+                if (!this.tokenizer.ReadToken())
+                {
+                    this.state = ODataReaderState.Completed;
+                    return false;
+                }
+                if (this.tokenizer.Kind == JsonTokenKind.OpenCurly)
+                {
+                    this.state = ODataReaderState.EntryStart;
+                }
+                return true;
+        }
+    }
+
+    /// <summary>
+    /// Builds the entry from the separators. A colon opens a property named by the text before it,
+    /// and a comma or close brace sets that property's value from the text before it.
+    /// </summary>
+    private FeedEntry ReadEntry(Tokenizer2 x)
+    {
+        FeedEntry entry = new FeedEntry();
+        // Any exception, such as a value token arriving before any property name, ends the read
+        // silently and returns the properties gathered so far.
+        try
+        {
+            while (x.ReadToken())
+            {
+                switch (x.Kind)
+                {
+                    case JsonTokenKind.OpenCurly:
+                        // A nested object becomes the value of the property whose colon came just
+                        // before it.
+                        entry.Properties[entry.Properties.Count - 1].Value = this.ReadEntry(x);
+                        break;
+                    case JsonTokenKind.CloseCurly:
+                        // An empty object has no property to assign the trailing text to.
+                        if (entry.Properties.Count > 0)
+                        {
+                            entry.Properties[entry.Properties.Count - 1].Value = JsonPayloadReader.ParseValue(x.Text.TrimEnd());
+                        }
+                        return entry;
+                    case JsonTokenKind.OpenSquare:
+                        entry.Properties[entry.Properties.Count - 1].Value = this.ReadArray(x);
+                        break;
+                    case JsonTokenKind.Comma:
+                        entry.Properties[entry.Properties.Count - 1].Value = JsonPayloadReader.ParseValue(x.Text);
+                        break;
+                    case JsonTokenKind.Colon:
+                        entry.Properties.Add(new ODataProperty
+                        {
+                            Name = JsonPayloadReader.Unquote(x.Text)
+                        });
+                        break;
+                    default:
+                        break;
+                }
+            }
+        }
+        catch (Exception)
+        {
+        }
+        return entry;
+    }
+
+    /// <summary>
+    /// Array items stay as raw token text, not parsed values. The closing bracket adds its
+    /// preceding text even when it is empty, so "[]" gives one item.
+    /// </summary>
+    private IList<object> ReadArray(Tokenizer2 x)
+    {
+        List<object> list = new List<object>();
+        while (x.ReadToken())
+        {
+            switch (x.Kind)
+            {
+                case JsonTokenKind.OpenCurly:
+                    list.Add(this.ReadEntry(x));
+                    break;
+                case JsonTokenKind.OpenSquare:
+                    list.Add(this.ReadArray(x));
+                    break;
+                case JsonTokenKind.CloseSquare:
+                    list.Add(x.Text);
+                    return list;
+                case JsonTokenKind.Comma:
+                    list.Add(x.Text);
+                    break;
+                default:
+                    break;
+            }
+        }
+        return list;
+    }
+
+    /// <summary>
+    /// Only strips a matching pair of outer quotes. Escapes inside are left as they are.
+    /// </summary>
+    private static string Unquote(string x)
+    {
+        if (!string.IsNullOrEmpty(x))
+        {
+            if (x.StartsWith("\"", StringComparison.Ordinal) && x.EndsWith("\"", StringComparison.Ordinal))
+            {
+                return x.Substring(1, x.Length - 2);
+            }
+        }
+        return x;
+    }
+
+    /// <summary>
+    /// Quoted text becomes a DateTime when it matches either fixed pattern, otherwise a string.
+    /// Unquoted text becomes null, a double, an int, a long or the raw text, tried in that order.
+    /// Empty input gives null.
+    /// </summary>
+    private static object ParseValue(string x)
+    {
+        if (!string.IsNullOrEmpty(x))
+        {
+            x = JsonPayloadReader.UnicodeEscapeRegex.Replace(x, new MatchEvaluator(JsonPayloadReader.DecodeUnicodeEscape));
+            if (x.StartsWith("\"", StringComparison.Ordinal) && x.EndsWith("\"", StringComparison.Ordinal))
+            {
+                x = x.Substring(1, x.Length - 2).Replace("\\\"", "\"");
+                DateTime value;
+                // The offset form is tried first, for example "2020-01-02T03:04:05+01:00". The
+                // plain form has no offset.
+                if (!DateTime.TryParseExact(x, "yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture,
+                    DateTimeStyles.NoCurrentDateDefault, out value))
+                {
+                    if (DateTime.TryParseExact(x, "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture,
+                        DateTimeStyles.NoCurrentDateDefault, out value))
+                    {
+                        return value;
+                    }
+                    return x;
+                }
+                return value;
+            }
+            else
+            {
+                if ("null" .Equals(x, StringComparison.Ordinal))
+                {
+                    return null;
+                }
+                // A dot at index 0, as in ".5", does not count, so such text falls through to the
+                // integer parses and comes back as the raw string.
+                if (x.IndexOf('.') > 0)
+                {
+                    double num3;
+                    if (double.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out num3))
+                    {
+                        return num3;
+                    }
+                    return x;
+                }
+                int num;
+                // "123" gives an int, and "3000000000" overflows int and gives a long.
+                if (int.TryParse(x, NumberStyles.Integer, CultureInfo.InvariantCulture, out num))
+                {
+                    return num;
+                }
+                long num2;
+                if (long.TryParse(x, NumberStyles.Integer, CultureInfo.InvariantCulture, out num2))
+                {
+                    return num2;
+                }
+                return x;
+            }
+        }
+        return null;
+    }
+
+    private static string DecodeUnicodeEscape(Match x)
+    {
+        return ((char)int.Parse(x.Groups["Value"].Value, NumberStyles.HexNumber, CultureInfo.InvariantCulture)).ToString();
+    }
+
+    private static readonly Regex UnicodeEscapeRegex = new Regex("\\\\u(?<Value>[a-zA-Z0-9]{4})");
+
+    private ODataReaderState state;
+
+    private object result;
+
+    private readonly Tokenizer2 tokenizer;
+}

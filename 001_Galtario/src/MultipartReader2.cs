@@ -1,0 +1,119 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using Galtario.Data.ODataLib;
+
+/// <summary>
+/// Steps through a multipart batch response, descending one level into change sets.
+/// </summary>
+internal class MultipartReader2
+{
+	private MultipartReader _currentPart;
+	private MultipartReader _currentSubpart;
+	private BatchState _state;
+
+	internal MultipartReader2(IODataMessage message)
+	{
+		this.GetMultipartBoundary(message.Content, message.GetHeader("Content-Type"));
+	}
+
+	private void GetMultipartBoundary(string content, string contentType)
+	{
+		var value = GetMultipartBoundaryValue(contentType);
+		// Without a boundary the reader enters Exception and ReadNext always returns false.
+		if (string.IsNullOrEmpty(value))
+		{
+			this._state = BatchState.Exception;
+			return;
+		}
+
+		this._currentPart = new MultipartReader(content, value);
+	}
+	
+	private static string GetMultipartBoundaryValue(string contentType)
+	{
+		const string bnd = "boundary=";
+		if (string.IsNullOrEmpty(contentType))
+		{
+			return null;
+		}
+
+		var index = contentType.IndexOf(bnd, StringComparison.Ordinal);
+		if (index < 0)
+		{
+			return null;
+		}
+		
+		// Takes everything after "boundary=", so any parameters following it stay in the value.
+		return contentType.Substring(index + bnd.Length);
+	}
+
+	internal BatchState GetState()
+	{
+		return this._state;
+	}
+
+	internal bool ReadNext()
+	{
+		if (this._state == BatchState.Completed)
+		{
+			return false;
+		}
+		
+		if (this._state == BatchState.Exception)
+		{
+			return false;
+		}
+
+		// Inside a change set each call yields one operation, then a single ChangeSetEnd before
+		// returning to the outer parts.
+		if (this._currentSubpart != null)
+		{
+			if (this._currentSubpart.TryAdvanceToNextPart())
+			{
+				this._state = BatchState.Operation;
+				return true;
+			}
+
+			this._state = BatchState.ChangeSetEnd;
+			this._currentSubpart = null;
+			return true;
+		}
+
+		if (!this._currentPart.TryAdvanceToNextPart())
+		{
+			this._state = BatchState.Completed;
+			return false;
+		}
+		
+		var currentPartContent = this._currentPart.ReadSegment();
+
+		using (var currentPart = new ODataResponseMessage(currentPartContent))
+		{
+			var contentType = currentPart.GetHeader("Content-Type");
+			// A nested multipart part opens a change set; other parts keep the previous state.
+			if (contentType.StartsWith("multipart/mixed", StringComparison.Ordinal))
+			{
+				var nestedContentType = GetMultipartBoundaryValue(contentType);
+				this._currentSubpart = new MultipartReader(currentPart.Payload, nestedContentType);
+				this._state = BatchState.ChangeSetStart;
+				return true;
+			}
+		}
+
+		return true;
+	}
+
+	internal ODataResponseMessage GetContentReader()
+	{
+		// Operations inside a change set carry their Content-ID into the returned message.
+		if (this._currentSubpart != null)
+		{
+			using (var subPart = new ODataResponseMessage(this._currentSubpart.ReadSegment()))
+			{
+				return new ODataResponseMessage(subPart.Payload, subPart.GetHeader("Content-ID"));
+			}
+		}
+
+		return new ODataResponseMessage(this._currentPart.ReadSegment());
+	}
+}

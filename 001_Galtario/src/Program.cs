@@ -1,0 +1,832 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Collections.Generic;
+using System.Text;
+using System.Text.RegularExpressions;
+
+internal sealed class SqlParser2
+{
+    readonly ParseOptions parseOptions;
+
+    [System.Diagnostics.Conditional("DEBUG")]
+    internal static void DebugLog(string x) { }
+    [System.Diagnostics.Conditional("DEBUG")]
+    internal static void DebugLog(string x, string y) { }
+
+    [System.Diagnostics.Conditional("DEBUG")]
+    internal static void PrintParsedFile( string x )
+    {
+        var _t_in = File.ReadAllText(x) ;
+        var _t_out = new SqlParser2().Parse(_t_in, "AUTO");
+
+        Console.WriteLine(_t_out.BuildSql());
+
+        if(!string.IsNullOrEmpty(_t_out.RawText))
+            Console.WriteLine(_t_out.RawText);
+    }
+
+    [System.Diagnostics.Conditional("DEBUG")]
+    internal static void PrintParsedFile( string x, string y )
+    {
+        var _t_in = File.ReadAllText(x);
+        var _t_p  = new ParseOptions();
+            _t_p.ud(y);
+        var _t_out = Parse(_t_in, "AUTO", _t_p);
+
+        Console.WriteLine(_t_out.BuildSql());
+    }
+
+    internal SqlParser2()
+    {
+        // Options come from an embedded resource. When none matches, parseOptions is null and is
+        // passed on to the parser as it stands.
+        parseOptions = LoadOptions("sql.egt");
+    }
+
+    static ParseOptions LoadOptions( string x )
+    {
+        Assembly _asm = Assembly.GetExecutingAssembly();
+
+        string[] _T_Resources   = _asm.GetManifestResourceNames();
+        var _o_p = new ParseOptions();
+
+        for( int i_ = 0 ; i_ < _T_Resources.Length ; ++i_ )
+        {
+            if( !_T_Resources[i_].EndsWith(x, StringComparison.OrdinalIgnoreCase) )
+                continue;
+
+            using (var _O_buff = new BinaryReader( _asm.GetManifestResourceStream( _T_Resources[i_] ), Encoding.ASCII))
+            {
+                _o_p.ud( _O_buff );
+
+                // Only the first resource whose name ends with the requested file is read; if its
+                // contents fail validation, null is returned rather than trying another match.
+                return _o_p.uj() ? _o_p : null;
+            }
+        }
+        return null;
+    }
+
+    internal ParseResult Parse( string x, string y )
+    {
+        return Parse(x, y, parseOptions);
+    }
+
+    internal static ParseResult Parse( string x, string y, ParseOptions p )
+    {
+        x = Sanitize(x, y);
+
+        var _t_out = new ParseResult();
+        ParseNode _o_ast  = null;
+        string _o_name = null;
+
+        // RawText takes whatever the parser reports through the name argument, whether or not
+        // parsing succeeded.
+        _t_out.IsParsed = ParserHelper.TryParse(x, p, ref _o_ast, ref _o_name);
+        _t_out.RawText = _o_name;
+
+        if(_t_out.IsParsed)
+            Translate(_o_ast, _t_out);
+
+        // Runs even when parsing failed, so callers always get a result whose statements have been
+        // processed.
+        _t_out.ProcessStatements();
+
+        return _t_out;
+    }
+
+    private static string Sanitize(string x, string y)
+    {
+        // Null or empty input yields null, which then reaches the parser as it stands.
+        if (string.IsNullOrEmpty(x))
+            return null;
+
+        x = x.Trim();
+        var DBTYPE = y.ToUpperInvariant();
+
+        switch (DBTYPE)
+        {
+            case "POSTGRESQL":
+                {
+                    if (x.StartsWith("BEGIN", StringComparison.OrdinalIgnoreCase) && x.EndsWith("END", StringComparison.OrdinalIgnoreCase))
+                    {
+                        // "BEGIN" is 5 characters and "END" is 3, so Substring(5, Length - 8)
+                        // keeps only the text between them; for "BEGIN x END" it yields " x " and
+                        // Trim leaves "x".
+                        x = x.Substring(5, x.Length - 8).Trim();
+                    }
+
+                    if (x.StartsWith("RETURN QUERY", StringComparison.OrdinalIgnoreCase))
+                    {
+                        // "RETURN QUERY" is 12 characters; removing them leaves the query that
+                        // follows.
+                        x = x.Remove(0, 12).TrimStart();
+                    }
+                    else if (x.IndexOf("RETURN", StringComparison.OrdinalIgnoreCase) > 0)
+                    {
+                        // Only runs when RETURN appears after position 0. The pattern keeps the
+                        // SELECT opened by a cursor and drops the DECLARE, OPEN ... FOR, RETURN
+                        // name; and END around it; text that does not match is returned unchanged.
+                        x = Regex.Replace(x, @"[\s]*?DECLARE[\s\S]*?BEGIN[\s]*?OPEN[\s\S]*?FOR[\s]*?(SELECT[\s\S]*)RETURN\s*[\w\d_]+;\s*END", "$1", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                    }
+                    return x;
+                }
+            case "MYSQL":
+                {
+                    if (x.StartsWith("BEGIN", StringComparison.OrdinalIgnoreCase) && x.EndsWith("END", StringComparison.OrdinalIgnoreCase))
+                    {
+                        // Same arithmetic as for POSTGRESQL: 5 characters of BEGIN and 3 of END
+                        // are cut, then the inner text is returned without further unwrapping.
+                        return x.Substring(5, x.Length - 8).Trim();
+                    }
+
+                    if (!x.StartsWith("CREATE ", StringComparison.OrdinalIgnoreCase))
+                        return x;
+
+                    // Only definitions carrying ALGORITHM= are cut down to their SELECT; other
+                    // CREATE statements pass through as written.
+                    if (x.IndexOf("ALGORITHM=", StringComparison.OrdinalIgnoreCase) < 0)
+                        return x;
+
+                    // The search for " VIEW" is case-sensitive, unlike the later searches, so a
+                    // lower-case "view" leaves the text untouched.
+                    int _index = x.IndexOf(" VIEW");
+                    if (_index > 0)
+                    {
+                        _index = x.IndexOf(" AS ", _index, StringComparison.OrdinalIgnoreCase);
+                        if (_index > 0)
+                        {
+                            // The match starts at the space before select, so Substring(_index +
+                            // 1) begins exactly at the select keyword.
+                            _index = x.IndexOf(" select ", _index, StringComparison.OrdinalIgnoreCase);
+                            if (_index > 0)
+                            {
+                                x = x.Substring(_index + 1);
+                            }
+                        }
+                    }
+                    return x;
+                }
+            case "SNOWFLAKE":
+                {
+                    if (!x.StartsWith("CREATE", StringComparison.OrdinalIgnoreCase))
+                        return x;
+
+                    int _index = x.IndexOf(" VIEW ", StringComparison.Ordinal);
+                    if (_index > 0)
+                    {
+                        // Everything between CREATE and " VIEW " is dropped, so "CREATE OR REPLACE
+                        // SECURE VIEW v AS ..." becomes "CREATE VIEW v AS ...".
+                        x = "CREATE" + x.Substring(_index);
+                    }
+                    return x;
+                }
+            case "ORACLE":
+                {
+                    if (!x.StartsWith("CREATE", StringComparison.OrdinalIgnoreCase))
+                        return x;
+
+                    int _index = x.IndexOf(" VIEW ", StringComparison.Ordinal);
+                    if (_index > 0)
+                    {
+                        // ") AS" marks the end of a column list after the view name; the SELECT is
+                        // cut out only when it comes after that marker, so a SELECT appearing
+                        // earlier is never taken.
+                        int _asIndex = x.IndexOf(") AS", StringComparison.Ordinal);
+                        if (_asIndex > 0)
+                        {
+                            int _selectIndex = x.IndexOf("SELECT", StringComparison.OrdinalIgnoreCase);
+                            if (_selectIndex > _asIndex)
+                            {
+                                x = x.Substring(_selectIndex);
+                            }
+                        }
+                        // A view definition returns here whether or not it was cut, so the
+                        // procedure handling below never applies to views.
+                        return x;
+                    }
+
+                    _index = x.IndexOf("PROCEDURE", StringComparison.Ordinal);
+                    if (_index > 0 && x.EndsWith("END;", StringComparison.OrdinalIgnoreCase))
+                    {
+                        // Keeps what follows OPEN DATA FOR up to the final END;, which is the
+                        // procedure's result query. A body without that phrase is left unchanged
+                        // by Regex.Replace.
+                        string _body = Regex.Replace(x, @"[\S\s]*?OPEN\s*DATA\s*FOR[ \s]*(.*)END;", "$1", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                        if (!string.IsNullOrEmpty(x))
+                        {
+                            x = _body;
+                        }
+                    }
+                    return x;
+                }
+            case "NUODB":
+                {
+                    if (x.StartsWith("VIEWDEF", StringComparison.OrdinalIgnoreCase))
+                    {
+                        // The search starts at index 9 so the "VIEW" inside the leading "VIEWDEF"
+                        // keyword is skipped and the next VIEW keyword is found.
+                        int _index = x.IndexOf("VIEW", 9, StringComparison.OrdinalIgnoreCase);
+                        if (_index > 0)
+                        {
+                            x = "CREATE " + x.Remove(0, _index);
+                        }
+                        return x;
+                    }
+
+                    if (x.EndsWith("END_PROCEDURE", StringComparison.OrdinalIgnoreCase))
+                    {
+                        int _index = x.IndexOf("RETURNS", StringComparison.OrdinalIgnoreCase);
+                        if (_index > 0)
+                        {
+                            // The back-reference \1 requires the INSERT INTO target to be the same
+                            // name declared after RETURNS; group 2 keeps the rows inserted, up to
+                            // END_PROCEDURE.
+                            string _pattern = @"[\s\S]*?RETURNS\s*([\w\d_]+)\s[\S\s]*?INSERT\s*INTO\s*\1[ \s]*(.*)END_PROCEDURE";
+                            x = Regex.Replace(x, _pattern, "$2", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                        }
+                    }
+                    return x;
+                }
+            case "DB2":
+                {
+                    // Keeps the body of the cursor declared WITH RETURN, and only when that same
+                    // cursor name is later opened; the trailing [\s\S]* drops the rest of the
+                    // procedure.
+                    string _pattern = @"[\s\S]*?DECLARE\s+(\S+)\s+CURSOR\s+WITH\s+RETURN\s+FOR\s+([\s\S]*?)OPEN\s+\1\s*;[\s\S]*";
+                    x = Regex.Replace(x, _pattern, "$2", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                    return x;
+                }
+            case "SQLSERVER":
+            case "SQLITE":
+            default:
+                // These dialects and any unknown type are parsed as given, after trimming.
+                return x;
+        }
+    }
+
+    static void Translate( object x, ParseResult y ) {
+        Translate((ParseNode)x, y);
+    }
+
+    static void Translate(ParseNode x, ParseResult y)
+    {
+        // The node's symbol index selects the handling. Symbols not listed fall through to
+        // TranslateUnhandled, which records the node text unless inside a WHERE clause.
+        SqlParseSymbol _t = (SqlParseSymbol)x.cvg.cvd;
+
+        switch (_t)
+        {
+            case SqlParseSymbol.Objectnamequalified:
+            case SqlParseSymbol.Functionnamequalified:
+            case SqlParseSymbol.Forxmlclause:
+            case SqlParseSymbol.Rowsetcombineclause2:
+            case SqlParseSymbol.Groupclause:
+            case SqlParseSymbol.Statement6:
+            case SqlParseSymbol.Statement7:
+            case SqlParseSymbol.Statement9:
+            case SqlParseSymbol.Declareitem_As:
+            case SqlParseSymbol.Declareitem:
+            case SqlParseSymbol.Declareitem_As_Table_Lparen_Rparen:
+            case SqlParseSymbol.Declareitem_Table_Lparen_Rparen:
+            case SqlParseSymbol.Setstatement2:
+            case SqlParseSymbol.Source_Lparen_Rparen:
+            case SqlParseSymbol.Sourcerowset:
+            case SqlParseSymbol.Sourcerowset_Lparen_Rparen:
+            case SqlParseSymbol.Sourcerowset_Lparen_Rparen2:
+            case SqlParseSymbol.Sourcerowset_Lparen_Values_Rparen_Lparen_Rparen:
+            case SqlParseSymbol.Sourcerowset_Lparen_Rparen_Pivot_Lparen_Lparen_Rparen_For_In_Lparen_Rparen_Rparen:
+            case SqlParseSymbol.Sourcerowset_Lparen_Rparen3:
+            case SqlParseSymbol.Expressioncase_Case_Else_End:
+            case SqlParseSymbol.Expressioncase_Case_End:
+            case SqlParseSymbol.Expressioncase_Case_Else_End2:
+            case SqlParseSymbol.Expressioncase_Case_End2:
+            case SqlParseSymbol.Value4:
+            case SqlParseSymbol.Functioncall_Count_Lparen_Rparen:
+            case SqlParseSymbol.Functioncall_Count_Lparen_Rparen2:
+            case SqlParseSymbol.Functioncall_Left_Lparen_Comma_Rparen:
+            case SqlParseSymbol.Functioncall_Right_Lparen_Comma_Rparen:
+            case SqlParseSymbol.Functioncall_Lparen_Rparen:
+            case SqlParseSymbol.Functioncall_Lparen_Rparen_Over_Lparen_Rparen:
+                // These nodes are ignored completely, together with everything under them.
+                return;
+
+            case SqlParseSymbol.Sql:
+            case SqlParseSymbol.Sql2:
+            case SqlParseSymbol.Statementlistblock:
+            case SqlParseSymbol.Statementblock:
+            case SqlParseSymbol.Statement:
+            case SqlParseSymbol.Statement4:
+            case SqlParseSymbol.Statement5:
+            case SqlParseSymbol.Statement8:
+            case SqlParseSymbol.Executecodestatement_Execute_Lparen_Rparen:
+            case SqlParseSymbol.Executecodestatement_Exec_Lparen_Rparen:
+            case SqlParseSymbol.Declarestatement_Declare:
+            case SqlParseSymbol.Declareitemlist_Comma:
+            case SqlParseSymbol.Declareitemlist:
+            case SqlParseSymbol.Setstatement:
+            case SqlParseSymbol.Withclause_With:
+            case SqlParseSymbol.Withclause:
+            case SqlParseSymbol.Ctelist_Comma:
+            case SqlParseSymbol.Ctelist:
+            case SqlParseSymbol.Columnitem2:
+            case SqlParseSymbol.Source:
+            case SqlParseSymbol.Joinchain:
+            case SqlParseSymbol.Joinchain2:
+            case SqlParseSymbol.Expressionlist_Comma:
+            case SqlParseSymbol.Expressionlist:
+            case SqlParseSymbol.Expression:
+            case SqlParseSymbol.Expressionmult2:
+            case SqlParseSymbol.Expressionnegate2:
+            case SqlParseSymbol.Expressioncase:
+            case SqlParseSymbol.Value5:
+                TranslateChildren(x, y);
+                return;
+
+            case SqlParseSymbol.Declaration_Create_View_As:
+                // Child indexes follow the grammar's production: the defining query sits at
+                // position 4 for a view, 6 for a procedure and 10 for a function. Changing the
+                // grammar means changing these indexes.
+                Translate(x[4].cvn, y);
+                return;
+
+            case SqlParseSymbol.Declaration_Create_Procedure_As:
+                Translate(x[6].cvn, y);
+                return;
+
+            case SqlParseSymbol.Declaration_Create_Function_Lparen_Rparen_Returns_As_Return:
+                Translate(x[10].cvn, y);
+                return;
+
+            case SqlParseSymbol.Statementlistblock_Begin_End:
+            case SqlParseSymbol.Statementblock_Begin_End:
+                Translate(x[1].cvn, y);
+                return;
+
+            case SqlParseSymbol.Statementlist:
+                // Each statement in a list starts with no statement kind, so state left over from
+                // an earlier statement does not leak into the next one.
+                y.Origin = QueryContext.StatementKind.Undefined;
+                Translate(x[0].cvn, y);
+                Translate(x[2].cvn, y);
+                return;
+
+            case SqlParseSymbol.Statementlist2:
+                y.Origin = QueryContext.StatementKind.Undefined;
+                Translate(x[0].cvn, y);
+                return;
+
+            case SqlParseSymbol.Statement2:
+                y.Origin = QueryContext.StatementKind.Declare;
+                TranslateChildren(x, y);
+                return;
+
+            case SqlParseSymbol.Statement3:
+                y.Origin = QueryContext.StatementKind.Set;
+                TranslateChildren(x, y);
+                return;
+
+            case SqlParseSymbol.Ifstatement_If_Else:
+                // Only the two statement branches are walked; the condition at index 1 is skipped.
+                Translate(x[2].cvn, y);
+                Translate(x[4].cvn, y);
+                return;
+
+            case SqlParseSymbol.Ifstatement_If:
+            case SqlParseSymbol.Whilestatement_While:
+                Translate(x[2].cvn, y);
+                return;
+
+            case SqlParseSymbol.Executecode:
+                {
+                    // EXEC of a variable is resolved through the literal text built up from
+                    // earlier SET or DECLARE assignments. An unknown name sets "Unknown" and
+                    // stops. Several EXECs are joined with newlines.
+                    LiteralBuilder _literal = y.FindEntry(JoinTokens(x[0].cvn));
+                    if (_literal == null)
+                    {
+                        y.ExecCommand = "Unknown";
+                        return;
+                    }
+
+                    if (string.IsNullOrEmpty(y.ExecCommand))
+                        y.ExecCommand = _literal.Text;
+                    else
+                        y.ExecCommand = string.Concat(y.ExecCommand, Environment.NewLine, _literal.Text);
+                    return;
+                }
+
+            case SqlParseSymbol.Declareitem_As_Eq:
+                y.Origin = QueryContext.StatementKind.Set;
+                // The entry must exist before the right-hand side is walked, because literals
+                // found there are appended to CurrentEntry.
+                y.EnsureEntry(JoinTokens(x[0].cvn));
+                Translate(x[4].cvn, y);
+                return;
+
+            case SqlParseSymbol.Declareitem_Eq:
+                y.Origin = QueryContext.StatementKind.Set;
+                y.EnsureEntry(JoinTokens(x[0].cvn));
+                Translate(x[3].cvn, y);
+                return;
+
+            case SqlParseSymbol.Setvariablestatement_Set_Eq:
+                y.Origin = QueryContext.StatementKind.Set;
+                y.EnsureEntry(JoinTokens(x[1].cvn));
+                Translate(x[3].cvn, y);
+                return;
+
+            case SqlParseSymbol.Selectstatement:
+                y.Origin = QueryContext.StatementKind.Select;
+                y.Target = QueryContext.ClauseKind.Undefined;
+                // A new statement and its first scope are added before the clauses are walked, so
+                // Current* properties point at this SELECT.
+                y.Statements.Add(new QueryContext());
+                y.CurrentStatement.Scopes.Add(new QueryScope());
+                Translate(x[0].cvn, y);
+                Translate(x[1].cvn, y);
+                return;
+
+            case SqlParseSymbol.Cte_As_Lparen_Rparen:
+                y.CurrentStatement.KnownAliases.Add(JoinTokens(x[0].cvn));
+                return;
+
+            case SqlParseSymbol.Selectquery_Select:
+                // Target is switched before each clause, because value handlers act differently
+                // per clause: select-list values become projections and WHERE values are noted as
+                // names.
+                y.Target = QueryContext.ClauseKind.ColumnItemList;
+                Translate(x[3].cvn, y);
+                y.Target = QueryContext.ClauseKind.FromClause;
+                Translate(x[4].cvn, y);
+                y.Target = QueryContext.ClauseKind.WhereClause;
+                Translate(x[5].cvn, y);
+                y.Target = QueryContext.ClauseKind.GroupClause;
+                Translate(x[6].cvn, y);
+                y.Target = QueryContext.ClauseKind.RowsetCombineClause;
+                Translate(x[10].cvn, y);
+                return;
+
+            case SqlParseSymbol.Selectquery_Select2:
+                y.Target = QueryContext.ClauseKind.ColumnItemList;
+                Translate(x[3].cvn, y);
+                y.Target = QueryContext.ClauseKind.RowsetCombineClause;
+                Translate(x[5].cvn, y);
+                return;
+
+            case SqlParseSymbol.Columnitemlist_Comma:
+            case SqlParseSymbol.Columnitemlist:
+                // Every item in the select list gets its own projection, which CurrentColumn then
+                // refers to.
+                y.CurrentSource.Projections.Add(new ProjectionItem());
+                TranslateChildren(x, y);
+                return;
+
+            case SqlParseSymbol.Columnitem:
+                ReadProjection(x, y.CurrentColumn);
+                return;
+
+            case SqlParseSymbol.Columnitem3:
+                y.CurrentColumn.RawAlias = LastToken(x[1].cvn);
+                Translate(x[0].cvn, y);
+                return;
+
+            case SqlParseSymbol.Columnitem_As:
+                y.CurrentColumn.RawAlias = LastToken(x[2].cvn);
+                Translate(x[0].cvn, y);
+                return;
+
+            case SqlParseSymbol.Columnitem_Eq:
+                y.CurrentColumn.RawAlias = LastToken(x[0].cvn);
+                Translate(x[2].cvn, y);
+                return;
+
+            case SqlParseSymbol.Columnitem_Eq2:
+                y.CurrentColumn.IsWildcard = true;
+                return;
+
+            case SqlParseSymbol.Fromclause_From:
+                y.CurrentSource.Columns.Add(new ColumnRef());
+                TranslateChildren(x, y);
+                return;
+
+            case SqlParseSymbol.Sourcerowset2:
+                ReadReference(x[0].cvn, y.CurrentReference);
+                y.CurrentReference.Alias = LastToken(x[1].cvn);
+                return;
+
+            case SqlParseSymbol.Join_On:
+            case SqlParseSymbol.Join:
+                y.CurrentSource.Columns.Add(new ColumnRef());
+                y.CurrentReference.Schema = JoinTokens(x[0].cvn);
+                Translate(x[1].cvn, y);
+                return;
+
+            case SqlParseSymbol.Whereclause_Where:
+                Translate(x[1].cvn, y);
+                return;
+
+            case SqlParseSymbol.Groupclause_Group_By:
+                y.CurrentStatement.IsAggregate = true;
+                return;
+
+            case SqlParseSymbol.Rowsetcombineclause:
+                // Each UNION-style branch opens a new scope named by its combine keyword, so its
+                // columns are kept apart from the first query's columns.
+                y.CurrentStatement.Scopes.Add(new QueryScope() { Name = JoinTokens(x[0].cvn) });
+                Translate(x[1].cvn, y);
+                return;
+
+            case SqlParseSymbol.Expressionadd:
+            case SqlParseSymbol.Expressionmult:
+                Translate(x[0].cvn, y);
+                Translate(x[2].cvn, y);
+                return;
+
+            case SqlParseSymbol.Expressionadd2:
+            case SqlParseSymbol.Expressioncase_Collate:
+                Translate(x[0].cvn, y);
+                return;
+
+            case SqlParseSymbol.Expressionnegate:
+                Translate(x[1].cvn, y);
+                return;
+
+            case SqlParseSymbol.Expressioncase2:
+                switch (y.Origin)
+                {
+                    case QueryContext.StatementKind.Select:
+                        if (y.Target == QueryContext.ClauseKind.ColumnItemList)
+                            y.CurrentColumn.Suffix = JoinTokens(x[0].cvn);
+                        return;
+                    case QueryContext.StatementKind.Set:
+                        y.CurrentEntry.AppendLiteral(JoinTokens(x[0].cvn));
+                        return;
+                }
+                return;
+
+            case SqlParseSymbol.Value:
+                if (y.Origin != QueryContext.StatementKind.Select)
+                    return;
+
+                if (y.Target == QueryContext.ClauseKind.ColumnItemList)
+                {
+                    ReadProjection(x[0].cvn, y.CurrentColumn);
+                }
+                else if (y.Target == QueryContext.ClauseKind.WhereClause)
+                {
+                    SplitName((ParseNode)x[0].cvn, out _, out _, out string _column);
+                    y.Notes.Add(_column);
+                }
+                return;
+
+            case SqlParseSymbol.Value2:
+                switch (y.Origin)
+                {
+                    case QueryContext.StatementKind.Select:
+                        TranslateValue(x, y);
+                        return;
+                    case QueryContext.StatementKind.Declare:
+                        return;
+                    case QueryContext.StatementKind.Set:
+                        {
+                            LiteralBuilder _literal = y.FindEntry(JoinTokens(x[0].cvn));
+                            // The reference check stops a variable from appending its own text to
+                            // itself, as in SET @s = @s + '...'.
+                            if (_literal != null && (object)_literal != (object)y.CurrentEntry)
+                                y.CurrentEntry.AppendLiteral(_literal.Text);
+                            return;
+                        }
+                }
+                return;
+
+            case SqlParseSymbol.Value3:
+                if (y.Origin == QueryContext.StatementKind.Select)
+                    TranslateValue(x, y);
+                return;
+
+            case SqlParseSymbol.Functioncall_Cast_Lparen_As_Rparen:
+                Translate(x[2].cvn, y);
+                return;
+
+            case SqlParseSymbol.Functioncall_Convert_Lparen_Comma_Rparen:
+            case SqlParseSymbol.Functioncall_Convert_Lparen_Comma_Comma_Integerliteral_Rparen:
+                Translate(x[4].cvn, y);
+                return;
+
+            case SqlParseSymbol.Functioncall_Lparen_Rparen2:
+                {
+                    string _name = JoinTokens(x[0].cvn);
+                    if (!string.Equals(_name, "COALESCE", StringComparison.OrdinalIgnoreCase))
+                        return;
+
+                    // Notes are cleared so that only this COALESCE's WHERE values are seen. With
+                    // two or more values, the first is stored as a parameter name mapped to the
+                    // second.
+                    y.Notes.Clear();
+                    TranslateChildren(x, y);
+                    if (y.Notes.Count > 1 && !string.IsNullOrEmpty(y.Notes[0]))
+                        y.Parameters[y.Notes[0]] = y.Notes[1];
+                    return;
+                }
+        }
+
+        TranslateUnhandled(x, y);
+    }
+
+    static void TranslateValue(ParseNode x, ParseResult y)
+    {
+        if (y.Target == QueryContext.ClauseKind.ColumnItemList)
+        {
+            ReadProjection(x, y.CurrentColumn);
+        }
+        else if (y.Target == QueryContext.ClauseKind.WhereClause)
+        {
+            y.Notes.Add(JoinTokens(x[0].cvn));
+        }
+    }
+
+    static void TranslateUnhandled(ParseNode x, ParseResult y)
+    {
+        if (y.Target != QueryContext.ClauseKind.WhereClause)
+        {
+            // Outside WHERE, an unrecognised node is kept as text; inside WHERE, its children are
+            // walked so the column and variable names within can still be noted.
+            y.AppendLine(x.ToString());
+            return;
+        }
+        TranslateChildren(x, y);
+    }
+
+    static void TranslateChildren(ParseNode x, ParseResult y)
+    {
+        for( int i_ = 0 ; i_ < x.cvt; ++i_ )
+        {
+            if (x[i_].cvq == ParseSymbolKind.Nonterminal)
+                Translate(x[i_].cvn, y);
+        }
+    }
+
+    static string JoinTokens( object x )
+    {
+       return JoinTokens((ParseNode)x);
+    }
+
+    static string JoinTokens( ParseNode x )
+    {
+        var _o_r = new List<string>();
+        CollectTokens(x, _o_r);
+        return string.Join(" ", _o_r );
+    }
+
+    static string LastToken( object x )
+    {
+        return LastToken((ParseNode)x);
+    }
+
+    static string LastToken( ParseNode x )
+    {
+        var _o_r = new List<string>();
+        CollectTokens(x, _o_r);
+
+        switch ( _o_r.Count ) {
+            case 0: return null;
+            // With one or two tokens the final token is unquoted, as in "x" or "AS x". Three or
+            // more are joined without separators and are not unquoted.
+            case 1: return Unquote( _o_r[0] );
+            case 2: return Unquote( _o_r[1] );
+        }
+        return string.Join("",_o_r );
+    }
+
+    static void ReadReference( object x, ColumnRef y )
+    {
+        ReadReference((ParseNode)x, y);
+    }
+
+    static void ReadReference( ParseNode x, ColumnRef y )
+    {
+        string _table = null;
+        string _column = null;
+        ReadReference(x, ref _table, ref _column);
+        y.Table = _table;
+        y.Column = _column;
+    }
+
+    static void ReadReference( ParseNode x, ref string y, ref string name )
+    {
+        var _o_r = new List<string>();
+        CollectNameTokens(x, _o_r);
+
+        // A two-part name is table.column. For three parts the first part is dropped and the last
+        // two are used as table and column. Any other count leaves both values unchanged.
+        switch ( _o_r.Count ) {
+            case 1:
+                name = Unquote(_o_r[0]);
+                return;
+            case 2:
+                y = Unquote(_o_r[0]);
+                name = Unquote(_o_r[1]);
+                return;
+            case 3:
+                y = Unquote(_o_r[1]);
+                name = Unquote(_o_r[2]);
+                return;
+        }
+    }
+
+    static void ReadProjection( object x, ProjectionItem y )
+    {
+        ReadProjection((ParseNode)x, y);
+    }
+
+    static void ReadProjection( ParseNode x, ProjectionItem y )
+    {
+        string _definition, _owner, _rawName;
+
+        if (y == null)
+            return;
+
+        // If a name is already recorded, the projection is not overwritten. A later value that
+        // names something different marks the item as an expression instead.
+        if (!string.IsNullOrEmpty(y.Owner) || !string.IsNullOrEmpty(y.RawName))
+        {
+            SplitName(x, out _definition, out _owner, out _rawName);
+            if (!string.Equals(y.RawName, _rawName, StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(y.Owner, _owner, StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(y.Definition, _definition, StringComparison.OrdinalIgnoreCase))
+            {
+                y.IsExpression = true;
+            }
+            return;
+        }
+
+        SplitName(x, out _definition, out _owner, out _rawName);
+        y.Definition = _definition;
+        y.Owner = _owner;
+        y.RawName = _rawName;
+    }
+
+    static void SplitName( ParseNode x, out string y, out string owner, out string name )
+    {
+        var _o_r = new List<string>();
+        CollectNameTokens(x, _o_r);
+
+        // Names of 1 to 3 parts map from the right onto name, owner and the first part; any other
+        // part count sets all three to null.
+        switch ( _o_r.Count ) {
+            case 1:
+                y = null;
+                owner = null;
+                name = Unquote(_o_r[0]);
+                return;
+            case 2:
+                y = null;
+                owner = Unquote(_o_r[0]);
+                name = Unquote(_o_r[1]);
+                return;
+            case 3:
+                y = Unquote(_o_r[0]);
+                owner = Unquote(_o_r[1]);
+                name = Unquote(_o_r[2]);
+                return;
+        }
+        y = null;
+        owner = null;
+        name = null;
+    }
+
+    static string Unquote( string x )
+    {
+        return TypeNameUnescaper.Unescape(x);
+    }
+
+    static void CollectNameTokens( ParseNode x, IList<string> y)
+    {
+        string _t7;
+        for( int i_ = 0 ; i_ < x.cvt ; ++i_ )
+        {
+            // Dots are skipped, so "a.b.c" gives three parts.
+            if( (_t7 = x[i_].cvn as string) != null
+                && _t7 == ".")
+                continue;
+
+            if (x[i_].cvq == ParseSymbolKind.Nonterminal)
+                CollectNameTokens((ParseNode)x[i_].cvn, y);
+            else
+                y.Add((string)x[i_].cvn);
+        }
+    }
+
+    static void CollectTokens(ParseNode x, IList<string> y)
+    {
+        for( int i_ = 0 ; i_ < x.cvt ; ++i_ )
+        {
+            if (x[i_].cvq == ParseSymbolKind.Nonterminal)
+                CollectTokens((ParseNode)x[i_].cvn, y);
+            else
+                y.Add((string)x[i_].cvn);
+        }
+    }
+}

@@ -1,0 +1,496 @@
+using System.Collections.Generic;
+
+class QueryParser
+{
+    /// <summary>
+    /// Binding strength per operator, compared case-insensitively by GetPrecedence; higher binds
+    /// tighter. Operators not listed get 0, the same as values and functions.
+    /// </summary>
+    static readonly Dictionary<string, int> _precedences = new Dictionary<string, int>
+    {
+        { "not", 15 },
+        { "-", 15 },
+        { "mul", 14 },
+        { "div", 14 },
+        { "mod", 14 },
+        { "add", 13 },
+        { "sub", 13 },
+        { "lt", 11 },
+        { "le", 11 },
+        { "gt", 11 },
+        { "ge", 11 },
+        { "eq", 10 },
+        { "ne", 10 },
+        { "has", 10 },
+        { "and", 6 },
+        { "or", 5 },
+    };
+    internal QueryParser(string x)
+    {
+        init(x, false);
+    }
+    internal QueryParser(string x, bool y)
+    {
+        init(x, y);
+    }
+
+    /// <summary>
+    /// A "$filter=" or "$search=" prefix selects the parser whatever y says; without a prefix, y
+    /// chooses search over filter. Null or empty input leaves Root null and HasErrors false.
+    /// </summary>
+    private void init (string x, bool y)
+    {
+        if (string.IsNullOrEmpty(x)) return;
+
+        if (x.StartsWith("$filter=", System.StringComparison.OrdinalIgnoreCase))
+        {
+            parsefilterSQL(x.Substring("$filter=".Length));
+        }
+        else if (x.StartsWith("$search=", System.StringComparison.OrdinalIgnoreCase))
+        {
+            parsesearchSQL(x.Substring("$search=".Length));
+            return;
+        } else if (y)
+        {
+            parsesearchSQL(x);
+        } else
+        {
+            parsefilterSQL(x);
+        }
+    }
+
+    private void parsefilterSQL(string x)
+    {
+        Tokenizer2 tokenizer;
+        global::QueryNode root = null;
+        global::QueryNode child = null;
+
+        if (string.IsNullOrEmpty(x)) return;
+        // A filter that is exactly the word "null", compared case-sensitively, is treated like no
+        // filter at all.
+        if (string.Equals(x, "null", System.StringComparison.Ordinal)) return;
+
+        // convert the input string into a tree of nodes
+        tokenizer = new Tokenizer2(x);
+
+        while (tokenizer.ReadToken())
+        {
+            child = new global::QueryNode { DataType = tokenizer.Kind, Value = tokenizer.Text };
+
+            switch (child.DataType)
+            {
+                case JsonTokenKind.Whitespace:
+                    string function = child.Value as string;
+
+                    // Only lower-case "not" is read as unary here, while the search parser only
+                    // matches upper-case "NOT"; precedence lookup itself ignores case.
+                    if (function != null && string.Equals(function, "not", System.StringComparison.Ordinal))
+                    {
+                        add(ref root, child, FormulaTokenKind.UnaryOperator);
+                    } else if (root != null && (root.NodeType == FormulaTokenKind.Value || root.NodeType == FormulaTokenKind.Function))
+                    {
+                        // a word following a complete operand is an operator
+                        add(ref root, child, FormulaTokenKind.BinaryOperator);
+                    } else
+                    {
+                        add(ref root, child, FormulaTokenKind.Value);
+                    }
+                    break;
+                case JsonTokenKind.Comma:
+                    // this is part of a list
+                    add(ref root, child, FormulaTokenKind.Value);
+                    break;
+                case JsonTokenKind.OpenRound:
+                    // this is the start of a group or a function
+                    add(ref root, child, FormulaTokenKind.OpenFunction);
+                    break;
+                case JsonTokenKind.CloseRound:
+                    // this is the end of a group or function, so walk back up to its start
+                    add(ref root, child, FormulaTokenKind.Value);
+                    // Climbs to the nearest open group or function, or stops at the top of the
+                    // tree, and marks it complete so later tokens treat it as a finished operand.
+                    while (root.NodeType != FormulaTokenKind.OpenFunction && root.Parent != null)
+                    {
+                        root = root.Parent;
+                    }
+                    root.NodeType = FormulaTokenKind.Function;
+                    break;
+                case JsonTokenKind.OpenCurly:
+                    // this is the start of a collection
+                    add(ref root, child, FormulaTokenKind.Value);
+                    // The object's contents are consumed straight from the tokenizer, so those
+                    // tokens never become tree nodes; the node's Value becomes a list of named
+                    // entries instead of the brace text.
+                    child.Value = readObject(tokenizer);
+                    break;
+                case JsonTokenKind.OpenSquare:
+                    // this is the start of an anonymous collection
+                    add(ref root, child, FormulaTokenKind.Value);
+                    child.Value = tok(tokenizer);
+                    break;
+                case JsonTokenKind.Colon:
+                    add(ref root, child, FormulaTokenKind.Value);
+                    break;
+                default:
+                    add(ref root, child, FormulaTokenKind.Error);
+                    break;
+            }
+
+            // add can turn a node into an error after the switch has run, for example a third
+            // child under a full operator, so the node's type is checked rather than the branch
+            // taken.
+            if (child.NodeType == FormulaTokenKind.Error)
+            {
+                this.HasErrors = true;
+            }
+        }
+
+        if (root == null) return;
+
+        // the top of the tree could be an operator, a function, or a value
+        while (root.Parent != null)
+        {
+            root = root.Parent;
+        }
+
+        this.Root = root;
+    }
+
+    private void parsesearchSQL(string x)
+    {
+        global::QueryNode root = null;
+        global::QueryNode child = null;
+
+        // convert the input string into an object tree
+
+        Tokenizer2 tokenizer = new Tokenizer2(x);
+        while (tokenizer.ReadToken())
+        {
+            child = new global::QueryNode { DataType = tokenizer.Kind, Value = tokenizer.Text };
+
+            switch (child.DataType)
+            {
+                case JsonTokenKind.Whitespace:
+                    string function = (string)child.Value;
+                    // Only the upper-case words NOT, AND and OR are operators in search; any other
+                    // word, lower-case "and" included, is a search term.
+                    if (function == "NOT")
+                    {
+                        add(ref root, child, FormulaTokenKind.UnaryOperator);
+                    } else if (function == "AND" || function == "OR")
+                    {
+                        add(ref root, child, FormulaTokenKind.BinaryOperator);
+                    } else
+                    {
+                        if (root != null && (root.NodeType == FormulaTokenKind.Value || root.NodeType == FormulaTokenKind.Function))
+                        {
+                            // adjacent terms are joined with an implicit AND
+                            add(ref root, new global::QueryNode { DataType = tokenizer.Kind, Value = "AND" }, FormulaTokenKind.BinaryOperator);
+                        }
+                        add(ref root, child, FormulaTokenKind.Value);
+                    }
+                    break;
+                case JsonTokenKind.OpenRound:
+                    add(ref root, child, FormulaTokenKind.OpenFunction);
+                    break;
+                case JsonTokenKind.CloseRound:
+                    add(ref root, child, FormulaTokenKind.Value);
+                    while (root.NodeType != FormulaTokenKind.OpenFunction && root.Parent != null)
+                    {
+                        root = root.Parent;
+                    }
+                    root.NodeType = FormulaTokenKind.Function;
+                    break;
+                default:
+                    add(ref root, child, FormulaTokenKind.Error);
+                    break;
+            }
+
+            if (child.NodeType == FormulaTokenKind.Error)
+            {
+                this.HasErrors = true;
+            }
+        }
+
+        if (root == null) return;
+
+        // the top of the tree could be an operator, a function, or a value
+        while (root.Parent != null)
+        {
+            root = root.Parent;
+        }
+
+        this.Root = root;
+    }
+ 
+
+    /// <summary>
+    /// Attaches y to the tree at the cursor x and moves x to y. The first node becomes the root, a
+    /// lone top-level value becomes y's child, and otherwise precedence decides whether y goes
+    /// under the current operator or above it.
+    /// </summary>
+    static void add(ref global::QueryNode x, global::QueryNode y, FormulaTokenKind newType)
+    {
+        global::QueryNode node;
+
+        y.NodeType = newType;
+
+        if (x == null)
+        {
+            x = y;
+            return;
+        }
+
+        // Example: for "a eq 1" the operator "eq" arrives while "a" is the lone root value, so
+        // "eq" takes "a" as its first child.
+        if (x.Parent == null && x.NodeType == FormulaTokenKind.Value)
+        {
+            // a lone value becomes the operand of the new node
+            swapOut(x, y);
+            x = y;
+            return;
+        }
+
+        if (add(ref x, y))
+        {
+            return;
+        }
+
+        if (x.Parent != null && x.NodeType == FormulaTokenKind.Value)
+        {
+            node = x.Parent;
+        } else
+        {
+            node = x;
+        }
+
+        // the node with the lower precedence ends up higher in the tree
+        if (GetPrecedence(node) <= GetPrecedence(y))
+        {
+            swapOut(x, y);
+        } else
+        {
+            swapOut(node, y);
+        }
+
+        x = y;
+    }
+    /// <summary>
+    /// Puts y where x was in the tree and makes x a child of y; x is re-linked under y's new parent
+    /// only if x had one.
+    /// </summary>
+    static void swapOut(global::QueryNode x, global::QueryNode y)
+    {
+        y.Parent = x.Parent;
+        x.Parent = y;
+        y.Children.Add(x);
+
+        if (y.Parent != null)
+        {
+            y.Parent.Children.Remove(x);
+            y.Parent.Children.Add(y);
+        }
+    }
+
+    /// <summary>
+    /// Tries to attach y directly below or beside the cursor x. It returns false when precedence
+    /// has to decide placement, and it sets y's parent but leaves x's own position unchanged.
+    /// </summary>
+    static bool add(ref global::QueryNode x, global::QueryNode y)
+    {
+        FormulaTokenKind type = x.NodeType;
+        if (type == FormulaTokenKind.Value)
+        {
+            if (x.Parent == null) return false;
+            if (x.Parent.NodeType == FormulaTokenKind.UnaryOperator) return false;
+            if (x.DataType == JsonTokenKind.Whitespace) return false;
+
+            y.Parent = x.Parent;
+        } else if (type == FormulaTokenKind.UnaryOperator)
+        {
+            y.Parent = x;
+
+            // An operator already holding two children cannot take another; the extra node is kept
+            // in the tree but marked as an error.
+            if (x.Children.Count == 2)
+            {
+                y.NodeType = FormulaTokenKind.Error;
+            }
+        } else if (type == FormulaTokenKind.BinaryOperator)
+        {
+            y.Parent = x;
+
+            if (x.Children.Count == 2)
+            {
+                y.NodeType = FormulaTokenKind.Error;
+            }
+        }
+        else if (type == FormulaTokenKind.Function)
+        {
+            return false;
+        }
+        else if (type == FormulaTokenKind.Error)
+        {
+            y.NodeType = FormulaTokenKind.Error;
+            y.Parent = x;
+        }
+        else if (type == FormulaTokenKind.OpenFunction)
+        {
+            y.Parent = x;
+
+            // An open bracket that came from a word token keeps new nodes as its children; any
+            // other open bracket passes them to its own parent.
+            if (x.DataType == JsonTokenKind.Whitespace) return false;
+
+            y.Parent = x.Parent;
+        } else
+        {
+            x = y;
+            return true;
+        }
+
+        y.Parent.Children.Add(y);
+        x = y;
+        return true;
+    }
+
+    /// <summary>
+    /// Reads name/value pairs up to the matching close brace and returns early there. At end of
+    /// input it returns whatever it has collected. A value token seen before any colon indexes an
+    /// empty list and throws.
+    /// </summary>
+    System.Collections.Generic.IList<QueryNode> readObject(Tokenizer2 y)
+    {
+        var x = new List<QueryNode>();
+        while (y.ReadToken())
+        {
+            switch (y.Kind)
+            {
+                case JsonTokenKind.Colon:
+                    x.Add(new QueryNode { Name = y.Text });
+                    break;
+                case JsonTokenKind.OpenCurly:
+                    x[x.Count - 1].Value = readObject(y);
+                    break;
+                case JsonTokenKind.CloseCurly:
+                    x[x.Count - 1].Value = y.Text;
+                    return x;
+                case JsonTokenKind.Comma:
+                    x[x.Count - 1].Value = y.Text;
+                    break;
+                case JsonTokenKind.OpenSquare:
+                    x[x.Count - 1].Value = tok(y);
+                    break;
+            }
+        }
+
+        return x;
+    }
+
+    /// <summary>
+    /// Reads array items up to the matching close square bracket, descending into nested arrays and
+    /// objects. The closing bracket's token text is appended as the last item.
+    /// </summary>
+    System.Collections.Generic.IList<object> tok(Tokenizer2 x)
+    {
+        var y = new List<object>();
+        while (x.ReadToken())
+        {
+            switch (x.Kind)
+            {
+                case JsonTokenKind.OpenCurly:
+                    y.Add(readObject(x));
+                    break;
+                case JsonTokenKind.CloseSquare:
+                    y.Add(x.Text);
+                    return y;
+                case JsonTokenKind.Comma:
+                    y.Add(x.Text);
+                    break;
+                case JsonTokenKind.OpenSquare:
+                    y.Add(tok(x));
+                    break;
+            }
+        }
+        return y;
+    }
+
+    private class QueryNode
+    {
+        string _name;
+        object _value;
+        public string Name
+        {
+            get
+            {
+                return _name;
+            }
+            set
+            {
+                _name = value;
+            }
+        }
+
+        public object Value
+        {
+            get
+            {
+                return _value;
+            }
+
+            set
+            {
+                _value = value;
+            }
+        }
+    }
+
+    private static int GetPrecedence(global::QueryNode x)
+    {
+        switch (x.NodeType)
+        {
+            case FormulaTokenKind.UnaryOperator:
+            case FormulaTokenKind.BinaryOperator:
+                return GetPrecedence((string)x.Value);
+            default:
+                return 0;
+        }
+    }
+
+    private static int GetPrecedence(string x)
+    {
+        int y;
+        if (_precedences.TryGetValue(x.ToLowerInvariant(), out y))
+        {
+            return y;
+        }
+
+        return 0;
+    }
+
+    internal global::QueryNode Root
+    {
+        get
+        {
+            return _root;
+        }
+        private set
+        {
+            _root = value;
+        }
+    }
+
+    internal bool HasErrors
+    {
+        get
+        {
+            return _hasErrors;
+        }
+        private set
+        {
+            _hasErrors = value;
+        }
+    }
+    private global::QueryNode _root;
+    private bool _hasErrors;
+}

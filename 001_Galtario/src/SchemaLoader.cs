@@ -1,0 +1,18 @@
+using Galtario.Data.DbModel;
+
+// ReSharper disable once CheckNamespace
+
+internal class SchemaLoader : DbLoader
+{
+    internal SchemaLoader(DatabaseServerInfo db) : base(db)
+    {
+    }
+
+    /// <summary>
+    /// Only checks column layouts during the warehouse load; nothing else is overridden.
+    /// </summary>
+    protected override void OnSqlDataWarehouseLoad()
+    {
+        CheckObjectColumnLayouts();
+    }
+}

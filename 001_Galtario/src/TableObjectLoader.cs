@@ -1,0 +1,54 @@
+using System.Data;
+using System.Data.Common;
+using Galtario.Data.DbModel;
+
+// ReSharper disable once CheckNamespace
+
+internal class TableObjectLoader : DbLoader
+{
+    internal TableObjectLoader(DatabaseServerInfo db) : base(db)
+    {
+    }
+
+    /// <summary>
+    /// Expects columns 0 and 1 as schema and name, 2 as object type and 3 as remarks text.
+    /// </summary>
+    protected override void ReadObjects(IDataReader reader)
+    {
+        var objectType = new DbObject2(Database, GetString(reader, 0), GetString(reader, 1))
+        {
+            ObjectType = GetString(reader, 2),
+            remarks = GetString(reader, 3),
+        };
+        // Added before column import, so the object sits in the collection even when import works
+        // only on tables.
+        Database.Objects.Add(objectType);
+        if (objectType.ObjectTypeKind == DbObjectTypeKind.Table)
+        {
+            // For tables, remarks are handed over as the source from which columns are imported.
+            SchemaImporter.ImportColumns(objectType, objectType.remarks);
+        }
+    }
+
+    protected override void ReadDefinitions(IDataReader reader)
+    {
+        DbObject2 lastObject;
+
+        var name = GetString(reader, 2);
+        // Looks up by name alone with a null schema; a name with no loaded object is skipped.
+        if (Database.Objects.TryGetValue(null, name, out lastObject))
+        {
+            var definition = GetString(reader, 3);
+            SchemaImporter.SplitDefinitionParts(lastObject, definition);
+        }
+    }
+
+    protected override void OnSqlDataWarehouseLoad()
+    {
+        foreach (var table in Database.Objects.Tables)
+        {
+            // Re-processes every table from its stored remarks once the warehouse load runs.
+            SchemaImporter.ProcessDefinition(table, table.remarks);
+        }
+    }
+}

@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Text;
+using Galtario.Data.DbModel;
+
+/// <summary>
+/// Catalogue of one database's objects, keyed by friendly name, which also gathers the distinct
+/// schema names seen.
+/// </summary>
+class ObjectCatalog : ObjectCollection<DbObject2>
+{
+    /// <summary>
+    /// Case-insensitive, so "dbo" and "DBO" count as one schema; kept sorted for listing.
+    /// </summary>
+    internal SortedSet<string> Schemas { get; } = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
+
+    internal ObjectCatalog() : base(new ObjectNameComparer())
+    {
+    }
+
+    internal void RegisterObject(DbObject2 x)
+    {
+        // Objects without a schema are still catalogued but add no schema entry.
+        if (!string.IsNullOrEmpty(x.Schema))
+        {
+            Schemas.Add(x.Schema);
+        }
+        Add(x.FriendlyName, x);
+    }
+
+    internal IList<DbObject2> Tables => FilterByKind(DbObjectTypeKind.Table);
+    internal IList<DbObject2> Views => FilterByKind(DbObjectTypeKind.View);
+    /// <summary>
+    /// Functions are listed together with procedures, since the mask matches either flag.
+    /// </summary>
+    internal IList<DbObject2> Procedures => FilterByKind(DbObjectTypeKind.Procedure | DbObjectTypeKind.Function);
+
+    /// <summary>
+    /// Kind is a flag mask: an object matches when it shares any bit with it. A zero mask returns
+    /// an empty list.
+    /// </summary>
+    internal IList<DbObject2> FilterByKind(DbObjectTypeKind x)
+    {
+        DbObject2 y;
+        var z = new List<DbObject2>();
+        foreach (var f in Objects)
+        {
+            y = f;
+            if ((y.ObjectTypeKind & x) > 0)
+            {
+                z.Add(y);
+            }
+        }
+        // Each call builds a new read-only snapshot, so later registrations do not show up in it.
+        return new System.Collections.ObjectModel.ReadOnlyCollection<DbObject2>(z);
+    }
+
+    internal IList<DbObject2> FilterBySchema(string x)
+    {
+        DbObject2 y;
+        var z = new List<DbObject2>();
+        foreach (var f in Objects)
+        {
+            y = f;
+            // Only objects marked for the query list are returned; a null schema matches only
+            // objects that have no schema.
+            if (string.Equals(x, y.Schema, StringComparison.OrdinalIgnoreCase) && y.IsInQueryList)
+            {
+                z.Add(y);
+            }
+        }
+        return new System.Collections.ObjectModel.ReadOnlyCollection<DbObject2>(z);
+    }
+
+    [Conditional("DEBUG")]
+    internal void WriteDebugNames(bool showQueryListObjectsOnly = false, string schema = null)
+    {
+        DbObject2 x;
+        var sb = new StringBuilder();
+        foreach (var y in Objects)
+        {
+            x = y;
+            if (!string.IsNullOrEmpty(schema) && schema.IndexOf(x.FriendlyName, StringComparison.Ordinal) < 0)
+            {
+                continue;
+            }
+            sb.AppendLine(x.FriendlyName);
+        }
+        Console.WriteLine(sb.ToString());
+    }
+}
+
+class ParameterOrdinalComparer : IComparer<ProcedureParameter>
+{
+    /// <summary>
+    /// Orders parameters by ordinal position; null on either side throws instead of being sorted
+    /// first.
+    /// </summary>
+    int IComparer<ProcedureParameter>.Compare(ProcedureParameter x, ProcedureParameter y)
+    {
+        if (x == null)
+        {
+            throw new ArgumentNullException(nameof(x));
+        }
+        if (y == null)
+        {
+            throw new ArgumentNullException(nameof(y));
+        }
+        return x.OrdinalPosition.CompareTo(y.OrdinalPosition);
+    }
+}
+
+[DebuggerDisplay("{Name}")]
+class ProcedureParameter : ColumnSchema
+{
+    private Column ColumnInfo { get; set; }
+    private string Mode { get; set; }
+
+
+    internal ProcedureParameter(DbObject2 x) : base(x)
+    {
+    }
+
+    public Column UnderlyingColumn { get => ColumnInfo; set => ColumnInfo = value; }
+    public string ParameterMode { get => Mode; set => Mode = value; }
+
+    /// <summary>
+    /// True when no mode is set. Only a mode containing "OUT" but not "IN" counts as not input, so
+    /// "INOUT" stays input.
+    /// </summary>
+    public bool IsInputParameter
+    {
+        get
+        {
+            if (ParameterMode != null)
+            {
+                if (ParameterMode.IndexOf("IN", StringComparison.OrdinalIgnoreCase) < 0)
+                {
+                    return ParameterMode.IndexOf("OUT", StringComparison.OrdinalIgnoreCase) < 0;
+                }
+            }
+            return true;
+
+        }
+    }
+
+    public string DefaultValue { get; set; }
+}
