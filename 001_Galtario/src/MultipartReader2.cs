@@ -94,7 +94,7 @@ internal class MultipartReader2
 			if (contentType.StartsWith("multipart/mixed", StringComparison.Ordinal))
 			{
 				var nestedContentType = GetMultipartBoundaryValue(contentType);
-				this._currentSubpart = new MultipartReader(currentPart.Payload, nestedContentType);
+				this._currentSubpart = new MultipartReader(currentPart.Content, nestedContentType);
 				this._state = BatchState.ChangeSetStart;
 				return true;
 			}
@@ -110,7 +110,7 @@ internal class MultipartReader2
 		{
 			using (var subPart = new ODataResponseMessage(this._currentSubpart.ReadSegment()))
 			{
-				return new ODataResponseMessage(subPart.Payload, subPart.GetHeader("Content-ID"));
+				return new ODataResponseMessage(subPart.Content, subPart.GetHeader("Content-ID"));
 			}
 		}
 

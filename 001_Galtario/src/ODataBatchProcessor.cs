@@ -1,3 +1,4 @@
+using Galtario.Data.ODataDB;
 using Galtario.Data.ODataLib;
 using System;
 using System.Collections.Generic;
@@ -77,8 +78,8 @@ internal class ODataBatchProcessor
                             if (!ExecuteCommand(command, requestMessage, responseMessage))
                             {
                                 if (!_context.Options.ContinueOnError)
-                                    throw new HttpStatusException((System.Net.HttpStatusCode)responseMessage.StatusCode2,
-                                        responseMessage.StatusDescription2);
+                                    throw new HttpStatusException((System.Net.HttpStatusCode)responseMessage.StatusCode,
+                                        responseMessage.StatusDescription);
                             }
 
                             responseWriter.WriteOperation(responseMessage);

@@ -20,6 +20,7 @@ internal class ODataResponseMessage : IDisposable, IODataMessage
     private int _statusCode;
     private string _statusDescription;
     private string _contentType;
+    private string _contentId;
     private string _text;
 
     internal ODataResponseMessage()
@@ -70,9 +71,9 @@ internal class ODataResponseMessage : IDisposable, IODataMessage
         SetFromString(str);
     }
 
-    internal ODataResponseMessage(string str, string contentType)
+    internal ODataResponseMessage(string str, string contentId)
     {
-        _contentType = contentType;
+        _contentId = contentId;
         SetFromString(str);
     }
 
@@ -103,28 +104,34 @@ internal class ODataResponseMessage : IDisposable, IODataMessage
             _text = "<StatusDescription><![CDATA[" + description + "]]></StatusDescription>";
     }
 
-    public string Method2
+    public string Method
     {
         get => _method;
         set => _method = value;
     }
 
-    public Uri Url2
+    public Uri Url
     {
         get => _requestUriValue;
         set => _requestUriValue = value;
     }
 
-    public int StatusCode2
+    public int StatusCode
     {
         get => _statusCode;
         set => _statusCode = value;
     }
 
-    public string StatusDescription2
+    public string StatusDescription
     {
         get => _statusDescription;
         set => _statusDescription = value;
+    }
+
+    public string ContentId
+    {
+        get => _contentId;
+        set => _contentId = value;
     }
 
     public string ContentType
@@ -133,7 +140,7 @@ internal class ODataResponseMessage : IDisposable, IODataMessage
         set => _contentType = value;
     }
 
-    public string Payload
+    public string Content
     {
         get
         {
@@ -149,7 +156,7 @@ internal class ODataResponseMessage : IDisposable, IODataMessage
         set => _text = value;
     }
 
-    public IDictionary<string, string> Headers2 => _headers;
+    public IDictionary<string, string> Headers => _headers;
 
     public string GetHeader(string headerName)
     {
@@ -269,11 +276,11 @@ internal class ODataResponseMessage : IDisposable, IODataMessage
         // Flushes pending text before writing the start line so earlier output keeps its order.
         sw.Flush();
         // A URL marks this as a request; otherwise a status line is written.
-        if (Url2 != null)
+        if (Url != null)
         {
-            sw.Write(Method2);
+            sw.Write(Method);
             sw.Write(" ");
-            sw.Write(Url2.ToString());
+            sw.Write(Url.ToString());
             sw.WriteLine(" HTTP/1.1");
         }
         else
@@ -281,7 +288,7 @@ internal class ODataResponseMessage : IDisposable, IODataMessage
             sw.Write("HTTP/1.1 ");
             sw.Write(_statusCode);
             sw.Write(" ");
-            sw.WriteLine(StatusDescription2);
+            sw.WriteLine(StatusDescription);
         }
         foreach (var header in _headers)
         {
@@ -296,8 +303,8 @@ internal class ODataResponseMessage : IDisposable, IODataMessage
             bodyStream.Seek(0, SeekOrigin.Begin);
             bodyStream.CopyTo(sw.BaseStream);
         }
-        else if (!string.IsNullOrEmpty(Payload))
-            sw.Write(Payload);
+        else if (!string.IsNullOrEmpty(Content))
+            sw.Write(Content);
         sw.Flush();
     }
 

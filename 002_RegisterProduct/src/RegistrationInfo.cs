@@ -62,7 +62,7 @@ internal class RegistrationInfo {
       {
         string s;
         if (this.values.TryGetValue(option, out s))
-          stringBuilder.AppendFormat("{0}={1}", (object) option.ToString(), (object) s).AppendLine();
+          stringBuilder.AppendFormat("\"{0}\"=\"{1}\"", (object) option.ToString(), (object) s).AppendLine();
       }
       File.WriteAllText(this.filePath, stringBuilder.ToString(), (Encoding) new UTF8Encoding(false));
     }

@@ -302,7 +302,7 @@ namespace Galtario.RegisterProduct
             // The sortable "s" format keeps the stored date independent of the user's culture.
             this[RegistrationInfo.Options.ActivationDate] = DateTime.Now.ToString("s", CultureInfo.InvariantCulture);
 
-            string url = "https://www.registration.example/reg/reg3.php";
+            string url = Environment.GetEnvironmentVariable("REGISTRATION_URL") ?? "https://www.registration.example/reg/reg3.php";
             string version = GetProductVersion();
             string data = BuildPostData(version);
             // The registration is saved before the network call only while there is no activation

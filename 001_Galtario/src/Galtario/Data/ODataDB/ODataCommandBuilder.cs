@@ -1,5 +1,4 @@
 using Galtario.Data.DbModel;
-using Galtario.Data.ODataDb.TypForms;
 using Galtario.Data.ODataLib;
 using PluralizeService.Core;
 using System;
@@ -9,7 +8,7 @@ using System.Data.Odbc;
 using System.Globalization;
 using System.Text;
 
-namespace Galtario.Data.ODataDb
+namespace Galtario.Data.ODataDB
 {
     /// <summary>
     /// Builds the ODBC commands for one create, update or delete request against the record type

@@ -1,0 +1,4 @@
+/// <summary>Base of the per-server connection handlers.</summary>
+internal class ConnectionHandlerBase
+{
+}

@@ -1,0 +1,4 @@
+namespace Galtario.Data.ODataDB {
+    internal class QueryRequest : BatchCommand {
+    }
+}
