@@ -16,6 +16,8 @@ internal partial class Tokenizer
     {
         if (!string.Equals(text, x, StringComparison.Ordinal))
         {
+            text = x;
+
             do
             {
                 tokens.Clear();
@@ -23,8 +25,6 @@ internal partial class Tokenizer
                 Scan();
             }
             while (false);
-
-            text = x;
         }
 
         return tokens;

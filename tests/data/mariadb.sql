@@ -1,0 +1,23 @@
+-- Test data for MariaDB: two tables joined by a foreign key, one with a compound key, a view,
+-- a procedure and a function.
+DROP DATABASE IF EXISTS odatatest;
+CREATE DATABASE odatatest;
+USE odatatest;
+CREATE TABLE customers (customer_id INT PRIMARY KEY, name VARCHAR(50) NOT NULL, city VARCHAR(50), created DATE);
+CREATE TABLE orders (order_id INT PRIMARY KEY, customer_id INT NOT NULL, order_date DATE, amount DECIMAL(10,2),
+  FOREIGN KEY (customer_id) REFERENCES customers (customer_id));
+CREATE TABLE order_lines (order_id INT NOT NULL, line_no INT NOT NULL, product VARCHAR(50), quantity INT,
+  PRIMARY KEY (order_id, line_no), FOREIGN KEY (order_id) REFERENCES orders (order_id));
+CREATE VIEW customer_totals AS SELECT c.customer_id, c.name, SUM(o.amount) AS total
+  FROM customers c JOIN orders o ON o.customer_id = c.customer_id GROUP BY c.customer_id, c.name;
+INSERT INTO customers VALUES (1, 'Alfred', 'Berlin', '2020-01-15'), (2, 'Bertha', 'Paris', '2021-06-01'), (3, 'Carlos', 'Madrid', '2022-03-20');
+INSERT INTO orders VALUES (10, 1, '2023-01-05', 100.50), (11, 1, '2023-02-10', 20.00), (12, 2, '2023-03-15', 75.25);
+INSERT INTO order_lines VALUES (10, 1, 'Tea', 2), (10, 2, 'Cake', 1), (12, 1, 'Coffee', 5);
+DELIMITER //
+CREATE PROCEDURE customer_orders(IN customer INT) BEGIN SELECT * FROM orders WHERE customer_id = customer; END //
+CREATE FUNCTION order_count(customer INT) RETURNS INT READS SQL DATA RETURN (SELECT COUNT(*) FROM orders WHERE customer_id = customer) //
+DELIMITER ;
+CREATE USER IF NOT EXISTS 'odata'@'localhost' IDENTIFIED BY 'odata';
+CREATE USER IF NOT EXISTS 'odata'@'127.0.0.1' IDENTIFIED BY 'odata';
+GRANT ALL ON odatatest.* TO 'odata'@'localhost';
+GRANT ALL ON odatatest.* TO 'odata'@'127.0.0.1';
