@@ -306,7 +306,7 @@ internal class ODataBatchProcessor
     {
         // Minimal preference always ends in 204. OData-EntityID is only added for creates, where
         // an address exists.
-        if (_context.Options.PreferMinimal)
+        if (_context.Options.ReturnMinimal)
         {
             if (commands.FormattedText != null && statusCode == System.Net.HttpStatusCode.Created)
                 responseMessage.SetHeader("OData-EntityID", commands.FormattedText);
@@ -320,7 +320,7 @@ internal class ODataBatchProcessor
         // 201 or 200.
         responseMessage.StatusCode = (int)statusCode;
 
-        if (_context.Options.PreferRepresentation)
+        if (_context.Options.ReturnContent)
         {
             responseMessage.SetHeader("Preference-Applied", "return=representation");
         }
@@ -389,13 +389,13 @@ internal class ODataBatchProcessor
 
             // A keyed format, either directly or through its base type, answers 404 when no row
             // was found to update.
-            if (commands.Format.Key != null)
+            if (commands.Format.FromEnd != null)
             {
                 responseMessage.StatusCode = (int)System.Net.HttpStatusCode.NotFound;
                 return true;
             }
 
-            if (commands.Format.BaseType != null && commands.Format.BaseType.Key != null)
+            if (commands.Format.ParentType != null && commands.Format.ParentType.FromEnd != null)
             {
                 responseMessage.StatusCode = (int)System.Net.HttpStatusCode.NotFound;
                 return true;

@@ -128,23 +128,23 @@ internal class PreferHeader
             {
                 case "return=representation":
                 case "return-content":
-                    ContinueOnError = true;
+                    ReturnContent = true;
                     break;
                 case "return=minimal":
                 case "return-no-content":
-                    TrackChanges = true;
-                    break;
-                case "odata.continue-on-error":
                     ReturnMinimal = true;
                     break;
+                case "odata.continue-on-error":
+                    ContinueOnError = true;
+                    break;
                 case "odata.track-changes":
-                    RespondAsync = true;
+                    TrackChanges = true;
                     break;
                 case "respond-async":
-                    AllowEntityReferences = true;
+                    RespondAsync = true;
                     break;
                 case "odata.allow-entityreferences":
-                    ReturnContent = true;
+                    AllowEntityReferences = true;
                     break;
                 default:
                     if (part.StartsWith("odata.callback", StringComparison.Ordinal))
@@ -161,13 +161,13 @@ internal class PreferHeader
                     {
                         int pageSize;
                         if (int.TryParse(part.Substring("odata.maxpagesize=".Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out pageSize))
-                            WaitSeconds = pageSize;
+                            MaxPageSize = pageSize;
                     }
                     else if (part.StartsWith("wait=", StringComparison.Ordinal))
                     {
                         int wait;
                         if (int.TryParse(part.Substring("wait=".Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out wait))
-                            MaxPageSize = wait;
+                            WaitSeconds = wait;
                     }
                     break;
             }

@@ -23,8 +23,8 @@ namespace Galtario.Data.ODataDB
         internal ODataCommandBuilder(RequestState parent)
         {
             this.parent = parent;
-            this.resources = parent.Handler.det;
-            this.par = parent.Handler.cgp();
+            this.resources = parent.Handler.Descriptor;
+            this.par = parent.Handler.GetParameterPrefix();
         }
 
         /// <summary>

@@ -69,8 +69,8 @@ namespace Galtario.Data.ODataDB {
             // command object is reused and only one reader can be open on it.
             LoadChildren(command, request.Children);
 
-            string collectionPath = request.EntitySet != null ? state.Address.ToString() + request.EntitySet.ResourceName + "({0})" : null;
-            string contextUrl = request.NavigationSource?.ResourceName ?? request.EntitySet?.ResourceName;
+            string collectionPath = request.Options != null ? state.Address.ToString() + request.Options.Name + "({0})" : null;
+            string contextUrl = request.NavigationSource?.Name ?? request.Options?.Name;
 
             FeedPage result = new FeedPage();
             result.Id = new Uri(state.Address, contextUrl);
@@ -78,7 +78,7 @@ namespace Galtario.Data.ODataDB {
             // The metadata context link is written only when a comment is present and does not ask
             // for odata.metadata=none.
             if (state.Comment != null && state.Comment.IndexOf("odata.metadata=none", StringComparison.InvariantCulture) < 0) {
-                string typeName = request.NavigationSource?.TargetSet?.ResourceName ?? request.NavigationSource?.Declaration?.PropertyType?.Definition?.ElementType?.QualifiedName ?? request.EntitySet?.ResourceName;
+                string typeName = request.NavigationSource?.TypeName ?? request.NavigationSource?.Path?.Facets.ElementType?.Element?.QualifiedName ?? request.Options?.Name;
                 result.NextPageLink = new Uri(state.Address, "$metadata#" + typeName);
             }
 
@@ -91,7 +91,7 @@ namespace Galtario.Data.ODataDB {
                     long recordCount = result.ItemCount;
                     // ReadRows returns false only when a next link was requested and rows remain
                     // past the page, so SelfLink is set only then.
-                    if (!ReadRows(reader, writer, request.EntityType, request.Columns, collectionPath, request.Top, request.NextLink != null, request.Children, request.IsReference, ref recordCount)) {
+                    if (!ReadRows(reader, writer, request.Mode, request.Changes, collectionPath, request.Top, request.NextLink != null, request.Children, request.IsReference, ref recordCount)) {
                         result.SelfLink = request.NextLink;
                     }
                     result.ItemCount = recordCount;
@@ -125,7 +125,7 @@ namespace Galtario.Data.ODataDB {
             bool firstRow = true;
             HashSet<string> targetNames = new HashSet<string>();
 
-            foreach (var item in child.Navigation.Ends) {
+            foreach (var item in child.Navigation.Navigations) {
                 targetNames.Add(item.Target.Name);
             }
 
@@ -175,7 +175,7 @@ namespace Galtario.Data.ODataDB {
                 }
                 // Database nulls become null property values and add nothing between the quotes or
                 // commas of the key text.
-                object value = reader.IsDBNull(i) ? null : EdmTypeMapper.ConvertValue(reader.GetValue(i), item.Facets.Kind);
+                object value = reader.IsDBNull(i) ? null : EdmTypeMapper.ConvertValue(reader.GetValue(i), item.Facets.PrimitiveKind);
                 properties.Add(new ODataProperty { Name = item.Name, Value = value });
                 // Only mappings marked IsOptional contribute to the entity key text; every other
                 // unsealed column is just a property.
@@ -245,10 +245,10 @@ namespace Galtario.Data.ODataDB {
                 } else {
                     type = new NavigationMapping() { Name = System.Xml.XmlConvert.EncodeName(name) };
                     netType = reader.GetFieldType(index);
-                    type.Facets.Kind = EdmTypeMapper.GetEdmKind(netType);
+                    type.Facets.PrimitiveKind = EdmTypeMapper.GetEdmKind(netType);
                     // A field type with no EDM kind is sealed and left out of the written
                     // properties, except plain object fields, which are still written.
-                    if (type.Facets.Kind == EdmPrimitiveTypeKind.None && netType != typeof(object)) {
+                    if (type.Facets.PrimitiveKind == Galtario.Data.ODataModel.EdmPrimitiveTypeKind.None && netType != typeof(object)) {
                         type.IsSealed = true;
                     }
                 }
@@ -376,7 +376,7 @@ namespace Galtario.Data.ODataDB {
         private static string BuildKey(FeedEntry entry, ChildRequest child) {
             if (child.KeyIndexes.Count == 0) {
                 var sourceNames = new HashSet<string>();
-                foreach (var item in child.Navigation.Ends) {
+                foreach (var item in child.Navigation.Navigations) {
                     sourceNames.Add(item.Source.Name);
                 }
 

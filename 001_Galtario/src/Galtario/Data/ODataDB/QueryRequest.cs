@@ -1,4 +1,39 @@
 namespace Galtario.Data.ODataDB {
+    using System;
+
+    /// <summary>
+    /// A read request as ODataRequestTranslator resolves it: the entity set in Options, its type in
+    /// Mode, the selected columns in Changes and the expansions in Children, with the command to
+    /// run and the paging of the result.
+    /// </summary>
     internal class QueryRequest : BatchCommand {
+        private readonly string method;
+        private readonly Uri url;
+        private readonly string content;
+        private readonly RequestState state;
+        private Property navigationSource;
+        private bool isCount;
+        private bool isRawValue;
+        private bool isReference;
+        private long top = long.MaxValue;
+        private Uri nextLink;
+
+        internal QueryRequest(string method, Uri url, string content, RequestState state) {
+            this.method = method;
+            this.url = url;
+            this.content = content;
+            this.state = state;
+        }
+
+        internal string Method { get { return method; } }
+        internal Uri Url { get { return url; } }
+        internal string Content { get { return content; } }
+        internal RequestState State { get { return state; } }
+        internal Property NavigationSource { get { return navigationSource; } set { navigationSource = value; } }
+        internal bool IsCount { get { return isCount; } set { isCount = value; } }
+        internal bool IsRawValue { get { return isRawValue; } set { isRawValue = value; } }
+        internal bool IsReference { get { return isReference; } set { isReference = value; } }
+        internal long Top { get { return top; } set { top = value; } }
+        internal Uri NextLink { get { return nextLink; } set { nextLink = value; } }
     }
 }
