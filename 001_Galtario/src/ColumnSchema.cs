@@ -181,11 +181,11 @@ internal class ColumnSchema
         set { _isFixedLength = value; }
     }
 
-    internal DbEventHandler ValueSelect { get { return _dbTable.Database.ValueSelects.GetValueSelect(_dbTable.Schema, _dbTable.Name, _name); } }
+    internal DbEventHandler ValueSelect { get { return _dbTable.Database.ValueSelects.Get(_dbTable.Schema, _dbTable.Name, _name); } }
 
     internal DbEventHandler ValidationList { get { return _validationList; } set { _validationList = value; } }
 
-    internal DescriptionEntry Translation { get { return _dbTable.Database.Translations.GetTranslation(_dbTable.Schema, _dbTable.Name, _name); } }
+    internal DescriptionEntry Translation { get { return _dbTable.Database.Translations.FindNamedEntry(_dbTable.Schema, _dbTable.Name, _name); } }
 
     /// <summary>
     /// Calls to this method are removed from non-DEBUG builds.

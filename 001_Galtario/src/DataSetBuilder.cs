@@ -64,7 +64,7 @@ internal static class DataSetBuilder {
       // still have their handlers followed below.
       database.Objects.TryGetObject(objectName, out DbObject2 obj);
 
-      if (database.Handlers.TryGetValue(objectName, out IList<DbEventHandler> handlers)) {
+      if (database.Handlers.TryGetValues(objectName, out IList<DbEventHandler> handlers)) {
         foreach (DbEventHandler handler in handlers) {
           // Only handlers backed by a database object are followed here. Code-only handlers are
           // dealt with in AddDbHandlers.
@@ -126,7 +126,7 @@ internal static class DataSetBuilder {
         table.Rows.Add(obj.Schema,
                        obj.Name,
                        obj.ObjectType,
-                       obj.Code,
+                       obj.remarks,
                        obj.InsertProcedure,
                        obj.UpdateProcedure,
                        obj.DeleteProcedure,
@@ -156,13 +156,13 @@ internal static class DataSetBuilder {
 
       DbObject2 obj = new DbObject2(database, schema, row["Name"].AsObject<string>()) {
         ObjectType = row["Type"].AsObject<string>(),
-        Code = row["Code"].AsObject<string>(),
+        remarks = row["Code"].AsObject<string>(),
         InsertProcedure = row["InsertProcedure"].AsObject<string>(),
         UpdateProcedure = row["UpdateProcedure"].AsObject<string>(),
         DeleteProcedure = row["DeleteProcedure"].AsObject<string>()
       };
 
-      database.Objects.AddObject(obj.Schema, obj.Name, obj);
+      database.Objects.Add(obj);
 
       if (hasUnderlyingTable) {
         string underlyingTable = row["UnderlyingTable"].AsObject<string>();
@@ -419,18 +419,18 @@ internal static class DataSetBuilder {
       } else if (handler.HandlerTypeKind == DbObjectTypeKind.Code) {
         obj = new DbObject2(database, handler.HandlerSchema, handler.HandlerName) {
           ObjectType = handler.HandlerType,
-          Code = handler.HandlerCode,
+          remarks = handler.HandlerCode,
           IsHidden = true
         };
         handler.Obj = obj;
       }
 
-      database.Handlers.AddHandler(schema, name, handler);
+      database.Handlers.Add(schema, name, handler);
 
       // Parameter-value handlers are registered a second time, keyed by the column, so value
       // lookups can find them.
       if (handler.EventType == DbEventType.ParameterValues) {
-        database.ValueSelects.AddValuesFor(schema, name, handler.ColumnName, handler);
+        database.ValueSelects.Add(schema, name, handler.ColumnName, handler);
       }
     }
   }
@@ -447,7 +447,7 @@ internal static class DataSetBuilder {
     // An empty schema, object name or column name in an entry acts as a wildcard and does not
     // filter it out. For example, an entry with only a column name is kept when any exported
     // object has that column.
-    foreach (DescriptionEntry entry in database.Translations.AllTranslations) {
+    foreach (DescriptionEntry entry in database.Translations.entries) {
       if (!string.IsNullOrEmpty(entry.ObjectSchema) && !schemaNames.Contains(entry.ObjectSchema)) {
         continue;
       }
@@ -480,7 +480,7 @@ internal static class DataSetBuilder {
     }
 
     foreach (System.Data.DataRow row in table.Rows) {
-      database.Translations.AddTranslation(row["Schema"].AsObject<string>(),
+      database.Translations.AddEntry(row["Schema"].AsObject<string>(),
                                            row["Name"].AsObject<string>(),
                                            row["ColumnName"].AsObject<string>(),
                                            row["Language"].AsObject<string>(),

@@ -170,7 +170,7 @@ internal class DatabaseConnector
         return dbProviderFactory;
     }
 
-    private static DbProviderFactory LoadFactoryFromConfig(string configPath, string providerName)
+    internal static DbProviderFactory LoadFactoryFromConfig(string configPath, string providerName)
     {
         string text = null;
         if (File.Exists(configPath))

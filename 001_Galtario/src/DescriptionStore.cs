@@ -86,7 +86,7 @@ internal class DescriptionStore
 
         if (HasLanguage)
         {
-            if (TryFindEntry(schema, objectName, out entry))
+            if (TryGetValue(schema, objectName, out entry))
             {
                 return entry;
             }
@@ -96,7 +96,7 @@ internal class DescriptionStore
     }
 
 
-    internal bool TryFindEntry(string schema, string objectName, out DescriptionEntry entry)
+    internal bool TryGetValue(string schema, string objectName, out DescriptionEntry entry)
     {
         if (HasLanguage)
         {
@@ -117,7 +117,7 @@ internal class DescriptionStore
 
         if (HasLanguage)
         {
-            if (TryFindNamedEntry(schema, objectName, columnName, out entry))
+            if (TryGetValue(schema, objectName, columnName, out entry))
             {
                 return entry;
             }
@@ -129,7 +129,7 @@ internal class DescriptionStore
     /// Tries the exact table, then "schema.::column" for the whole schema, then "::column" for the
     /// bare column name, and returns the first match.
     /// </summary>
-    internal bool TryFindNamedEntry(string schema, string objectName, string columnName, out DescriptionEntry entry)
+    internal bool TryGetValue(string schema, string objectName, string columnName, out DescriptionEntry entry)
     {
         if (HasLanguage)
         {

@@ -67,7 +67,7 @@ class ObjectCollection<T>
     internal T Find(string schema, string name)
     {
         T val;
-        if (!TryFind(schema, name, out val))
+        if (!TryGetObject(schema, name, out val))
             return default(T);
         return val;
     }
@@ -75,12 +75,12 @@ class ObjectCollection<T>
     internal T Find(string key)
     {
         T val;
-        if (!TryFind(key, out val))
+        if (!TryGetObject(key, out val))
             return default(T);
         return val;
     }
 
-    internal bool TryFind(string schema, string name, out T val)
+    internal bool TryGetObject(string schema, string name, out T val)
     {
         // An empty name never matches, even when a schema is given.
         if (String.IsNullOrEmpty(name))
@@ -93,7 +93,7 @@ class ObjectCollection<T>
         return dict.TryGetValue(key, out val);
     }
 
-    internal bool TryFind(string key, out T val)
+    internal bool TryGetObject(string key, out T val)
     {
         if (String.IsNullOrEmpty(key))
         {

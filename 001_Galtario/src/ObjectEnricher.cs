@@ -17,7 +17,7 @@ internal sealed class ObjectEnricher
 	{
 		DbObject2 dbObject;
 
-		if (!db.Objects.TryGetValue(schemaName, objectName, out dbObject))
+		if (!db.Objects.TryGetObject(schemaName, objectName, out dbObject))
 			return;
 
 		Enrich(dbObject);
@@ -44,7 +44,7 @@ internal sealed class ObjectEnricher
 
 	private static void EnrichWebHandlers(DbObject2 dbObject)
 	{
-		if (dbObject == null || dbObject.ChangeObject == null)
+		if (dbObject == null || dbObject.UpdateObject == null)
 			return;
 
 		var db = dbObject.Database;
@@ -61,7 +61,7 @@ internal sealed class ObjectEnricher
 			}
 		}
 
-		var h = new DbEventHandler() { EventType = DbEventType.Change, HandlerSchema = dbObject.ChangeObject.Schema, HandlerName = dbObject.ChangeObject.Name, HandlerType = dbObject.ChangeObject.ObjectType, Obj = dbObject.ChangeObject };
+		var h = new DbEventHandler() { EventType = DbEventType.Change, HandlerSchema = dbObject.UpdateObject.Schema, HandlerName = dbObject.UpdateObject.Name, HandlerType = dbObject.UpdateObject.ObjectType, Obj = dbObject.UpdateObject };
 		db.Handlers.Add(dbObject.Schema, dbObject.Name, h);
 	}
 
@@ -274,7 +274,7 @@ internal sealed class ObjectEnricher
 			}
 
 			// Parameters that already have a value select keep it.
-			if (x.Database.ValueSelects.Exists(x.Schema, x.Name, p.Name) != null)
+			if (x.Database.ValueSelects.Get(x.Schema, x.Name, p.Name) != null)
 				continue;
 
 			var c = p.UnderlyingColumn;
@@ -344,7 +344,7 @@ internal sealed class ObjectEnricher
 		{
 			var type = refConstraint.Type;
 
-			if (type == KeyConstraintKind.PrimaryKey || type == KeyConstraintKind.UniqueKey)
+			if (type == KeyConstraintKind.PrimaryKey || type == KeyConstraintKind.Unique)
 			{
 				if (refConstraint.Columns.Count > 1)
 				{
@@ -631,7 +631,7 @@ internal sealed class ObjectEnricher
 					if (string.IsNullOrEmpty(currHandler.ColumnName))
 						continue;
 
-					dataType = DbEventHandler.GetDataType(currHandler.EventType);
+					dataType = DbEventHandler.GetDbType(currHandler.EventType);
 
 					x.DataTypes[currHandler.ColumnName] = dataType;
 

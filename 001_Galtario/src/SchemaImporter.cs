@@ -88,7 +88,7 @@ internal static class SchemaImporter
 
             // The parser's ConstraintType is cast straight to KeyConstraintKind, so the two enums
             // must keep matching values.
-            TableMetadata constraint = table.AddConstraint(null, name, (KeyConstraintKind)kind, null);
+            TableMetadata constraint = table.CreateChildObject(null, name, (KeyConstraintKind)kind, null);
 
             for (int i = 0; i < columnNames.Count; i++)
             {
@@ -127,7 +127,7 @@ internal static class SchemaImporter
         if (column.IsPrimaryKey)
         {
             string keyName = "PK_" + table.Name;
-            TableMetadata key = table.AddConstraint(null, keyName, KeyConstraintKind.PrimaryKey, null);
+            TableMetadata key = table.CreateChildObject(null, keyName, KeyConstraintKind.PrimaryKey, null);
 
             key.AddColumn(column.Name, 1, 0, null);
         }
@@ -169,7 +169,7 @@ internal static class SchemaImporter
                     return;
             }
 
-            TableMetadata constraint = table.AddConstraint(null, constraintName, (KeyConstraintKind)kind, null);
+            TableMetadata constraint = table.CreateChildObject(null, constraintName, (KeyConstraintKind)kind, null);
 
             for (index = 0; index < columnNames.Count; index++)
             {
@@ -191,9 +191,9 @@ internal static class SchemaImporter
 
             // The foreign key is dropped without notice when the parent table is not already in
             // the model, so parent tables have to be imported first.
-            if (table.Database.Objects.TryFindObject(null, parentTableName, out parentTable))
+            if (table.Database.Objects.TryGetObject(null, parentTableName, out parentTable))
             {
-                constraint = table.AddConstraint(null, constraintName, KeyConstraintKind.ForeignKey, parentTable);
+                constraint = table.CreateChildObject(null, constraintName, KeyConstraintKind.ForeignKey, parentTable);
 
                 // Pairs columns only up to the shorter list. With three local columns and two
                 // parent columns, only the first two pairs are added, at ordinals 1 and 2.

@@ -120,12 +120,12 @@ internal class TableMetadata
         Column referentialColumn = null;
         // A column that the base table cannot resolve is skipped with no error, so ColumnCount may
         // be less than the number of calls.
-        if (!Table.btg(columnName, out column)) return;
+        if (!Table.TryGetColumn(columnName, out column)) return;
         if (!String.IsNullOrEmpty(referentialColumnName))
         {
             // A given referenced name must resolve too, or the whole column is skipped; an empty
             // or null name leaves the referenced column null.
-            if (!ReferentialTable.btg(referentialColumnName, out referentialColumn)) return;
+            if (!ReferentialTable.TryGetColumn(referentialColumnName, out referentialColumn)) return;
         }
         if (Type == KeyConstraintKind.PrimaryKey)
         {

@@ -36,7 +36,7 @@ internal class TableObjectLoader : DbLoader
 
         var name = GetString(reader, 2);
         // Looks up by name alone with a null schema; a name with no loaded object is skipped.
-        if (Database.Objects.TryGetValue(null, name, out lastObject))
+        if (Database.Objects.TryGetObject(null, name, out lastObject))
         {
             var definition = GetString(reader, 3);
             SchemaImporter.SplitDefinitionParts(lastObject, definition);

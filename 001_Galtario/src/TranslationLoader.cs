@@ -301,7 +301,7 @@ internal class TranslationLoader
         // there are no translated databases.
         if (t.Translations.Language == xx)
             return;
-        var entries = t.Translations.TranslatedDatabases;
+        var entries = t.Translations.entries;
         if (entries.Count == 0)
             return;
 
@@ -359,9 +359,9 @@ internal class TranslationLoader
 
                 // Functions returning an entity set fall through so the members of the set's type
                 // are translated under the function's schema and object name.
-                if (function.Facets.ReturnType == null)
+                if (function.Facets.ElementType == null)
                     continue;
-                var handler = function.Facets.ReturnType.Target as ComplexHandler;
+                var handler = function.Facets.ElementType.Element as ComplexHandler;
                 if (handler == null)
                     continue;
                 item = handler;
@@ -417,7 +417,7 @@ internal class TranslationLoader
             // Each annotation records the translated display name as a string-typed
             // "ODataDB.DisplayName" term keyed by column name.
             var documentation = new Documentation { Summary = "ODataDB.DisplayName", LongDescription = "String", Remarks = entry.Name };
-            container.Annotations.Add(entry.ColumnName, documentation);
+            container.Annotations.AddItem(entry.ColumnName, documentation);
         }
     }
 }

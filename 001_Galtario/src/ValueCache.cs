@@ -64,7 +64,7 @@ internal class ValueCache
 	/// <param name="property">
 	/// The node to set in the list.
 	/// </param>
-	internal void AddValue(string objectID, string propertyName, DbEventHandler property)
+	internal void Add(string objectID, string propertyName, DbEventHandler property)
 	{
 		DbObject2 node;
 		// ParentObj is assigned only when the object is found; otherwise the node is still stored,
@@ -75,7 +75,7 @@ internal class ValueCache
 		}
 
 		// Both adding and lookup build the key through JoinQualifiedName, so a string passed to
-		// GetValues(key) or TryGetValues(key) must be in the same joined form to match.
+		// Get(key) or TryGetValues(key) must be in the same joined form to match.
 		string key = TypeNameHelper.JoinQualifiedName(objectID, propertyName);
 
 		IList<DbEventHandler> list;
@@ -115,7 +115,7 @@ internal class ValueCache
 	/// <returns>
 	/// Returns a read-only list of property nodes that match the key, or null.
 	/// </returns>
-	internal IList<DbEventHandler> GetValues(string key)
+	internal IList<DbEventHandler> Get(string key)
 	{
 		IList<DbEventHandler> result;
 

@@ -19,7 +19,7 @@ class ObjectCatalog : ObjectCollection<DbObject2>
     {
     }
 
-    internal void RegisterObject(DbObject2 x)
+    internal void Add(DbObject2 x)
     {
         // Objects without a schema are still catalogued but add no schema entry.
         if (!string.IsNullOrEmpty(x.Schema))

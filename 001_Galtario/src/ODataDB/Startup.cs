@@ -39,10 +39,9 @@ namespace ODataDB
         /// <returns>Root for OData requests.</returns>
         internal static string GetApiRoot()
         {
-            // An empty or missing setting gives "/v4" with no trailing slash, while a set value
-            // goes through FormatRoot and gets one.
+            // An empty or missing setting gives "/v4/"; every root goes through FormatRoot.
             var root = Configuration["ApiRoot"];
-            return string.IsNullOrEmpty(root) ? "/v4" : FormatRoot(root);
+            return FormatRoot(string.IsNullOrEmpty(root) ? "/v4" : root);
         }
 
         /// <returns>Root of resources for edit web pages.</returns>
@@ -81,6 +80,7 @@ namespace ODataDB
                 _ = app.UseDeveloperExceptionPage();
                 IsDevelopment = true;
             }
+            _ = app.UseForwardedHeaders();
             // UseDefaultFiles only rewrites the path, so it must come before UseStaticFiles.
             _ = app.UseDefaultFiles();
             _ = app.UseStaticFiles();
@@ -91,8 +91,8 @@ namespace ODataDB
                 var api = GetApiRoot();
                 var editRoots = GetEditRoots();
 
-                // Joins the root and "{db}" directly; the default "/v4" has no trailing slash, so
-                // the pattern becomes "/v4{db}/{**query}".
+                // Joins the root and "{db}" directly; the root ends in a slash, so the default
+                // pattern is "/v4/{db}/{**query}".
                 _ = endpoints.MapMethods(api + "{db}/{**query}", new[] { "GET", "POST", "PUT", "PATCH", "MERGE", "DELETE", "HEAD" }, async context => await ODataRequestHandler.cnz().coa(context));
                 // Each edit root gets its own GET route, and FormatRoot ensures the slash before
                 // the query.

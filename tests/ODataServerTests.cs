@@ -1,0 +1,72 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+/// <summary>The web server as its own Startup builds it, with the databases below configured.</summary>
+public class ODataServerFactory : WebApplicationFactory<ODataDB.Program>
+{
+    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
+        builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string>
+        {
+            ["ApiRoot"] = "/v4/",
+            ["ConnectionStrings:locked:ProviderName"] = "Npgsql",
+            ["ConnectionStrings:locked:ConnectionString"] = "Host=127.0.0.1;Database=odatatest;User ID=user;Password=pass",
+            ["ConnectionStrings:open:ProviderName"] = "System.Data.SQLite",
+            ["ConnectionStrings:open:ConnectionString"] = "Data Source=/tmp/odatatest.db",
+        }));
+}
+
+public class ODataServerTests : IClassFixture<ODataServerFactory>
+{
+    readonly ODataServerFactory factory;
+
+    public ODataServerTests(ODataServerFactory factory) => this.factory = factory;
+
+    [Fact]
+    public async Task EditRootServesTheEditPage()
+    {
+        var client = factory.CreateClient();
+        var page = await client.GetStringAsync("/edit/");
+        var webRoot = factory.Services.GetRequiredService<IWebHostEnvironment>().WebRootPath;
+        Assert.Equal(File.ReadAllText(Path.Combine(webRoot, "index.htm")), page);
+    }
+
+    [Fact]
+    public async Task UnknownDatabaseIsNotFound()
+    {
+        var response = await factory.CreateClient().GetAsync("/v4/nosuchdb/Items");
+        Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+    }
+
+    [Fact]
+    public async Task PlaceholderCredentialsAskForLogin()
+    {
+        var response = await factory.CreateClient().GetAsync("/v4/locked/Items");
+        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+        Assert.StartsWith("Basic", response.Headers.WwwAuthenticate.ToString());
+    }
+
+    [Fact]
+    public async Task ThirdClientOfUnlicensedServerIsRefused()
+    {
+        var client = factory.CreateClient();
+        HttpResponseMessage response = null;
+        foreach (var address in new[] { "10.1.0.1", "10.1.0.2", "10.1.0.3" })
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, "/v4/open/Items");
+            request.Headers.Add("X-Forwarded-For", address);
+            response = await client.SendAsync(request);
+            if (address != "10.1.0.3")
+                Assert.NotEqual(HttpStatusCode.Forbidden, response.StatusCode);
+        }
+        Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+        Assert.Equal(ODataRequestHandler.cnz().LicenseLimitMessage, await response.Content.ReadAsStringAsync());
+    }
+}
