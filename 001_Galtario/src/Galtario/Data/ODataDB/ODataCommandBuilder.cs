@@ -211,7 +211,7 @@ namespace Galtario.Data.ODataDB
 
             if (op2.ObjectTypeKind == DbObjectTypeKind.Code)
             {
-                cmd.CommandText = op2.Code;
+                cmd.CommandText = op2.remarks;
                 cmd.CommandType = CommandType.Text;
             }
             else
