@@ -1,0 +1,617 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Xml;
+using Galtario.Data.DbModel;
+using Galtario.Data.ODataLib;
+using Galtario.Data.ODataModel;
+
+/// <summary>
+/// Writes the CSDL of a loaded database: tables and views become entity types and entity sets,
+/// foreign keys navigation properties on both ends, procedures and functions operations with
+/// their imports. Reading that CSDL back through MetadataReader gives the model, which is then
+/// tied to the database objects and columns it was written from. Models are kept per database
+/// name.
+/// </summary>
+internal class MetadataWriter
+{
+    private const string EdmxNamespace = "http://docs.oasis-open.org/odata/ns/edmx";
+    private const string EdmNamespace = "http://docs.oasis-open.org/odata/ns/edm";
+    private const string AnnotationNamespace = "http://schemas.microsoft.com/ado/2009/02/edm/annotation";
+
+    private static readonly object _syncRoot = new object();
+    private static readonly Dictionary<string, TranslationLoader> _models = new Dictionary<string, TranslationLoader>(StringComparer.OrdinalIgnoreCase);
+
+    private readonly TranslationLoader _names = new TranslationLoader();
+    private readonly Dictionary<string, HashSet<string>> _usedNames = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _usedSetNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    private readonly List<string> _namespaces = new List<string>();
+    private readonly List<ObjectNames> _objects = new List<ObjectNames>();
+    private readonly Dictionary<DbObject2, ObjectNames> _entities = new Dictionary<DbObject2, ObjectNames>();
+    private string _containerName;
+
+    private MetadataWriter()
+    {
+    }
+
+    /// <summary>
+    /// The model of a database, loaded through the connector on first use and kept under the
+    /// database name; reload loads it again (the DisableMetadataCache setting).
+    /// </summary>
+    internal static TranslationLoader GetModel(string dbName, DatabaseConnector connector, bool reload)
+    {
+        TranslationLoader model;
+
+        lock (_syncRoot)
+        {
+            if (!reload && _models.TryGetValue(dbName, out model))
+                return model;
+
+            var database = new DatabaseServerInfo(connector.Descriptor.ServerType.ToString());
+            if (!database.Loader.Load(connector))
+                throw new HttpStatusException(HttpStatusCode.InternalServerError, connector.LastError);
+
+            model = LoadModel(dbName, database);
+            _models[dbName] = model;
+        }
+
+        return model;
+    }
+
+    /// <summary>
+    /// Writes the CSDL of the database, reads it back and ties each entity type, operation and
+    /// property to the database object, column or parameter it came from.
+    /// </summary>
+    internal static TranslationLoader LoadModel(string dbName, DatabaseServerInfo database)
+    {
+        var writer = new MetadataWriter();
+        var model = MetadataReader.LoadMetadata(writer.Write(dbName, database));
+
+        foreach (var o in writer._objects)
+        {
+            o.Bind(model);
+        }
+
+        model.DatabaseModel = database;
+        return model;
+    }
+
+    /// <summary>
+    /// The CSDL text of the database.
+    /// </summary>
+    internal static string WriteMetadata(string dbName, DatabaseServerInfo database)
+    {
+        return new MetadataWriter().Write(dbName, database);
+    }
+
+    /// <summary>
+    /// Answers $metadata: the CSDL of the model's database as XML.
+    /// </summary>
+    internal static void WriteMetadata(string dbName, TranslationLoader model, IODataMessage message)
+    {
+        message.SetHeader("Content-Type", "application/xml;charset=utf-8");
+        using (var writer = new StreamWriter(message.GetStream(), new UTF8Encoding(false), -1, true))
+        {
+            writer.Write(WriteMetadata(dbName, model.DatabaseModel));
+            writer.Flush();
+        }
+    }
+
+    /// <summary>
+    /// Answers the service root: the entity sets, singletons and function imports of the model's
+    /// container that are not left out of the service document.
+    /// </summary>
+    internal static void WriteServiceDocument(TranslationLoader model, Uri serviceRoot, IODataMessage message)
+    {
+        var writer = new ODataJsonWriter(message);
+        writer.WriteFeedStart(new FeedPage() { Id = serviceRoot, NextPageLink = new Uri(serviceRoot, "$metadata") });
+
+        foreach (var member in model.CurrentItem.Members)
+        {
+            string kind;
+
+            switch (member.Kind)
+            {
+                case SchemaElementKind.Entity:
+                    kind = "EntitySet";
+                    break;
+                case SchemaElementKind.Singleton:
+                    kind = "Singleton";
+                    break;
+                case SchemaElementKind.Function:
+                    kind = "FunctionImport";
+                    break;
+                default:
+                    continue;
+            }
+
+            if (member.IsEnabled == false)
+                continue;
+
+            var entry = new FeedEntry();
+            entry.Properties.Add(new ODataProperty() { Name = "name", Value = member.Name });
+            entry.Properties.Add(new ODataProperty() { Name = "kind", Value = kind });
+            entry.Properties.Add(new ODataProperty() { Name = "url", Value = member.Name });
+            writer.WriteEntry(entry);
+            writer.CloseScope();
+        }
+
+        writer.CloseScope();
+        writer.FlushToMessage();
+    }
+
+    private string Write(string dbName, DatabaseServerInfo database)
+    {
+        NameObjects(dbName, database);
+
+        var settings = new XmlWriterSettings() { Indent = true, Encoding = new UTF8Encoding(false) };
+
+        using (var stream = new MemoryStream())
+        {
+            using (var w = XmlWriter.Create(stream, settings))
+            {
+                w.WriteStartElement("edmx", "Edmx", EdmxNamespace);
+                w.WriteAttributeString("Version", "4.0");
+                w.WriteAttributeString("xmlns", "annotation", null, AnnotationNamespace);
+                w.WriteStartElement("edmx", "DataServices", EdmxNamespace);
+
+                foreach (var ns in _namespaces)
+                {
+                    w.WriteStartElement("Schema", EdmNamespace);
+                    w.WriteAttributeString("Namespace", ns);
+
+                    foreach (var o in _objects)
+                    {
+                        if (o.Namespace == ns)
+                            WriteTypes(w, o);
+                    }
+
+                    foreach (var o in _objects)
+                    {
+                        if (o.Namespace == ns && o.IsOperation)
+                            WriteOperation(w, o);
+                    }
+
+                    // The container is written in the first schema, where its name was reserved.
+                    if (ns == _namespaces[0])
+                        WriteContainer(w);
+
+                    w.WriteEndElement();
+                }
+
+                w.WriteEndElement();
+                w.WriteEndElement();
+            }
+
+            return Encoding.UTF8.GetString(stream.ToArray());
+        }
+    }
+
+    /// <summary>
+    /// Names every type, set, property, parameter and navigation property before anything is
+    /// written, so that foreign keys can name the members of both ends. Names are XML-encoded and
+    /// made unique in their schema, container or type.
+    /// </summary>
+    private void NameObjects(string dbName, DatabaseServerInfo database)
+    {
+        _containerName = _names.EncodeXmlName(dbName);
+
+        foreach (var obj in database.Objects.Objects)
+        {
+            if (obj.IsHidden)
+                continue;
+
+            var kind = obj.ObjectTypeKind;
+            if (kind != DbObjectTypeKind.Table && kind != DbObjectTypeKind.View
+                && kind != DbObjectTypeKind.Procedure && kind != DbObjectTypeKind.Function)
+                continue;
+
+            var o = new ObjectNames() { DbObject = obj, Namespace = string.IsNullOrEmpty(obj.Schema) ? _containerName : obj.Schema };
+
+            if (!_usedNames.ContainsKey(o.Namespace))
+            {
+                _namespaces.Add(o.Namespace);
+                _usedNames[o.Namespace] = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                // The container shares the first schema with the types.
+                if (_namespaces.Count == 1)
+                    _usedNames[o.Namespace].Add(_containerName);
+            }
+
+            o.Name = UniqueName(_usedNames[o.Namespace], _names.EncodeXmlName(obj.Name));
+            o.SetName = UniqueName(_usedSetNames, _names.EncodeXmlName(obj.Name));
+            o.IsOperation = kind == DbObjectTypeKind.Procedure || kind == DbObjectTypeKind.Function;
+
+            // The properties of an entity type, or of the complex type a procedure's result rows
+            // take when its columns are known.
+            if (obj.Columns.Count > 0 || !o.IsOperation)
+            {
+                if (o.IsOperation)
+                    o.ResultName = UniqueName(_usedNames[o.Namespace], o.Name + "Result");
+
+                o.Members.Add(o.IsOperation ? o.ResultName : o.Name);
+
+                foreach (var column in obj.Columns)
+                {
+                    if (EdmTypeMapper.GetEdmKind(column.DbType) == EdmPrimitiveTypeKind.None)
+                        continue;
+
+                    o.Columns.Add(new KeyValuePair<string, Column>(UniqueName(o.Members, _names.EncodeXmlName(column.Name)), column));
+                }
+            }
+
+            if (o.IsOperation)
+            {
+                var parameters = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+                foreach (var parameter in obj.Parameters)
+                {
+                    // A function's return value is the parameter at position 0.
+                    if (kind == DbObjectTypeKind.Function && parameter.OrdinalPosition == 0)
+                    {
+                        o.ReturnValue = parameter;
+                        continue;
+                    }
+
+                    if (!parameter.IsInputParameter || EdmTypeMapper.GetEdmKind(parameter.DbType) == EdmPrimitiveTypeKind.None)
+                        continue;
+
+                    o.Parameters.Add(new KeyValuePair<string, ProcedureParameter>(UniqueName(parameters, _names.EncodeXmlName(parameter.Name)), parameter));
+                }
+            }
+            else
+            {
+                _entities[obj] = o;
+            }
+
+            _objects.Add(o);
+        }
+
+        if (_namespaces.Count == 0)
+        {
+            _namespaces.Add(_containerName);
+        }
+
+        foreach (var o in _objects)
+        {
+            foreach (var key in o.DbObject.Constraints)
+            {
+                ObjectNames target;
+
+                if (key.Type != KeyConstraintKind.ForeignKey || o.IsOperation || !_entities.TryGetValue(key.ReferentialTable, out target))
+                    continue;
+
+                var columns = key.Columns;
+                var referentialColumns = key.ReferentialColumns;
+                var pairs = new List<KeyValuePair<string, string>>();
+                bool isNullable = false;
+
+                for (int i = 0; i < columns.Count; i++)
+                {
+                    string name = o.FindName(columns[i]);
+                    string referentialName = target.FindName(referentialColumns[i]);
+
+                    if (name == null || referentialName == null)
+                    {
+                        pairs = null;
+                        break;
+                    }
+
+                    isNullable |= columns[i].IsNullable;
+                    pairs.Add(new KeyValuePair<string, string>(name, referentialName));
+                }
+
+                if (pairs == null || pairs.Count == 0)
+                    continue;
+
+                // The dependent end is named after the referenced table and the principal end
+                // after the referencing one; each names the other as its partner.
+                var dependent = new NavigationNames() { Name = UniqueName(o.Members, _names.EncodeXmlName(target.DbObject.Name)), Target = target, IsNullable = isNullable };
+                var principal = new NavigationNames() { Name = UniqueName(target.Members, _names.EncodeXmlName(o.DbObject.Name)), Target = o, IsCollection = true };
+
+                dependent.Partner = principal.Name;
+                principal.Partner = dependent.Name;
+
+                foreach (var pair in pairs)
+                {
+                    dependent.Constraints.Add(pair);
+                    principal.Constraints.Add(new KeyValuePair<string, string>(pair.Value, pair.Key));
+                }
+
+                o.Navigations.Add(dependent);
+                target.Navigations.Add(principal);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The name itself when unused, else the name followed by the first free number: Order, then
+    /// Order1, Order2.
+    /// </summary>
+    private static string UniqueName(HashSet<string> used, string name)
+    {
+        string result = name;
+        int n = 0;
+
+        while (used.Contains(result))
+        {
+            n++;
+            result = name + n.ToString("G", CultureInfo.InvariantCulture);
+        }
+
+        used.Add(result);
+        return result;
+    }
+
+    private static void WriteTypes(XmlWriter w, ObjectNames o)
+    {
+        if (o.IsOperation && o.ResultName == null)
+            return;
+
+        w.WriteStartElement(o.IsOperation ? "ComplexType" : "EntityType", EdmNamespace);
+        w.WriteAttributeString("Name", o.IsOperation ? o.ResultName : o.Name);
+
+        if (!o.IsOperation)
+        {
+            var keyNames = new List<string>();
+
+            foreach (var key in o.DbObject.Constraints)
+            {
+                if (key.Type != KeyConstraintKind.PrimaryKey)
+                    continue;
+
+                foreach (var column in key.Columns)
+                {
+                    string name = o.FindName(column);
+                    if (name != null)
+                        keyNames.Add(name);
+                }
+            }
+
+            if (keyNames.Count > 0)
+            {
+                w.WriteStartElement("Key", EdmNamespace);
+
+                foreach (var name in keyNames)
+                {
+                    w.WriteStartElement("PropertyRef", EdmNamespace);
+                    w.WriteAttributeString("Name", name);
+                    w.WriteEndElement();
+                }
+
+                w.WriteEndElement();
+            }
+        }
+
+        foreach (var pair in o.Columns)
+        {
+            var column = pair.Value;
+
+            w.WriteStartElement("Property", EdmNamespace);
+            w.WriteAttributeString("Name", pair.Key);
+            WriteFacets(w, column);
+            w.WriteAttributeString("Nullable", XmlConvert.ToString(column.IsNullable));
+            if (column.IsIdentity)
+                w.WriteAttributeString("StoreGeneratedPattern", AnnotationNamespace, "Identity");
+            w.WriteEndElement();
+        }
+
+        foreach (var navigation in o.Navigations)
+        {
+            w.WriteStartElement("NavigationProperty", EdmNamespace);
+            w.WriteAttributeString("Name", navigation.Name);
+            w.WriteAttributeString("Type", navigation.IsCollection ? "Collection(" + navigation.Target.QualifiedName + ")" : navigation.Target.QualifiedName);
+            if (!navigation.IsCollection)
+                w.WriteAttributeString("Nullable", XmlConvert.ToString(navigation.IsNullable));
+            w.WriteAttributeString("Partner", navigation.Partner);
+
+            foreach (var pair in navigation.Constraints)
+            {
+                w.WriteStartElement("ReferentialConstraint", EdmNamespace);
+                w.WriteAttributeString("Property", pair.Key);
+                w.WriteAttributeString("ReferencedProperty", pair.Value);
+                w.WriteEndElement();
+            }
+
+            w.WriteEndElement();
+        }
+
+        w.WriteEndElement();
+    }
+
+    /// <summary>
+    /// A function with a known return value, or a procedure with known result columns, becomes a
+    /// Function; any other procedure or function becomes an Action.
+    /// </summary>
+    private static void WriteOperation(XmlWriter w, ObjectNames o)
+    {
+        w.WriteStartElement(o.IsFunction ? "Function" : "Action", EdmNamespace);
+        w.WriteAttributeString("Name", o.Name);
+
+        foreach (var pair in o.Parameters)
+        {
+            w.WriteStartElement("Parameter", EdmNamespace);
+            w.WriteAttributeString("Name", pair.Key);
+            WriteFacets(w, pair.Value);
+            w.WriteEndElement();
+        }
+
+        if (o.ReturnValue != null)
+        {
+            w.WriteStartElement("ReturnType", EdmNamespace);
+            WriteFacets(w, o.ReturnValue);
+            w.WriteEndElement();
+        }
+        else if (o.ResultName != null)
+        {
+            w.WriteStartElement("ReturnType", EdmNamespace);
+            w.WriteAttributeString("Type", "Collection(" + o.Namespace + "." + o.ResultName + ")");
+            w.WriteEndElement();
+        }
+
+        w.WriteEndElement();
+    }
+
+    private void WriteContainer(XmlWriter w)
+    {
+        w.WriteStartElement("EntityContainer", EdmNamespace);
+        w.WriteAttributeString("Name", _containerName);
+
+        foreach (var o in _objects)
+        {
+            if (o.IsOperation)
+                continue;
+
+            w.WriteStartElement("EntitySet", EdmNamespace);
+            w.WriteAttributeString("Name", o.SetName);
+            w.WriteAttributeString("EntityType", o.QualifiedName);
+
+            foreach (var navigation in o.Navigations)
+            {
+                w.WriteStartElement("NavigationPropertyBinding", EdmNamespace);
+                w.WriteAttributeString("Path", navigation.Name);
+                w.WriteAttributeString("Target", navigation.Target.SetName);
+                w.WriteEndElement();
+            }
+
+            w.WriteEndElement();
+        }
+
+        foreach (var o in _objects)
+        {
+            if (!o.IsOperation)
+                continue;
+
+            w.WriteStartElement(o.IsFunction ? "FunctionImport" : "ActionImport", EdmNamespace);
+            w.WriteAttributeString("Name", o.SetName);
+            w.WriteAttributeString(o.IsFunction ? "Function" : "Action", o.QualifiedName);
+            if (o.IsFunction)
+                w.WriteAttributeString("IncludeInServiceDocument", "true");
+            w.WriteEndElement();
+        }
+
+        w.WriteEndElement();
+    }
+
+    /// <summary>
+    /// Type and facets from the column's DbType: the length of strings and binaries (-1 for
+    /// max, lengths beyond an int are written as max), precision and scale of decimals.
+    /// </summary>
+    private static void WriteFacets(XmlWriter w, ColumnSchema column)
+    {
+        var kind = EdmTypeMapper.GetEdmKind(column.DbType);
+
+        w.WriteAttributeString("Type", "Edm." + kind.ToString());
+
+        if (kind == EdmPrimitiveTypeKind.String || kind == EdmPrimitiveTypeKind.Binary)
+        {
+            if (column.MaxLength == -1 || column.MaxLength > int.MaxValue)
+                w.WriteAttributeString("MaxLength", "max");
+            else if (column.MaxLength > 0)
+                w.WriteAttributeString("MaxLength", column.MaxLength.Value.ToString(CultureInfo.InvariantCulture));
+        }
+        else if (kind == EdmPrimitiveTypeKind.Decimal)
+        {
+            if (column.Precision > 0)
+                w.WriteAttributeString("Precision", column.Precision.Value.ToString(CultureInfo.InvariantCulture));
+            if (column.Scale.HasValue)
+                w.WriteAttributeString("Scale", column.Scale.Value.ToString(CultureInfo.InvariantCulture));
+        }
+    }
+
+    /// <summary>
+    /// The names given to one database object and its members, and what they were given to.
+    /// </summary>
+    private sealed class ObjectNames
+    {
+        internal DbObject2 DbObject;
+        internal string Namespace;
+        internal string Name;
+        internal string SetName;
+        internal string ResultName;
+        internal bool IsOperation;
+        internal ProcedureParameter ReturnValue;
+        internal readonly HashSet<string> Members = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        internal readonly List<KeyValuePair<string, Column>> Columns = new List<KeyValuePair<string, Column>>();
+        internal readonly List<KeyValuePair<string, ProcedureParameter>> Parameters = new List<KeyValuePair<string, ProcedureParameter>>();
+        internal readonly List<NavigationNames> Navigations = new List<NavigationNames>();
+
+        internal string QualifiedName => Namespace + "." + Name;
+
+        internal bool IsFunction => ReturnValue != null || ResultName != null;
+
+        internal string FindName(Column column)
+        {
+            foreach (var pair in Columns)
+            {
+                if (pair.Value == column)
+                    return pair.Key;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Sets DatabaseObject on the entity type, operation and result type read back, the
+        /// column on each property and the parameter on each operation parameter. Key properties
+        /// are marked IsOptional, as the query code reads keys, identity columns being FromEnd
+        /// already; columns not to select are sealed. The object's Tag holds its operation.
+        /// </summary>
+        internal void Bind(TranslationLoader model)
+        {
+            SchemaElement element;
+
+            if (!model.TryGetItem(QualifiedName, out element))
+                return;
+
+            element.DatabaseObject = DbObject;
+
+            var operation = element as FunctionDefinition;
+            if (operation != null)
+            {
+                DbObject.Tag = operation;
+                foreach (var parameter in operation.Parameters)
+                {
+                    parameter.DatabaseField = Parameters.Find(p => p.Key == parameter.Name).Value;
+                }
+
+                if (ResultName == null || !model.TryGetItem(Namespace + "." + ResultName, out element))
+                    return;
+
+                element.DatabaseObject = DbObject;
+            }
+
+            var type = (EntityType2)element;
+            foreach (var pair in Columns)
+            {
+                NavigationMapping property;
+
+                if (!type.TryGetChild(pair.Key, out property))
+                    continue;
+
+                property.DatabaseField = pair.Value;
+                property.IsSealed = pair.Value.DoNotSelect;
+            }
+
+            var entityType = element as DerivedEntityType;
+            if (entityType != null)
+            {
+                foreach (var property in entityType.OwnedProperties)
+                {
+                    property.IsOptional = true;
+                }
+            }
+        }
+    }
+
+    private sealed class NavigationNames
+    {
+        internal string Name;
+        internal string Partner;
+        internal ObjectNames Target;
+        internal bool IsCollection;
+        internal bool IsNullable;
+        internal readonly List<KeyValuePair<string, string>> Constraints = new List<KeyValuePair<string, string>>();
+    }
+}
