@@ -23,6 +23,8 @@ public class ODataServerFactory : WebApplicationFactory<ODataDB.Program>
         }));
 }
 
+// Kept apart from the tests that change the current folder, where the test host reads its manifest.
+[Collection("Console")]
 public class ODataServerTests : IClassFixture<ODataServerFactory>
 {
     readonly ODataServerFactory factory;

@@ -1057,5 +1057,7 @@ internal class DatabaseConnector
         factoryLock = new object();
         traceLock = new object();
         errorFormat = "Execute exception: {0}";
+        connectionTimeout = -1;
+        commandTimeout = -1;
     }
 }

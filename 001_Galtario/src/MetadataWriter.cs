@@ -92,6 +92,7 @@ internal class MetadataWriter
     /// </summary>
     internal static void WriteMetadata(string dbName, TranslationLoader model, IODataMessage message)
     {
+        message.StatusCode = (int)HttpStatusCode.OK;
         message.SetHeader("Content-Type", "application/xml;charset=utf-8");
         using (var writer = new StreamWriter(message.GetStream(), new UTF8Encoding(false), -1, true))
         {
@@ -101,11 +102,12 @@ internal class MetadataWriter
     }
 
     /// <summary>
-    /// Answers the service root: the entity sets, singletons and function imports of the model's
+    /// Answers the service root: the entity sets and function imports of the model's
     /// container that are not left out of the service document.
     /// </summary>
     internal static void WriteServiceDocument(TranslationLoader model, Uri serviceRoot, IODataMessage message)
     {
+        message.StatusCode = (int)HttpStatusCode.OK;
         var writer = new ODataJsonWriter(message);
         writer.WriteFeedStart(new FeedPage() { Id = serviceRoot, NextPageLink = new Uri(serviceRoot, "$metadata") });
 
@@ -117,9 +119,6 @@ internal class MetadataWriter
             {
                 case SchemaElementKind.Entity:
                     kind = "EntitySet";
-                    break;
-                case SchemaElementKind.Singleton:
-                    kind = "Singleton";
                     break;
                 case SchemaElementKind.Function:
                     kind = "FunctionImport";
