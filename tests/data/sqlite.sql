@@ -1,8 +1,9 @@
 -- Test data for SQLite: two tables joined by a foreign key, one with a compound key and a view.
 CREATE TABLE customers (customer_id INTEGER PRIMARY KEY, name VARCHAR(50) NOT NULL, city VARCHAR(50), created DATE);
-CREATE TABLE orders (order_id INTEGER PRIMARY KEY, customer_id INT NOT NULL REFERENCES customers (customer_id), order_date DATE, amount DECIMAL(10,2));
-CREATE TABLE order_lines (order_id INT NOT NULL REFERENCES orders (order_id), line_no INT NOT NULL, product VARCHAR(50), quantity INT,
-  PRIMARY KEY (order_id, line_no));
+CREATE TABLE orders (order_id INTEGER PRIMARY KEY, customer_id INT NOT NULL, order_date DATE, amount DECIMAL(10,2),
+  FOREIGN KEY (customer_id) REFERENCES customers (customer_id));
+CREATE TABLE order_lines (order_id INT NOT NULL, line_no INT NOT NULL, product VARCHAR(50), quantity INT,
+  PRIMARY KEY (order_id, line_no), FOREIGN KEY (order_id) REFERENCES orders (order_id));
 CREATE VIEW customer_totals AS SELECT c.customer_id, c.name, SUM(o.amount) AS total
   FROM customers c JOIN orders o ON o.customer_id = c.customer_id GROUP BY c.customer_id, c.name;
 INSERT INTO customers VALUES (1, 'Alfred', 'Berlin', '2020-01-15'), (2, 'Bertha', 'Paris', '2021-06-01'), (3, 'Carlos', 'Madrid', '2022-03-20');
