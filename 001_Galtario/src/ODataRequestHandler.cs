@@ -80,7 +80,18 @@ internal class ODataRequestHandler : GatewayBase
             using var requestMessage = new ODataResponseMessage(request.Method, url, GetRequestHeaders(request), ReadBody(request));
             using var responseMessage = new ODataResponseMessage();
 
-            if (query.EndsWith("$batch", StringComparison.Ordinal))
+            // The model of the database, loaded once and kept unless DisableMetadataCache is set.
+            var model = MetadataWriter.GetModel(apiName, connection, DisableMetadataCache);
+            model.ApplyTranslations(state.Tag);
+            state.Target = model;
+            state.Format = model.CurrentItem;
+            var path = culture == null ? query : query.Substring(language.Length).TrimStart('/');
+
+            if (path.Length == 0 && (request.Method == "GET" || request.Method == "HEAD"))
+                MetadataWriter.WriteServiceDocument(model, state.Address, responseMessage);
+            else if (path == "$metadata")
+                MetadataWriter.WriteMetadata(apiName, model, responseMessage);
+            else if (query.EndsWith("$batch", StringComparison.Ordinal))
                 ODataBatchProcessor.HandleBatch(state, requestMessage, responseMessage);
             else if (request.Method == "GET" || request.Method == "HEAD")
                 ODataRequestProcessor.HandleQuery(state, requestMessage, responseMessage);
