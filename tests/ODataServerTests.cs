@@ -20,12 +20,27 @@ public class ODataServerFactory : WebApplicationFactory<ODataDB.Program>
             ["ConnectionStrings:locked:ConnectionString"] = "Host=127.0.0.1;Database=odatatest;User ID=user;Password=pass",
             ["ConnectionStrings:open:ProviderName"] = "System.Data.SQLite",
             ["ConnectionStrings:open:ConnectionString"] = "Data Source=/tmp/odatatest.db",
+            ["ConnectionStrings:mariadb:ProviderName"] = "MySqlConnector",
+            ["ConnectionStrings:mariadb:ConnectionString"] = "Server=127.0.0.1;Port=3306;Database=odatatest;User ID=odata;Password=odata",
+            ["ConnectionStrings:postgres:ProviderName"] = "Npgsql",
+            ["ConnectionStrings:postgres:ConnectionString"] = "Host=127.0.0.1;Port=5432;Database=odatatest;User ID=odata;Password=odata",
+            ["ConnectionStrings:sqlite:ProviderName"] = "System.Data.SQLite",
+            ["ConnectionStrings:sqlite:ConnectionString"] = "Data Source=/tmp/odatatest.db",
         }));
 }
 
-// Kept apart from the tests that change the current folder, where the test host reads its manifest.
+/// <summary>
+/// One server for all the tests: the request handler keeps the settings of the first server that
+/// starts. The collection also keeps them apart from the tests that change the current folder,
+/// where the test host reads its manifest.
+/// </summary>
+[CollectionDefinition("Console")]
+public class ConsoleCollection : ICollectionFixture<ODataServerFactory>
+{
+}
+
 [Collection("Console")]
-public class ODataServerTests : IClassFixture<ODataServerFactory>
+public class ODataServerTests
 {
     readonly ODataServerFactory factory;
 

@@ -40,6 +40,8 @@ internal class BatchWriter : IDisposable
         if (this.changesetMessage != null)
         {
             StreamWriter streamWriter = this.BatchMessage.GetStreamWriter();
+            // A delimiter starts on a line of its own, after the body written before it.
+            streamWriter.WriteLine();
             streamWriter.Write("--");
             streamWriter.WriteLine(this.batchBoundary);
             streamWriter.WriteLine("Content-Type: multipart/mixed; boundary=" + this.changesetBoundary);
@@ -68,6 +70,8 @@ internal class BatchWriter : IDisposable
         if (this.changesetMessage == null)
         {
             StreamWriter streamWriter = this.BatchMessage.GetStreamWriter();
+            // A delimiter starts on a line of its own, after the body written before it.
+            streamWriter.WriteLine();
             streamWriter.Write("--");
             streamWriter.WriteLine(this.batchBoundary);
             streamWriter.WriteLine("Content-Type: application/http");
@@ -79,6 +83,7 @@ internal class BatchWriter : IDisposable
         else
         {
             StreamWriter streamWriter = this.changesetMessage.GetStreamWriter();
+            streamWriter.WriteLine();
             streamWriter.Write("--");
             streamWriter.WriteLine(this.changesetBoundary);
             streamWriter.WriteLine("Content-Type: application/http");

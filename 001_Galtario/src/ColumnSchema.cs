@@ -155,7 +155,9 @@ internal class ColumnSchema
                 }
             }
 
-            return _dbType.Value;
+            // With no declared type and no DataTypes entry the type is unknown: Object, as
+            // DbTypeResolver gives for an empty name.
+            return _dbType ?? System.Data.DbType.Object;
         }
         set { _dbType = value; }
     }

@@ -537,6 +537,7 @@ internal class DatabaseConnector
         bool flag = false;
         LastError = null;
         DbCommand dbCommand = null;
+        bool wasOpen = false;
         try
         {
             try
@@ -555,6 +556,9 @@ internal class DatabaseConnector
                 }
                 dbCommand = this.connection.CreateCommand();
                 dbCommand.Connection = this.connection;
+                // A call made inside another one, as a read inside a batch, finds the connection
+                // open and leaves it open for the outer call.
+                wasOpen = this.connection.State != ConnectionState.Closed;
                 try
                 {
                     if (this.connection.State == ConnectionState.Closed)
@@ -666,12 +670,12 @@ internal class DatabaseConnector
         finally
         {
             // The command is disposed and the connection closed on every path, including early
-            // returns, so no call leaves the shared connection open.
+            // returns, so no call leaves the shared connection open that it opened.
             if (dbCommand != null)
             {
                 dbCommand.Dispose();
             }
-            if (this.connection != null && this.connection.State != ConnectionState.Closed)
+            if (this.connection != null && !wasOpen && this.connection.State != ConnectionState.Closed)
             {
                 this.connection.Close();
             }
@@ -806,9 +810,38 @@ internal class DatabaseConnector
             DbParameter dbParameter = command.CreateParameter();
             dbParameter.ParameterName = odbcParameter.ParameterName;
             dbParameter.DbType = odbcParameter.DbType;
-            dbParameter.Value = odbcParameter.Value ?? DBNull.Value;
+            dbParameter.Value = ConvertParameterValue(odbcParameter.Value, odbcParameter.DbType);
             command.Parameters.Add(dbParameter);
         }
+    }
+
+    /// <summary>
+    /// Values from a URL or a JSON body come as long, int, double or text; typed providers such as
+    /// Npgsql take only the CLR type of the parameter's DbType, so the value is converted to it.
+    /// </summary>
+    private static object ConvertParameterValue(object value, DbType dbType)
+    {
+        if (value == null || value is DBNull)
+            return DBNull.Value;
+        switch (dbType)
+        {
+            case DbType.Int16: return Convert.ToInt16(value, CultureInfo.InvariantCulture);
+            case DbType.Int32: return Convert.ToInt32(value, CultureInfo.InvariantCulture);
+            case DbType.Int64: return Convert.ToInt64(value, CultureInfo.InvariantCulture);
+            case DbType.Decimal:
+            case DbType.Currency: return Convert.ToDecimal(value, CultureInfo.InvariantCulture);
+            case DbType.Double: return Convert.ToDouble(value, CultureInfo.InvariantCulture);
+            case DbType.Single: return Convert.ToSingle(value, CultureInfo.InvariantCulture);
+            case DbType.Boolean: return Convert.ToBoolean(value, CultureInfo.InvariantCulture);
+            case DbType.Date:
+            case DbType.DateTime:
+            case DbType.DateTime2: return Convert.ToDateTime(value, CultureInfo.InvariantCulture);
+            case DbType.String:
+            case DbType.StringFixedLength:
+            case DbType.AnsiString:
+            case DbType.AnsiStringFixedLength: return Convert.ToString(value, CultureInfo.InvariantCulture);
+        }
+        return value;
     }
 
     private static void ReplaceNamedParameters(DbCommand command, string commandText, IList<OdbcParameter> parameters)

@@ -12,6 +12,7 @@ internal class FeedPage
 	private Uri _nextPageLink;
 	private long _itemCount;
 	private Uri _selfLink;
+	private long? _count;
 
 	internal Uri Id
 	{
@@ -35,5 +36,11 @@ internal class FeedPage
 	{
 		get { return this._selfLink; }
 		set { this._selfLink = value; }
+	}
+
+	internal long? Count
+	{
+		get { return this._count; }
+		set { this._count = value; }
 	}
 }

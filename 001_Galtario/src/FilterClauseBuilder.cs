@@ -200,7 +200,7 @@ internal class FilterClauseBuilder
 			return tableAlias + "." + mapping.DatabaseField.DelimitedName;
 		}
 
-		throw new Exception();
+		throw new HttpStatusException(HttpStatusCode.BadRequest, value);
 	}
 
 	private string parametricValue(object value)

@@ -247,10 +247,12 @@ internal class MetadataWriter
 
                 foreach (var parameter in obj.Parameters)
                 {
-                    // A function's return value is the parameter at position 0.
+                    // A function's return value is the parameter at position 0; one of no Edm
+                    // type (void, record) leaves the function an action.
                     if (kind == DbObjectTypeKind.Function && parameter.OrdinalPosition == 0)
                     {
-                        o.ReturnValue = parameter;
+                        if (EdmTypeMapper.GetEdmKind(parameter.DbType) != EdmPrimitiveTypeKind.None)
+                            o.ReturnValue = parameter;
                         continue;
                     }
 

@@ -90,7 +90,7 @@ internal class MultipartReader2
 		using (var currentPart = new ODataResponseMessage(currentPartContent))
 		{
 			var contentType = currentPart.GetHeader("Content-Type");
-			// A nested multipart part opens a change set; other parts keep the previous state.
+			// A nested multipart part opens a change set; any other part is an operation of its own.
 			if (contentType.StartsWith("multipart/mixed", StringComparison.Ordinal))
 			{
 				var nestedContentType = GetMultipartBoundaryValue(contentType);
@@ -100,6 +100,7 @@ internal class MultipartReader2
 			}
 		}
 
+		this._state = BatchState.Operation;
 		return true;
 	}
 
@@ -114,6 +115,9 @@ internal class MultipartReader2
 			}
 		}
 
-		return new ODataResponseMessage(this._currentPart.ReadSegment());
+		using (var part = new ODataResponseMessage(this._currentPart.ReadSegment()))
+		{
+			return new ODataResponseMessage(part.Content, part.GetHeader("Content-ID"));
+		}
 	}
 }

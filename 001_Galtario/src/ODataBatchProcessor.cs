@@ -71,7 +71,7 @@ internal class ODataBatchProcessor
                 {
                     case BatchState.Operation:
                         using (var requestMessage = requestReader.GetContentReader())
-                        using (var responseMessage = new ODataResponseMessage { ContentType = requestMessage.ContentType })
+                        using (var responseMessage = new ODataResponseMessage { ContentType = requestMessage.ContentType, ContentId = requestMessage.ContentId })
                         {
                             // With ContinueOnError, a failed operation still has its error
                             // response written, and the batch goes on.
@@ -95,6 +95,7 @@ internal class ODataBatchProcessor
                         // No transaction is open if the change set had no start; the null check
                         // covers that case.
                         command.Transaction?.Commit();
+                        command.Transaction = null;
                         responseWriter.EndChangeset();
                         break;
                     case BatchState.Completed:
@@ -125,6 +126,12 @@ internal class ODataBatchProcessor
         {
             switch (requestMessage.Method)
             {
+                case "GET":
+                    // A read in a batch is answered as a read outside one, on the batch's
+                    // connection.
+                    ODataRequestProcessor.HandleQuery(_context, requestMessage, responseMessage);
+                    result = true;
+                    break;
                 case "DELETE":
                     commands = _commandBuilder.BuildOperationCommands(requestMessage.Method, requestMessage.Url, null, true, false);
                     result = ExecuteDeleteCommand(command, commands, responseMessage);
@@ -161,6 +168,7 @@ internal class ODataBatchProcessor
         {
             responseMessage.StatusCode = (int)System.Net.HttpStatusCode.InternalServerError;
             responseMessage.StatusDescription = ex.Message;
+            System.Console.Error.WriteLine("DBGCHANGE " + ex);
             result = false;
         }
 

@@ -49,6 +49,11 @@ class ODataJsonWriter
         {
             buffer.AppendLine();
             buffer.Append("]");
+            // An expanded feed is the array value of its link and has no object of its own.
+            if (scopes.Count > 0 && scopes[scopes.Count - 1] is NamedUri)
+            {
+                return;
+            }
             if (feed.SelfLink != null)
             {
                 buffer.Append(",\"@odata.nextLink\":\"");
@@ -61,8 +66,14 @@ class ODataJsonWriter
 
     internal void WriteFeedStart(FeedPage feed)
     {
+        bool expanded = scopes.Count > 0 && scopes[scopes.Count - 1] is NamedUri;
         scopes.Add(feed);
 
+        if (expanded)
+        {
+            buffer.AppendLine("[");
+            return;
+        }
         buffer.Append("{");
         if (feed.NextPageLink != null)
         {
@@ -70,18 +81,23 @@ class ODataJsonWriter
             buffer.Append(feed.NextPageLink.ToString());
             buffer.Append("\",");
         }
+        if (feed.Count.HasValue)
+        {
+            buffer.Append("\"@odata.count\":");
+            WriteValue(feed.Count.Value);
+            buffer.Append(",");
+        }
         buffer.AppendLine("\"value\":[");
         entryPrefix = "";
     }
 
     internal void WriteEntry(FeedEntry entry)
     {
-        entryCount += 1;
-
         scopes.Add(entry);
 
-        // Entries after the first are separated by a comma and a line break.
-        if (entryCount > 1)
+        // Entries after the first of their feed, the only ones that follow a closed entry, are
+        // separated by a comma and a line break.
+        if (buffer.Length > 0 && buffer[buffer.Length - 1] == '}')
         {
             buffer.AppendLine(",");
         }
@@ -97,6 +113,12 @@ class ODataJsonWriter
                 buffer.Append(",");
             }
         }
+        else if (entry.EditLink != null)
+        {
+            // An entry read as a reference has only its address.
+            buffer.Append("\"@odata.id\":");
+            WriteValue(entry.EditLink.ToString());
+        }
 
         // Each property is followed by a comma, so the last one is dropped here. With no
         // properties the last character is "{", and nothing is removed.
@@ -109,7 +131,14 @@ class ODataJsonWriter
     internal void WriteLinkStart(NamedUri link)
     {
         scopes.Add(link);
-        return;
+        // The link is a property of the open entry, named after the navigation property.
+        if (buffer[buffer.Length - 1] != '{')
+        {
+            buffer.Append(",");
+        }
+        buffer.Append("\"");
+        buffer.Append(link.Name);
+        buffer.Append("\":");
     }
 
     internal void WriteProperty(ODataProperty property)
@@ -136,6 +165,12 @@ class ODataJsonWriter
             System.DateTime date = (System.DateTime)value;
             buffer.Append("\"");
             buffer.Append(date.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
+            buffer.Append("\"");
+        }
+        else if (value is System.DateOnly)
+        {
+            buffer.Append("\"");
+            buffer.Append(((System.DateOnly)value).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
             buffer.Append("\"");
         }
         else if (value is System.DateTimeOffset)
@@ -178,6 +213,5 @@ class ODataJsonWriter
     readonly IODataMessage Message;
     StringBuilder buffer = new StringBuilder();
     List<object> scopes = new List<object>();
-    int entryCount = 0;
     string entryPrefix = "";
 }

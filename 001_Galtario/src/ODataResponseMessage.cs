@@ -179,8 +179,9 @@ internal class ODataResponseMessage : IDisposable, IODataMessage
 
     public StreamWriter GetStreamWriter()
     {
+        // Lines of a multipart message end in CRLF on every platform.
         if (streamWriter == null)
-            streamWriter = new StreamWriter(GetStream(), new UTF8Encoding(false));
+            streamWriter = new StreamWriter(GetStream(), new UTF8Encoding(false)) { NewLine = "\r\n" };
         return streamWriter;
     }
 

@@ -91,6 +91,12 @@ public class QueryOptions
             set;
         }
 
+        public String Expand
+        {
+            get;
+            set;
+        }
+
         /// <summary>
         /// Constructs a query from a uri, removing a given path from the uri.
         /// </summary>
@@ -200,7 +206,7 @@ public class QueryOptions
             switch (lowerKey)
             {
                 case "$filter":
-                    Search = value?.Replace("%20", " ");
+                    Filter = value?.Replace("%20", " ");
                     break;
                 case "$format":
                     break;
@@ -208,10 +214,10 @@ public class QueryOptions
                     HasError = true;
                     break;
                 case "$select":
-                    OrderBy = value;
+                    Select = value;
                     break;
                 case "$orderby":
-                    Format = value;
+                    OrderBy = value;
                     break;
                 case "$levels":
                     if (!TryParseInt64(value, out number))
@@ -220,9 +226,7 @@ public class QueryOptions
                     }
                     else
                     {
-                        // A number outside the Int32 range throws OverflowException here instead
-                        // of setting HasError.
-                        TopCount = Convert.ToInt32(number.Value);
+                        LevelsDepth = number;
                     }
                     break;
                 case "$count":
@@ -254,14 +258,16 @@ public class QueryOptions
                     }
                     else
                     {
-                        SkipCount = number;
+                        // A number outside the Int32 range throws OverflowException here instead
+                        // of setting HasError.
+                        TopCount = Convert.ToInt32(number.Value);
                     }
                     break;
                 case "$search":
-                    Select = value;
+                    Search = value;
                     break;
                 case "$expand":
-                    Filter = value;
+                    Expand = value;
                     break;
                 case "$id":
                     HasError = true;
@@ -273,7 +279,7 @@ public class QueryOptions
                     }
                     else
                     {
-                        LevelsDepth = number;
+                        SkipCount = number;
                     }
                     break;
                 // Unknown $ options are flagged, yet still return true, so they are never stored

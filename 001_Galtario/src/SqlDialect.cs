@@ -746,7 +746,7 @@ internal class SqlDialect
         }
         else
         {
-            this.functions = new Dictionary<string,string>{{"not", "NOT {0}"}, {"eq", "{0} = {1}"}, {"ne", "NOT {0} = {1}"}, {"gt", "{0} > {1}"}, {"ge", "{0} >= {1}"}, {"lt", "{0} < {1}"}, {"le", "{0} <= {1}"}, {"mod", "{0} % {1}"}, {"and", "{0} AND {1}"}, {"or", "{0} OR {1}"}, {"endswith", "{0} LIKE '%' + {1}"}, {"startswith", "{0} LIKE {1} + '%'"}, {"contains", "{0} LIKE '%' + {1} + '%'"}, {"length", "LENGTH({0})"}, {"indexof", "CHARINDEX({1}, {0})"}, {"substring", "SUBSTR({0}, {1})"}, {"tolower", "LOWER({0})"}, {"toupper", "UPPER({0})"}, {"trim", "TRIM({0})"}, {"concat", "CONCAT({0},{1})"}, {"year", "YEAR({0})"}, {"month", "MONTH({0})"}, {"day", "DAY({0})"}, {"hour", "HOUR({0})"}, {"minute", "MINUTE({0})"}, {"second", "SECOND({0})"}, {"date", "DATE({0})"}, {"time", "TIME({0})"}, {"now", "CURRENT_TIMESTAMP"}, {"round", "ROUND({0})"}, {"floor", "FLOOR({0})"}, {"ceiling", "CEIL({0})"}};
+            this.functions = new Dictionary<string,string>{{"not", "NOT {0}"}, {"eq", "{0} = {1}"}, {"ne", "NOT {0} = {1}"}, {"gt", "{0} > {1}"}, {"ge", "{0} >= {1}"}, {"lt", "{0} < {1}"}, {"le", "{0} <= {1}"}, {"mod", "{0} % {1}"}, {"and", "{0} AND {1}"}, {"or", "{0} OR {1}"}, {"endswith", "{0} LIKE CONCAT('%', {1})"}, {"startswith", "{0} LIKE CONCAT({1}, '%')"}, {"contains", "{0} LIKE CONCAT('%', {1}, '%')"}, {"length", "LENGTH({0})"}, {"indexof", "CHARINDEX({1}, {0})"}, {"substring", "SUBSTR({0}, {1})"}, {"tolower", "LOWER({0})"}, {"toupper", "UPPER({0})"}, {"trim", "TRIM({0})"}, {"concat", "CONCAT({0},{1})"}, {"year", "YEAR({0})"}, {"month", "MONTH({0})"}, {"day", "DAY({0})"}, {"hour", "HOUR({0})"}, {"minute", "MINUTE({0})"}, {"second", "SECOND({0})"}, {"date", "DATE({0})"}, {"time", "TIME({0})"}, {"now", "CURRENT_TIMESTAMP"}, {"round", "ROUND({0})"}, {"floor", "FLOOR({0})"}, {"ceiling", "CEIL({0})"}};
         }
 
         // Per-server overrides replace entries in the shared base table, so they must run after
@@ -782,12 +782,22 @@ internal class SqlDialect
             case DbServerType.PostgreSQL:
                 this.functions["indexof"] = "STRPOS({0}, {1})";
                 this.functions["trim"] = "LTRIM(RTRIM({0}))";
-                this.functions["year"] = "EXTRACT(YEAR FROM TIMESTAMP {0})";
-                this.functions["month"] = "EXTRACT(MONTH FROM TIMESTAMP {0})";
-                this.functions["day"] = "EXTRACT(DAY FROM TIMESTAMP {0})";
-                this.functions["hour"] = "EXTRACT(HOUR FROM TIMESTAMP {0})";
-                this.functions["minute"] = "EXTRACT(MINUTE FROM TIMESTAMP {0})";
-                this.functions["second"] = "EXTRACT(SECOND FROM TIMESTAMP {0})";
+                this.functions["year"] = "EXTRACT(YEAR FROM {0})";
+                this.functions["month"] = "EXTRACT(MONTH FROM {0})";
+                this.functions["day"] = "EXTRACT(DAY FROM {0})";
+                this.functions["hour"] = "EXTRACT(HOUR FROM {0})";
+                this.functions["minute"] = "EXTRACT(MINUTE FROM {0})";
+                this.functions["second"] = "EXTRACT(SECOND FROM {0})";
+                break;
+
+            case DbServerType.SQLite:
+                this.functions["indexof"] = "INSTR({0}, {1})";
+                this.functions["year"] = "CAST(STRFTIME('%Y', {0}) AS INTEGER)";
+                this.functions["month"] = "CAST(STRFTIME('%m', {0}) AS INTEGER)";
+                this.functions["day"] = "CAST(STRFTIME('%d', {0}) AS INTEGER)";
+                this.functions["hour"] = "CAST(STRFTIME('%H', {0}) AS INTEGER)";
+                this.functions["minute"] = "CAST(STRFTIME('%M', {0}) AS INTEGER)";
+                this.functions["second"] = "CAST(STRFTIME('%S', {0}) AS INTEGER)";
                 break;
         }
     }

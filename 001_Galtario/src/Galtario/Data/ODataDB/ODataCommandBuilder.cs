@@ -300,6 +300,7 @@ namespace Galtario.Data.ODataDB
                 // A delete needs only the key conditions; no body is read.
                 AppendConditions(rt.ArgumentPairs, where, rt.TertiaryCommand.Parameters);
                 rt.TertiaryCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.resources.DeleteFormat, der.DelimitedName, where.ToString());
+                rt.TertiaryCommand.CommandType = CommandType.Text;
                 return rt;
             }
 
@@ -351,6 +352,7 @@ namespace Galtario.Data.ODataDB
                 // key condition gets index 3.
                 AppendConditions(rt.ArgumentPairs, where, rt.SecondaryCommand.Parameters);
                 rt.SecondaryCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.resources.UpdateFormat, der.DelimitedName, sb2.ToString(), where.ToString());
+                rt.SecondaryCommand.CommandType = CommandType.Text;
             }
 
             return rt;
@@ -440,7 +442,7 @@ namespace Galtario.Data.ODataDB
                     {
                         value = kv.Value;
                     }
-                    AppendCondition(sb2p, rt.QuaternaryCommand.Parameters, kv.Key.DatabaseField.Name, value);
+                    AppendCondition(sb2p, rt.QuaternaryCommand.Parameters, kv.Key.DatabaseField.Name, kv.Key.DatabaseField.DbType, value);
                 }
             }
             else if (_id != null)
@@ -471,7 +473,7 @@ namespace Galtario.Data.ODataDB
                     if (!coj.TryGetChild(hk.Name, out f) || !f.IsOptional)
                         continue;
 
-                    AppendCondition(sb2p, rt.QuaternaryCommand.Parameters, f.DatabaseField.DelimitedName, hk.Value);
+                    AppendCondition(sb2p, rt.QuaternaryCommand.Parameters, f.DatabaseField.DelimitedName, f.DatabaseField.DbType, hk.Value);
 
                     if (keyText.Length > 0)
                         keyText.Append(",");
@@ -496,7 +498,7 @@ namespace Galtario.Data.ODataDB
         {
             foreach (KeyValuePair<NavigationMapping, object> kvp in kv)
             {
-                AppendCondition(sb1, odbcParameters, kvp.Key.DatabaseField.DelimitedName, kvp.Value);
+                AppendCondition(sb1, odbcParameters, kvp.Key.DatabaseField.DelimitedName, kvp.Key.DatabaseField.DbType, kvp.Value);
             }
         }
 
@@ -540,7 +542,7 @@ namespace Galtario.Data.ODataDB
             pr.Add(prm);
         }
 
-        void AppendCondition(StringBuilder lsb, IList<OdbcParameter> pr, string nme, object val)
+        void AppendCondition(StringBuilder lsb, IList<OdbcParameter> pr, string nme, DbType dbt, object val)
         {
             OdbcParameter prm;
             if (lsb.Length > 0)
@@ -562,6 +564,7 @@ namespace Galtario.Data.ODataDB
             prm = new OdbcParameter
             {
                 ParameterName = string.Format(CultureInfo.InvariantCulture, this.resources.ParameterFormat, pr.Count),
+                DbType = dbt,
                 Value = val
             };
             lsb.AppendFormat(CultureInfo.InvariantCulture, this.par, pr.Count);

@@ -82,8 +82,18 @@ namespace Galtario.Data.ODataDB {
                 result.NextPageLink = new Uri(state.Address, "$metadata#" + typeName);
             }
 
+            // $count=true counts every row the filter keeps, before paging.
+            if (request.CountCommand != null) {
+                connector.PrepareCommand(command, request.CountCommand.CommandText, request.CountCommand.CommandType, request.CountCommand.Parameters);
+                result.Count = Convert.ToInt64(command.ExecuteScalar(), CultureInfo.InvariantCulture);
+            }
+
             var writer = new ODataJsonWriter(ResponseMessage);
-            writer.WriteFeedStart(result);
+            // An entity addressed by its key, or by a single-valued navigation, is written as one
+            // entry without a feed.
+            if (!request.IsSingle) {
+                writer.WriteFeedStart(result);
+            }
             try {
                 connector.PrepareCommand(command, request.CommandText, request.CommandType, request.Parameters);
 
@@ -96,10 +106,15 @@ namespace Galtario.Data.ODataDB {
                     }
                     result.ItemCount = recordCount;
                 }
+                if (request.IsSingle && result.ItemCount == 0) {
+                    throw new HttpStatusException(System.Net.HttpStatusCode.NotFound, contextUrl);
+                }
             } finally {
                 // Scopes are closed and output flushed even if the query fails, so the opened feed
                 // is always ended.
-                writer.CloseScope();
+                if (!request.IsSingle) {
+                    writer.CloseScope();
+                }
                 writer.FlushToMessage();
             }
         }
@@ -255,9 +270,9 @@ namespace Galtario.Data.ODataDB {
                 columns.Add(type);
             }
 
-            // Reads top rows when a next link is requested, otherwise top - 1 rows; e.g. top 10
-            // with a next link reads up to 11 rows (index 0..10), top 10 without reads up to 10.
-            for (index = 0; index <= top + (hasNextLink ? 0 : -1) && reader.Read(); index++) {
+            // Reads up to top rows; e.g. top 10 reads index 0..9. With a next link one more row is
+            // read below only to learn whether more data remains.
+            for (index = 0; index <= top - 1 && reader.Read(); index++) {
                 meta = new FeedEntry();
 
                 // Reference-only feeds skip property reading unless keys are available to build
@@ -267,6 +282,10 @@ namespace Galtario.Data.ODataDB {
                     ReadProperties(reader, entityType, columns, meta.Properties, ref path);
                     if (hasKeys) {
                         meta.EditLink = new Uri(string.Format(CultureInfo.InvariantCulture, pathFormat, path), UriKind.Absolute);
+                    }
+                    // A reference is written with its address only.
+                    if (isReference) {
+                        meta.Properties = null;
                     }
                 }
 

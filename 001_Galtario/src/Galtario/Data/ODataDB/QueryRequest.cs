@@ -4,7 +4,7 @@ namespace Galtario.Data.ODataDB {
     /// <summary>
     /// A read request as ODataRequestTranslator resolves it: the entity set in Options, its type in
     /// Mode, the selected columns in Changes and the expansions in Children, with the command to
-    /// run and the paging of the result.
+    /// run, the paging of the result, whether it is one entry and the command counting all rows.
     /// </summary>
     internal class QueryRequest : BatchCommand {
         private readonly string method;
@@ -17,6 +17,8 @@ namespace Galtario.Data.ODataDB {
         private bool isReference;
         private long top = long.MaxValue;
         private Uri nextLink;
+        private bool isSingle;
+        private DbCommandInfo countCommand;
 
         internal QueryRequest(string method, Uri url, string content, RequestState state) {
             this.method = method;
@@ -35,5 +37,7 @@ namespace Galtario.Data.ODataDB {
         internal bool IsReference { get { return isReference; } set { isReference = value; } }
         internal long Top { get { return top; } set { top = value; } }
         internal Uri NextLink { get { return nextLink; } set { nextLink = value; } }
+        internal bool IsSingle { get { return isSingle; } set { isSingle = value; } }
+        internal DbCommandInfo CountCommand { get { return countCommand; } set { countCommand = value; } }
     }
 }
