@@ -809,15 +809,19 @@ internal class DatabaseConnector
         {
             DbParameter dbParameter = command.CreateParameter();
             dbParameter.ParameterName = odbcParameter.ParameterName;
-            dbParameter.DbType = odbcParameter.DbType;
-            dbParameter.Value = ConvertParameterValue(odbcParameter.Value, odbcParameter.DbType);
+            object value = text == "Npgsql.NpgsqlCommand" ? ConvertParameterValue(odbcParameter.Value, odbcParameter.DbType) : odbcParameter.Value ?? DBNull.Value;
+            // An OdbcParameter made without a type reports String; a value of another type then
+            // keeps the type the provider infers from it.
+            if (odbcParameter.DbType != DbType.String || value is string || value is DBNull)
+                dbParameter.DbType = odbcParameter.DbType;
+            dbParameter.Value = value;
             command.Parameters.Add(dbParameter);
         }
     }
 
     /// <summary>
-    /// Values from a URL or a JSON body come as long, int, double or text; typed providers such as
-    /// Npgsql take only the CLR type of the parameter's DbType, so the value is converted to it.
+    /// Values from a URL or a JSON body come as long, int, double or text; Npgsql takes only the
+    /// CLR type of the parameter's DbType, so the value is converted to it.
     /// </summary>
     private static object ConvertParameterValue(object value, DbType dbType)
     {
@@ -836,10 +840,6 @@ internal class DatabaseConnector
             case DbType.Date:
             case DbType.DateTime:
             case DbType.DateTime2: return Convert.ToDateTime(value, CultureInfo.InvariantCulture);
-            case DbType.String:
-            case DbType.StringFixedLength:
-            case DbType.AnsiString:
-            case DbType.AnsiStringFixedLength: return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
         return value;
     }

@@ -145,8 +145,8 @@ internal class ODataBatchProcessor
                 case "MERGE":
                     // An If-None-Match of exactly "*" (ordinal match) clears commandHeaders. Any
                     // other value, or no header, leaves it true.
-                    commandHeaders = !string.Equals(RequestMessage.GetHeader("If-None-Match"), "*", StringComparison.Ordinal);
-                    ifMatchMissing = string.IsNullOrEmpty(RequestMessage.GetHeader("If-Match"));
+                    commandHeaders = !string.Equals(requestMessage.GetHeader("If-None-Match"), "*", StringComparison.Ordinal);
+                    ifMatchMissing = string.IsNullOrEmpty(requestMessage.GetHeader("If-Match"));
                     commands = _commandBuilder.BuildOperationCommands(requestMessage.Method, requestMessage.Url, requestMessage, commandHeaders, ifMatchMissing);
                     // Only the update path maps a null build result to 400. Delete and insert pass
                     // null on and get 404 from their handlers.
@@ -168,7 +168,6 @@ internal class ODataBatchProcessor
         {
             responseMessage.StatusCode = (int)System.Net.HttpStatusCode.InternalServerError;
             responseMessage.StatusDescription = ex.Message;
-            System.Console.Error.WriteLine("DBGCHANGE " + ex);
             result = false;
         }
 
@@ -272,7 +271,9 @@ internal class ODataBatchProcessor
             var count = command.ExecuteNonQuery();
             _database.EndTrace(command);
 
-            if (count == 0)
+            // A procedure reports the rows of its last statement, none for one that ends in a
+            // query, so only a plain insert of no row is refused.
+            if (count == 0 && commands.PrimaryCommand.CommandType != CommandType.StoredProcedure)
             {
                 responseMessage.StatusCode = (int)System.Net.HttpStatusCode.BadRequest;
                 return true;

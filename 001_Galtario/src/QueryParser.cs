@@ -336,13 +336,8 @@ class QueryParser
         }
         else if (type == FormulaTokenKind.OpenFunction)
         {
+            // An open bracket, of a function or of a group, keeps new nodes as its children.
             y.Parent = x;
-
-            // An open bracket that came from a word token keeps new nodes as its children; any
-            // other open bracket passes them to its own parent.
-            if (x.DataType == JsonTokenKind.Whitespace) return false;
-
-            y.Parent = x.Parent;
         } else
         {
             x = y;

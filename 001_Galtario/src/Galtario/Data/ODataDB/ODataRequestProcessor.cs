@@ -106,8 +106,10 @@ namespace Galtario.Data.ODataDB {
                     }
                     result.ItemCount = recordCount;
                 }
+                // An entity that is not there is not found; an exception here would be taken for
+                // a failed command.
                 if (request.IsSingle && result.ItemCount == 0) {
-                    throw new HttpStatusException(System.Net.HttpStatusCode.NotFound, contextUrl);
+                    ResponseMessage.StatusCode = (int)System.Net.HttpStatusCode.NotFound;
                 }
             } finally {
                 // Scopes are closed and output flushed even if the query fails, so the opened feed

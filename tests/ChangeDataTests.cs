@@ -1,0 +1,146 @@
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Xunit;
+
+/// <summary>The web server with the three test databases of tests/setup-databases.sh.</summary>
+public class ChangeDataServerFactory : WebApplicationFactory<ODataDB.Program>
+{
+    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
+        builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string>
+        {
+            ["ApiRoot"] = "/v4/",
+            ["ConnectionStrings:mariadb:ProviderName"] = "MySqlConnector",
+            ["ConnectionStrings:mariadb:ConnectionString"] = "Server=127.0.0.1;Port=3306;Database=odatatest;User ID=odata;Password=odata",
+            ["ConnectionStrings:postgres:ProviderName"] = "Npgsql",
+            ["ConnectionStrings:postgres:ConnectionString"] = "Host=127.0.0.1;Port=5432;Database=odatatest;User ID=odata;Password=odata",
+            ["ConnectionStrings:sqlite:ProviderName"] = "System.Data.SQLite",
+            ["ConnectionStrings:sqlite:ConnectionString"] = "Data Source=/tmp/odatatest.db",
+        }));
+}
+
+// Each test writes customers 80-89 only and deletes what it wrote.
+[Collection("Console")]
+public class ChangeDataTests : IClassFixture<ChangeDataServerFactory>
+{
+    static readonly string[] Databases = { "mariadb", "postgres", "sqlite" };
+    readonly HttpClient client;
+
+    public ChangeDataTests(ChangeDataServerFactory factory) => client = factory.CreateClient();
+
+    Task<HttpResponseMessage> Send(string method, string url, string json = null, string header = null, string value = null)
+    {
+        var request = new HttpRequestMessage(new HttpMethod(method), url);
+        if (json != null)
+            request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+        if (header != null)
+            request.Headers.TryAddWithoutValidation(header, value);
+        return client.SendAsync(request);
+    }
+
+    [Fact]
+    public async Task PostCreatesAnEntityOnce()
+    {
+        foreach (var db in Databases)
+        {
+            var created = await Send("POST", $"/v4/{db}/customers", "{\"customer_id\":81,\"name\":\"Zed\",\"city\":\"Rome\"}");
+            var duplicate = await Send("POST", $"/v4/{db}/customers", "{\"customer_id\":81,\"name\":\"Zed\"}");
+            var minimal = await Send("POST", $"/v4/{db}/customers", "{\"customer_id\":82,\"name\":\"Min\"}", "Prefer", "return=minimal");
+            await Send("DELETE", $"/v4/{db}/customers(81)");
+            await Send("DELETE", $"/v4/{db}/customers(82)");
+
+            Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+            Assert.EndsWith($"/v4/{db}/customers(customer_id=81)", created.Headers.Location.ToString());
+            Assert.Contains("\"city\":\"Rome\"", await created.Content.ReadAsStringAsync());
+            Assert.False(duplicate.IsSuccessStatusCode, db);
+            Assert.Equal(HttpStatusCode.NoContent, minimal.StatusCode);
+        }
+    }
+
+    [Fact]
+    public async Task PutPatchAndMergeUpdateByKey()
+    {
+        foreach (var db in Databases)
+        {
+            await Send("POST", $"/v4/{db}/customers", "{\"customer_id\":83,\"name\":\"Upd\"}");
+            var put = await Send("PUT", $"/v4/{db}/customers(83)", "{\"customer_id\":83,\"name\":\"Put\"}");
+            var patch = await Send("PATCH", $"/v4/{db}/customers(83)", "{\"city\":\"Oslo\"}", "If-Match", "*");
+            var merge = await Send("MERGE", $"/v4/{db}/customers(83)", "{\"city\":\"Kiel\"}");
+            var missing = await Send("PATCH", $"/v4/{db}/customers(89)", "{\"city\":\"Oslo\"}", "If-Match", "*");
+            await Send("DELETE", $"/v4/{db}/customers(83)");
+
+            Assert.Contains("\"name\":\"Put\"", await put.Content.ReadAsStringAsync());
+            Assert.Contains("\"city\":\"Oslo\"", await patch.Content.ReadAsStringAsync());
+            Assert.Contains("\"city\":\"Kiel\"", await merge.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
+        }
+    }
+
+    [Fact]
+    public async Task DeleteRemovesByKey()
+    {
+        foreach (var db in Databases)
+        {
+            await Send("POST", $"/v4/{db}/customers", "{\"customer_id\":84,\"name\":\"Del\"}");
+            Assert.Equal(HttpStatusCode.NoContent, (await Send("DELETE", $"/v4/{db}/customers(84)")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await Send("DELETE", $"/v4/{db}/customers(84)")).StatusCode);
+        }
+    }
+
+    static string Operation(string db, string method, string url, string json = null) =>
+        "Content-Type: application/http\r\nContent-Transfer-Encoding: binary\r\n\r\n" +
+        $"{method} http://localhost/v4/{db}/{url} HTTP/1.1\r\n" +
+        (json == null ? "\r\n" : "Content-Type: application/json\r\n\r\n" + json) + "\r\n";
+
+    static string ChangeSet(params string[] operations) =>
+        "Content-Type: multipart/mixed; boundary=cs\r\n\r\n--cs\r\n" + string.Join("--cs\r\n", operations) + "--cs--\r\n";
+
+    Task<HttpResponseMessage> Batch(string db, string prefer, params string[] parts)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, $"/v4/{db}/$batch");
+        request.Content = new StringContent("--b\r\n" + string.Join("--b\r\n", parts) + "--b--\r\n");
+        request.Content.Headers.Remove("Content-Type");
+        request.Content.Headers.TryAddWithoutValidation("Content-Type", "multipart/mixed; boundary=b");
+        if (prefer != null)
+            request.Headers.TryAddWithoutValidation("Prefer", prefer);
+        return client.SendAsync(request);
+    }
+
+    [Fact]
+    public async Task BatchRunsReadsAndChangeSetsAsTransactions()
+    {
+        foreach (var db in Databases)
+        {
+            var done = await Batch(db, null, Operation(db, "GET", "customers(1)"),
+                ChangeSet(Operation(db, "POST", "customers", "{\"customer_id\":85,\"name\":\"Tx\"}"),
+                    Operation(db, "PATCH", "customers(85)", "{\"city\":\"Lyon\"}")));
+            var failed = await Batch(db, null, ChangeSet(Operation(db, "POST", "customers", "{\"customer_id\":86,\"name\":\"Tx\"}"),
+                Operation(db, "POST", "customers", "{\"customer_id\":1,\"name\":\"Dup\"}")));
+            var goesOn = await Batch(db, "odata.continue-on-error", ChangeSet(Operation(db, "POST", "customers", "{\"customer_id\":1,\"name\":\"Dup\"}")),
+                Operation(db, "GET", "customers(3)"));
+            var deleted = await Send("DELETE", $"/v4/{db}/customers(85)");
+            var rolledBack = await Send("DELETE", $"/v4/{db}/customers(86)");
+
+            var text = await done.Content.ReadAsStringAsync();
+            Assert.Contains("\"name\":\"Alfred\"", text);
+            Assert.Contains("HTTP/1.1 201", text);
+            Assert.Contains("\"city\":\"Lyon\"", text);
+            Assert.Equal(HttpStatusCode.NoContent, deleted.StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, rolledBack.StatusCode);
+            Assert.Contains("\"name\":\"Carlos\"", await goesOn.Content.ReadAsStringAsync());
+        }
+    }
+
+    [Fact]
+    public async Task ActionImportRunsTheProcedure()
+    {
+        var response = await Send("POST", "/v4/mariadb/customer_orders", "{\"customer\":1}");
+        Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+    }
+}
