@@ -1,37 +1,17 @@
-using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.Configuration;
 using Xunit;
-
-/// <summary>The web server with the three test databases of tests/setup-databases.sh.</summary>
-public class ChangeDataServerFactory : WebApplicationFactory<ODataDB.Program>
-{
-    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
-        builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string>
-        {
-            ["ApiRoot"] = "/v4/",
-            ["ConnectionStrings:mariadb:ProviderName"] = "MySqlConnector",
-            ["ConnectionStrings:mariadb:ConnectionString"] = "Server=127.0.0.1;Port=3306;Database=odatatest;User ID=odata;Password=odata",
-            ["ConnectionStrings:postgres:ProviderName"] = "Npgsql",
-            ["ConnectionStrings:postgres:ConnectionString"] = "Host=127.0.0.1;Port=5432;Database=odatatest;User ID=odata;Password=odata",
-            ["ConnectionStrings:sqlite:ProviderName"] = "System.Data.SQLite",
-            ["ConnectionStrings:sqlite:ConnectionString"] = "Data Source=/tmp/odatatest.db",
-        }));
-}
 
 // Each test writes customers 80-89 only and deletes what it wrote.
 [Collection("Console")]
-public class ChangeDataTests : IClassFixture<ChangeDataServerFactory>
+public class ChangeDataTests
 {
     static readonly string[] Databases = { "mariadb", "postgres", "sqlite" };
     readonly HttpClient client;
 
-    public ChangeDataTests(ChangeDataServerFactory factory) => client = factory.CreateClient();
+    public ChangeDataTests(ODataServerFactory factory) => client = factory.CreateClient();
 
     Task<HttpResponseMessage> Send(string method, string url, string json = null, string header = null, string value = null)
     {
