@@ -37,7 +37,7 @@ public class ChangeDataTests
             Assert.Equal(HttpStatusCode.Created, created.StatusCode);
             Assert.EndsWith($"/v4/{db}/customers(customer_id=81)", created.Headers.Location.ToString());
             Assert.Contains("\"city\":\"Rome\"", await created.Content.ReadAsStringAsync());
-            Assert.False(duplicate.IsSuccessStatusCode, db);
+            Assert.Equal(HttpStatusCode.Conflict, duplicate.StatusCode);
             Assert.Equal(HttpStatusCode.NoContent, minimal.StatusCode);
         }
     }
@@ -115,6 +115,13 @@ public class ChangeDataTests
             Assert.Equal(HttpStatusCode.NotFound, rolledBack.StatusCode);
             Assert.Contains("\"name\":\"Carlos\"", await goesOn.Content.ReadAsStringAsync());
         }
+    }
+
+    [Fact]
+    public async Task FunctionImportReturnsTheFunctionValue()
+    {
+        foreach (var db in new[] { "mariadb", "postgres" })
+            Assert.Contains("\"value\":2", await client.GetStringAsync($"/v4/{db}/order_count(customer=1)"));
     }
 
     [Fact]

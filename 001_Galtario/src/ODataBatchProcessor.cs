@@ -166,7 +166,8 @@ internal class ODataBatchProcessor
         }
         catch (Exception ex)
         {
-            responseMessage.StatusCode = (int)System.Net.HttpStatusCode.InternalServerError;
+            responseMessage.StatusCode = (int)(SqlDialect.IsUniqueViolation(ex, _database.Descriptor.ServerType)
+                ? System.Net.HttpStatusCode.Conflict : System.Net.HttpStatusCode.InternalServerError);
             responseMessage.StatusDescription = ex.Message;
             result = false;
         }

@@ -670,14 +670,14 @@ internal class SqlDialect
                 return exception.Message.IndexOf("duplicate value in unique index ", StringComparison.OrdinalIgnoreCase) >= 0;
 
             case DbServerType.PostgreSQL:
-                // Only this exact exception type is inspected; subclasses or wrappers return false
-                // because the full type name must match.
-                if (exception.GetType().ToString() != "Npgsql.NpgsqlException")
+                // Only this exact exception type, the one a server error comes as, is inspected;
+                // other types or wrappers return false because the full type name must match.
+                if (exception.GetType().ToString() != "Npgsql.PostgresException")
                 {
                     return false;
                 }
 
-                code = GetPropertyValue(exception, "Code");
+                code = GetPropertyValue(exception, "SqlState");
                 string sqlState = code as string;
                 if (sqlState == null)
                 {
@@ -685,6 +685,12 @@ internal class SqlDialect
                 }
                 // SQLSTATE 23505 is the standard code for a unique constraint violation.
                 return sqlState == "23505";
+
+            case DbServerType.SQLite:
+                // SQLITE_CONSTRAINT (19) is the result code of any failed constraint; the message
+                // tells a duplicate key from a missing value or reference.
+                code = GetPropertyValue(exception, "ErrorCode");
+                return object.Equals(code, 19) && exception.Message != null && exception.Message.IndexOf("UNIQUE constraint failed", StringComparison.OrdinalIgnoreCase) >= 0;
 
             default:
                 return false;

@@ -32,9 +32,9 @@ namespace Galtario.Data.ODataDB {
             new ODataRequestTranslator(dax);
 
             var baseUrl = this.connector.GetParameterPrefix();
-            // Counts and raw values skip feed writing and come back as plain text from a single
-            // scalar.
-            if (dax.IsCount || dax.IsRawValue) {
+            // Counts, raw values and function values skip feed writing and come from a single
+            // scalar, the first two as plain text.
+            if (dax.IsCount || dax.IsRawValue || dax.Context != null) {
                 WriteScalarResult(dax);
             } else if (!this.connector.ExecuteScalar(string.Empty, System.Data.CommandType.Text, false, this.WriteFeed<QueryRequest>, ref dax)) {
                 throw new HttpStatusException(System.Net.HttpStatusCode.InternalServerError, this.connector.LastError);
@@ -51,6 +51,19 @@ namespace Galtario.Data.ODataDB {
             object results = null;
             if (!connector.ExecuteScalar(request.CommandText, request.CommandType, ref results, request.Parameters)) {
                 throw new HttpStatusException(System.Net.HttpStatusCode.InternalServerError, connector.LastError);
+            }
+            // A function's value is written as OData JSON, in the context of its return type.
+            if (request.Context != null) {
+                TypeReference type = request.Context.Owner2.Facets;
+                var entry = new FeedEntry();
+                if (state.Comment != null && state.Comment.IndexOf("odata.metadata=none", StringComparison.InvariantCulture) < 0)
+                    entry.Properties.Add(new ODataProperty { Name = "@odata.context", Value = new Uri(state.Address, "$metadata#" + type.DisplayName).ToString() });
+                entry.Properties.Add(new ODataProperty { Name = "value", Value = results is DBNull ? null : EdmTypeMapper.ConvertValue(results, type.PrimitiveKind) });
+                var json = new ODataJsonWriter(ResponseMessage);
+                json.WriteEntry(entry);
+                json.CloseScope();
+                json.FlushToMessage();
+                return;
             }
             // A scalar that is image data gets its detected content type; otherwise the header is
             // left unset.

@@ -37,7 +37,14 @@ namespace Galtario.Data.ODataDB {
             string name;
             EntityType set;
             var keys = new List<KeyValuePair<string, object>>();
-            if (!TryParseFunctionCall(segments[0], out name, keys) || !state.Format.TryGetEntityType(name, out set) || set.BaseType == null)
+            Descriptor import;
+            if (!TryParseFunctionCall(segments[0], out name, keys))
+                throw new HttpStatusException(HttpStatusCode.NotFound, segments[0]);
+            if (segments.Count == 1 && state.Format.TryGetMember(name, out import) && import.Kind == SchemaElementKind.Function) {
+                BuildFunctionCall((DataBinding)import, keys);
+                return;
+            }
+            if (!state.Format.TryGetEntityType(name, out set) || set.BaseType == null)
                 throw new HttpStatusException(HttpStatusCode.NotFound, segments[0]);
 
             DerivedEntityType type = set.BaseType;
@@ -141,6 +148,25 @@ namespace Galtario.Data.ODataDB {
             if (string.IsNullOrEmpty(orderBy) && limit.HasValue) orderBy = BuildOrderBy(type, alias, null);
 
             request.CommandText = dialect.BuildSelect(BuildSelectList(request.Changes, alias), from, where.ToString(), orderBy, limit, skip);
+        }
+
+        /// <summary>
+        /// A function import: SELECT function(arguments), each argument a parameter typed as the
+        /// function's parameter of that name, in the function's order; Context marks the request.
+        /// </summary>
+        private void BuildFunctionCall(DataBinding import, IList<KeyValuePair<string, object>> arguments) {
+            var values = new StringBuilder();
+            foreach (ColumnMapping parameter in import.Owner2.Parameters) {
+                object value = null;
+                foreach (KeyValuePair<string, object> argument in arguments)
+                    if (string.Equals(argument.Key, parameter.Name, StringComparison.OrdinalIgnoreCase)) value = argument.Value;
+                if (values.Length > 0) values.Append(", ");
+                values.Append(AddParameter(request.Parameters, value));
+                request.Parameters[request.Parameters.Count - 1].DbType = parameter.DatabaseField.DbType;
+            }
+            request.Context = import;
+            request.CommandType = System.Data.CommandType.Text;
+            request.CommandText = "SELECT " + import.Owner2.DatabaseObject.DelimitedName + "(" + values.ToString() + ")";
         }
 
         private string NextAlias() {
