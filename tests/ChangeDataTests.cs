@@ -128,6 +128,13 @@ public class ChangeDataTests
     public async Task ActionImportRunsTheProcedure()
     {
         var response = await Send("POST", "/v4/mariadb/customer_orders", "{\"customer\":1}");
+        await Send("POST", "/v4/postgres/customers", "{\"customer_id\":87,\"name\":\"Act\"}");
+        var renamed = await Send("POST", "/v4/postgres/rename_customer", "{\"customer\":87,\"new_name\":\"Ran\"}");
+        var entry = await client.GetStringAsync("/v4/postgres/customers(87)");
+        await Send("DELETE", "/v4/postgres/customers(87)");
+
         Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, renamed.StatusCode);
+        Assert.Contains("\"name\":\"Ran\"", entry);
     }
 }

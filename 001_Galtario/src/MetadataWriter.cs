@@ -65,7 +65,7 @@ internal class MetadataWriter
     /// Writes the CSDL of the database, reads it back and ties each entity type, operation and
     /// property to the database object, column or parameter it came from.
     /// </summary>
-    internal static TranslationLoader LoadModel(string dbName, DatabaseServerInfo database)
+    private static TranslationLoader LoadModel(string dbName, DatabaseServerInfo database)
     {
         var writer = new MetadataWriter();
         var model = MetadataReader.LoadMetadata(writer.Write(dbName, database));
@@ -80,14 +80,6 @@ internal class MetadataWriter
     }
 
     /// <summary>
-    /// The CSDL text of the database.
-    /// </summary>
-    internal static string WriteMetadata(string dbName, DatabaseServerInfo database)
-    {
-        return new MetadataWriter().Write(dbName, database);
-    }
-
-    /// <summary>
     /// Answers $metadata: the CSDL of the model's database as XML.
     /// </summary>
     internal static void WriteMetadata(string dbName, TranslationLoader model, IODataMessage message)
@@ -96,7 +88,7 @@ internal class MetadataWriter
         message.SetHeader("Content-Type", "application/xml;charset=utf-8");
         using (var writer = new StreamWriter(message.GetStream(), new UTF8Encoding(false), -1, true))
         {
-            writer.Write(WriteMetadata(dbName, model.DatabaseModel));
+            writer.Write(new MetadataWriter().Write(dbName, model.DatabaseModel));
             writer.Flush();
         }
     }

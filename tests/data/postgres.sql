@@ -1,5 +1,5 @@
--- Test data for PostgreSQL: two tables joined by a foreign key, one with a compound key, a view
--- and a function.
+-- Test data for PostgreSQL: two tables joined by a foreign key, one with a compound key, a view,
+-- a function and a procedure.
 DROP SCHEMA IF EXISTS public CASCADE;
 CREATE SCHEMA public;
 CREATE TABLE customers (customer_id INT PRIMARY KEY, name VARCHAR(50) NOT NULL, city VARCHAR(50), created DATE);
@@ -12,3 +12,4 @@ INSERT INTO customers VALUES (1, 'Alfred', 'Berlin', '2020-01-15'), (2, 'Bertha'
 INSERT INTO orders VALUES (10, 1, '2023-01-05', 100.50), (11, 1, '2023-02-10', 20.00), (12, 2, '2023-03-15', 75.25);
 INSERT INTO order_lines VALUES (10, 1, 'Tea', 2), (10, 2, 'Cake', 1), (12, 1, 'Coffee', 5);
 CREATE FUNCTION order_count(customer INT) RETURNS INT LANGUAGE SQL AS 'SELECT COUNT(*)::INT FROM orders WHERE customer_id = customer';
+CREATE PROCEDURE rename_customer(customer INT, new_name VARCHAR) LANGUAGE SQL AS 'UPDATE customers SET name = new_name WHERE customer_id = customer';

@@ -76,13 +76,7 @@ namespace Galtario.Data.ODataDB
                 return true;
             }
 
-            DerivedEntityType coj = c.BaseType;
-            List<NavigationMapping> fs = coj.OwnedProperties;
-            // A type with no owned key properties uses its parent's.
-            if (fs.Count == 0 && coj.ParentType != null)
-            {
-                fs = coj.ParentType.OwnedProperties;
-            }
+            List<NavigationMapping> fs = ODataRequestTranslator.KeysOf(c.BaseType);
 
             if (lkv.Count != fs.Count)
             {
@@ -442,7 +436,7 @@ namespace Galtario.Data.ODataDB
                     {
                         value = kv.Value;
                     }
-                    AppendCondition(sb2p, rt.QuaternaryCommand.Parameters, kv.Key.DatabaseField.Name, kv.Key.DatabaseField.DbType, value);
+                    AppendCondition(sb2p, rt.QuaternaryCommand.Parameters, kv.Key.DatabaseField.Name, kv.Key.DatabaseField.DbType, value, this.resources.ParameterFormat, this.par);
                 }
             }
             else if (_id != null)
@@ -473,7 +467,7 @@ namespace Galtario.Data.ODataDB
                     if (!coj.TryGetChild(hk.Name, out f) || !f.IsOptional)
                         continue;
 
-                    AppendCondition(sb2p, rt.QuaternaryCommand.Parameters, f.DatabaseField.DelimitedName, f.DatabaseField.DbType, hk.Value);
+                    AppendCondition(sb2p, rt.QuaternaryCommand.Parameters, f.DatabaseField.DelimitedName, f.DatabaseField.DbType, hk.Value, this.resources.ParameterFormat, this.par);
 
                     if (keyText.Length > 0)
                         keyText.Append(",");
@@ -498,7 +492,7 @@ namespace Galtario.Data.ODataDB
         {
             foreach (KeyValuePair<NavigationMapping, object> kvp in kv)
             {
-                AppendCondition(sb1, odbcParameters, kvp.Key.DatabaseField.DelimitedName, kvp.Key.DatabaseField.DbType, kvp.Value);
+                AppendCondition(sb1, odbcParameters, kvp.Key.DatabaseField.DelimitedName, kvp.Key.DatabaseField.DbType, kvp.Value, this.resources.ParameterFormat, this.par);
             }
         }
 
@@ -542,7 +536,7 @@ namespace Galtario.Data.ODataDB
             pr.Add(prm);
         }
 
-        void AppendCondition(StringBuilder lsb, IList<OdbcParameter> pr, string nme, DbType dbt, object val)
+        internal static void AppendCondition(StringBuilder lsb, IList<OdbcParameter> pr, string nme, DbType dbt, object val, string format, string par)
         {
             OdbcParameter prm;
             if (lsb.Length > 0)
@@ -563,11 +557,11 @@ namespace Galtario.Data.ODataDB
             lsb.Append(" = ");
             prm = new OdbcParameter
             {
-                ParameterName = string.Format(CultureInfo.InvariantCulture, this.resources.ParameterFormat, pr.Count),
+                ParameterName = string.Format(CultureInfo.InvariantCulture, format, pr.Count),
                 DbType = dbt,
                 Value = val
             };
-            lsb.AppendFormat(CultureInfo.InvariantCulture, this.par, pr.Count);
+            lsb.AppendFormat(CultureInfo.InvariantCulture, par, pr.Count);
 
             pr.Add(prm);
         }

@@ -313,9 +313,9 @@ namespace Galtario.Data.ODataDB {
             if (!hasNextLink) {
                 return true;
             }
-            // Fewer rows than top - 1 means the result ran out before the page limit, so no
+            // Fewer rows than top means the result ran out before the page limit, so no
             // next-page link is needed.
-            if (recordCount < top - 1L) {
+            if (recordCount < top) {
                 return true;
             }
             // One more readable row means more data remains; returning false makes the caller set

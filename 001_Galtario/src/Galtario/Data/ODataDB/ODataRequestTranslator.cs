@@ -104,8 +104,9 @@ namespace Galtario.Data.ODataDB {
                 AppendCondition(where, new SearchClauseBuilder(options.Search, columns).Filter);
             }
 
+            string count = dialect.BuildSelect("COUNT(*)", from, where.ToString(), null, null, null);
             if (request.IsCount) {
-                request.CommandText = dialect.BuildSelect("COUNT(*)", from, where.ToString(), null, null, null);
+                request.CommandText = count;
                 return;
             }
             if (property != null) {
@@ -123,7 +124,7 @@ namespace Galtario.Data.ODataDB {
             string orderBy = BuildOrderBy(type, alias, options.OrderBy);
 
             if (options.IncludeCount == true) {
-                request.CountCommand = new DbCommandInfo() { CommandText = dialect.BuildSelect("COUNT(*)", from, where.ToString(), null, null, null), CommandType = System.Data.CommandType.Text };
+                request.CountCommand = new DbCommandInfo() { CommandText = count, CommandType = System.Data.CommandType.Text };
                 request.CountCommand.Parameters.AddRange(request.Parameters);
             }
 
@@ -144,8 +145,6 @@ namespace Galtario.Data.ODataDB {
                 request.Top = top.Value;
             }
             if (skip > 0 && !limit.HasValue) limit = long.MaxValue;
-            // Paging needs a stable order; without $orderby the key gives it.
-            if (string.IsNullOrEmpty(orderBy) && limit.HasValue) orderBy = BuildOrderBy(type, alias, null);
 
             request.CommandText = dialect.BuildSelect(BuildSelectList(request.Changes, alias), from, where.ToString(), orderBy, limit, skip);
         }
@@ -161,8 +160,8 @@ namespace Galtario.Data.ODataDB {
                 foreach (KeyValuePair<string, object> argument in arguments)
                     if (string.Equals(argument.Key, parameter.Name, StringComparison.OrdinalIgnoreCase)) value = argument.Value;
                 if (values.Length > 0) values.Append(", ");
-                values.Append(AddParameter(request.Parameters, value));
-                request.Parameters[request.Parameters.Count - 1].DbType = parameter.DatabaseField.DbType;
+                values.AppendFormat(CultureInfo.InvariantCulture, par, request.Parameters.Count);
+                request.Parameters.Add(new OdbcParameter(string.Format(CultureInfo.InvariantCulture, dialect.ParameterFormat, request.Parameters.Count), value) { DbType = parameter.DatabaseField.DbType });
             }
             request.Context = import;
             request.CommandType = System.Data.CommandType.Text;
@@ -209,7 +208,7 @@ namespace Galtario.Data.ODataDB {
             where.Append('(').Append(condition).Append(')');
         }
 
-        private static List<NavigationMapping> KeysOf(DerivedEntityType type) {
+        internal static List<NavigationMapping> KeysOf(DerivedEntityType type) {
             // A type with no owned key properties uses its parent's.
             if (type.OwnedProperties.Count == 0 && type.ParentType != null) return type.ParentType.OwnedProperties;
             return type.OwnedProperties;
@@ -234,21 +233,8 @@ namespace Galtario.Data.ODataDB {
                 NavigationMapping field = fields[i];
                 if (!string.IsNullOrEmpty(keys[i].Key) && !TryGetColumn(type, keys[i].Key, out field))
                     throw new HttpStatusException(HttpStatusCode.BadRequest, keys[i].Key);
-                string condition = alias + "." + field.DatabaseField.DelimitedName;
-                condition += keys[i].Value == null ? " IS NULL" : " = " + AddParameter(parameters, keys[i].Value);
-                AppendCondition(where, condition);
+                ODataCommandBuilder.AppendCondition(where, parameters, alias + "." + field.DatabaseField.DelimitedName, field.DatabaseField.DbType, keys[i].Value, dialect.ParameterFormat, par);
             }
-        }
-
-        private string AddParameter(List<OdbcParameter> parameters, object value) {
-            var parameter = new OdbcParameter(string.Format(CultureInfo.InvariantCulture, dialect.ParameterFormat, parameters.Count), value);
-            // A parameter whose type is not set goes as text; key values are numbers, booleans or text.
-            if (value is long) parameter.DbType = System.Data.DbType.Int64;
-            else if (value is decimal) parameter.DbType = System.Data.DbType.Decimal;
-            else if (value is double) parameter.DbType = System.Data.DbType.Double;
-            else if (value is bool) parameter.DbType = System.Data.DbType.Boolean;
-            parameters.Add(parameter);
-            return string.Format(CultureInfo.InvariantCulture, par, parameters.Count - 1);
         }
 
         /// <summary>
@@ -446,9 +432,9 @@ namespace Galtario.Data.ODataDB {
             long whole;
             if (long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out whole)) return whole;
             decimal exact;
-            if (decimal.TryParse(text.TrimEnd('m', 'M'), NumberStyles.Number, CultureInfo.InvariantCulture, out exact)) return exact;
+            if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out exact)) return exact;
             double real;
-            if (double.TryParse(text.TrimEnd('d', 'D', 'f', 'F'), NumberStyles.Float, CultureInfo.InvariantCulture, out real)) return real;
+            if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out real)) return real;
             return text;
         }
     }

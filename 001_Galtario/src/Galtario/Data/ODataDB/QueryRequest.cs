@@ -7,9 +7,7 @@ namespace Galtario.Data.ODataDB {
     /// run, the paging of the result, whether it is one entry and the command counting all rows.
     /// </summary>
     internal class QueryRequest : BatchCommand {
-        private readonly string method;
         private readonly Uri url;
-        private readonly string content;
         private readonly RequestState state;
         private Property navigationSource;
         private bool isCount;
@@ -21,15 +19,11 @@ namespace Galtario.Data.ODataDB {
         private DbCommandInfo countCommand;
 
         internal QueryRequest(string method, Uri url, string content, RequestState state) {
-            this.method = method;
             this.url = url;
-            this.content = content;
             this.state = state;
         }
 
-        internal string Method { get { return method; } }
         internal Uri Url { get { return url; } }
-        internal string Content { get { return content; } }
         internal RequestState State { get { return state; } }
         internal Property NavigationSource { get { return navigationSource; } set { navigationSource = value; } }
         internal bool IsCount { get { return isCount; } set { isCount = value; } }
