@@ -85,12 +85,6 @@ public class QueryOptions
             set;
         }
 
-        public String Format
-        {
-            get;
-            set;
-        }
-
         public String Expand
         {
             get;
