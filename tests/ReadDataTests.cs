@@ -45,6 +45,13 @@ public class ReadDataTests
     {
         var rows = (await Get("/v4/postgres/customers?$filter=contains(name,'e') and year(created) ge 2021 or customer_id eq 1&$select=customer_id&$orderby=customer_id desc")).GetProperty("value");
         Assert.Equal("[{\"customer_id\":2},{\"customer_id\":1}]", rows.GetRawText().Replace("\n", "").Replace("\r", ""));
+        foreach (var db in new[] { "mariadb", "postgres", "sqlite" })
+        {
+            rows = (await Get($"/v4/{db}/orders?$filter=order_date eq 2023-02-10&$select=order_id")).GetProperty("value");
+            Assert.Equal(db + "[{\"order_id\":11}]", db + rows.GetRawText().Replace("\n", "").Replace("\r", ""));
+            rows = (await Get($"/v4/{db}/orders?$filter=order_date le 2023-02-10&$select=order_id")).GetProperty("value");
+            Assert.Equal(db + "[{\"order_id\":10},{\"order_id\":11}]", db + rows.GetRawText().Replace("\n", "").Replace("\r", ""));
+        }
     }
 
     [Fact]

@@ -810,6 +810,10 @@ internal class DatabaseConnector
             DbParameter dbParameter = command.CreateParameter();
             dbParameter.ParameterName = odbcParameter.ParameterName;
             object value = text == "Npgsql.NpgsqlCommand" ? ConvertParameterValue(odbcParameter.Value, odbcParameter.DbType) : odbcParameter.Value ?? DBNull.Value;
+            // A date literal of a filter comes untyped, as a DateTimeOffset at midnight; it is
+            // bound as that date, and as text for SQLite, which keeps its dates as text.
+            if (value is DateTimeOffset date && date.TimeOfDay == TimeSpan.Zero && odbcParameter.DbType == DbType.String)
+                value = text == "System.Data.SQLite.SQLiteCommand" ? date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : (object)date.DateTime;
             // An OdbcParameter made without a type reports String; a value of another type then
             // keeps the type the provider infers from it.
             if (odbcParameter.DbType != DbType.String || value is string || value is DBNull)
