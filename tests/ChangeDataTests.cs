@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -122,6 +123,12 @@ public class ChangeDataTests
     {
         foreach (var db in new[] { "mariadb", "postgres" })
             Assert.Contains("\"value\":2", await client.GetStringAsync($"/v4/{db}/order_count(customer=1)"));
+        // Functions returning rows or a table are read as a collection of their result type.
+        var metadata = await client.GetStringAsync("/v4/postgres/$metadata");
+        Assert.Matches("<Function Name=\"orders_of\">.*<ReturnType Type=\"Collection\\(public.orders_ofResult\\)\"", metadata.Replace("\n", ""));
+        var orders = await client.GetStringAsync("/v4/postgres/orders_of(customer=1)");
+        Assert.Equal(new[] { "10", "11" }, System.Text.RegularExpressions.Regex.Matches(orders, "\"order_id\":(\\d+)").Select(m => m.Groups[1].Value));
+        Assert.Contains("\"value\":[{\"order_id\":10,\"amount\":100.50},{\"order_id\":12,\"amount\":75.25}]", (await client.GetStringAsync("/v4/postgres/big_orders(minimum=50)")).Replace("\n", ""));
     }
 
     [Fact]
@@ -130,11 +137,13 @@ public class ChangeDataTests
         var response = await Send("POST", "/v4/mariadb/customer_orders", "{\"customer\":1}");
         await Send("POST", "/v4/postgres/customers", "{\"customer_id\":87,\"name\":\"Act\"}");
         var renamed = await Send("POST", "/v4/postgres/rename_customer", "{\"customer\":87,\"new_name\":\"Ran\"}");
+        var moved = await Send("POST", "/v4/postgres/set_city", "{\"customer\":87,\"new_city\":\"Sevilla\"}");
         var entry = await client.GetStringAsync("/v4/postgres/customers(87)");
         await Send("DELETE", "/v4/postgres/customers(87)");
 
         Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, renamed.StatusCode);
-        Assert.Contains("\"name\":\"Ran\"", entry);
+        Assert.Equal(HttpStatusCode.NoContent, moved.StatusCode);
+        Assert.Contains("\"name\":\"Ran\",\"city\":\"Sevilla\"", entry);
     }
 }

@@ -1,5 +1,5 @@
 -- Test data for PostgreSQL: two tables joined by a foreign key, one with a compound key, a view,
--- a function and a procedure.
+-- functions (returning a value, nothing, a table's rows or a table) and a procedure.
 DROP SCHEMA IF EXISTS public CASCADE;
 CREATE SCHEMA public;
 CREATE TABLE customers (customer_id INT PRIMARY KEY, name VARCHAR(50) NOT NULL, city VARCHAR(50), created DATE);
@@ -13,3 +13,6 @@ INSERT INTO orders VALUES (10, 1, '2023-01-05', 100.50), (11, 1, '2023-02-10', 2
 INSERT INTO order_lines VALUES (10, 1, 'Tea', 2), (10, 2, 'Cake', 1), (12, 1, 'Coffee', 5);
 CREATE FUNCTION order_count(customer INT) RETURNS INT LANGUAGE SQL AS 'SELECT COUNT(*)::INT FROM orders WHERE customer_id = customer';
 CREATE PROCEDURE rename_customer(customer INT, new_name VARCHAR) LANGUAGE SQL AS 'UPDATE customers SET name = new_name WHERE customer_id = customer';
+CREATE FUNCTION set_city(customer INT, new_city VARCHAR) RETURNS void LANGUAGE SQL AS 'UPDATE customers SET city = new_city WHERE customer_id = customer';
+CREATE FUNCTION orders_of(customer INT) RETURNS SETOF orders LANGUAGE SQL AS 'SELECT * FROM orders WHERE customer_id = customer';
+CREATE FUNCTION big_orders(minimum NUMERIC) RETURNS TABLE(order_id INT, amount NUMERIC) LANGUAGE SQL AS 'SELECT order_id, amount FROM orders WHERE amount >= minimum';

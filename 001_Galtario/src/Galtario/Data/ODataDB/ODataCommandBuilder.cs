@@ -270,6 +270,20 @@ namespace Galtario.Data.ODataDB
                 }
             }
 
+            // CALL runs only procedures, so a function is run as a row source, its arguments in
+            // order.
+            if (op2.ObjectTypeKind == DbObjectTypeKind.Function)
+            {
+                StringBuilder values = new StringBuilder();
+                for (int i = 0; i < cmd.Parameters.Count; i++)
+                {
+                    cmd.Parameters[i].ParameterName = string.Format(CultureInfo.InvariantCulture, resources.ParameterFormat, i);
+                    values.Append(i > 0 ? ", " : string.Empty).AppendFormat(CultureInfo.InvariantCulture, par, i);
+                }
+                cmd.CommandText = "SELECT * FROM " + op2.DelimitedName + "(" + values.ToString() + ")";
+                cmd.CommandType = CommandType.Text;
+            }
+
             return req;
         }
 

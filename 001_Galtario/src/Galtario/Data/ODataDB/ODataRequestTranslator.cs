@@ -152,6 +152,8 @@ namespace Galtario.Data.ODataDB {
         /// <summary>
         /// A function import: SELECT function(arguments), each argument a parameter typed as the
         /// function's parameter of that name, in the function's order; Context marks the request.
+        /// A function returning a collection is a row source, read for the columns of its result
+        /// type.
         /// </summary>
         private void BuildFunctionCall(DataBinding import, IList<KeyValuePair<string, object>> arguments) {
             var values = new StringBuilder();
@@ -163,8 +165,19 @@ namespace Galtario.Data.ODataDB {
                 values.AppendFormat(CultureInfo.InvariantCulture, par, request.Parameters.Count);
                 request.Parameters.Add(new OdbcParameter(string.Format(CultureInfo.InvariantCulture, dialect.ParameterFormat, request.Parameters.Count), value) { DbType = parameter.DatabaseField.DbType });
             }
-            request.Context = import;
             request.CommandType = System.Data.CommandType.Text;
+            // A function with result columns is a row source, and its rows are written as a feed.
+            if (import.Owner2.Facets.Kind == SchemaElementKind.Collection) {
+                foreach (ModelElement element in ((EntityType2)import.Owner2.Facets.ElementType.Element).Members) {
+                    NavigationMapping column = element as NavigationMapping;
+                    if (column != null && !column.IsSealed && column.DatabaseField != null) request.Changes.Add(column);
+                }
+                string alias = NextAlias();
+                request.NavigationSource = new Property() { Name = import.Name, TypeName = import.Owner2.Facets.DisplayName };
+                request.CommandText = dialect.BuildSelect(BuildSelectList(request.Changes, alias), import.Owner2.DatabaseObject.DelimitedName + "(" + values.ToString() + ") " + alias, null, null, null, null);
+                return;
+            }
+            request.Context = import;
             request.CommandText = "SELECT " + import.Owner2.DatabaseObject.DelimitedName + "(" + values.ToString() + ")";
         }
 
