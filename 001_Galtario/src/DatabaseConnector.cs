@@ -964,7 +964,7 @@ internal class DatabaseConnector
         {
             return "@P{0}";
         }
-        if (ProviderName.StartsWith("Oracle.DataAccess.Client", StringComparison.OrdinalIgnoreCase))
+        if (ProviderName.StartsWith("Oracle.DataAccess.Client", StringComparison.OrdinalIgnoreCase) || ProviderName.StartsWith("Oracle.ManagedDataAccess.Client", StringComparison.OrdinalIgnoreCase))
         {
             return ":p{0}";
         }

@@ -57,6 +57,8 @@ internal class GatewayBase
         if ("True".Equals(Configuration["DisableMetadataCache"]))
             DisableMetadataCache = true;
         DbProviderFactories.RegisterFactory("System.Data.Odbc", System.Data.Odbc.OdbcFactory.Instance);
+        DbProviderFactories.RegisterFactory("System.Data.SqlClient", System.Data.SqlClient.SqlClientFactory.Instance);
+        DbProviderFactories.RegisterFactory("Oracle.ManagedDataAccess.Client", Oracle.ManagedDataAccess.Client.OracleClientFactory.Instance);
         Initialize();
     }
 
