@@ -168,10 +168,7 @@ namespace Galtario.Data.ODataDB {
             request.CommandType = System.Data.CommandType.Text;
             // A function with result columns is a row source, and its rows are written as a feed.
             if (import.Owner2.Facets.Kind == SchemaElementKind.Collection) {
-                foreach (ModelElement element in ((EntityType2)import.Owner2.Facets.ElementType.Element).Members) {
-                    NavigationMapping column = element as NavigationMapping;
-                    if (column != null && !column.IsSealed && column.DatabaseField != null) request.Changes.Add(column);
-                }
+                AddColumns((EntityType2)import.Owner2.Facets.ElementType.Element, request.Changes);
                 string alias = NextAlias();
                 request.NavigationSource = new Property() { Name = import.Name, TypeName = import.Owner2.Facets.DisplayName };
                 request.CommandText = dialect.BuildSelect(BuildSelectList(request.Changes, alias), import.Owner2.DatabaseObject.DelimitedName + "(" + values.ToString() + ") " + alias, null, null, null, null);
@@ -255,16 +252,23 @@ namespace Galtario.Data.ODataDB {
         /// </summary>
         private static void SelectColumns(DerivedEntityType type, string select, List<NavigationMapping> columns) {
             if (string.IsNullOrEmpty(select) || select.Trim() == "*") {
-                foreach (ModelElement element in type.Members) {
-                    NavigationMapping column = element as NavigationMapping;
-                    if (column != null && !column.IsSealed && column.DatabaseField != null) columns.Add(column);
-                }
+                AddColumns(type, columns);
                 return;
             }
             foreach (string item in select.Split(',')) {
                 NavigationMapping column;
                 if (!TryGetColumn(type, item.Trim(), out column)) throw new HttpStatusException(HttpStatusCode.BadRequest, item);
                 if (!columns.Contains(column)) columns.Add(column);
+            }
+        }
+
+        /// <summary>
+        /// Every column of the type, entity or complex, that is not sealed.
+        /// </summary>
+        private static void AddColumns(EntityType2 type, List<NavigationMapping> columns) {
+            foreach (ModelElement element in type.Members) {
+                NavigationMapping column = element as NavigationMapping;
+                if (column != null && !column.IsSealed && column.DatabaseField != null) columns.Add(column);
             }
         }
 
