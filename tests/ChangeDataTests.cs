@@ -5,7 +5,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
-// Each test writes customers 80-89 only and deletes what it wrote.
+// Each test writes customers and orders 80-89 only and deletes what it wrote.
 [Collection("Console")]
 public class ChangeDataTests
 {
@@ -53,12 +53,20 @@ public class ChangeDataTests
             var patch = await Send("PATCH", $"/v4/{db}/customers(83)", "{\"city\":\"Oslo\"}", "If-Match", "*");
             var merge = await Send("MERGE", $"/v4/{db}/customers(83)", "{\"city\":\"Kiel\"}");
             var missing = await Send("PATCH", $"/v4/{db}/customers(89)", "{\"city\":\"Oslo\"}", "If-Match", "*");
+            // A date written through the API is compared like a filter's date literal.
+            await Send("POST", $"/v4/{db}/orders", "{\"order_id\":83,\"customer_id\":83,\"order_date\":\"2023-04-01\"}");
+            await Send("PATCH", $"/v4/{db}/orders(83)", "{\"order_date\":\"2023-04-02\"}");
+            var equal = await Send("GET", $"/v4/{db}/orders?$filter=order_date eq 2023-04-02&$select=order_id");
+            var later = await Send("GET", $"/v4/{db}/orders?$filter=order_date gt 2023-04-02&$select=order_id");
+            await Send("DELETE", $"/v4/{db}/orders(83)");
             await Send("DELETE", $"/v4/{db}/customers(83)");
 
             Assert.Contains("\"name\":\"Put\"", await put.Content.ReadAsStringAsync());
             Assert.Contains("\"city\":\"Oslo\"", await patch.Content.ReadAsStringAsync());
             Assert.Contains("\"city\":\"Kiel\"", await merge.Content.ReadAsStringAsync());
             Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
+            Assert.Contains("\"order_id\":83", await equal.Content.ReadAsStringAsync());
+            Assert.DoesNotContain("\"order_id\":83", await later.Content.ReadAsStringAsync());
         }
     }
 

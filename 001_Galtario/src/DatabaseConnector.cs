@@ -814,10 +814,15 @@ internal class DatabaseConnector
             // bound as that date, and as text for SQLite, which keeps its dates as text.
             if (value is DateTimeOffset date && date.TimeOfDay == TimeSpan.Zero && odbcParameter.DbType == DbType.String)
                 value = text == "System.Data.SQLite.SQLiteCommand" ? date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : (object)date.DateTime;
+            // A value for a date column is written to SQLite in that same text form, so a filter
+            // compares like with like.
+            bool textDate = text == "System.Data.SQLite.SQLiteCommand" && odbcParameter.DbType == DbType.Date && !(value is DBNull);
+            if (textDate)
+                value = Convert.ToDateTime(value is DateTimeOffset offset ? offset.DateTime : value, CultureInfo.InvariantCulture).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             // An OdbcParameter made without a type reports String; a value of another type then
             // keeps the type the provider infers from it.
             if (odbcParameter.DbType != DbType.String || value is string || value is DBNull)
-                dbParameter.DbType = odbcParameter.DbType;
+                dbParameter.DbType = textDate ? DbType.String : odbcParameter.DbType;
             dbParameter.Value = value;
             command.Parameters.Add(dbParameter);
         }
