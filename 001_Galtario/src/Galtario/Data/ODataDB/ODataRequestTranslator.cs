@@ -5,6 +5,7 @@ namespace Galtario.Data.ODataDB {
     using System.Globalization;
     using System.Net;
     using System.Text;
+    using Galtario.Data.DatabaseConnect;
 
     /// <summary>
     /// Turns the address of a read request into the command of a QueryRequest.
@@ -175,7 +176,9 @@ namespace Galtario.Data.ODataDB {
                 return;
             }
             request.Context = import;
-            request.CommandText = "SELECT " + import.Owner2.DatabaseObject.DelimitedName + "(" + values.ToString() + ")";
+            // Oracle and DB2 take a SELECT only with a FROM, so a scalar call reads their one-row table.
+            request.CommandText = "SELECT " + import.Owner2.DatabaseObject.DelimitedName + "(" + values.ToString() + ")"
+                + (dialect.ServerType == DbServerType.Oracle ? " FROM DUAL" : dialect.ServerType == DbServerType.DB2 ? " FROM SYSIBM.SYSDUMMY1" : string.Empty);
         }
 
         private string NextAlias() {
