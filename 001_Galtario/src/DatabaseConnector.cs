@@ -811,14 +811,14 @@ internal class DatabaseConnector
             dbParameter.ParameterName = odbcParameter.ParameterName;
             object value = text == "Npgsql.NpgsqlCommand" ? ConvertParameterValue(odbcParameter.Value, odbcParameter.DbType) : odbcParameter.Value ?? DBNull.Value;
             // A date literal of a filter comes untyped, as a DateTimeOffset at midnight; it is
-            // bound as that date, and as text for SQLite, which keeps its dates as text.
-            if (value is DateTimeOffset date && date.TimeOfDay == TimeSpan.Zero && odbcParameter.DbType == DbType.String)
-                value = text == "System.Data.SQLite.SQLiteCommand" ? date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : (object)date.DateTime;
-            // A value for a date column is written to SQLite in that same text form, so a filter
-            // compares like with like.
-            bool textDate = text == "System.Data.SQLite.SQLiteCommand" && odbcParameter.DbType == DbType.Date && !(value is DBNull);
+            // bound as that date. SQLite keeps its dates as text and compares them as text, so
+            // there the literal and a value for a date column are both bound as yyyy-MM-dd.
+            bool literal = value is DateTimeOffset && ((DateTimeOffset)value).TimeOfDay == TimeSpan.Zero && odbcParameter.DbType == DbType.String;
+            bool textDate = text == "System.Data.SQLite.SQLiteCommand" && (literal || odbcParameter.DbType == DbType.Date && !(value is DBNull));
             if (textDate)
                 value = Convert.ToDateTime(value is DateTimeOffset offset ? offset.DateTime : value, CultureInfo.InvariantCulture).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            else if (literal)
+                value = ((DateTimeOffset)value).DateTime;
             // An OdbcParameter made without a type reports String; a value of another type then
             // keeps the type the provider infers from it.
             if (odbcParameter.DbType != DbType.String || value is string || value is DBNull)
