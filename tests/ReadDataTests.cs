@@ -52,6 +52,10 @@ public class ReadDataTests
             rows = (await Get($"/v4/{db}/orders?$filter=order_date le 2023-02-10&$select=order_id")).GetProperty("value");
             Assert.Equal(db + "[{\"order_id\":10},{\"order_id\":11}]", db + rows.GetRawText().Replace("\n", "").Replace("\r", ""));
         }
+        rows = (await Get("/v4/sqlite/customers?$filter=name eq \"Alfred\"&$select=customer_id")).GetProperty("value");
+        Assert.Equal("[{\"customer_id\":1}]", rows.GetRawText().Replace("\n", "").Replace("\r", ""));
+        rows = (await Get("/v4/sqlite/customers?$filter=contains(name, @p)&@p='rth'&$select=customer_id")).GetProperty("value");
+        Assert.Equal("[{\"customer_id\":2}]", rows.GetRawText().Replace("\n", "").Replace("\r", ""));
     }
 
     [Fact]

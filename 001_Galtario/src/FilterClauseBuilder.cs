@@ -125,12 +125,12 @@ internal class FilterClauseBuilder
 		bool quoted; NavigationMapping mapping; double number; DateTimeOffset dateTimeOffset; TimeSpan timeSpan; DateTime dateTime;
 		string value = (string)node.Value;
 
-		// A value wrapped in double quotes is bound as false, not as its text.
+		// A value wrapped in double quotes is bound as the text between them.
 		quoted = value.StartsWith("\"", StringComparison.Ordinal) && value.EndsWith("\"", StringComparison.Ordinal);
 
 		if (quoted)
 		{
-			return parametricValue(false);
+			return parametricValue(value.Substring(1, value.Length - 2));
 		}
 
 		if (value.StartsWith("'", StringComparison.Ordinal))

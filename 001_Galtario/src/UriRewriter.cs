@@ -82,7 +82,7 @@ internal static class UriRewriter
         // removed.
         if (text.EndsWith("?", StringComparison.Ordinal))
             text = text.Substring(0, text.Length - 1);
-        var separators = new[] { '&', ' ' };
+        var separators = new[] { '&', ' ', ')', ',' };
         // A reference counts only when a space comes before the @, so the @ in "?@" or "&@" never
         // matches.
         position = text.IndexOf(" @", queryStart, StringComparison.Ordinal);
