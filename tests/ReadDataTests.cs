@@ -59,6 +59,17 @@ public class ReadDataTests
     }
 
     [Fact]
+    public async Task FilterParserGroupsFromTheLeftAndKeepsObjects()
+    {
+        // "a sub b sub c" is "(a sub b) sub c".
+        Assert.Equal("c", new QueryParser("a sub b sub c").Root.Children[1].Value);
+        var entry = ((System.Collections.IList)new QueryParser("{a:{b:1}}").Root.Value)[0];
+        Assert.IsAssignableFrom<System.Collections.IList>(entry.GetType().GetProperty("Value").GetValue(entry));
+        var response = await factory.CreateClient().GetAsync("/v4/sqlite/customers?$filter=name eq {}");
+        Assert.Equal(HttpStatusCode.NotAcceptable, response.StatusCode);
+    }
+
+    [Fact]
     public async Task TopSkipAndCount()
     {
         var page = await Get("/v4/sqlite/customers?$filter=customer_id le 3&$top=1&$skip=1&$count=true");

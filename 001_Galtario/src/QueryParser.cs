@@ -264,8 +264,9 @@ class QueryParser
             node = x;
         }
 
-        // the node with the lower precedence ends up higher in the tree
-        if (GetPrecedence(node) <= GetPrecedence(y))
+        // the node with the lower precedence ends up higher in the tree; of two operators with
+        // the same precedence the earlier one ends up lower, so they group from the left
+        if (GetPrecedence(node) < GetPrecedence(y) || GetPrecedence(node) == 0)
         {
             swapOut(x, y);
         } else
@@ -368,10 +369,11 @@ class QueryParser
                     x[x.Count - 1].Value = readObject(y);
                     break;
                 case JsonTokenKind.CloseCurly:
-                    x[x.Count - 1].Value = y.Text;
+                    // No text comes before the brace of an empty object or after a nested value.
+                    if (y.Text.Length > 0) x[x.Count - 1].Value = y.Text;
                     return x;
                 case JsonTokenKind.Comma:
-                    x[x.Count - 1].Value = y.Text;
+                    if (y.Text.Length > 0) x[x.Count - 1].Value = y.Text;
                     break;
                 case JsonTokenKind.OpenSquare:
                     x[x.Count - 1].Value = tok(y);
