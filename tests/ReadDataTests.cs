@@ -111,6 +111,7 @@ public class ReadDataTests
     [Theory]
     [InlineData("/v4/sqlite/customers?$filter=nosuch eq 1")]
     [InlineData("/v4/sqlite/customers?$top=x")]
+    [InlineData("/v4/sqlite/customers?$top=3000000000")]
     public async Task BadOptionOrPropertyIsClientError(string path)
     {
         var response = await factory.CreateClient().GetAsync(path);

@@ -246,14 +246,12 @@ public class QueryOptions
                     }
                     break;
                 case "$top":
-                    if (!TryParseInt64(value, out number))
+                    if (!TryParseInt64(value, out number) || number < Int32.MinValue || number > Int32.MaxValue)
                     {
                         HasError = true;
                     }
                     else
                     {
-                        // A number outside the Int32 range throws OverflowException here instead
-                        // of setting HasError.
                         TopCount = Convert.ToInt32(number.Value);
                     }
                     break;
