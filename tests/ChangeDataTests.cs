@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -32,14 +33,17 @@ public class ChangeDataTests
             var created = await Send("POST", $"/v4/{db}/customers", "{\"customer_id\":81,\"name\":\"Zed\",\"city\":\"Rome\"}");
             var duplicate = await Send("POST", $"/v4/{db}/customers", "{\"customer_id\":81,\"name\":\"Zed\"}");
             var minimal = await Send("POST", $"/v4/{db}/customers", "{\"customer_id\":82,\"name\":\"Min\"}", "Prefer", "return=minimal");
+            var path = await Send("POST", $"/v4/{db}/customers", "{\"customer_id\":80,\"name\":\"C:\\\\users\",\"city\":\"Rome\"}");
             await Send("DELETE", $"/v4/{db}/customers(81)");
             await Send("DELETE", $"/v4/{db}/customers(82)");
+            await Send("DELETE", $"/v4/{db}/customers(80)");
 
             Assert.Equal(HttpStatusCode.Created, created.StatusCode);
             Assert.EndsWith($"/v4/{db}/customers(customer_id=81)", created.Headers.Location.ToString());
             Assert.Contains("\"city\":\"Rome\"", await created.Content.ReadAsStringAsync());
             Assert.Equal(HttpStatusCode.Conflict, duplicate.StatusCode);
             Assert.Equal(HttpStatusCode.NoContent, minimal.StatusCode);
+            Assert.Contains("\"name\":\"C:\\\\users\",\"city\":\"Rome\"", await path.Content.ReadAsStringAsync());
         }
     }
 
@@ -81,9 +85,9 @@ public class ChangeDataTests
         }
     }
 
-    static string Operation(string db, string method, string url, string json = null) =>
+    static string Operation(string db, string method, string url, string json = null, string header = null) =>
         "Content-Type: application/http\r\nContent-Transfer-Encoding: binary\r\n\r\n" +
-        $"{method} http://localhost/v4/{db}/{url} HTTP/1.1\r\n" +
+        $"{method} http://localhost/v4/{db}/{url} HTTP/1.1\r\n" + (header == null ? "" : header + "\r\n") +
         (json == null ? "\r\n" : "Content-Type: application/json\r\n\r\n" + json) + "\r\n";
 
     static string ChangeSet(params string[] operations) =>
@@ -112,8 +116,11 @@ public class ChangeDataTests
                 Operation(db, "POST", "customers", "{\"customer_id\":1,\"name\":\"Dup\"}")));
             var goesOn = await Batch(db, "odata.continue-on-error", ChangeSet(Operation(db, "POST", "customers", "{\"customer_id\":1,\"name\":\"Dup\"}")),
                 Operation(db, "GET", "customers(3)"));
+            // The operation's own If-Match forbids an upsert of the missing row.
+            var guarded = await Batch(db, null, Operation(db, "PATCH", "customers(88)", "{\"customer_id\":88,\"name\":\"Ups\"}", "If-Match: *"));
             var deleted = await Send("DELETE", $"/v4/{db}/customers(85)");
             var rolledBack = await Send("DELETE", $"/v4/{db}/customers(86)");
+            var notInserted = await Send("DELETE", $"/v4/{db}/customers(88)");
 
             var text = await done.Content.ReadAsStringAsync();
             Assert.Contains("\"name\":\"Alfred\"", text);
@@ -123,7 +130,24 @@ public class ChangeDataTests
             Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, rolledBack.StatusCode);
             Assert.Contains("\"name\":\"Carlos\"", await goesOn.Content.ReadAsStringAsync());
+            Assert.Contains("HTTP/1.1 404", await guarded.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.NotFound, notInserted.StatusCode);
         }
+    }
+
+    [Fact]
+    public void ReadersKeepNestedValuesAndStatusDescriptions()
+    {
+        var reader = new JsonPayloadReader("{\"a\":{\"b\":1},\"c\":[2],\"d\":{\"e\":3}}");
+        while (reader.Advance()) { }
+        var entry = (FeedEntry)reader.GetResult();
+        Assert.IsType<FeedEntry>(entry.Properties[0].Value);
+        Assert.IsType<List<object>>(entry.Properties[1].Value);
+        Assert.IsType<FeedEntry>(entry.Properties[2].Value);
+
+        var status = new ODataResponseMessage("HTTP/1.1 404 Not Found\r\nContent-Type: text/plain\r\n\r\n");
+        Assert.Equal(404, status.StatusCode);
+        Assert.Equal("Not Found", status.StatusDescription);
     }
 
     [Fact]

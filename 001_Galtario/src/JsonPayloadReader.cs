@@ -78,8 +78,9 @@ internal class JsonPayloadReader
                         entry.Properties[entry.Properties.Count - 1].Value = this.ReadEntry(x);
                         break;
                     case JsonTokenKind.CloseCurly:
-                        // An empty object has no property to assign the trailing text to.
-                        if (entry.Properties.Count > 0)
+                        // An empty object has no property to assign the trailing text to, and blank
+                        // text after a nested object or array leaves that value in place.
+                        if (entry.Properties.Count > 0 && !string.IsNullOrWhiteSpace(x.Text))
                         {
                             entry.Properties[entry.Properties.Count - 1].Value = JsonPayloadReader.ParseValue(x.Text.TrimEnd());
                         }
@@ -88,7 +89,10 @@ internal class JsonPayloadReader
                         entry.Properties[entry.Properties.Count - 1].Value = this.ReadArray(x);
                         break;
                     case JsonTokenKind.Comma:
-                        entry.Properties[entry.Properties.Count - 1].Value = JsonPayloadReader.ParseValue(x.Text);
+                        if (!string.IsNullOrWhiteSpace(x.Text))
+                        {
+                            entry.Properties[entry.Properties.Count - 1].Value = JsonPayloadReader.ParseValue(x.Text);
+                        }
                         break;
                     case JsonTokenKind.Colon:
                         entry.Properties.Add(new ODataProperty
@@ -216,10 +220,12 @@ internal class JsonPayloadReader
 
     private static string DecodeUnicodeEscape(Match x)
     {
-        return ((char)int.Parse(x.Groups["Value"].Value, NumberStyles.HexNumber, CultureInfo.InvariantCulture)).ToString();
+        // A backslash, slash or control character escape is read as its character; an escaped
+        // quote is left for the unquoting.
+        return x.Groups["Value"].Success ? ((char)int.Parse(x.Groups["Value"].Value, NumberStyles.HexNumber, CultureInfo.InvariantCulture)).ToString() : Regex.Unescape(x.Value);
     }
 
-    private static readonly Regex UnicodeEscapeRegex = new Regex("\\\\u(?<Value>[a-zA-Z0-9]{4})");
+    private static readonly Regex UnicodeEscapeRegex = new Regex("\\\\(?:u(?<Value>[0-9a-fA-F]{4})|[\\\\/bfnrt])");
 
     private ODataReaderState state;
 

@@ -212,7 +212,9 @@ internal class ODataResponseMessage : IDisposable, IODataMessage
             _text = str;
             return;
         }
-        var lines = str.Substring(0, pos).TrimStart().Split(' ');
+        var line = str.Substring(0, pos).TrimStart();
+        // A status description may hold spaces, so a status line is split into three parts at most.
+        var lines = line.Split(new[] { ' ' }, line.StartsWith("HTTP/1", StringComparison.Ordinal) ? 3 : int.MaxValue);
         int index = 0;
         if (lines.Length == 3)
         {
