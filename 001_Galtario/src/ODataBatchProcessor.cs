@@ -410,6 +410,13 @@ internal class ODataBatchProcessor
                 responseMessage.StatusCode = (int)System.Net.HttpStatusCode.NotFound;
                 return true;
             }
+
+            // Without an insert command the next pass has nothing left to try, so no row was found.
+            if (string.IsNullOrEmpty(commands.PrimaryCommand.CommandText))
+            {
+                responseMessage.StatusCode = (int)System.Net.HttpStatusCode.NotFound;
+                return true;
+            }
         }
     }
 }

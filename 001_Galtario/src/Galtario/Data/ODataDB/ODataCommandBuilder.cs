@@ -144,6 +144,8 @@ namespace Galtario.Data.ODataDB
             {
                 var er = new JsonPayloadReader(message);
                 by = ReadEntry(er);
+                // A body without an entry leaves nothing to write.
+                if (by == null) return null;
                 by.Type = ac.Endpoint;
             }
 
