@@ -400,9 +400,16 @@ internal class SqlDialect
             where = separator + "WHERE" + where;
         }
 
-        // FROM is always prefixed but not suffixed here; when WHERE and ORDER BY are both empty
-        // and a limit applies, the limit text follows the table name directly.
-        PrependSeparator(ref from, separator);
+        // FROM is always prefixed; when WHERE and ORDER BY are both empty and a limit applies, it
+        // is the last clause and carries the trailing separator before the limit text.
+        if (!trailingDone)
+        {
+            WrapWithSeparator(ref from, separator);
+        }
+        else
+        {
+            PrependSeparator(ref from, separator);
+        }
         // The select list is wrapped on both sides because every template places it between SELECT
         // and FROM with no spaces of its own.
         WrapWithSeparator(ref select, separator);
@@ -476,13 +483,12 @@ internal class SqlDialect
     }
 
     /// <summary>
-    /// Arguments are passed in a different order than the parameter names: alias fills {1}, orderBy
-    /// {2}, partitionBy {3} and from {4}. Callers must match the template positions, not the
-    /// parameter names. Dialects with an empty format return an empty string.
+    /// Arguments fill the template in parameter order: partitionBy {1}, orderBy {2}, from {3} and
+    /// alias {4}. Dialects with an empty format return an empty string.
     /// </summary>
     internal string FormatSubquery(string select, string partitionBy, string orderBy, string from, string alias)
     {
-        return string.Format(CultureInfo.InvariantCulture, this.subqueryFormat, select, alias, orderBy, partitionBy, from);
+        return string.Format(CultureInfo.InvariantCulture, this.subqueryFormat, select, partitionBy, orderBy, from, alias);
     }
 
     public string CatalogTable
@@ -724,17 +730,20 @@ internal class SqlDialect
             return null;
         }
 
-        // The table is built lazily on first use and is not guarded by a lock, although instances
-        // are shared across callers through GetInstance.
-        if (this.functions == null)
+        // The table is built lazily on first use. Instances are shared across callers through
+        // GetInstance, so building and reading it are guarded by a lock.
+        lock (SyncRoot)
         {
-            this.InitFunctions();
-        }
+            if (this.functions == null)
+            {
+                this.InitFunctions();
+            }
 
-        string result;
-        if (this.functions.TryGetValue(name.ToLowerInvariant(), out result))
-        {
-            return result;
+            string result;
+            if (this.functions.TryGetValue(name.ToLowerInvariant(), out result))
+            {
+                return result;
+            }
         }
 
         return null;
