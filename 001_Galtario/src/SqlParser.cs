@@ -208,9 +208,10 @@ internal sealed class SqlParser
                         type = "FUNCTION";
                         name = Tokenizer.ReadQualifiedName(tokens, index + 3);
                         index = Tokenizer.SkipQualifiedName(tokens, index + 3);
+                        // The index is left on the closing parenthesis of TABLE(...), so the loop
+                        // moves past it.
                         if (index < tokens.Count && tokens[index] == "(")
                             index = SkipParentheses(tokens, index);
-                        index--;
                         break;
                     }
                     // A URL or a comma list of sheet names after FROM is returned whole, with
@@ -985,7 +986,7 @@ internal sealed class SqlParser
             if (first == '{')
             {
                 // In "{name=default}" the default is ignored when checking for duplicates.
-                int equals = token.IndexOf('=');
+                int equals = name.IndexOf('=');
                 if (equals > 0)
                     name = name.Substring(0, equals);
             }
@@ -1026,14 +1027,16 @@ internal sealed class SqlParser
                     int equals = name.IndexOf('=');
                     if (equals == name.Length - 1)
                     {
-                        name = token.Substring(1, equals - 1).TrimEnd();
+                        name = token.Substring(1, equals).TrimEnd();
                     }
                     else
                     {
-                        name = token.Substring(1, equals - 1).TrimEnd();
+                        name = token.Substring(1, equals).TrimEnd();
                         if (values != null)
                         {
-                            equals++;
+                            // The default starts after the "=", two places on in the token, which
+                            // also holds the opening brace.
+                            equals += 2;
                             values[name] = token.Substring(equals, token.Length - equals - 1);
                         }
                     }
@@ -1210,9 +1213,9 @@ internal sealed class SqlParser
             builder.Append(commandText.Substring(start, index - start));
             start = index + "= NULL".Length;
             int quotes = index - commandText.Substring(0, index).Replace("'", "").Length;
-            // Inside a string literal, judged by single-quote parity, the text is copied
-            // unchanged.
-            if (quotes % 2 == 1)
+            // Inside a string literal, judged by single-quote parity, or when NULL only begins a
+            // longer name such as NULLIF, the text is copied unchanged.
+            if (quotes % 2 == 1 || (start < commandText.Length && (char.IsLetterOrDigit(commandText[start]) || commandText[start] == '_')))
             {
                 builder.Append("= NULL");
             }
