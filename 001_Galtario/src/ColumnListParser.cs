@@ -27,6 +27,10 @@ internal sealed class ColumnListParser {
 
 		items = SplitItems(text);
 
+		if (items == null) {
+			return true;
+		}
+
 		foreach (var item in items) {
 			expression = item;
 			// A '+' item is added to orders as is, a '-' item gets " DESC", and an '@' item goes
@@ -82,13 +86,13 @@ internal sealed class ColumnListParser {
 		}
 
 		none = '\0';
-		closing = '\u0001';
+		closing = none;
 		parts = text.Split(separator);
 
 		for (var index = 0; index < parts.Length; index++) {
 			part = parts[index];
 
-			if (string.IsNullOrEmpty(part)) {
+			if (string.IsNullOrWhiteSpace(part)) {
 				if (closing == none) {
 					return null;
 				}

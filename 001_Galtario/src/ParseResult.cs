@@ -165,7 +165,7 @@ internal class ParseResult
                 stringBuilder.AppendLine();
             stringBuilder.AppendLine("EXEC:");
             stringBuilder.Append(this.ExecCommand);
-            listColumns = this.columnCount.Value > 0;
+            listColumns = this.columnCount.HasValue && this.columnCount.Value > 0;
         }
         else
         {
@@ -202,7 +202,7 @@ internal class ParseResult
                     for (int index = 1; index < count; index++)
                     {
                         stringBuilder.Append(", ");
-                        stringBuilder.Append(column.FriendlyName);
+                        stringBuilder.Append(resolved[index]);
                     }
                     stringBuilder.AppendLine();
                 }

@@ -590,9 +590,9 @@ internal class TableScriptBuilder
                 // The default constraint is kept aside and appended after the table exists, since
                 // ALTER TABLE needs the table. Only the last row-GUID column wins. Brackets are
                 // stripped from the column name so the constraint name stays a single bracketed
-                // identifier; the schema comes from dbSchemaName directly, so with no schema it
-                // renders as empty brackets.
-                defaultConstraint = string.Format(System.Globalization.CultureInfo.InvariantCulture, @"ALTER TABLE [{0}].[{1}] ADD CONSTRAINT [DF_{1}_{0}_{2}] DEFAULT (newid()) FOR [{2}];", dbSchemaName, tableName, field.Name.Replace(@"[", "").Replace("]", ""));
+                // identifier; the table is qualified as in CREATE TABLE, so with no schema it has no
+                // schema prefix.
+                defaultConstraint = string.Format(System.Globalization.CultureInfo.InvariantCulture, @"ALTER TABLE {3}[{1}] ADD CONSTRAINT [DF_{1}_{0}_{2}] DEFAULT (newid()) FOR [{2}];", dbSchemaName, tableName, field.Name.Replace(@"[", "").Replace("]", ""), schema);
             }
             else if (field.IsPrimaryKey)
                 sb.AppendLine(string.Format(System.Globalization.CultureInfo.InvariantCulture, @"    [{0}] {1} NOT NULL,", field.Name, ident));
@@ -699,10 +699,8 @@ internal class TableScriptBuilder
         else
         {
             // Drops the comma of the last column line when no table-level constraint follows; the
-            // index is three back from the end because AppendLine added the two newline characters
-            // of Environment.NewLine after it. With a one-character newline this would remove the
-            // character before the comma.
-            sb.Remove(sb.Length - 3, 1);
+            // comma comes just before the Environment.NewLine that AppendLine added after it.
+            sb.Remove(sb.Length - Environment.NewLine.Length - 1, 1);
         }
 
         sb.AppendLine(");");
