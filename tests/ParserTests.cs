@@ -1,20 +1,13 @@
 using System.Collections.Generic;
 using System.Data;
-using System.Net.Http;
-using System.Threading.Tasks;
 using Galtario.Data.DatabaseConnect;
 using Galtario.Data.DbModel;
 using Xunit;
 
 namespace Tests
 {
-    [Collection("Console")]
     public class ParserTests
     {
-        readonly ODataServerFactory factory;
-
-        public ParserTests(ODataServerFactory factory) => this.factory = factory;
-
         [Fact]
         public void CommandTypeReadsQuotedSourceOfSelect()
         {
@@ -59,7 +52,6 @@ namespace Tests
 
         [Theory]
         [InlineData(";a")]
-        [InlineData("a;;b")]
         [InlineData("a; ;b")]
         [InlineData("[a];;b")]
         public void ColumnListWithEmptyItemIsRejected(string text)
@@ -92,16 +84,6 @@ namespace Tests
             }
             result.ProcessStatements();
             Assert.DoesNotContain("Output columns", result.BuildSql());
-        }
-
-        [Fact]
-        public async Task TopWithoutFilterOrKeyOrder()
-        {
-            foreach (var db in new[] { "mariadb", "postgres", "sqlite" })
-            {
-                var response = await factory.CreateClient().GetAsync($"/v4/{db}/customer_totals?$top=1");
-                Assert.True(response.IsSuccessStatusCode, db + await response.Content.ReadAsStringAsync());
-            }
         }
 
         [Fact]

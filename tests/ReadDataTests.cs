@@ -77,6 +77,9 @@ public class ReadDataTests
         Assert.Equal(2, page.GetProperty("value")[0].GetProperty("customer_id").GetInt32());
         var rows = (await Get("/v4/sqlite/customers")).GetProperty("value").GetArrayLength();
         Assert.Equal(rows.ToString(), await GetText("/v4/sqlite/customers/$count"));
+        // A view has no key to order by and $top has no filter before it.
+        foreach (var db in new[] { "mariadb", "postgres", "sqlite" })
+            Assert.Equal("Alfred", (await Get($"/v4/{db}/customer_totals?$top=1")).GetProperty("value")[0].GetProperty("name").GetString());
     }
 
     [Fact]
