@@ -109,6 +109,10 @@ public class ReadDataTests
         Assert.Equal(2, page.GetProperty("value").GetArrayLength());
         var next = await Get(page.GetProperty("@odata.nextLink").GetString(), "odata.maxpagesize=2");
         Assert.Equal(3, next.GetProperty("value")[0].GetProperty("customer_id").GetInt32());
+        var request = new HttpRequestMessage(HttpMethod.Get, "https://localhost/v4/postgres/customers");
+        request.Headers.Add("Prefer", "odata.maxpagesize=2");
+        page = JsonDocument.Parse(await (await factory.CreateClient().SendAsync(request)).Content.ReadAsStringAsync()).RootElement;
+        Assert.StartsWith("https://localhost/v4/postgres/customers?", page.GetProperty("@odata.nextLink").GetString());
     }
 
     [Theory]

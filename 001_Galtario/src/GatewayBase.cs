@@ -17,13 +17,13 @@ internal class GatewayBase
     private static string registrationFile;
     private static int ClientsAllowed = 2;
     private static string regKey;
-    private static readonly System.Collections.Generic.Dictionary<string, string> imageEditPages = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-    private static readonly System.Collections.Generic.Dictionary<string, System.Globalization.CultureInfo> customCultures = new System.Collections.Generic.Dictionary<string, System.Globalization.CultureInfo>
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> imageEditPages = new System.Collections.Concurrent.ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, System.Globalization.CultureInfo> customCultures = new System.Collections.Concurrent.ConcurrentDictionary<string, System.Globalization.CultureInfo>
     {
-        { "dbo", null },
-        { "xls", null },
-        { "doc", null },
-        { "logs", null }
+        ["dbo"] = null,
+        ["xls"] = null,
+        ["doc"] = null,
+        ["logs"] = null
     };
 
     internal readonly string LicenseLimitMessage = "License limit reached";
@@ -410,7 +410,7 @@ internal class GatewayBase
         {
             Scheme = request.Scheme,
             Host = request.Host.Host,
-            Port = request.Host.Port.GetValueOrDefault(80),
+            Port = request.Host.Port.GetValueOrDefault(-1),
             Path = request.Path.ToString(),
             Query = request.QueryString.ToString()
         };
