@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -85,5 +87,54 @@ public class ODataServerTests
         }
         Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
         Assert.Equal(ODataRequestHandler.cnz().LicenseLimitMessage, await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public void ImageDataIsRecognized()
+    {
+        object data = new byte[] { 0x4F, 0x4C, 0x45, 0x00, 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0x00 };
+        string contentType = null;
+        ImageFormatDetector.SniffImage(ref data, ref contentType);
+        Assert.Equal("image/png", contentType);
+        Assert.Equal(9, ((byte[])data).Length);
+        var exifJpeg = new byte[] { 0xFF, 0xD8, 0xFF, 0xE1, 0x00, 0x10, 0x45, 0x78 };
+        Assert.Equal("image/jpeg", ImageFormatDetector.GetMimeType(exifJpeg));
+        Assert.Equal("JPG", ImageFormatDetector.GetImageFormat(exifJpeg));
+    }
+
+    [Fact]
+    public void SimpleJsonReadsAndWritesPlainJson()
+    {
+        var root = (IDictionary<string, object>)SimpleJson.DeserializeObject("{\"a\":[],\"b\":[ ],\"c\":\"caf\\u00e9\"}");
+        Assert.Empty((IList<object>)root["a"]);
+        Assert.Empty((IList<object>)root["b"]);
+        var flat = new Dictionary<string, string>();
+        SimpleJson.ParseInto("{\"a\":[],\"b\":1}", flat, null);
+        Assert.Equal(new[] { "b" }, flat.Keys);
+        Assert.Equal("\"caf\u00e9\"", root["c"]);
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            Assert.Equal("[1.5,2.25]", SimpleJson.SerializeToString(new List<object> { 1.5, 2.25m }));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
+    public void TemplatesAndArgumentsKeepTheirText()
+    {
+        string name = null;
+        var arguments = new List<string>();
+        Assert.True(TemplateFormatter.TryParseArguments("f(\"a,b\",2)", ref name, arguments));
+        Assert.Equal(new[] { "\"a,b\"", "2" }, arguments);
+        Assert.False(TemplateFormatter.TryParseArguments("'open name", ref name, new List<string>()));
+        string prefix = null, path = null;
+        UrlTemplate.SplitRelativePath("/api", "/api", ref prefix, ref path);
+        Assert.Equal("", path);
+        Assert.Equal("http://host/items/a%2Fb%3Fc%26d%23e", UrlTemplate.FillPlaceholders("http://host/items/{id}", new Dictionary<string, object> { ["id"] = "a/b?c&d#e" }));
     }
 }

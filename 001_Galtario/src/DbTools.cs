@@ -16,7 +16,7 @@ public sealed class ImageFormatDetector
       if(x is byte[]) {
         images = (byte[])x; FindSignature(images, out ib, out y); x = SkipPrefix(images, ib);
         if(ib > 0)
-          y = GetMimeType(images);
+          y = GetMimeType((byte[])x);
       }
     }
   }
@@ -82,7 +82,7 @@ public sealed class ImageFormatDetector
   }
   private static string GetImageFormat(string x)
   {
-    if(x.StartsWith("FFD8FFE0", System.StringComparison.Ordinal)) { return "JPG"; } else if(x.StartsWith("89504E470D0A1A0A", System.StringComparison.Ordinal)) { return "PNG"; } else if(x.StartsWith("474946", System.StringComparison.Ordinal)) {
+    if(x.StartsWith("FFD8FF", System.StringComparison.Ordinal)) { return "JPG"; } else if(x.StartsWith("89504E470D0A1A0A", System.StringComparison.Ordinal)) { return "PNG"; } else if(x.StartsWith("474946", System.StringComparison.Ordinal)) {
       return "GIF";
     } else if(x.StartsWith("424D", System.StringComparison.Ordinal)) {
       return "BMP";
@@ -99,7 +99,7 @@ public sealed class ImageFormatDetector
 
   private static string GetMimeType(string x)
   {
-    if(x.StartsWith("FFD8FFE0", System.StringComparison.Ordinal)) { return "image/jpeg"; } else if(x.StartsWith("89504E470D0A1A0A", System.StringComparison.Ordinal)) { return "image/png"; } else if(x.StartsWith("474946", System.StringComparison.Ordinal)) {
+    if(x.StartsWith("FFD8FF", System.StringComparison.Ordinal)) { return "image/jpeg"; } else if(x.StartsWith("89504E470D0A1A0A", System.StringComparison.Ordinal)) { return "image/png"; } else if(x.StartsWith("474946", System.StringComparison.Ordinal)) {
       return "image/gif";
     } else if(x.StartsWith("424D", System.StringComparison.Ordinal)) {
       return "image/bmp";

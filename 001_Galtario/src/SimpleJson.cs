@@ -179,8 +179,9 @@ internal sealed class SimpleJson {
 			case ']':
 			case '}':
 				// After a container closes, start is set to -1, so a following ',' or closing
-				// bracket does not add an empty value for the container just ended.
-				if (start > 0) {
+				// bracket does not add an empty value for the container just ended; nor does the
+				// closing bracket of an empty container.
+				if (start > 0 && (current == ',' || x.Substring (start, index - start).Trim ().Length > 0)) {
 					// When a string closed after the value began, the value runs to the closing
 					// quote, so the quotes stay on the value and trailing spaces are excluded.
 					if (closingQuote > start)
@@ -530,7 +531,7 @@ internal sealed class SimpleJson {
 			case ',':
 			case ']':
 			case '}':
-				if (start > 0) {
+				if (start > 0 && (current == ',' || x.Substring (start, index - start).Trim ().Length > 0)) {
 					name = path[path.Count - 1].Name;
 					include = true;
 
@@ -807,9 +808,9 @@ internal sealed class SimpleJson {
 		if (IsStringType (y))
 			return EscapeString (x.ToString ());
 		else if (IsIntegerType (y))
-			return x.ToString ();
+			return Convert.ToString (x, CultureInfo.InvariantCulture);
 		else if (IsDecimalType (y))
-			return x.ToString ();
+			return Convert.ToString (x, CultureInfo.InvariantCulture);
 		else if (IsDateTimeType (y))
 			return "\"" + ((DateTime)x).ToString ("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fffzzz", CultureInfo.InvariantCulture) + "\"";
 		else if (IsBooleanType (y))
@@ -833,9 +834,10 @@ internal sealed class SimpleJson {
 		if (string.Equals (x, "null", StringComparison.Ordinal))
 			return null;
 
-		return x.Trim ().Replace ("\\\\", EscapePlaceholder).Replace ("\\r", "\r").Replace ("\\n", "\n")
+		return Regex.Replace (x.Trim ().Replace ("\\\\", EscapePlaceholder).Replace ("\\r", "\r").Replace ("\\n", "\n")
 			.Replace ("\\f", "\f").Replace ("\\t", "\t")
-			.Replace ("\\/", "/").Replace ("\\\"", "\"").Replace (EscapePlaceholder, "\\");
+			.Replace ("\\/", "/").Replace ("\\\"", "\""), @"\\u([0-9A-Fa-f]{4})", m => ((char)Convert.ToInt32 (m.Groups[1].Value, 16)).ToString ())
+			.Replace (EscapePlaceholder, "\\");
 	}
 
 	internal static bool IsStringType(Type x) {

@@ -112,6 +112,10 @@ internal sealed class TemplateFormatter
 		{
 			// Locate the end of the string field to ignore it
 			pos = text.IndexOf("'", 1, StringComparison.Ordinal);
+			if (pos < 0)
+			{
+				return false;
+			}
 		}
 		pos = text.IndexOfAny(new[] { ' ', '(' }, pos);
 		if (pos < 0)
@@ -143,8 +147,8 @@ internal sealed class TemplateFormatter
 			if (inQuotes)
 			{
 				// A comma fell inside an open quote, so this piece is glued back onto the previous
-				// argument without the comma that split it.
-				arguments[arguments.Count - 1] = arguments[arguments.Count - 1] + part;
+				// argument with the comma that split it.
+				arguments[arguments.Count - 1] = arguments[arguments.Count - 1] + "," + part;
 				// The quoted argument only closes once the pieces joined so far hold an even
 				// number of quotes and this piece ends with one.
 				if (part.TrimEnd().EndsWith("\"", StringComparison.Ordinal) && quoteTotal % 2 == 0)

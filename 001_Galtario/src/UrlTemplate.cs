@@ -141,7 +141,7 @@ internal sealed class UrlTemplate
         {
             // A base without a trailing '/' is assumed to be followed by a separator in the url,
             // so one extra character is skipped.
-            path = url.Substring(basePath.Length + 1);
+            path = url.Substring(Math.Min(basePath.Length + 1, url.Length));
         }
         else
         {
@@ -381,7 +381,7 @@ internal sealed class UrlTemplate
                 {
                     // The caller's dictionary is changed in place: values are replaced by their
                     // trimmed, URI-escaped string form.
-                    values[key] = Uri.EscapeUriString(value.ToString().TrimEnd());
+                    values[key] = Uri.EscapeDataString(value.ToString().TrimEnd());
                 }
             }
         }
