@@ -446,9 +446,10 @@ internal static class DataSetBuilder {
 
     // An empty schema, object name or column name in an entry acts as a wildcard and does not
     // filter it out. For example, an entry with only a column name is kept when any exported
-    // object has that column.
+    // object has that column. An entry naming an object is filtered by the qualified object name
+    // alone, as a code-only handler's schema need not be the schema of any exported object.
     foreach (DescriptionEntry entry in database.Translations.entries) {
-      if (!string.IsNullOrEmpty(entry.ObjectSchema) && !schemaNames.Contains(entry.ObjectSchema)) {
+      if (!string.IsNullOrEmpty(entry.ObjectSchema) && string.IsNullOrEmpty(entry.ObjectName) && !schemaNames.Contains(entry.ObjectSchema)) {
         continue;
       }
 

@@ -79,6 +79,12 @@ internal sealed class DatabaseCreator
             error = string.Format("Method '{0}' not found", methodName);
             return false;
         }
+        catch (TargetInvocationException ex)
+        {
+            // Reflection wraps what the engine throws; its own message is the one reported.
+            error = ex.InnerException.Message;
+            return false;
+        }
         catch (SystemException ex)
         {
             error = ex.Message;

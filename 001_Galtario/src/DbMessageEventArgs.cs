@@ -52,7 +52,7 @@ internal class DbMessageEventArgs : EventArgs {
 					break;
 				default:
 					var property = type.GetProperty("Message");
-					message = (string)property.GetValue(source);
+					message = (string)property?.GetValue(source);
 					// The prefix is stripped only for the default case.
 					message = StripDriverPrefix(Message);
 					break;

@@ -83,8 +83,8 @@ internal class MetadataReader
 
         _entityContainerNodes.Clear();
 
-        // Base types still unresolved here are only reported. The queued element was the
-        // ParentType at queue time, so nothing is assigned afterwards.
+        // Base types declared after the type that names them are linked here; a name still
+        // unknown is only reported.
         foreach (var a in _pendingBaseTypes)
         {
             SchemaElement element;
@@ -92,7 +92,10 @@ internal class MetadataReader
             if (!_loader.TryGetItem(a.Item1, out element))
             {
                 AddNote(a.Item1);
+                continue;
             }
+
+            ((DerivedEntityType)a.Item2).ParentType = element as DerivedEntityType;
         }
 
         _pendingBaseTypes.Clear();
@@ -758,10 +761,16 @@ internal class MetadataReader
 
         _loader.AddItem(ty);
 
-        // Every child node is treated as a member, including whitespace, comments and non-Member
-        // elements. Value stays as the raw text.
+        // Only Member elements become members; any other child node is noted. Value stays as the
+        // raw text.
         foreach (XmlNode child in node.ChildNodes)
         {
+            if (!NameIs(child.LocalName, "Member"))
+            {
+                AddNote(child.OuterXml);
+                continue;
+            }
+
             var member = new EnumMember();
 
             foreach (XmlAttribute attribute in child.Attributes)
@@ -808,15 +817,14 @@ internal class MetadataReader
                 DerivedEntityType baseType;
 
                 // When the base type is already known it is linked now. Otherwise the name is
-                // queued with the current, still unset, ParentType, and the deferred pass can only
-                // report it.
+                // queued with this type, and the deferred pass links it.
                 if (_loader.TryGetComplexType(attribute.Value, out baseType))
                 {
                     ty.ParentType = baseType;
                     continue;
                 }
 
-                _pendingBaseTypes.Add(new Tuple<string, SchemaElement>(attribute.Value, ty.ParentType));
+                _pendingBaseTypes.Add(new Tuple<string, SchemaElement>(attribute.Value, ty));
                 continue;
             }
 

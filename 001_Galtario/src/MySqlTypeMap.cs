@@ -12,12 +12,12 @@ internal class MySqlTypeMap : DbTypeLookup
     protected internal override System.Collections.Generic.Dictionary<string, System.Data.DbType>
         BuildTypeMap()
     {
-        // "mediumint" maps to Int64 and "year" maps to Int16. "tinyint" maps to Byte, so a signed
-        // negative value does not fit the mapped type.
+        // "mediumint" maps to Int64 and "year" maps to Int16. Like the other integer names, the
+        // bare "tinyint" is the signed type, so it maps to SByte.
         var retVal = new System.Collections.Generic.Dictionary<string, System.Data.DbType>(System.StringComparer.OrdinalIgnoreCase)
                      {
                      ["int"] = System.Data.DbType.Int32,
-                     ["tinyint"] = System.Data.DbType.Byte,
+                     ["tinyint"] = System.Data.DbType.SByte,
                      ["smallint"] = System.Data.DbType.Int16,
                      ["mediumint"] = System.Data.DbType.Int64,
                      ["bigint"] = System.Data.DbType.Int64,

@@ -285,9 +285,12 @@ internal sealed class ObjectEnricher
 
 			// A parameter maps to its underlying column name, or to its own name when it has none,
 			// and reuses that column's list. The target "_addnull" is set only for lists reused
-			// this way.
+			// this way. A column-level DoNotAddValidation, a null entry, leaves it without a list.
 			if (validations.TryGetValue(columnName, out var validation))
 			{
+				if (validation == null)
+					continue;
+
 				paramH = new DbEventHandler()
 				{
 					ColumnName = p.Name,
@@ -487,10 +490,10 @@ internal sealed class ObjectEnricher
 				continue;
 
 			if (object.Equals(currColumn, displayColumn))
-				return refColumn;
+				return null;
 
 			if (!fkColumns.TryGetValue(currColumn, out var dc))
-				return refColumn;
+				return null;
 
 			if (!refObj.TryGetColumn(currColumn.Name, out refColumn))
 				return refColumn;

@@ -20,7 +20,7 @@ internal class OracleTypeMap : DbTypeLookup
         var retVal = new System.Collections.Generic.Dictionary<string, System.Data.DbType>(System.StringComparer.OrdinalIgnoreCase)
                      {
                      ["FLOAT"] = System.Data.DbType.Single,
-                     ["BINARY_FLOAT"] = System.Data.DbType.Double,
+                     ["BINARY_FLOAT"] = System.Data.DbType.Single,
                      ["BINARY_DOUBLE"] = System.Data.DbType.Double,
                      ["NUMBER"] = System.Data.DbType.Decimal,
                      ["DATE"] = System.Data.DbType.Date,

@@ -186,7 +186,7 @@ internal class SqlConstraintParser
           // The search starts at 11, the length of "CONSTRAINT ", so only a UNIQUE keyword after a
           // named constraint prefix is found here; a bare leading UNIQUE is handled by the
           // StartsWith branch below.
-          num = definition.IndexOf(" UNIQUE ", 11, StringComparison.OrdinalIgnoreCase);
+          num = definition.IndexOf(" UNIQUE ", Math.Min(11, definition.Length), StringComparison.OrdinalIgnoreCase);
           if (num > 0)
           {
                type = SqlConstraintParser.ConstraintType.Unique;
@@ -260,11 +260,11 @@ internal class SqlConstraintParser
           // Splitting on the parentheses into at most five pieces turns "FOREIGN KEY (a,b)
           // REFERENCES t (x,y)" into "FOREIGN KEY ", "a,b", " REFERENCES t ", "x,y" and "".
           string[] array = definition.Split(separator, 5, StringSplitOptions.None);
-          string[] array2 = SqlConstraintParser.Unquote(array[1]).Split(',', StringSplitOptions.None);
+          string[] array2 = array[1].Split(',', StringSplitOptions.None);
           // The referenced table is the word after the first space in the middle piece, after
           // trimming.
           referencedTable = SqlConstraintParser.Unquote(array[2].Trim().Split(separator2, 2, StringSplitOptions.None)[1]);
-          string[] array3 = SqlConstraintParser.Unquote(array[3]).Split(',', StringSplitOptions.None);
+          string[] array3 = array[3].Split(',', StringSplitOptions.None);
           // The name is built from the two table names, so two foreign keys between the same pair
           // of tables get the same name.
           name = "fk_" + tableName + "_" + referencedTable;
@@ -272,8 +272,8 @@ internal class SqlConstraintParser
           // as the local list.
           for(int i=0;i < array2.Length;i++)
           {
-               columns.Add(SqlConstraintParser.Unquote(array2[i]));
-               referencedColumns.Add(SqlConstraintParser.Unquote(array3[i]));
+               columns.Add(SqlConstraintParser.Unquote(array2[i].Trim()));
+               referencedColumns.Add(SqlConstraintParser.Unquote(array3[i].Trim()));
           }
      }
 

@@ -313,7 +313,7 @@ internal class TranslationLoader
         {
             var item = descriptor.Owner;
             var dbObject = item.DatabaseObject;
-            if (dbObject.DoNotTranslate)
+            if (dbObject != null && dbObject.DoNotTranslate)
                 continue;
             var schemaName = item.Container.NamespaceName;
             string objectName = null;
