@@ -9,8 +9,8 @@ internal static class ConnectionStringResolver
     private static string GetConnectionStringValue(string connectionString, string key)
     {
         // The key is matched anywhere, not only at an entry start, so "Provider=" also matches
-        // inside "Data Provider=" and the first hit wins.
-        int index = connectionString.IndexOf(key, StringComparison.OrdinalIgnoreCase);
+        // inside "Data Provider=" and the first hit wins. A null string holds no key.
+        int index = connectionString?.IndexOf(key, StringComparison.OrdinalIgnoreCase) ?? -1;
         if (index < 0)
             return string.Empty;
 

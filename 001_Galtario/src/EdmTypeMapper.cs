@@ -71,24 +71,26 @@ internal sealed class EdmTypeMapper
         // wrappers and subclasses find no entry.
         if (ofDotNetTypeMap == null)
         {
-            ofDotNetTypeMap = new Dictionary<System.Type, EdmPrimitiveTypeKind>();
+            var map = new Dictionary<System.Type, EdmPrimitiveTypeKind>();
 
-            ofDotNetTypeMap[typeof(int)] = EdmPrimitiveTypeKind.Int32;
-            ofDotNetTypeMap[typeof(short)] = EdmPrimitiveTypeKind.Int16;
-            ofDotNetTypeMap[typeof(long)] = EdmPrimitiveTypeKind.Int64;
-            ofDotNetTypeMap[typeof(sbyte)] = EdmPrimitiveTypeKind.SByte;
-            ofDotNetTypeMap[typeof(byte)] = EdmPrimitiveTypeKind.Byte;
-            ofDotNetTypeMap[typeof(bool)] = EdmPrimitiveTypeKind.Boolean;
-            ofDotNetTypeMap[typeof(double)] = EdmPrimitiveTypeKind.Double;
-            ofDotNetTypeMap[typeof(float)] = EdmPrimitiveTypeKind.Single;
-            ofDotNetTypeMap[typeof(decimal)] = EdmPrimitiveTypeKind.Decimal;
-            ofDotNetTypeMap[typeof(System.Guid)] = EdmPrimitiveTypeKind.Guid;
-            ofDotNetTypeMap[typeof(System.DateTimeOffset)] = EdmPrimitiveTypeKind.DateTimeOffset;
-            ofDotNetTypeMap[typeof(string)] = EdmPrimitiveTypeKind.String;
+            map[typeof(int)] = EdmPrimitiveTypeKind.Int32;
+            map[typeof(short)] = EdmPrimitiveTypeKind.Int16;
+            map[typeof(long)] = EdmPrimitiveTypeKind.Int64;
+            map[typeof(sbyte)] = EdmPrimitiveTypeKind.SByte;
+            map[typeof(byte)] = EdmPrimitiveTypeKind.Byte;
+            map[typeof(bool)] = EdmPrimitiveTypeKind.Boolean;
+            map[typeof(double)] = EdmPrimitiveTypeKind.Double;
+            map[typeof(float)] = EdmPrimitiveTypeKind.Single;
+            map[typeof(decimal)] = EdmPrimitiveTypeKind.Decimal;
+            map[typeof(System.Guid)] = EdmPrimitiveTypeKind.Guid;
+            map[typeof(System.DateTimeOffset)] = EdmPrimitiveTypeKind.DateTimeOffset;
+            map[typeof(string)] = EdmPrimitiveTypeKind.String;
             // A single char is exposed as a one-character OData string.
-            ofDotNetTypeMap[typeof(char)] = EdmPrimitiveTypeKind.String;
-            ofDotNetTypeMap[typeof(byte[])] = EdmPrimitiveTypeKind.Binary;
-            ofDotNetTypeMap[typeof(System.DateTime)] = EdmPrimitiveTypeKind.DateTimeOffset;
+            map[typeof(char)] = EdmPrimitiveTypeKind.String;
+            map[typeof(byte[])] = EdmPrimitiveTypeKind.Binary;
+            map[typeof(System.DateTime)] = EdmPrimitiveTypeKind.DateTimeOffset;
+            // Published only once filled, so another thread never reads a partial map.
+            ofDotNetTypeMap = map;
         }
         // Types without an entry yield None.
         return ofDotNetTypeMap.TryGetValue(type, out var val) ? val : EdmPrimitiveTypeKind.None;
