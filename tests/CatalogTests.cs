@@ -165,6 +165,7 @@ public class CatalogTests
         Assert.Equal(new[] { "x", "y z" }, referenced);
 
         Assert.Equal(DbType.Single, new OracleTypeMap().GetDbType("BINARY_FLOAT"));
+        Assert.Equal(DbType.Single, DbTypeResolver.ResolveDbType("BINARY_FLOAT", DbModelServerType.Oracle));
         Assert.Equal(DbType.SByte, new MySqlTypeMap().GetDbType("tinyint"));
     }
 

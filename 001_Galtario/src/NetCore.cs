@@ -91,7 +91,7 @@ internal sealed class DbTypeResolver
     {"identity",DbType.Int64},
 
     {"binary_double",DbType.Double},
-    {"binary_float",DbType.Double},
+    {"binary_float",DbType.Single},
     {"decfloat",DbType.Decimal},
     {"decimal",DbType.Decimal},
     {"double precision",DbType.Double},
