@@ -391,6 +391,7 @@ internal class SqlDialect
             if (!trailingDone)
             {
                 WrapWithSeparator(ref where, separator);
+                trailingDone = true;
             }
             else
             {
