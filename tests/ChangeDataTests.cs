@@ -30,7 +30,7 @@ public class ChangeDataTests
     {
         foreach (var db in Databases)
         {
-            var created = await Send("POST", $"/v4/{db}/customers", "{\"customer_id\":81,\"name\":\"Zed\",\"city\":\"Rome\"}");
+            var created = await Send("POST", $"/v4/{db}/customers", "{\"customer_id\":81,\"name\":\"Zed\",\"city\":\"Rome\"}", "Prefer", "return=representation");
             var duplicate = await Send("POST", $"/v4/{db}/customers", "{\"customer_id\":81,\"name\":\"Zed\"}");
             var minimal = await Send("POST", $"/v4/{db}/customers", "{\"customer_id\":82,\"name\":\"Min\"}", "Prefer", "return=minimal");
             var path = await Send("POST", $"/v4/{db}/customers", "{\"customer_id\":80,\"name\":\"C:\\\\users\",\"city\":\"Rome\"}");
@@ -41,6 +41,7 @@ public class ChangeDataTests
             Assert.Equal(HttpStatusCode.Created, created.StatusCode);
             Assert.EndsWith($"/v4/{db}/customers(customer_id=81)", created.Headers.Location.ToString());
             Assert.Contains("\"city\":\"Rome\"", await created.Content.ReadAsStringAsync());
+            Assert.Equal("return=representation", created.Headers.GetValues("Preference-Applied").Single());
             Assert.Equal(HttpStatusCode.Conflict, duplicate.StatusCode);
             Assert.Equal(HttpStatusCode.NoContent, minimal.StatusCode);
             Assert.Contains("\"name\":\"C:\\\\users\",\"city\":\"Rome\"", await path.Content.ReadAsStringAsync());
