@@ -86,7 +86,7 @@ public class ODataServerTests
                 Assert.NotEqual(HttpStatusCode.Forbidden, response.StatusCode);
         }
         Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
-        Assert.Equal(ODataRequestHandler.cnz().LicenseLimitMessage, await response.Content.ReadAsStringAsync());
+        Assert.Equal(ODataRequestHandler.GetInstance().LicenseLimitMessage, await response.Content.ReadAsStringAsync());
     }
 
     [Fact]

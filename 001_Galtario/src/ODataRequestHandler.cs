@@ -21,7 +21,7 @@ internal class ODataRequestHandler : GatewayBase
     {
     }
 
-    internal static ODataRequestHandler cnz()
+    internal static ODataRequestHandler GetInstance()
     {
         lock (instanceLock)
         {
@@ -31,7 +31,7 @@ internal class ODataRequestHandler : GatewayBase
         }
     }
 
-    internal async Task coa(HttpContext context)
+    internal async Task HandleRequest(HttpContext context)
     {
         var request = context.Request;
         var response = context.Response;

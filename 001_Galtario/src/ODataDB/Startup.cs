@@ -93,11 +93,11 @@ namespace ODataDB
 
                 // Joins the root and "{db}" directly; the root ends in a slash, so the default
                 // pattern is "/v4/{db}/{**query}".
-                _ = endpoints.MapMethods(api + "{db}/{**query}", new[] { "GET", "POST", "PUT", "PATCH", "MERGE", "DELETE", "HEAD" }, async context => await ODataRequestHandler.cnz().coa(context));
+                _ = endpoints.MapMethods(api + "{db}/{**query}", new[] { "GET", "POST", "PUT", "PATCH", "MERGE", "DELETE", "HEAD" }, async context => await ODataRequestHandler.GetInstance().HandleRequest(context));
                 // Each edit root gets its own GET route, and FormatRoot ensures the slash before
                 // the query.
                 foreach (var editRoot in editRoots)
-                    _ = endpoints.MapGet(FormatRoot(editRoot) + "{**query}", async context => await ODataRequestHandler.cnz().ServeEditPage(context));
+                    _ = endpoints.MapGet(FormatRoot(editRoot) + "{**query}", async context => await ODataRequestHandler.GetInstance().ServeEditPage(context));
             });
         }
     }
