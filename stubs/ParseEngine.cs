@@ -10,10 +10,10 @@ internal class ParseNode
     private readonly List<ParseToken> children = new List<ParseToken>();
 
     /// <summary>The rule this node reduced.</summary>
-    internal ParseRule cvg { get; set; }
+    internal ParseRule Parent { get; set; }
 
     /// <summary>The number of child symbols.</summary>
-    internal int cvt => children.Count;
+    internal int Count => children.Count;
 
     internal ParseToken this[int index] => children[index];
 }
@@ -21,36 +21,36 @@ internal class ParseNode
 /// <summary>A symbol of the tree: a nonterminal holds a ParseNode as data, a terminal its text.</summary>
 internal class ParseToken
 {
-    internal ParseSymbolKind cvq { get; set; }
+    internal ParseSymbolKind Type { get; set; }
 
-    internal object cvn { get; set; }
+    internal object Data { get; set; }
 }
 
 /// <summary>A grammar rule: its index in the table and its text.</summary>
 internal class ParseRule
 {
-    internal int cvd { get; set; }
+    internal int TableIndex { get; set; }
 
-    internal string Text { get; set; }
+    internal string Definition { get; set; }
 
-    internal string va(bool alwaysDelimit)
+    internal string Text(bool alwaysDelimitTerminals)
     {
-        return Text;
+        return Definition;
     }
 }
 
 /// <summary>A line and column in the source text, both zero-based.</summary>
 internal class ParsePosition
 {
-    internal int uo { get; set; }
+    internal int Line { get; set; }
 
-    internal int up { get; set; }
+    internal int Column { get; set; }
 }
 
 /// <summary>The symbols the parser expected when it stopped.</summary>
 internal class ParseSymbolList : List<string>
 {
-    internal string wj()
+    internal string Text()
     {
         return string.Join(" ", this);
     }
@@ -65,60 +65,60 @@ internal class ParseOptions
     private TextReader source;
 
     /// <summary>Whether reductions of a single nonterminal are trimmed from the tree.</summary>
-    internal bool cva { get; set; }
+    internal bool TrimReductions { get; set; }
 
     /// <summary>The current reduction; the tree's root once the source is accepted.</summary>
-    internal object cuz { get; private set; }
+    internal object CurrentReduction { get; private set; }
 
     /// <summary>Loads the grammar tables from a file. This stand-in has no table reader.</summary>
-    internal void ud(string path)
+    internal void LoadTables(string path)
     {
     }
 
     /// <summary>Loads the grammar tables from a reader. This stand-in has no table reader.</summary>
-    internal void ud(BinaryReader reader)
+    internal void LoadTables(BinaryReader reader)
     {
     }
 
     /// <summary>Whether the grammar tables are loaded.</summary>
-    internal bool uj()
+    internal bool TablesLoaded()
     {
         return false;
     }
 
     /// <summary>Resets the parse state.</summary>
-    internal void ui()
+    internal void Restart()
     {
         source = null;
-        cuz = null;
-        current.uo = 0;
-        current.up = 0;
+        CurrentReduction = null;
+        current.Line = 0;
+        current.Column = 0;
         expected.Clear();
     }
 
     /// <summary>Opens the source text to parse.</summary>
-    internal void to(TextReader reader)
+    internal void Open(TextReader reader)
     {
         source = reader;
     }
 
     /// <summary>Takes one parse step and tells what happened.</summary>
-    internal ParserMessageKind un()
+    internal ParserMessageKind Parse()
     {
         return ParserMessageKind.NotLoadedError;
     }
 
-    internal ParsePosition tu()
+    internal ParsePosition CurrentPosition()
     {
         return current;
     }
 
-    internal ParseToken tv()
+    internal ParseToken CurrentToken()
     {
         return lastToken;
     }
 
-    internal ParseSymbolList ug()
+    internal ParseSymbolList ExpectedSymbols()
     {
         return expected;
     }

@@ -18,7 +18,7 @@ internal sealed class ParserHelper {
     [System.Diagnostics.Conditional("DEBUG")]
     internal static void ExecuteScript(string source, string grammar, System.Action<ParseNode>[] actions) {
         ParseOptions parser = new ParseOptions();
-        parser.ud(grammar);
+        parser.LoadTables(grammar);
     }
 
     [System.Diagnostics.Conditional("DEBUG")]
@@ -61,19 +61,19 @@ internal sealed class ParserHelper {
         tree = null;
         System.IO.TextReader reader = new System.IO.StringReader(source);
         try {
-            parser.ui();
-            parser.to(reader);
-            parser.cva = false;
+            parser.Restart();
+            parser.Open(reader);
+            parser.TrimReductions = false;
             bool done = false;
             while (!done) {
-                ParserMessageKind response = parser.un();
+                ParserMessageKind response = parser.Parse();
                 switch (response) {
                 case ParserMessageKind.TokenRead:
                     break;
                 case ParserMessageKind.Reduction:
                     break;
                 case ParserMessageKind.Accept:
-                    tree = (ParseNode)parser.cuz;
+                    tree = (ParseNode)parser.CurrentReduction;
                     done = true;
                     break;
                 case ParserMessageKind.NotLoadedError:
@@ -82,11 +82,11 @@ internal sealed class ParserHelper {
                     break;
                 case ParserMessageKind.LexicalError:
                     // Both position values are printed with 1 added.
-                    message = string.Format(System.Globalization.CultureInfo.InvariantCulture, "Lexical Error:{0}Position: {1},{2}{0}Read:{3}{0}", new object[]{System.Environment.NewLine, parser.tu().uo + 1, parser.tu().up + 1, parser.tv().cvn.ToString()});
+                    message = string.Format(System.Globalization.CultureInfo.InvariantCulture, "Lexical Error:{0}Position: {1},{2}{0}Read:{3}{0}", new object[]{System.Environment.NewLine, parser.CurrentPosition().Line + 1, parser.CurrentPosition().Column + 1, parser.CurrentToken().Data.ToString()});
                     done = true;
                     break;
                 case ParserMessageKind.SyntaxError:
-                    message = string.Format(System.Globalization.CultureInfo.InvariantCulture, "Syntax Error:{0}Position: {1},{2}{0}Read:{3}{0}Expecting: {4}{0}Rule: {5}{0}", new object[]{System.Environment.NewLine, parser.tu().uo + 1, parser.tu().up + 1, parser.tv().cvn.ToString(), parser.ug().wj(), parser.cuz?.ToString()});
+                    message = string.Format(System.Globalization.CultureInfo.InvariantCulture, "Syntax Error:{0}Position: {1},{2}{0}Read:{3}{0}Expecting: {4}{0}Rule: {5}{0}", new object[]{System.Environment.NewLine, parser.CurrentPosition().Line + 1, parser.CurrentPosition().Column + 1, parser.CurrentToken().Data.ToString(), parser.ExpectedSymbols().Text(), parser.CurrentReduction?.ToString()});
                     done = true;
                     break;
                 case ParserMessageKind.GroupError:
@@ -123,7 +123,7 @@ internal sealed class ParserHelper {
     [System.Diagnostics.Conditional("DEBUG")]
     internal static void DumpTree(ParseNode node, ref string text) {
         System.Text.StringBuilder builder = new System.Text.StringBuilder();
-        builder.AppendLine("+-" + node.cvg.va(false));
+        builder.AppendLine("+-" + node.Parent.Text(false));
         text = builder.ToString();
     }
 
@@ -137,17 +137,17 @@ internal sealed class ParserHelper {
 
         indent.Append("+-");
         string prefix = indent.ToString();
-        for (int index = 0; index < node.cvt; index++) {
-            ParseSymbolKind kind = node[index].cvq;
+        for (int index = 0; index < node.Count; index++) {
+            ParseSymbolKind kind = node[index].Type;
             // Nonterminal children print their rule text, and all other symbols print their value
             // text.
             if (kind == ParseSymbolKind.Nonterminal) {
-                ParseNode child = (ParseNode)node[index].cvn;
+                ParseNode child = (ParseNode)node[index].Data;
                 builder.Append(prefix);
-                builder.AppendLine(child.cvg.va(false));
+                builder.AppendLine(child.Parent.Text(false));
             } else {
                 builder.Append(prefix);
-                builder.AppendLine(node[index].cvn.ToString());
+                builder.AppendLine(node[index].Data.ToString());
             }
         }
     }

@@ -31,7 +31,7 @@ internal sealed class SqlParser2
     {
         var _t_in = File.ReadAllText(x);
         var _t_p  = new ParseOptions();
-            _t_p.ud(y);
+            _t_p.LoadTables(y);
         var _t_out = Parse(_t_in, "AUTO", _t_p);
 
         Console.WriteLine(_t_out.BuildSql());
@@ -58,11 +58,11 @@ internal sealed class SqlParser2
 
             using (var _O_buff = new BinaryReader( _asm.GetManifestResourceStream( _T_Resources[i_] ), Encoding.ASCII))
             {
-                _o_p.ud( _O_buff );
+                _o_p.LoadTables( _O_buff );
 
                 // Only the first resource whose name ends with the requested file is read; if its
                 // contents fail validation, null is returned rather than trying another match.
-                return _o_p.uj() ? _o_p : null;
+                return _o_p.TablesLoaded() ? _o_p : null;
             }
         }
         return null;
@@ -210,7 +210,7 @@ internal sealed class SqlParser2
                     _index = x.IndexOf("PROCEDURE", StringComparison.Ordinal);
                     if (_index > 0 && x.EndsWith("END;", StringComparison.OrdinalIgnoreCase))
                     {
-                        // Keeps what follows OPEN DATA FOR up to the final END;, which is the
+                        // Keeps what follows OPEN DATA FOR Column to the final END;, which is the
                         // procedure's result query. A body without that phrase is left unchanged
                         // by Regex.Replace.
                         string _body = Regex.Replace(x, @"[\S\s]*?OPEN\s*DATA\s*FOR[ \s]*(.*)END;", "$1", RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -241,7 +241,7 @@ internal sealed class SqlParser2
                         if (_index > 0)
                         {
                             // The back-reference \1 requires the INSERT INTO target to be the same
-                            // name declared after RETURNS; group 2 keeps the rows inserted, up to
+                            // name declared after RETURNS; group 2 keeps the rows inserted, Column to
                             // END_PROCEDURE.
                             string _pattern = @"[\s\S]*?RETURNS\s*([\w\d_]+)\s[\S\s]*?INSERT\s*INTO\s*\1[ \s]*(.*)END_PROCEDURE";
                             x = Regex.Replace(x, _pattern, "$2", RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -274,7 +274,7 @@ internal sealed class SqlParser2
     {
         // The node's symbol index selects the handling. Symbols not listed fall through to
         // TranslateUnhandled, which records the node text unless inside a WHERE clause.
-        SqlParseSymbol _t = (SqlParseSymbol)x.cvg.cvd;
+        SqlParseSymbol _t = (SqlParseSymbol)x.Parent.TableIndex;
 
         switch (_t)
         {
@@ -348,33 +348,33 @@ internal sealed class SqlParser2
                 // Child indexes follow the grammar's production: the defining query sits at
                 // position 4 for a view, 6 for a procedure and 10 for a function. Changing the
                 // grammar means changing these indexes.
-                Translate(x[4].cvn, y);
+                Translate(x[4].Data, y);
                 return;
 
             case SqlParseSymbol.Declaration_Create_Procedure_As:
-                Translate(x[6].cvn, y);
+                Translate(x[6].Data, y);
                 return;
 
             case SqlParseSymbol.Declaration_Create_Function_Lparen_Rparen_Returns_As_Return:
-                Translate(x[10].cvn, y);
+                Translate(x[10].Data, y);
                 return;
 
             case SqlParseSymbol.Statementlistblock_Begin_End:
             case SqlParseSymbol.Statementblock_Begin_End:
-                Translate(x[1].cvn, y);
+                Translate(x[1].Data, y);
                 return;
 
             case SqlParseSymbol.Statementlist:
                 // Each statement in a list starts with no statement kind, so state left over from
                 // an earlier statement does not leak into the next one.
                 y.Origin = QueryContext.StatementKind.Undefined;
-                Translate(x[0].cvn, y);
-                Translate(x[2].cvn, y);
+                Translate(x[0].Data, y);
+                Translate(x[2].Data, y);
                 return;
 
             case SqlParseSymbol.Statementlist2:
                 y.Origin = QueryContext.StatementKind.Undefined;
-                Translate(x[0].cvn, y);
+                Translate(x[0].Data, y);
                 return;
 
             case SqlParseSymbol.Statement2:
@@ -389,21 +389,21 @@ internal sealed class SqlParser2
 
             case SqlParseSymbol.Ifstatement_If_Else:
                 // Only the two statement branches are walked; the condition at index 1 is skipped.
-                Translate(x[2].cvn, y);
-                Translate(x[4].cvn, y);
+                Translate(x[2].Data, y);
+                Translate(x[4].Data, y);
                 return;
 
             case SqlParseSymbol.Ifstatement_If:
             case SqlParseSymbol.Whilestatement_While:
-                Translate(x[2].cvn, y);
+                Translate(x[2].Data, y);
                 return;
 
             case SqlParseSymbol.Executecode:
                 {
-                    // EXEC of a variable is resolved through the literal text built up from
+                    // EXEC of a variable is resolved through the literal text built Column from
                     // earlier SET or DECLARE assignments. An unknown name sets "Unknown" and
                     // stops. Several EXECs are joined with newlines.
-                    LiteralBuilder _literal = y.FindEntry(JoinTokens(x[0].cvn));
+                    LiteralBuilder _literal = y.FindEntry(JoinTokens(x[0].Data));
                     if (_literal == null)
                     {
                         y.ExecCommand = "Unknown";
@@ -421,20 +421,20 @@ internal sealed class SqlParser2
                 y.Origin = QueryContext.StatementKind.Set;
                 // The entry must exist before the right-hand side is walked, because literals
                 // found there are appended to CurrentEntry.
-                y.EnsureEntry(JoinTokens(x[0].cvn));
-                Translate(x[4].cvn, y);
+                y.EnsureEntry(JoinTokens(x[0].Data));
+                Translate(x[4].Data, y);
                 return;
 
             case SqlParseSymbol.Declareitem_Eq:
                 y.Origin = QueryContext.StatementKind.Set;
-                y.EnsureEntry(JoinTokens(x[0].cvn));
-                Translate(x[3].cvn, y);
+                y.EnsureEntry(JoinTokens(x[0].Data));
+                Translate(x[3].Data, y);
                 return;
 
             case SqlParseSymbol.Setvariablestatement_Set_Eq:
                 y.Origin = QueryContext.StatementKind.Set;
-                y.EnsureEntry(JoinTokens(x[1].cvn));
-                Translate(x[3].cvn, y);
+                y.EnsureEntry(JoinTokens(x[1].Data));
+                Translate(x[3].Data, y);
                 return;
 
             case SqlParseSymbol.Selectstatement:
@@ -444,12 +444,12 @@ internal sealed class SqlParser2
                 // Current* properties point at this SELECT.
                 y.Statements.Add(new QueryContext());
                 y.CurrentStatement.Scopes.Add(new QueryScope());
-                Translate(x[0].cvn, y);
-                Translate(x[1].cvn, y);
+                Translate(x[0].Data, y);
+                Translate(x[1].Data, y);
                 return;
 
             case SqlParseSymbol.Cte_As_Lparen_Rparen:
-                y.CurrentStatement.KnownAliases.Add(JoinTokens(x[0].cvn));
+                y.CurrentStatement.KnownAliases.Add(JoinTokens(x[0].Data));
                 return;
 
             case SqlParseSymbol.Selectquery_Select:
@@ -457,22 +457,22 @@ internal sealed class SqlParser2
                 // per clause: select-list values become projections and WHERE values are noted as
                 // names.
                 y.Target = QueryContext.ClauseKind.ColumnItemList;
-                Translate(x[3].cvn, y);
+                Translate(x[3].Data, y);
                 y.Target = QueryContext.ClauseKind.FromClause;
-                Translate(x[4].cvn, y);
+                Translate(x[4].Data, y);
                 y.Target = QueryContext.ClauseKind.WhereClause;
-                Translate(x[5].cvn, y);
+                Translate(x[5].Data, y);
                 y.Target = QueryContext.ClauseKind.GroupClause;
-                Translate(x[6].cvn, y);
+                Translate(x[6].Data, y);
                 y.Target = QueryContext.ClauseKind.RowsetCombineClause;
-                Translate(x[10].cvn, y);
+                Translate(x[10].Data, y);
                 return;
 
             case SqlParseSymbol.Selectquery_Select2:
                 y.Target = QueryContext.ClauseKind.ColumnItemList;
-                Translate(x[3].cvn, y);
+                Translate(x[3].Data, y);
                 y.Target = QueryContext.ClauseKind.RowsetCombineClause;
-                Translate(x[5].cvn, y);
+                Translate(x[5].Data, y);
                 return;
 
             case SqlParseSymbol.Columnitemlist_Comma:
@@ -488,18 +488,18 @@ internal sealed class SqlParser2
                 return;
 
             case SqlParseSymbol.Columnitem3:
-                y.CurrentColumn.RawAlias = LastToken(x[1].cvn);
-                Translate(x[0].cvn, y);
+                y.CurrentColumn.RawAlias = LastToken(x[1].Data);
+                Translate(x[0].Data, y);
                 return;
 
             case SqlParseSymbol.Columnitem_As:
-                y.CurrentColumn.RawAlias = LastToken(x[2].cvn);
-                Translate(x[0].cvn, y);
+                y.CurrentColumn.RawAlias = LastToken(x[2].Data);
+                Translate(x[0].Data, y);
                 return;
 
             case SqlParseSymbol.Columnitem_Eq:
-                y.CurrentColumn.RawAlias = LastToken(x[0].cvn);
-                Translate(x[2].cvn, y);
+                y.CurrentColumn.RawAlias = LastToken(x[0].Data);
+                Translate(x[2].Data, y);
                 return;
 
             case SqlParseSymbol.Columnitem_Eq2:
@@ -512,19 +512,19 @@ internal sealed class SqlParser2
                 return;
 
             case SqlParseSymbol.Sourcerowset2:
-                ReadReference(x[0].cvn, y.CurrentReference);
-                y.CurrentReference.Alias = LastToken(x[1].cvn);
+                ReadReference(x[0].Data, y.CurrentReference);
+                y.CurrentReference.Alias = LastToken(x[1].Data);
                 return;
 
             case SqlParseSymbol.Join_On:
             case SqlParseSymbol.Join:
                 y.CurrentSource.Columns.Add(new ColumnRef());
-                y.CurrentReference.Schema = JoinTokens(x[0].cvn);
-                Translate(x[1].cvn, y);
+                y.CurrentReference.Schema = JoinTokens(x[0].Data);
+                Translate(x[1].Data, y);
                 return;
 
             case SqlParseSymbol.Whereclause_Where:
-                Translate(x[1].cvn, y);
+                Translate(x[1].Data, y);
                 return;
 
             case SqlParseSymbol.Groupclause_Group_By:
@@ -534,23 +534,23 @@ internal sealed class SqlParser2
             case SqlParseSymbol.Rowsetcombineclause:
                 // Each UNION-style branch opens a new scope named by its combine keyword, so its
                 // columns are kept apart from the first query's columns.
-                y.CurrentStatement.Scopes.Add(new QueryScope() { Name = JoinTokens(x[0].cvn) });
-                Translate(x[1].cvn, y);
+                y.CurrentStatement.Scopes.Add(new QueryScope() { Name = JoinTokens(x[0].Data) });
+                Translate(x[1].Data, y);
                 return;
 
             case SqlParseSymbol.Expressionadd:
             case SqlParseSymbol.Expressionmult:
-                Translate(x[0].cvn, y);
-                Translate(x[2].cvn, y);
+                Translate(x[0].Data, y);
+                Translate(x[2].Data, y);
                 return;
 
             case SqlParseSymbol.Expressionadd2:
             case SqlParseSymbol.Expressioncase_Collate:
-                Translate(x[0].cvn, y);
+                Translate(x[0].Data, y);
                 return;
 
             case SqlParseSymbol.Expressionnegate:
-                Translate(x[1].cvn, y);
+                Translate(x[1].Data, y);
                 return;
 
             case SqlParseSymbol.Expressioncase2:
@@ -558,10 +558,10 @@ internal sealed class SqlParser2
                 {
                     case QueryContext.StatementKind.Select:
                         if (y.Target == QueryContext.ClauseKind.ColumnItemList)
-                            y.CurrentColumn.Suffix = JoinTokens(x[0].cvn);
+                            y.CurrentColumn.Suffix = JoinTokens(x[0].Data);
                         return;
                     case QueryContext.StatementKind.Set:
-                        y.CurrentEntry.AppendLiteral(JoinTokens(x[0].cvn));
+                        y.CurrentEntry.AppendLiteral(JoinTokens(x[0].Data));
                         return;
                 }
                 return;
@@ -572,11 +572,11 @@ internal sealed class SqlParser2
 
                 if (y.Target == QueryContext.ClauseKind.ColumnItemList)
                 {
-                    ReadProjection(x[0].cvn, y.CurrentColumn);
+                    ReadProjection(x[0].Data, y.CurrentColumn);
                 }
                 else if (y.Target == QueryContext.ClauseKind.WhereClause)
                 {
-                    SplitName((ParseNode)x[0].cvn, out _, out _, out string _column);
+                    SplitName((ParseNode)x[0].Data, out _, out _, out string _column);
                     y.Notes.Add(_column);
                 }
                 return;
@@ -591,7 +591,7 @@ internal sealed class SqlParser2
                         return;
                     case QueryContext.StatementKind.Set:
                         {
-                            LiteralBuilder _literal = y.FindEntry(JoinTokens(x[0].cvn));
+                            LiteralBuilder _literal = y.FindEntry(JoinTokens(x[0].Data));
                             // The reference check stops a variable from appending its own text to
                             // itself, as in SET @s = @s + '...'.
                             if (_literal != null && (object)_literal != (object)y.CurrentEntry)
@@ -607,17 +607,17 @@ internal sealed class SqlParser2
                 return;
 
             case SqlParseSymbol.Functioncall_Cast_Lparen_As_Rparen:
-                Translate(x[2].cvn, y);
+                Translate(x[2].Data, y);
                 return;
 
             case SqlParseSymbol.Functioncall_Convert_Lparen_Comma_Rparen:
             case SqlParseSymbol.Functioncall_Convert_Lparen_Comma_Comma_Integerliteral_Rparen:
-                Translate(x[4].cvn, y);
+                Translate(x[4].Data, y);
                 return;
 
             case SqlParseSymbol.Functioncall_Lparen_Rparen2:
                 {
-                    string _name = JoinTokens(x[0].cvn);
+                    string _name = JoinTokens(x[0].Data);
                     if (!string.Equals(_name, "COALESCE", StringComparison.OrdinalIgnoreCase))
                         return;
 
@@ -643,7 +643,7 @@ internal sealed class SqlParser2
         }
         else if (y.Target == QueryContext.ClauseKind.WhereClause)
         {
-            y.Notes.Add(JoinTokens(x[0].cvn));
+            y.Notes.Add(JoinTokens(x[0].Data));
         }
     }
 
@@ -661,10 +661,10 @@ internal sealed class SqlParser2
 
     static void TranslateChildren(ParseNode x, ParseResult y)
     {
-        for( int i_ = 0 ; i_ < x.cvt; ++i_ )
+        for( int i_ = 0 ; i_ < x.Count; ++i_ )
         {
-            if (x[i_].cvq == ParseSymbolKind.Nonterminal)
-                Translate(x[i_].cvn, y);
+            if (x[i_].Type == ParseSymbolKind.Nonterminal)
+                Translate(x[i_].Data, y);
         }
     }
 
@@ -805,28 +805,28 @@ internal sealed class SqlParser2
     static void CollectNameTokens( ParseNode x, IList<string> y)
     {
         string _t7;
-        for( int i_ = 0 ; i_ < x.cvt ; ++i_ )
+        for( int i_ = 0 ; i_ < x.Count ; ++i_ )
         {
             // Dots are skipped, so "a.b.c" gives three parts.
-            if( (_t7 = x[i_].cvn as string) != null
+            if( (_t7 = x[i_].Data as string) != null
                 && _t7 == ".")
                 continue;
 
-            if (x[i_].cvq == ParseSymbolKind.Nonterminal)
-                CollectNameTokens((ParseNode)x[i_].cvn, y);
+            if (x[i_].Type == ParseSymbolKind.Nonterminal)
+                CollectNameTokens((ParseNode)x[i_].Data, y);
             else
-                y.Add((string)x[i_].cvn);
+                y.Add((string)x[i_].Data);
         }
     }
 
     static void CollectTokens(ParseNode x, IList<string> y)
     {
-        for( int i_ = 0 ; i_ < x.cvt ; ++i_ )
+        for( int i_ = 0 ; i_ < x.Count ; ++i_ )
         {
-            if (x[i_].cvq == ParseSymbolKind.Nonterminal)
-                CollectTokens((ParseNode)x[i_].cvn, y);
+            if (x[i_].Type == ParseSymbolKind.Nonterminal)
+                CollectTokens((ParseNode)x[i_].Data, y);
             else
-                y.Add((string)x[i_].cvn);
+                y.Add((string)x[i_].Data);
         }
     }
 }
