@@ -107,15 +107,15 @@ public class CatalogTests
     public void CatalogEnrichedAndExported()
     {
         var db = new DatabaseServerInfo("SQLite");
-        DbObject2 Table(string name, params string[] columns)
+        DbObject Table(string name, params string[] columns)
         {
-            var table = new DbObject2(db, null, name) { ObjectType = "TABLE" };
+            var table = new DbObject(db, null, name) { ObjectType = "TABLE" };
             foreach (var column in columns)
                 table.AddColumn(new Column(table) { Name = column, DataType = column == "name" ? "varchar" : "int", OrdinalPosition = table.NextColumnPosition });
             db.Objects.Add(table);
             return table;
         }
-        void ForeignKey(DbObject2 table, string column, DbObject2 target) =>
+        void ForeignKey(DbObject table, string column, DbObject target) =>
             table.CreateChildObject(null, "fk_" + table.Name + "_" + column, KeyConstraintKind.ForeignKey, target).AddColumn(column, 1, 0, "id");
 
         // The city's region_id points to another table than the address's, so it cannot filter the
@@ -130,7 +130,7 @@ public class CatalogTests
         Assert.Equal("[id],[name]", db.Handlers.Get("address").Single(h => h.ColumnName == "city_id").HandlerCode);
 
         // A column that is not to get a list gives a parameter of that name none either.
-        var view = new DbObject2(db, null, "regions") { ObjectType = "VIEW", UnderlyingTable = region };
+        var view = new DbObject(db, null, "regions") { ObjectType = "VIEW", UnderlyingTable = region };
         view.AddParameter(new ProcedureParameter(view) { Name = "name", OrdinalPosition = 1 });
         db.Objects.Add(view);
         db.Handlers.Add(null, "regions", new DbEventHandler { EventType = DbEventType.DoNotAddValidation, ColumnName = "name" });

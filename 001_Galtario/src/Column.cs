@@ -25,11 +25,11 @@ internal class Column : ColumnSchema
   private bool doNotSort;
   private bool doNotTranslate;
 
-  internal Column( DbObject2 x ) :
+  internal Column( DbObject x ) :
     base( x )
   {
   }
-  internal Column( DbObject2 x, ProcedureParameter y ) :
+  internal Column( DbObject x, ProcedureParameter y ) :
     base( x, y )
   {
     // Columns built from procedure parameters always start out nullable.
@@ -37,7 +37,7 @@ internal class Column : ColumnSchema
 
     underlyingColumn = y.UnderlyingColumn;
   }
-  internal Column( DbObject2 x, Column y ) :
+  internal Column( DbObject x, Column y ) :
     base( x, y )
   {
     IsPrimaryKey = y.IsPrimaryKey;

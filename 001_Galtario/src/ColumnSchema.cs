@@ -7,7 +7,7 @@ using System.Text;
 [DebuggerDisplay("{" + nameof(Name) + "}")]
 internal class ColumnSchema
 {
-    private readonly DbObject2 _dbTable;
+    private readonly DbObject _dbTable;
     private object _tag;
     private string _name;
     private int _ordinalPosition;
@@ -20,11 +20,11 @@ internal class ColumnSchema
     private bool? _isFixedLength;
     private DbEventHandler _validationList;
 
-    internal ColumnSchema(DbObject2 dbTable)
+    internal ColumnSchema(DbObject dbTable)
     {
         _dbTable = dbTable;
     }
-    internal ColumnSchema(DbObject2 dbTable, ColumnSchema src)
+    internal ColumnSchema(DbObject dbTable, ColumnSchema src)
     {
         _dbTable = dbTable;
         Name = src.Name;
@@ -37,7 +37,7 @@ internal class ColumnSchema
         Scale = src.Scale;
     }
 
-    internal DbObject2 DbObject { get { return _dbTable; } }
+    internal DbObject DbObject { get { return _dbTable; } }
 
     internal object Tag { get { return _tag; } set { _tag = value; } }
 

@@ -62,7 +62,7 @@ internal static class DataSetBuilder {
 
       // obj stays null for names that match only handlers, such as code handlers. Those names
       // still have their handlers followed below.
-      database.Objects.TryGetObject(objectName, out DbObject2 obj);
+      database.Objects.TryGetObject(objectName, out DbObject obj);
 
       if (database.Handlers.TryGetValues(objectName, out IList<DbEventHandler> handlers)) {
         foreach (DbEventHandler handler in handlers) {
@@ -87,17 +87,17 @@ internal static class DataSetBuilder {
 
         // The procedure properties hold names. They are resolved through the object list so the
         // queue receives the object's FriendlyName, the same key form that objectNames uses.
-        if (database.Objects.TryGetObject(obj.InsertProcedure, out DbObject2 insertProcedure) && !objectNames.Contains(insertProcedure.FriendlyName)) {
+        if (database.Objects.TryGetObject(obj.InsertProcedure, out DbObject insertProcedure) && !objectNames.Contains(insertProcedure.FriendlyName)) {
           pending.Enqueue(insertProcedure.FriendlyName);
           objectNames.Add(insertProcedure.FriendlyName);
         }
 
-        if (database.Objects.TryGetObject(obj.UpdateProcedure, out DbObject2 updateProcedure) && !objectNames.Contains(updateProcedure.FriendlyName)) {
+        if (database.Objects.TryGetObject(obj.UpdateProcedure, out DbObject updateProcedure) && !objectNames.Contains(updateProcedure.FriendlyName)) {
           pending.Enqueue(updateProcedure.FriendlyName);
           objectNames.Add(updateProcedure.FriendlyName);
         }
 
-        if (database.Objects.TryGetObject(obj.DeleteProcedure, out DbObject2 deleteProcedure) && !objectNames.Contains(deleteProcedure.FriendlyName)) {
+        if (database.Objects.TryGetObject(obj.DeleteProcedure, out DbObject deleteProcedure) && !objectNames.Contains(deleteProcedure.FriendlyName)) {
           pending.Enqueue(deleteProcedure.FriendlyName);
           objectNames.Add(deleteProcedure.FriendlyName);
         }
@@ -116,7 +116,7 @@ internal static class DataSetBuilder {
     table.Columns.Add("DeleteProcedure", typeof(string));
     table.Columns.Add("UnderlyingTable", typeof(string));
 
-    foreach (DbObject2 obj in database.Objects.Objects) {
+    foreach (DbObject obj in database.Objects.Objects) {
       // Rows are written in the order of database.Objects, not in the order of objectNames. Names
       // that match no object produce no row.
       if (objectNames.Contains(obj.FriendlyName)) {
@@ -149,12 +149,12 @@ internal static class DataSetBuilder {
     // underlying table.
     bool hasUnderlyingTable = table.Columns["UnderlyingTable"] != null;
 
-    List<System.Tuple<DbObject2, string>> underlyingTables = new List<System.Tuple<DbObject2, string>>();
+    List<System.Tuple<DbObject, string>> underlyingTables = new List<System.Tuple<DbObject, string>>();
 
     foreach (System.Data.DataRow row in table.Rows) {
       string schema = row["Schema"].AsObject<string>();
 
-      DbObject2 obj = new DbObject2(database, schema, row["Name"].AsObject<string>()) {
+      DbObject obj = new DbObject(database, schema, row["Name"].AsObject<string>()) {
         ObjectType = row["Type"].AsObject<string>(),
         remarks = row["Code"].AsObject<string>(),
         InsertProcedure = row["InsertProcedure"].AsObject<string>(),
@@ -168,15 +168,15 @@ internal static class DataSetBuilder {
         string underlyingTable = row["UnderlyingTable"].AsObject<string>();
 
         if (!string.IsNullOrEmpty(underlyingTable)) {
-          underlyingTables.Add(new System.Tuple<DbObject2, string>(obj, underlyingTable));
+          underlyingTables.Add(new System.Tuple<DbObject, string>(obj, underlyingTable));
         }
       }
     }
 
     // This is a second pass because an underlying table may appear in a later row than the object
     // that refers to it. Names that cannot be resolved leave UnderlyingTable unset.
-    foreach (System.Tuple<DbObject2, string> entry in underlyingTables) {
-      if (database.Objects.TryGetObject(entry.Item2, out DbObject2 underlying)) {
+    foreach (System.Tuple<DbObject, string> entry in underlyingTables) {
+      if (database.Objects.TryGetObject(entry.Item2, out DbObject underlying)) {
         entry.Item1.UnderlyingTable = underlying;
       }
     }
@@ -210,7 +210,7 @@ internal static class DataSetBuilder {
       string schema = row["Schema"].AsObject<string>();
       string name = row["Name"].AsObject<string>();
 
-      if (database.Objects.TryGetObject(schema, name, out DbObject2 obj)) {
+      if (database.Objects.TryGetObject(schema, name, out DbObject obj)) {
         foreach (Column column in obj.Columns) {
           // Names are collected with no owning object, so FillTranslations keeps a column
           // translation if any exported object has a column or parameter with that name.
@@ -247,7 +247,7 @@ internal static class DataSetBuilder {
       string schema = row["Schema"].AsObject<string>();
       string name = row["Name"].AsObject<string>();
 
-      if (database.Objects.TryGetObject(schema, name, out DbObject2 obj)) {
+      if (database.Objects.TryGetObject(schema, name, out DbObject obj)) {
         // The unboxing casts in AsObject need the stored type to match exactly. OrdinalPosition
         // must stay int and MaxLength must stay long in the table definitions.
         obj.AddColumn(new Column(obj) {
@@ -289,7 +289,7 @@ internal static class DataSetBuilder {
       string schema = row["Schema"].AsObject<string>();
       string name = row["Name"].AsObject<string>();
 
-      if (database.Objects.TryGetObject(schema, name, out DbObject2 obj)) {
+      if (database.Objects.TryGetObject(schema, name, out DbObject obj)) {
         foreach (ProcedureParameter parameter in obj.Parameters) {
           columnNames.Add(parameter.Name);
           table.Rows.Add(schema,
@@ -320,7 +320,7 @@ internal static class DataSetBuilder {
       string schema = row["Schema"].AsObject<string>();
       string name = row["Name"].AsObject<string>();
 
-      if (database.Objects.TryGetObject(schema, name, out DbObject2 obj)) {
+      if (database.Objects.TryGetObject(schema, name, out DbObject obj)) {
         obj.AddParameter(new ProcedureParameter(obj) {
           Name = row["ColumnName"].AsObject<string>(),
           OrdinalPosition = row["OrdinalPosition"].AsObject<int>(),
@@ -414,10 +414,10 @@ internal static class DataSetBuilder {
       // A handler takes an object that already exists under its schema and name. Failing that, a
       // code handler gets a hidden object built from its own type and code, which is not added to
       // database.Objects. Any other handler is left with Obj unset.
-      if (database.Objects.TryGetObject(handler.HandlerSchema, handler.HandlerName, out DbObject2 obj)) {
+      if (database.Objects.TryGetObject(handler.HandlerSchema, handler.HandlerName, out DbObject obj)) {
         handler.Obj = obj;
       } else if (handler.HandlerTypeKind == DbObjectTypeKind.Code) {
-        obj = new DbObject2(database, handler.HandlerSchema, handler.HandlerName) {
+        obj = new DbObject(database, handler.HandlerSchema, handler.HandlerName) {
           ObjectType = handler.HandlerType,
           remarks = handler.HandlerCode,
           IsHidden = true

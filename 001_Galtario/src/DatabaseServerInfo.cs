@@ -229,7 +229,7 @@ internal class DatabaseServerInfo
     /// Handle object parser's event.
     /// </summary>
     /// <param name="dbObject">Database object</param>
-    internal void ParseObject(DbObject2 dbObject)
+    internal void ParseObject(DbObject dbObject)
     {
         // Does nothing when no ObjectParser handler is set.
         this.ObjectParser?.Invoke(dbObject);

@@ -8,8 +8,8 @@ using System.Data;
 /// </summary>
 internal class DbEventHandler {
 
-    private DbObject2 parentObj;
-    private DbObject2 obj;
+    private DbObject parentObj;
+    private DbObject obj;
     private string columnName;
     private string eventName;
     private DbEventType eventType;
@@ -27,13 +27,13 @@ internal class DbEventHandler {
 
     public override string ToString() => this.eventName + " " + TypeNameHelper.JoinQualifiedName(this.HandlerSchema, this.HandlerName);
 
-    internal DbObject2 ParentObj { get => this.parentObj; set => this.parentObj = value; }
+    internal DbObject ParentObj { get => this.parentObj; set => this.parentObj = value; }
     /// <summary>
     /// When the object is a code object that has not been parsed yet and the database has a parser,
     /// the getter runs that parser before returning it, so reading this property can modify the
     /// object.
     /// </summary>
-    internal DbObject2 Obj {
+    internal DbObject Obj {
         get {
             if (this.obj != null) {
                 if (this.obj.IsParsed || this.obj.ObjectTypeKind != DbObjectTypeKind.Code || this.obj.Database.CodeObjectParser == null) {

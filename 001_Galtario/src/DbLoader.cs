@@ -59,14 +59,14 @@ internal abstract class DbLoader
     /// Loads the code of an object on demand through a connection of its own; nothing to load by
     /// default.
     /// </summary>
-    internal virtual void AddObject(string schema, string name, DbObject2 obj)
+    internal virtual void AddObject(string schema, string name, DbObject obj)
     {
     }
 
     /// <summary>
     /// Loads the code of an object on demand through an open command; nothing to load by default.
     /// </summary>
-    internal virtual void AddObject(DbCommand dbCommand, DbObject2 dbObject)
+    internal virtual void AddObject(DbCommand dbCommand, DbObject dbObject)
     {
     }
 
@@ -75,7 +75,7 @@ internal abstract class DbLoader
     /// </summary>
     protected virtual void ReadObjects(IDataReader reader)
     {
-        var obj = new DbObject2(Database, GetString(reader, 0), GetString(reader, 1))
+        var obj = new DbObject(Database, GetString(reader, 0), GetString(reader, 1))
         {
             ObjectType = GetString(reader, 2),
             remarks = GetString(reader, 3),
@@ -90,7 +90,7 @@ internal abstract class DbLoader
     /// </summary>
     protected virtual void ReadDefinitions(IDataReader reader)
     {
-        DbObject2 table, referencedTable = null;
+        DbObject table, referencedTable = null;
         KeyConstraintKind kind;
 
         var schema = GetString(reader, 0);
@@ -141,7 +141,7 @@ internal abstract class DbLoader
     /// </summary>
     private void ReadColumns(IDataReader reader)
     {
-        DbObject2 obj;
+        DbObject obj;
 
         if (!Database.Objects.TryGetObject(GetString(reader, 0), GetString(reader, 1), out obj))
         {
@@ -169,7 +169,7 @@ internal abstract class DbLoader
     /// </summary>
     private void ReadParameters(IDataReader reader)
     {
-        DbObject2 obj;
+        DbObject obj;
 
         var name = ResolveSchemaName(GetString(reader, 2), GetString(reader, 1));
         if (!Database.Objects.TryGetObject(GetString(reader, 0), name, out obj))

@@ -9,11 +9,11 @@ internal class DbObjectItem
     {
         DbObject = null;
     }
-    private DbObject2 dbObject = default;
+    private DbObject dbObject = default;
     /// <summary>
     /// Gets or sets the database object.
     /// </summary>
-    internal DbObject2 DbObject
+    internal DbObject DbObject
     {
         get { return (dbObject); }
         set { dbObject = value; }

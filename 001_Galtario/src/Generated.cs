@@ -395,7 +395,7 @@ enum SqlParseSymbol
 /// <summary>
 /// Callback run for a parse node, given the object being built from the statement.
 /// </summary>
-delegate void ParseNodeHandler(DbObject2 obj);
+delegate void ParseNodeHandler(DbObject obj);
 
 /// <summary>
 /// Sections of the workbook configuration. Unknonwn is the zero value, so a section that was never

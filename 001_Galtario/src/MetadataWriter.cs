@@ -30,7 +30,7 @@ internal class MetadataWriter
     private readonly HashSet<string> _usedSetNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     private readonly List<string> _namespaces = new List<string>();
     private readonly List<ObjectNames> _objects = new List<ObjectNames>();
-    private readonly Dictionary<DbObject2, ObjectNames> _entities = new Dictionary<DbObject2, ObjectNames>();
+    private readonly Dictionary<DbObject, ObjectNames> _entities = new Dictionary<DbObject, ObjectNames>();
     private string _containerName;
 
     private MetadataWriter()
@@ -519,7 +519,7 @@ internal class MetadataWriter
     /// </summary>
     private sealed class ObjectNames
     {
-        internal DbObject2 DbObject;
+        internal DbObject DbObject;
         internal string Namespace;
         internal string Name;
         internal string SetName;

@@ -16,7 +16,7 @@ internal class MySqlObjectLoader : DbLoader
     /// Skips objects already parsed or loaded; views fetch their DDL only while remarks are empty,
     /// tables fetch their indexes.
     /// </summary>
-    internal override void AddObject(string schema, string name, DbObject2 obj)
+    internal override void AddObject(string schema, string name, DbObject obj)
     {
         if (obj == null || obj.IsParsed || obj.IsCodeLoaded)
         {
@@ -39,7 +39,7 @@ internal class MySqlObjectLoader : DbLoader
     /// Same rules as the schema/name overload, but runs on an existing command instead of opening a
     /// connection.
     /// </summary>
-    internal override void AddObject(DbCommand dbCommand, DbObject2 dbObject)
+    internal override void AddObject(DbCommand dbCommand, DbObject dbObject)
     {
         if (dbObject == null || dbObject.IsParsed || dbObject.IsCodeLoaded)
         {
@@ -57,12 +57,12 @@ internal class MySqlObjectLoader : DbLoader
         }
     }
 
-    private static string CreateViewSqlCommand(DbObject2 obj)
+    private static string CreateViewSqlCommand(DbObject obj)
     {
         return string.Format(CultureInfo.InvariantCulture, "SHOW CREATE VIEW `{0}`.`{1}`", QuoteIdentifier(obj.Schema), QuoteIdentifier(obj.Name));
     }
 
-    private static string CreateIndexSqlCommand(DbObject2 obj)
+    private static string CreateIndexSqlCommand(DbObject obj)
     {
         return string.Format(CultureInfo.InvariantCulture, "SHOW INDEX FROM `{0}`.`{1}`", QuoteIdentifier(obj.Schema), QuoteIdentifier(obj.Name));
     }
@@ -76,7 +76,7 @@ internal class MySqlObjectLoader : DbLoader
         return value?.Replace("`", "``");
     }
 
-    private static void LoadView(IDataReader reader, DbObject2 obj)
+    private static void LoadView(IDataReader reader, DbObject obj)
     {
         // Column 1 of SHOW CREATE VIEW holds the statement text; clearing IsParsed makes it get
         // parsed again.
@@ -84,7 +84,7 @@ internal class MySqlObjectLoader : DbLoader
         obj.IsParsed = false;
     }
 
-    private static void LoadIndex(IDataReader reader, DbObject2 obj)
+    private static void LoadIndex(IDataReader reader, DbObject obj)
     {
         // Column 1 of SHOW INDEX is Non_unique; only rows with 1 (non-unique indexes) are kept.
         if (GetInt(reader, 1) != 1)

@@ -15,7 +15,7 @@ internal sealed class ObjectEnricher
 
 	internal static void EnrichByName(DatabaseServerInfo db, string schemaName, string objectName)
 	{
-		DbObject2 dbObject;
+		DbObject dbObject;
 
 		if (!db.Objects.TryGetObject(schemaName, objectName, out dbObject))
 			return;
@@ -23,7 +23,7 @@ internal sealed class ObjectEnricher
 		Enrich(dbObject);
 	}
 
-	internal static void Enrich(DbObject2 dbObject)
+	internal static void Enrich(DbObject dbObject)
 	{
 		// The Enriched flag makes repeated calls do nothing, so handlers are not added twice.
 		if (dbObject == null || dbObject.Enriched)
@@ -42,7 +42,7 @@ internal sealed class ObjectEnricher
 		dbObject.Enriched = true;
 	}
 
-	private static void EnrichWebHandlers(DbObject2 dbObject)
+	private static void EnrichWebHandlers(DbObject dbObject)
 	{
 		if (dbObject == null || dbObject.UpdateObject == null)
 			return;
@@ -65,14 +65,14 @@ internal sealed class ObjectEnricher
 		db.Handlers.Add(dbObject.Schema, dbObject.Name, h);
 	}
 
-	private static void EnrichWebColumns(DbObject2 x)
+	private static void EnrichWebColumns(DbObject x)
 	{
 		if (x == null)
 			return;
 
 		var isTable = x.ObjectTypeKind == DbObjectTypeKind.Table;
 
-		DbObject2 table = isTable ? x : x.UnderlyingTable;
+		DbObject table = isTable ? x : x.UnderlyingTable;
 
 		if (table == null)
 			return;
@@ -152,14 +152,14 @@ internal sealed class ObjectEnricher
 		}
 	}
 
-	internal static void AddReferenceHandlers(DbObject2 x)
+	internal static void AddReferenceHandlers(DbObject x)
 	{
 		if (x == null)
 			return;
 
 		var isTable = x.ObjectTypeKind == DbObjectTypeKind.Table;
 
-		DbObject2 table = isTable ? x : x.UnderlyingTable;
+		DbObject table = isTable ? x : x.UnderlyingTable;
 
 		if (table == null)
 			return;
@@ -249,7 +249,7 @@ internal sealed class ObjectEnricher
 		EnrichWebParameters(x, dict);
 	}
 
-	private static void EnrichWebParameters(DbObject2 x, IDictionary<string, DbEventHandler> validations)
+	private static void EnrichWebParameters(DbObject x, IDictionary<string, DbEventHandler> validations)
 	{
 		if (x.Parameters.Count == 0)
 		{
@@ -327,7 +327,7 @@ internal sealed class ObjectEnricher
 
 	private static Column GetForeignKeyDisplayColumn(TableMetadata constraint)
 	{
-		DbObject2 refObj = constraint.ReferentialTable;
+		DbObject refObj = constraint.ReferentialTable;
 		Column refObjPk = constraint.ReferentialColumns[0];
 
 		// With only two columns, the display column is whichever one is not the key.
@@ -393,7 +393,7 @@ internal sealed class ObjectEnricher
 		return result;
 	}
 
-	private static IDictionary<string, DbEventHandler> GetValidations(DbObject2 x, out bool hasValidation)
+	private static IDictionary<string, DbEventHandler> GetValidations(DbObject x, out bool hasValidation)
 	{
 		hasValidation = false;
 
@@ -436,7 +436,7 @@ internal sealed class ObjectEnricher
 		return dict;
 	}
 
-	private static IDictionary<Column, TableMetadata> GetForeignKeyConstraints(DbObject2 x)
+	private static IDictionary<Column, TableMetadata> GetForeignKeyConstraints(DbObject x)
 	{
 		TableMetadata dc;
 
@@ -470,9 +470,9 @@ internal sealed class ObjectEnricher
 	/// </summary>
 	private static Column GetForeignKeyColumn(Column column, Column underlyingColumn, Column refObjPk, Column displayColumn, IDictionary<Column, TableMetadata> fkColumns)
 	{
-		DbObject2 left = column.DbObject;
-		DbObject2 right = underlyingColumn.DbObject;
-		DbObject2 refObj = refObjPk.DbObject;
+		DbObject left = column.DbObject;
+		DbObject right = underlyingColumn.DbObject;
+		DbObject refObj = refObjPk.DbObject;
 
 		IDictionary<Column, TableMetadata> lookup = null;
 
@@ -526,7 +526,7 @@ internal sealed class ObjectEnricher
 		return null;
 	}
 
-	private static bool HasHandlers(DbObject2 x)
+	private static bool HasHandlers(DbObject x)
 	{
 		var handlers = x.Database.Handlers.Get(x.FriendlyName);
 
@@ -586,7 +586,7 @@ internal sealed class ObjectEnricher
 		return null;
 	}
 
-	private static void EnrichWebChangeObjects(DbObject2 x)
+	private static void EnrichWebChangeObjects(DbObject x)
 	{
 		Column c;
 		ProcedureParameter p;

@@ -21,7 +21,7 @@ internal class OracleObjectLoader : DbLoader
     /// Fetches DDL only for views, procedures and functions whose remarks are still empty and not
     /// yet loaded.
     /// </summary>
-    internal override void AddObject(string schema, string name, DbObject2 obj)
+    internal override void AddObject(string schema, string name, DbObject obj)
     {
         if (obj == null || !string.IsNullOrEmpty(obj.remarks) || obj.IsCodeLoaded)
         {
@@ -42,7 +42,7 @@ internal class OracleObjectLoader : DbLoader
     /// Unlike the other overload, also rejects tables and parsed objects, and never sets
     /// IsCodeLoaded, so it may query again on a later call.
     /// </summary>
-    internal override void AddObject(DbCommand dbCommand, DbObject2 dbObject)
+    internal override void AddObject(DbCommand dbCommand, DbObject dbObject)
     {
         if (dbObject == null || dbObject.ObjectTypeKind == DbObjectTypeKind.Table || dbObject.IsParsed)
         {
@@ -55,7 +55,7 @@ internal class OracleObjectLoader : DbLoader
         TryExecuteReader(dbCommand, CreateViewSqlCommand(dbObject), reader => LoadView(reader, dbObject), $@"LoadObjectCode {dbObject.FriendlyName}");
     }
 
-    private static string CreateViewSqlCommand(DbObject2 obj)
+    private static string CreateViewSqlCommand(DbObject obj)
     {
         // Values go into string literals, so single quotes are doubled; the object type is passed
         // straight to GET_DDL.
@@ -67,7 +67,7 @@ internal class OracleObjectLoader : DbLoader
         return value?.Replace("'", "''");
     }
 
-    private static void LoadView(IDataReader reader, DbObject2 obj)
+    private static void LoadView(IDataReader reader, DbObject obj)
     {
         // GET_DDL returns a single column, so the text sits at index 0.
         obj.remarks = GetString(reader, 0);

@@ -8,7 +8,7 @@ internal class SchemaElement
     private SchemaElementKind _Kind;
     private bool _IsReadOnly;
     private bool _IsFixed;
-    private DbObject2 _DatabaseObject;
+    private DbObject _DatabaseObject;
     protected SchemaElement(SchemaContainer container, SchemaElementKind kind)
     {
         Container = container;
@@ -68,7 +68,7 @@ internal class SchemaElement
         return QualifiedName;
     }
 
-    internal DbObject2 DatabaseObject
+    internal DbObject DatabaseObject
     {
         get { return _DatabaseObject; }
         set { _DatabaseObject = value; }

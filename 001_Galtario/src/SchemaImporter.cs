@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// Turns SQL table definitions into columns and key constraints on a DbObject2. Columns and
+/// Turns SQL table definitions into columns and key constraints on a DbObject. Columns and
 /// table-level constraints are read in separate passes, so constraints can find the columns they
 /// name.
 /// </summary>
@@ -12,7 +12,7 @@ internal static class SchemaImporter
     /// Reads only column segments and ignores every constraint segment. Call it before
     /// ProcessDefinition so that primary key columns can be looked up by name.
     /// </summary>
-    internal static void ImportColumns(DbObject2 table, string definition)
+    internal static void ImportColumns(DbObject table, string definition)
     {
         string segment = null;
 
@@ -37,7 +37,7 @@ internal static class SchemaImporter
     /// Reads only the table-level constraint segments. Primary key, constraint and unique segments
     /// all go through ImportConstraint, which records only primary keys.
     /// </summary>
-    internal static void ProcessDefinition(DbObject2 table, string definition)
+    internal static void ProcessDefinition(DbObject table, string definition)
     {
         string segment = null;
 
@@ -77,7 +77,7 @@ internal static class SchemaImporter
     /// Treats the whole definition as one index. Column ordinals start at 1 in the order the
     /// columns are listed.
     /// </summary>
-    internal static void SplitDefinitionParts(DbObject2 table, string definition)
+    internal static void SplitDefinitionParts(DbObject table, string definition)
     {
         string name = null;
 
@@ -97,7 +97,7 @@ internal static class SchemaImporter
         }
     }
 
-    private static void ImportColumn(DbObject2 table, string definition)
+    private static void ImportColumn(DbObject table, string definition)
     {
         string name = null;
         string dataType = null;
@@ -136,7 +136,7 @@ internal static class SchemaImporter
     /// <summary>
     /// Only primary keys are kept. Any other constraint kind returns before a constraint is added.
     /// </summary>
-    private static void ImportConstraint(DbObject2 table, string definition)
+    private static void ImportConstraint(DbObject table, string definition)
     {
         Column column = null;
 
@@ -178,11 +178,11 @@ internal static class SchemaImporter
         }
     }
 
-    private static void ImportForeignKey(DbObject2 table, string definition)
+    private static void ImportForeignKey(DbObject table, string definition)
     {
         List<string> columnNames = new List<string>(), parentColumnNames = new List<string>();
         TableMetadata constraint = null;
-        DbObject2 parentTable = null;
+        DbObject parentTable = null;
         string constraintName = null;
         string parentTableName = null;
         int count, index;

@@ -33,20 +33,20 @@ internal class TableMetadata
         get { return (type); }
         set { type = value; }
     }
-    private DbObject2 table = default;
+    private DbObject table = default;
     /// <summary>
     /// Gets or sets base table for this key.
     /// </summary>
-    public DbObject2 Table
+    public DbObject Table
     {
         get { return (table); }
         set { table = value; }
     }
-    private DbObject2 referentialTable = default;
+    private DbObject referentialTable = default;
     /// <summary>
     /// Gets or sets reference table for this key.
     /// </summary>
-    public DbObject2 ReferentialTable
+    public DbObject ReferentialTable
     {
         get { return (referentialTable); }
         set { referentialTable = value; }

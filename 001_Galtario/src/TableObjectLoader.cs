@@ -15,7 +15,7 @@ internal class TableObjectLoader : DbLoader
     /// </summary>
     protected override void ReadObjects(IDataReader reader)
     {
-        var objectType = new DbObject2(Database, GetString(reader, 0), GetString(reader, 1))
+        var objectType = new DbObject(Database, GetString(reader, 0), GetString(reader, 1))
         {
             ObjectType = GetString(reader, 2),
             remarks = GetString(reader, 3),
@@ -32,7 +32,7 @@ internal class TableObjectLoader : DbLoader
 
     protected override void ReadDefinitions(IDataReader reader)
     {
-        DbObject2 lastObject;
+        DbObject lastObject;
 
         var name = GetString(reader, 2);
         // Looks up by name alone with a null schema; a name with no loaded object is skipped.

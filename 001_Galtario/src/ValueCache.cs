@@ -66,7 +66,7 @@ internal class ValueCache
 	/// </param>
 	internal void Add(string objectID, string propertyName, DbEventHandler property)
 	{
-		DbObject2 node;
+		DbObject node;
 		// ParentObj is assigned only when the object is found; otherwise the node is still stored,
 		// with ParentObj left as it was.
 		if (Database.Objects.TryGetObject(objectID, propertyName, out node))

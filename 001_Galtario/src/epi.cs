@@ -8,7 +8,7 @@ using Galtario.Data.DbModel;
 /// Catalogue of one database's objects, keyed by friendly name, which also gathers the distinct
 /// schema names seen.
 /// </summary>
-class ObjectCatalog : ObjectCollection<DbObject2>
+class ObjectCatalog : ObjectCollection<DbObject>
 {
     /// <summary>
     /// Case-insensitive, so "dbo" and "DBO" count as one schema; kept sorted for listing.
@@ -19,7 +19,7 @@ class ObjectCatalog : ObjectCollection<DbObject2>
     {
     }
 
-    internal void Add(DbObject2 x)
+    internal void Add(DbObject x)
     {
         // Objects without a schema are still catalogued but add no schema entry.
         if (!string.IsNullOrEmpty(x.Schema))
@@ -29,21 +29,21 @@ class ObjectCatalog : ObjectCollection<DbObject2>
         Add(x.FriendlyName, x);
     }
 
-    internal IList<DbObject2> Tables => FilterByKind(DbObjectTypeKind.Table);
-    internal IList<DbObject2> Views => FilterByKind(DbObjectTypeKind.View);
+    internal IList<DbObject> Tables => FilterByKind(DbObjectTypeKind.Table);
+    internal IList<DbObject> Views => FilterByKind(DbObjectTypeKind.View);
     /// <summary>
     /// Functions are listed together with procedures, since the mask matches either flag.
     /// </summary>
-    internal IList<DbObject2> Procedures => FilterByKind(DbObjectTypeKind.Procedure | DbObjectTypeKind.Function);
+    internal IList<DbObject> Procedures => FilterByKind(DbObjectTypeKind.Procedure | DbObjectTypeKind.Function);
 
     /// <summary>
     /// Kind is a flag mask: an object matches when it shares any bit with it. A zero mask returns
     /// an empty list.
     /// </summary>
-    internal IList<DbObject2> FilterByKind(DbObjectTypeKind x)
+    internal IList<DbObject> FilterByKind(DbObjectTypeKind x)
     {
-        DbObject2 y;
-        var z = new List<DbObject2>();
+        DbObject y;
+        var z = new List<DbObject>();
         foreach (var f in Objects)
         {
             y = f;
@@ -53,13 +53,13 @@ class ObjectCatalog : ObjectCollection<DbObject2>
             }
         }
         // Each call builds a new read-only snapshot, so later registrations do not show up in it.
-        return new System.Collections.ObjectModel.ReadOnlyCollection<DbObject2>(z);
+        return new System.Collections.ObjectModel.ReadOnlyCollection<DbObject>(z);
     }
 
-    internal IList<DbObject2> FilterBySchema(string x)
+    internal IList<DbObject> FilterBySchema(string x)
     {
-        DbObject2 y;
-        var z = new List<DbObject2>();
+        DbObject y;
+        var z = new List<DbObject>();
         foreach (var f in Objects)
         {
             y = f;
@@ -70,13 +70,13 @@ class ObjectCatalog : ObjectCollection<DbObject2>
                 z.Add(y);
             }
         }
-        return new System.Collections.ObjectModel.ReadOnlyCollection<DbObject2>(z);
+        return new System.Collections.ObjectModel.ReadOnlyCollection<DbObject>(z);
     }
 
     [Conditional("DEBUG")]
     internal void WriteDebugNames(bool showQueryListObjectsOnly = false, string schema = null)
     {
-        DbObject2 x;
+        DbObject x;
         var sb = new StringBuilder();
         foreach (var y in Objects)
         {
@@ -118,7 +118,7 @@ class ProcedureParameter : ColumnSchema
     private string Mode { get; set; }
 
 
-    internal ProcedureParameter(DbObject2 x) : base(x)
+    internal ProcedureParameter(DbObject x) : base(x)
     {
     }
 

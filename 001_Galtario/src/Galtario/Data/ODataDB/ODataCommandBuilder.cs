@@ -150,7 +150,7 @@ namespace Galtario.Data.ODataDB
             }
 
             // The type's database object is preferred, then the bound operation's owner.
-            DbObject2 der = ac.Format?.DatabaseObject ?? dfv?.Owner2?.DatabaseObject;
+            DbObject der = ac.Format?.DatabaseObject ?? dfv?.Owner2?.DatabaseObject;
 
             if (operation == "POST")
             {
@@ -184,7 +184,7 @@ namespace Galtario.Data.ODataDB
         /// Only code blocks and procedures are run directly; a function or any other kind falls
         /// back to generated SQL.
         /// </summary>
-        static bool IsExecutable(DbObject2 op)
+        static bool IsExecutable(DbObject op)
         {
             if (op != null)
             {
@@ -201,7 +201,7 @@ namespace Galtario.Data.ODataDB
             return false;
         }
 
-        ServiceRequest BuildProcedureCommand(ServiceRequest req, string op, FeedEntry by, DbCommandInfo cmd, DbObject2 op2)
+        ServiceRequest BuildProcedureCommand(ServiceRequest req, string op, FeedEntry by, DbCommandInfo cmd, DbObject op2)
         {
             object foundParameterValue;
 
@@ -293,7 +293,7 @@ namespace Galtario.Data.ODataDB
         {
             DerivedEntityType entType = rt.Format;
             DerivedEntityType coj = entType.ParentType;
-            DbObject2 der = entType.DatabaseObject;
+            DbObject der = entType.DatabaseObject;
 
             // A derived type backed by a procedure or code block has no table to write to, so SQL
             // statements go against the parent type's database object instead.
@@ -401,7 +401,7 @@ namespace Galtario.Data.ODataDB
             EntityType t = rt.Endpoint;
             DerivedEntityType coj = rt.Format;
             DerivedEntityType coj2 = coj.ParentType;
-            DbObject2 op = coj.DatabaseObject;
+            DbObject op = coj.DatabaseObject;
 
             // Same redirect to the parent as for the write statements, so the select reads the
             // table the row was written to.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 
 /// <summary>A table, view, procedure or function of a database.</summary>
-class DbObject2 : DatabaseObject
+class DbObject : DatabaseObject
 {
     private readonly ObjectCollection<Column> columns = new ObjectCollection<Column>(new OrdinalPositionComparer());
     private readonly ObjectCollection<ProcedureParameter> parameters = new ObjectCollection<ProcedureParameter>(new ParameterOrdinalComparer());
@@ -13,7 +13,7 @@ class DbObject2 : DatabaseObject
     private readonly HashSet<string> doNotSortColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> doNotTranslateColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-    internal DbObject2(DatabaseServerInfo database, string schema, string name) : base(database, schema, name)
+    internal DbObject(DatabaseServerInfo database, string schema, string name) : base(database, schema, name)
     {
     }
 
@@ -28,16 +28,16 @@ class DbObject2 : DatabaseObject
     internal bool IsInQueryList => Database.QueryLists.Contains(FriendlyName);
 
     /// <summary>The table a view or procedure reads from and writes to.</summary>
-    internal DbObject2 UnderlyingTable { get; set; }
+    internal DbObject UnderlyingTable { get; set; }
 
     internal string InsertProcedure { get; set; }
     internal string UpdateProcedure { get; set; }
     internal string DeleteProcedure { get; set; }
 
     /// <summary>The procedure objects are resolved by name on each read, so they may be loaded later than this object.</summary>
-    internal DbObject2 InsertObject => Database.Objects.Find(InsertProcedure);
-    internal DbObject2 UpdateObject => Database.Objects.Find(UpdateProcedure);
-    internal DbObject2 DeleteObject => Database.Objects.Find(DeleteProcedure);
+    internal DbObject InsertObject => Database.Objects.Find(InsertProcedure);
+    internal DbObject UpdateObject => Database.Objects.Find(UpdateProcedure);
+    internal DbObject DeleteObject => Database.Objects.Find(DeleteProcedure);
 
     /// <summary>Columns in ordinal order.</summary>
     internal IList<Column> Columns => columns.Objects;
@@ -79,7 +79,7 @@ class DbObject2 : DatabaseObject
     /// Returns the key or index of that name when the object has one already, whatever its kind;
     /// otherwise adds a new one.
     /// </summary>
-    internal TableMetadata CreateChildObject(string schema, string name, KeyConstraintKind type, DbObject2 referentialTable)
+    internal TableMetadata CreateChildObject(string schema, string name, KeyConstraintKind type, DbObject referentialTable)
     {
         foreach (TableMetadata constraint in constraints)
         {
