@@ -1,4 +1,4 @@
-class ComplexHandler : EntityType2
+class ComplexHandler : StructuredType
 {
     /// <summary>
     /// Created with the handler and has no setter, so Store is never null.

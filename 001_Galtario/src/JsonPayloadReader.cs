@@ -21,12 +21,12 @@ internal class JsonPayloadReader
 
     internal JsonPayloadReader(Galtario.Data.ODataLib.IODataMessage message)
     {
-        this.tokenizer = new Tokenizer2(message.Content);
+        this.tokenizer = new JsonTokenizer(message.Content);
     }
 
     internal JsonPayloadReader(string x)
     {
-        this.tokenizer = new Tokenizer2(x);
+        this.tokenizer = new JsonTokenizer(x);
     }
 
     /// <summary>
@@ -61,7 +61,7 @@ internal class JsonPayloadReader
     /// Builds the entry from the separators. A colon opens a property named by the text before it,
     /// and a comma or close brace sets that property's value from the text before it.
     /// </summary>
-    private FeedEntry ReadEntry(Tokenizer2 x)
+    private FeedEntry ReadEntry(JsonTokenizer x)
     {
         FeedEntry entry = new FeedEntry();
         // Any exception, such as a value token arriving before any property name, ends the read
@@ -115,7 +115,7 @@ internal class JsonPayloadReader
     /// Array items stay as raw token text, not parsed values. The closing bracket adds its
     /// preceding text even when it is empty, so "[]" gives one item.
     /// </summary>
-    private IList<object> ReadArray(Tokenizer2 x)
+    private IList<object> ReadArray(JsonTokenizer x)
     {
         List<object> list = new List<object>();
         while (x.ReadToken())
@@ -231,5 +231,5 @@ internal class JsonPayloadReader
 
     private object result;
 
-    private readonly Tokenizer2 tokenizer;
+    private readonly JsonTokenizer tokenizer;
 }

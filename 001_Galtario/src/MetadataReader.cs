@@ -733,7 +733,7 @@ internal class MetadataReader
             {
                 // Navigation properties are deferred like those of entity types, so their targets
                 // can be declared later.
-                _navigationPropertyNodes.Add(new Tuple<XmlNode, EntityType2>(child, ty));
+                _navigationPropertyNodes.Add(new Tuple<XmlNode, StructuredType>(child, ty));
             }
             else
             {
@@ -858,7 +858,7 @@ internal class MetadataReader
             }
             else if (NameIs(child.LocalName, "NavigationProperty"))
             {
-                _navigationPropertyNodes.Add(new Tuple<XmlNode, EntityType2>(child, ty));
+                _navigationPropertyNodes.Add(new Tuple<XmlNode, StructuredType>(child, ty));
             }
             else if (NameIs(child.LocalName, "Annotation"))
             {
@@ -987,7 +987,7 @@ internal class MetadataReader
     /// FC_KeepInContent goes to IsNavigable. Type-facet attributes go through LoadFacet. SRID is
     /// dropped silently.
     /// </summary>
-    private void LoadProperty(XmlNode node, EntityType2 entity)
+    private void LoadProperty(XmlNode node, StructuredType entity)
     {
         if (node == null) return;
 
@@ -1060,7 +1060,7 @@ internal class MetadataReader
     /// resolve to an entity type. If it does not, the whole element is noted and the property is
     /// not added.
     /// </summary>
-    private void LoadNavigationProperty(XmlNode node, EntityType2 entity)
+    private void LoadNavigationProperty(XmlNode node, StructuredType entity)
     {
         var nav = new ComplexTypeNavigation();
 
@@ -1559,7 +1559,7 @@ internal class MetadataReader
     private readonly List<Tuple<string, TypeReference>> _pendingTypeReferences = new List<Tuple<string, TypeReference>>();
     private readonly List<Tuple<string, SchemaElement>> _pendingBaseTypes = new List<Tuple<string, SchemaElement>>();
     private readonly List<Tuple<string, DataBinding>> _pendingEntitySets = new List<Tuple<string, DataBinding>>();
-    private readonly List<Tuple<XmlNode, EntityType2>> _navigationPropertyNodes = new List<Tuple<XmlNode, EntityType2>>();
+    private readonly List<Tuple<XmlNode, StructuredType>> _navigationPropertyNodes = new List<Tuple<XmlNode, StructuredType>>();
     private readonly List<Tuple<string, ModelElement>> _valueListPaths = new List<Tuple<string, ModelElement>>();
 
     private sealed class ElementNames

@@ -575,7 +575,7 @@ internal class MetadataWriter
                 element.DatabaseObject = DbObject;
             }
 
-            var type = (EntityType2)element;
+            var type = (StructuredType)element;
             foreach (var pair in Columns)
             {
                 NavigationMapping property;

@@ -64,7 +64,7 @@ internal class ODataBatchProcessor
         var responseWriter = new BatchWriter(ResponseMessage);
         try
         {
-            var requestReader = new MultipartReader2(RequestMessage);
+            var requestReader = new BatchReader(RequestMessage);
             while (requestReader.ReadNext())
             {
                 switch (requestReader.GetState())

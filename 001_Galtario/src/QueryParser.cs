@@ -61,7 +61,7 @@ class QueryParser
 
     private void parsefilterSQL(string x)
     {
-        Tokenizer2 tokenizer;
+        JsonTokenizer tokenizer;
         global::QueryNode root = null;
         global::QueryNode child = null;
 
@@ -71,7 +71,7 @@ class QueryParser
         if (string.Equals(x, "null", System.StringComparison.Ordinal)) return;
 
         // convert the input string into a tree of nodes
-        tokenizer = new Tokenizer2(x);
+        tokenizer = new JsonTokenizer(x);
 
         while (tokenizer.ReadToken())
         {
@@ -163,7 +163,7 @@ class QueryParser
 
         // convert the input string into an object tree
 
-        Tokenizer2 tokenizer = new Tokenizer2(x);
+        JsonTokenizer tokenizer = new JsonTokenizer(x);
         while (tokenizer.ReadToken())
         {
             child = new global::QueryNode { DataType = tokenizer.Kind, Value = tokenizer.Text };
@@ -355,7 +355,7 @@ class QueryParser
     /// input it returns whatever it has collected. A value token seen before any colon indexes an
     /// empty list and throws.
     /// </summary>
-    System.Collections.Generic.IList<QueryNode> readObject(Tokenizer2 y)
+    System.Collections.Generic.IList<QueryNode> readObject(JsonTokenizer y)
     {
         var x = new List<QueryNode>();
         while (y.ReadToken())
@@ -388,7 +388,7 @@ class QueryParser
     /// Reads array items up to the matching close square bracket, descending into nested arrays and
     /// objects. The closing bracket's token text is appended as the last item.
     /// </summary>
-    System.Collections.Generic.IList<object> tok(Tokenizer2 x)
+    System.Collections.Generic.IList<object> tok(JsonTokenizer x)
     {
         var y = new List<object>();
         while (x.ReadToken())

@@ -162,13 +162,13 @@ internal class TranslationLoader
         return _ItemsByName.TryGetValue(name, out element);
     }
 
-    internal bool TryGetEntityType(string name, out EntityType2 entityType)
+    internal bool TryGetEntityType(string name, out StructuredType entityType)
     {
         entityType = null;
         SchemaElement element;
         if (!TryGetItem(name, out element))
             return false;
-        entityType = element as EntityType2;
+        entityType = element as StructuredType;
         return entityType != null;
     }
 
@@ -367,7 +367,7 @@ internal class TranslationLoader
                 item = handler;
             }
 
-            var entityType = item as EntityType2;
+            var entityType = item as StructuredType;
             if (entityType == null)
                 continue;
 

@@ -239,7 +239,7 @@ internal class EntityType : Descriptor
 }
 
 /// <summary>  An element that has a superclass   </summary>
-internal class DerivedEntityType : EntityType2
+internal class DerivedEntityType : StructuredType
 {
     DerivedEntityType _parentType;
     bool _abstract;
@@ -635,14 +635,14 @@ internal class ComplexTypeNavigation : ModelElement
     {
         get { return _navigations; }
     }
-    internal EntityType2 TargetType
+    internal StructuredType TargetType
     {
         get
         {
             // For a collection, the target is the element type of the collection; otherwise it is
             // the referenced element itself. The cast throws if that element is not an
-            // EntityType2.
-            return (EntityType2)(object)(Facets.Kind == SchemaElementKind.Collection ? Facets.ElementType.Element : Facets.Element);
+            // StructuredType.
+            return (StructuredType)(object)(Facets.Kind == SchemaElementKind.Collection ? Facets.ElementType.Element : Facets.Element);
         }
     }
     internal bool IsCollection

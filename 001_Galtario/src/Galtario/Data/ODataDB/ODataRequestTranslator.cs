@@ -169,7 +169,7 @@ namespace Galtario.Data.ODataDB {
             request.CommandType = System.Data.CommandType.Text;
             // A function with result columns is a row source, and its rows are written as a feed.
             if (import.Owner2.Facets.Kind == SchemaElementKind.Collection) {
-                AddColumns((EntityType2)import.Owner2.Facets.ElementType.Element, request.Changes);
+                AddColumns((StructuredType)import.Owner2.Facets.ElementType.Element, request.Changes);
                 string alias = NextAlias();
                 request.NavigationSource = new Property() { Name = import.Name, TypeName = import.Owner2.Facets.DisplayName };
                 request.CommandText = dialect.BuildSelect(BuildSelectList(request.Changes, alias), import.Owner2.DatabaseObject.DelimitedName + "(" + values.ToString() + ") " + alias, null, null, null, null);
@@ -268,7 +268,7 @@ namespace Galtario.Data.ODataDB {
         /// <summary>
         /// Every column of the type, entity or complex, that is not sealed.
         /// </summary>
-        private static void AddColumns(EntityType2 type, List<NavigationMapping> columns) {
+        private static void AddColumns(StructuredType type, List<NavigationMapping> columns) {
             foreach (ModelElement element in type.Members) {
                 NavigationMapping column = element as NavigationMapping;
                 if (column != null && !column.IsSealed && column.DatabaseField != null) columns.Add(column);

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 
-internal sealed class SqlParser2
+internal sealed class SqlGrammarParser
 {
     readonly ParseOptions parseOptions;
 
@@ -18,7 +18,7 @@ internal sealed class SqlParser2
     internal static void PrintParsedFile( string x )
     {
         var _t_in = File.ReadAllText(x) ;
-        var _t_out = new SqlParser2().Parse(_t_in, "AUTO");
+        var _t_out = new SqlGrammarParser().Parse(_t_in, "AUTO");
 
         Console.WriteLine(_t_out.BuildSql());
 
@@ -37,7 +37,7 @@ internal sealed class SqlParser2
         Console.WriteLine(_t_out.BuildSql());
     }
 
-    internal SqlParser2()
+    internal SqlGrammarParser()
     {
         // Options come from an embedded resource. When none matches, parseOptions is null and is
         // passed on to the parser as it stands.

@@ -5,13 +5,13 @@ using Galtario.Data.ODataLib;
 /// <summary>
 /// Steps through a multipart batch response, descending one level into change sets.
 /// </summary>
-internal class MultipartReader2
+internal class BatchReader
 {
 	private MultipartReader _currentPart;
 	private MultipartReader _currentSubpart;
 	private BatchState _state;
 
-	internal MultipartReader2(IODataMessage message)
+	internal BatchReader(IODataMessage message)
 	{
 		this.GetMultipartBoundary(message.Content, message.GetHeader("Content-Type"));
 	}

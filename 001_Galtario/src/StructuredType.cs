@@ -8,7 +8,7 @@ using System.Xml;
 /// Holds ordered members with 1-based ordinals, a name index over them, and a separate index of
 /// navigation mappings by key.
 /// </summary>
-internal class EntityType2 : SchemaElement
+internal class StructuredType : SchemaElement
 {
     private bool _IsAbstract;
     private bool _IsSealed;
@@ -18,7 +18,7 @@ internal class EntityType2 : SchemaElement
     private readonly Dictionary<string, ModelElement> _MembersByName = new Dictionary<string, ModelElement>();
     private readonly Dictionary<string, NavigationMapping> _Associations = new Dictionary<string, NavigationMapping>();
 
-    protected EntityType2(SchemaContainer x, SchemaElementKind y)
+    protected StructuredType(SchemaContainer x, SchemaElementKind y)
         : base(x, y)
     {
     }

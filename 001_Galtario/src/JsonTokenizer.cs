@@ -5,7 +5,7 @@ using System.Text;
 /// Splits JSON-like text into tokens one at a time; Text is the slice of Input between the current
 /// token's start and end.
 /// </summary>
-internal class Tokenizer2
+internal class JsonTokenizer
 {
 	private string _input;
 
@@ -34,7 +34,7 @@ internal class Tokenizer2
 		private set { this._tokenKind = value; }
 	}
 
-	internal Tokenizer2(string text)
+	internal JsonTokenizer(string text)
 	{
 		this.Input = text;
 		this._text = new StringBuilder(text);
