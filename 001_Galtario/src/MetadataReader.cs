@@ -544,12 +544,12 @@ internal class MetadataReader
 
                 if (_loader.TryGetAssociationType(attribute.Value, out operation))
                 {
-                    binding.Owner2 = operation;
+                    binding.Operation = operation;
                     operation.Associations.Add(binding);
                 }
                 else
                 {
-                    binding.Owner2 = null;
+                    binding.Operation = null;
                     AddNote(attribute.OuterXml);
                 }
             }
@@ -574,19 +574,19 @@ internal class MetadataReader
                 // The return type is written into the shared operation's Facets. When the import
                 // refers to an existing operation, this overwrites that operation's declared
                 // return type.
-                LoadTypeName(attribute.Value, binding.Owner2.Facets);
+                LoadTypeName(attribute.Value, binding.Operation.Facets);
             }
             else if (NameIs(attribute.LocalName, "IsBindable"))
             {
                 EnsureOperation(binding);
-                binding.Owner2.IsBindable = XmlConvert.ToBoolean(attribute.Value);
+                binding.Operation.IsBindable = XmlConvert.ToBoolean(attribute.Value);
             }
             else if (NameIs(attribute.LocalName, "IsAlwaysBindable"))
             {
                 EnsureOperation(binding);
                 // IsAlwaysBindable is stored in IsComposable. HttpMethod goes to Label and
                 // LazyLoadingEnabled to IsVisible.
-                binding.Owner2.IsComposable = XmlConvert.ToBoolean(attribute.Value);
+                binding.Operation.IsComposable = XmlConvert.ToBoolean(attribute.Value);
             }
             else if (NameIs(attribute.LocalName, "IncludeInServiceDocument"))
             {
@@ -613,7 +613,7 @@ internal class MetadataReader
             if (NameIs(child.LocalName, "Parameter"))
             {
                 EnsureOperation(binding);
-                LoadParameter(child, binding.Owner2);
+                LoadParameter(child, binding.Operation);
                 continue;
             }
 
@@ -624,28 +624,28 @@ internal class MetadataReader
         // action, both on the import and on the operation.
         if (!hasOperation)
         {
-            if (binding.Owner2 == null)
+            if (binding.Operation == null)
             {
                 EnsureOperation(binding);
             }
 
-            if (binding.Owner2.Facets.Kind == SchemaElementKind.None)
+            if (binding.Operation.Facets.Kind == SchemaElementKind.None)
             {
                 binding.Kind = SchemaElementKind.Action;
-                binding.Owner2.Kind = SchemaElementKind.Action;
+                binding.Operation.Kind = SchemaElementKind.Action;
             }
         }
     }
 
     /// <summary>
-    /// Lazily creates an inline operation in the import's schema container. Existing Owner2 values,
+    /// Lazily creates an inline operation in the import's schema container. Existing Operation values,
     /// whether resolved or synthesised, are kept.
     /// </summary>
     private static void EnsureOperation(DataBinding binding)
     {
-        if (binding.Owner2 == null)
+        if (binding.Operation == null)
         {
-            binding.Owner2 = new FunctionDefinition(binding.Format.Container, SchemaElementKind.Action) { LocalName = binding.Name };
+            binding.Operation = new FunctionDefinition(binding.Format.Container, SchemaElementKind.Action) { LocalName = binding.Name };
         }
     }
 
@@ -830,14 +830,14 @@ internal class MetadataReader
 
             if (NameIs(attribute.LocalName, "OpenType"))
             {
-                // OpenType is stored in IsAbstract and HasStream in IsAbstract2.
+                // OpenType is stored in IsAbstract.
                 ty.IsAbstract = XmlConvert.ToBoolean(attribute.Value);
                 continue;
             }
 
             if (NameIs(attribute.LocalName, "HasStream"))
             {
-                ty.IsAbstract2 = XmlConvert.ToBoolean(attribute.Value);
+                ty.HasStream = XmlConvert.ToBoolean(attribute.Value);
                 continue;
             }
 
@@ -1074,7 +1074,7 @@ internal class MetadataReader
 
             if (NameIs(attribute.LocalName, "Partner"))
             {
-                nav.Alias2 = attribute.Value;
+                nav.Partner = attribute.Value;
                 continue;
             }
 

@@ -289,7 +289,7 @@ internal class DerivedEntityType : StructuredType
             return _derivedTypes;
         }
     }
-    internal bool IsAbstract2
+    internal bool HasStream
     {
         get
         {
@@ -616,7 +616,7 @@ internal class ComplexTypeNavigation : ModelElement
     internal ComplexTypeNavigation() : base(true)
     {
     }
-    internal string Alias2
+    internal string Partner
     {
         get { return _alias; }
         set { _alias = value; }

@@ -16,7 +16,7 @@ internal class DataBinding : Descriptor
     /// Assumes Owner holds a FunctionDefinition; the cast throws InvalidCastException on any other
     /// non-null Owner, while a null Owner reads back as null.
     /// </summary>
-    internal FunctionDefinition Owner2 { get => (FunctionDefinition)Owner; set => Owner = value; }
+    internal FunctionDefinition Operation { get => (FunctionDefinition)Owner; set => Owner = value; }
     internal EntityType Binding { get => _Binding; set => _Binding = value; }
     internal string Label { get => _Label; set => _Label = value; }
     internal bool IsVisible { get => _IsVisible; set => _IsVisible = value; }

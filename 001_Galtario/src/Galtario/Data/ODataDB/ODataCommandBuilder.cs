@@ -150,7 +150,7 @@ namespace Galtario.Data.ODataDB
             }
 
             // The type's database object is preferred, then the bound operation's owner.
-            DbObject der = ac.Format?.DatabaseObject ?? dfv?.Owner2?.DatabaseObject;
+            DbObject der = ac.Format?.DatabaseObject ?? dfv?.Operation?.DatabaseObject;
 
             if (operation == "POST")
             {

@@ -54,7 +54,7 @@ namespace Galtario.Data.ODataDB {
             }
             // A function's value is written as OData JSON, in the context of its return type.
             if (request.Context != null) {
-                TypeReference type = request.Context.Owner2.Facets;
+                TypeReference type = request.Context.Operation.Facets;
                 var entry = new FeedEntry();
                 if (state.Comment != null && state.Comment.IndexOf("odata.metadata=none", StringComparison.InvariantCulture) < 0)
                     entry.Properties.Add(new ODataProperty { Name = "@odata.context", Value = new Uri(state.Address, "$metadata#" + type.DisplayName).ToString() });

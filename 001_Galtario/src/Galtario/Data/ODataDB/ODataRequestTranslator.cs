@@ -158,7 +158,7 @@ namespace Galtario.Data.ODataDB {
         /// </summary>
         private void BuildFunctionCall(DataBinding import, IList<KeyValuePair<string, object>> arguments) {
             var values = new StringBuilder();
-            foreach (ColumnMapping parameter in import.Owner2.Parameters) {
+            foreach (ColumnMapping parameter in import.Operation.Parameters) {
                 object value = null;
                 foreach (KeyValuePair<string, object> argument in arguments)
                     if (string.Equals(argument.Key, parameter.Name, StringComparison.OrdinalIgnoreCase)) value = argument.Value;
@@ -168,16 +168,16 @@ namespace Galtario.Data.ODataDB {
             }
             request.CommandType = System.Data.CommandType.Text;
             // A function with result columns is a row source, and its rows are written as a feed.
-            if (import.Owner2.Facets.Kind == SchemaElementKind.Collection) {
-                AddColumns((StructuredType)import.Owner2.Facets.ElementType.Element, request.Changes);
+            if (import.Operation.Facets.Kind == SchemaElementKind.Collection) {
+                AddColumns((StructuredType)import.Operation.Facets.ElementType.Element, request.Changes);
                 string alias = NextAlias();
-                request.NavigationSource = new Property() { Name = import.Name, TypeName = import.Owner2.Facets.DisplayName };
-                request.CommandText = dialect.BuildSelect(BuildSelectList(request.Changes, alias), import.Owner2.DatabaseObject.DelimitedName + "(" + values.ToString() + ") " + alias, null, null, null, null);
+                request.NavigationSource = new Property() { Name = import.Name, TypeName = import.Operation.Facets.DisplayName };
+                request.CommandText = dialect.BuildSelect(BuildSelectList(request.Changes, alias), import.Operation.DatabaseObject.DelimitedName + "(" + values.ToString() + ") " + alias, null, null, null, null);
                 return;
             }
             request.Context = import;
             // Oracle and DB2 take a SELECT only with a FROM, so a scalar call reads their one-row table.
-            request.CommandText = "SELECT " + import.Owner2.DatabaseObject.DelimitedName + "(" + values.ToString() + ")"
+            request.CommandText = "SELECT " + import.Operation.DatabaseObject.DelimitedName + "(" + values.ToString() + ")"
                 + (dialect.ServerType == DbServerType.Oracle ? " FROM DUAL" : dialect.ServerType == DbServerType.DB2 ? " FROM SYSIBM.SYSDUMMY1" : string.Empty);
         }
 
