@@ -19,28 +19,28 @@ internal class ODataBatchProcessor
         // the command the handler supplies.
         var x = new ODataBatchProcessor(context, requestMessage, responseMessage);
 		// A false result from the handler becomes a 500 carrying the handler's last error.
-		if (!context.Handler.ExecuteScalar(string.Empty, CommandType.Text, false, x.ExecuteBatch, ref x))
+		if (!context.Connection.ExecuteScalar(string.Empty, CommandType.Text, false, x.ExecuteBatch, ref x))
 		{
-			throw new HttpStatusException(System.Net.HttpStatusCode.InternalServerError, context.Handler.LastError);
+			throw new HttpStatusException(System.Net.HttpStatusCode.InternalServerError, context.Connection.LastError);
 		}
     }
 
     internal static void HandleOperation(RequestState context, IODataMessage requestMessage, IODataMessage responseMessage)
     {
         var x = new ODataBatchProcessor(context, requestMessage, responseMessage);
-        if (!context.Handler.ExecuteScalar(string.Empty, CommandType.Text, true, x.ExecuteOperation, ref x))
+        if (!context.Connection.ExecuteScalar(string.Empty, CommandType.Text, true, x.ExecuteOperation, ref x))
         {
             // Raise a generic 500 only when no specific status was set. ExecuteOperation already
             // throws with its own status, so this avoids masking it.
             if (responseMessage.StatusCode == 0 || responseMessage.StatusCode == 200)
-                throw new HttpStatusException(System.Net.HttpStatusCode.InternalServerError, context.Handler.LastError);
+                throw new HttpStatusException(System.Net.HttpStatusCode.InternalServerError, context.Connection.LastError);
         }
     }
 
     private ODataBatchProcessor(RequestState context, IODataMessage requestMessage, IODataMessage responseMessage)
     {
         _context = context;
-        _database = context.Handler;
+        _database = context.Connection;
         RequestMessage = requestMessage;
         ResponseMessage = responseMessage;
         _commandBuilder = new ODataCommandBuilder(context);
@@ -180,7 +180,7 @@ internal class ODataBatchProcessor
         var writer = new ODataJsonWriter(responseMessage);
         // Braces are doubled so {0} stays a placeholder. For example, Address "base/" and endpoint
         // "Orders" give "base/Orders({0})".
-        var resourcePath = $"{_context.Address}{commands.Endpoint.Name}({{0}})";
+        var resourcePath = $"{_context.ServiceRoot}{commands.Endpoint.Name}({{0}})";
         _database.PrepareCommand(command, commands.QuaternaryCommand.CommandText, commands.QuaternaryCommand.CommandType, commands.QuaternaryCommand.Parameters);
         _database.BeginTrace(command);
         // The reader is disposed before the writer is flushed, so rows are fully consumed first.

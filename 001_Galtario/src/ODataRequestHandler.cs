@@ -65,12 +65,12 @@ internal class ODataRequestHandler : GatewayBase
         var culture = GetCulture(language);
         var state = new RequestState
         {
-            Handler = connection,
-            Label = apiName,
-            Token = username,
-            Tag = culture?.Name,
-            Address = BuildUriWithPath(request, Startup.GetApiRoot() + apiName + "/" + (culture == null ? string.Empty : language + "/")),
-            Comment = request.Headers["Accept"]
+            Connection = connection,
+            DatabaseName = apiName,
+            UserName = username,
+            Language = culture?.Name,
+            ServiceRoot = BuildUriWithPath(request, Startup.GetApiRoot() + apiName + "/" + (culture == null ? string.Empty : language + "/")),
+            Accept = request.Headers["Accept"]
         };
         state.Options.Parse(string.Join(",", SplitList(request.Headers["Prefer"])));
 
@@ -82,13 +82,13 @@ internal class ODataRequestHandler : GatewayBase
 
             // The model of the database, loaded once and kept unless DisableMetadataCache is set.
             var model = MetadataWriter.GetModel(apiName, connection, DisableMetadataCache);
-            model.ApplyTranslations(state.Tag);
-            state.Target = model;
-            state.Format = model.CurrentItem;
+            model.ApplyTranslations(state.Language);
+            state.Model = model;
+            state.Container = model.CurrentItem;
             var path = culture == null ? query : query.Substring(language.Length).TrimStart('/');
 
             if (path.Length == 0 && (request.Method == "GET" || request.Method == "HEAD"))
-                MetadataWriter.WriteServiceDocument(model, state.Address, responseMessage);
+                MetadataWriter.WriteServiceDocument(model, state.ServiceRoot, responseMessage);
             else if (path == "$metadata")
                 MetadataWriter.WriteMetadata(apiName, model, responseMessage);
             else if (query.EndsWith("$batch", StringComparison.Ordinal))

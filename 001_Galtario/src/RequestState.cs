@@ -5,35 +5,35 @@ using System;
 /// </summary>
 class RequestState
 {
-    DatabaseConnector m_handler;
-    string m_label;
-    TranslationLoader m_target;
-    Uri m_address;
-    string m_tag;
-    string m_token;
-    EntityContainer m_format;
-    string m_comment;
+    DatabaseConnector m_connection;
+    string m_databaseName;
+    TranslationLoader m_model;
+    Uri m_serviceRoot;
+    string m_language;
+    string m_userName;
+    EntityContainer m_container;
+    string m_accept;
     /// <summary>
     /// Readonly and created here, so Options is never null and stays the same instance for the
     /// whole request.
     /// </summary>
     readonly PreferHeader m_options = new PreferHeader();
 
-    internal DatabaseConnector Handler { get => m_handler; set => m_handler = value; }
+    internal DatabaseConnector Connection { get => m_connection; set => m_connection = value; }
 
-    internal string Label { get => m_label; set => m_label = value; }
+    internal string DatabaseName { get => m_databaseName; set => m_databaseName = value; }
 
-    internal TranslationLoader Target { get => m_target; set => m_target = value; }
+    internal TranslationLoader Model { get => m_model; set => m_model = value; }
 
-    internal Uri Address { get => m_address; set => m_address = value; }
+    internal Uri ServiceRoot { get => m_serviceRoot; set => m_serviceRoot = value; }
 
-    internal string Tag { get => m_tag; set => m_tag = value; }
+    internal string Language { get => m_language; set => m_language = value; }
 
-    internal string Token { get => m_token; set => m_token = value; }
+    internal string UserName { get => m_userName; set => m_userName = value; }
 
-    internal EntityContainer Format { get => m_format; set => m_format = value; }
+    internal EntityContainer Container { get => m_container; set => m_container = value; }
 
-    internal string Comment { get => m_comment; set => m_comment = value; }
+    internal string Accept { get => m_accept; set => m_accept = value; }
 
     internal PreferHeader Options { get => m_options; }
 

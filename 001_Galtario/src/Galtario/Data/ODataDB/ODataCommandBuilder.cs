@@ -23,8 +23,8 @@ namespace Galtario.Data.ODataDB
         internal ODataCommandBuilder(RequestState parent)
         {
             this.parent = parent;
-            this.resources = parent.Handler.Descriptor;
-            this.par = parent.Handler.GetParameterPrefix();
+            this.resources = parent.Connection.Descriptor;
+            this.par = parent.Connection.GetParameterPrefix();
         }
 
         /// <summary>
@@ -121,7 +121,7 @@ namespace Galtario.Data.ODataDB
         internal ServiceRequest BuildOperationCommands(string operation, Uri url, IODataMessage message, bool isUpdateUpdate, bool isUpdateUpsert)
         {
             ServiceRequest ac = new ServiceRequest() { IncludeEntries = isUpdateUpdate, IncludeMetadata = isUpdateUpsert };
-            if (!TryResolveTarget(url, this.parent.Address, this.parent.Format, out DataBinding dfv, out EntityType c, ac.ArgumentPairs))
+            if (!TryResolveTarget(url, this.parent.ServiceRoot, this.parent.Container, out DataBinding dfv, out EntityType c, ac.ArgumentPairs))
             {
                 return null;
             }
@@ -470,7 +470,7 @@ namespace Galtario.Data.ODataDB
                     sb2p.Append(" = '{0}'");
                 }
                 // Same {0} placeholder, used to build the address of the new record.
-                rt.FormatTemplate = this.parent.Address.ToString() + t.Name + "({0})";
+                rt.FormatTemplate = this.parent.ServiceRoot.ToString() + t.Name + "({0})";
             }
             else
             {
@@ -495,7 +495,7 @@ namespace Galtario.Data.ODataDB
 
                 if (keyText.Length > 0)
                 {
-                    rt.FormattedText = this.parent.Address.ToString() + t.Name + "(" + keyText.ToString() + ")";
+                    rt.FormattedText = this.parent.ServiceRoot.ToString() + t.Name + "(" + keyText.ToString() + ")";
                 }
             }
 

@@ -22,7 +22,7 @@ namespace Galtario.Data.ODataDB {
 
         private ODataRequestProcessor(RequestState context, IODataMessage requestMessage, IODataMessage responseMessage) {
             this.state = context;
-            this.connector = context.Handler;
+            this.connector = context.Connection;
             this.RequestMessage = requestMessage;
             this.ResponseMessage = responseMessage;
         }
@@ -56,8 +56,8 @@ namespace Galtario.Data.ODataDB {
             if (request.Context != null) {
                 TypeReference type = request.Context.Operation.Facets;
                 var entry = new FeedEntry();
-                if (state.Comment != null && state.Comment.IndexOf("odata.metadata=none", StringComparison.InvariantCulture) < 0)
-                    entry.Properties.Add(new ODataProperty { Name = "@odata.context", Value = new Uri(state.Address, "$metadata#" + type.DisplayName).ToString() });
+                if (state.Accept != null && state.Accept.IndexOf("odata.metadata=none", StringComparison.InvariantCulture) < 0)
+                    entry.Properties.Add(new ODataProperty { Name = "@odata.context", Value = new Uri(state.ServiceRoot, "$metadata#" + type.DisplayName).ToString() });
                 entry.Properties.Add(new ODataProperty { Name = "value", Value = results is DBNull ? null : EdmTypeMapper.ConvertValue(results, type.PrimitiveKind) });
                 var json = new ODataJsonWriter(ResponseMessage);
                 json.WriteEntry(entry);
@@ -82,17 +82,17 @@ namespace Galtario.Data.ODataDB {
             // command object is reused and only one reader can be open on it.
             LoadChildren(command, request.Children);
 
-            string collectionPath = request.Options != null ? state.Address.ToString() + request.Options.Name + "({0})" : null;
+            string collectionPath = request.Options != null ? state.ServiceRoot.ToString() + request.Options.Name + "({0})" : null;
             string contextUrl = request.NavigationSource?.Name ?? request.Options?.Name;
 
             FeedPage result = new FeedPage();
-            result.Id = new Uri(state.Address, contextUrl);
+            result.Id = new Uri(state.ServiceRoot, contextUrl);
 
             // The metadata context link is written only when a comment is present and does not ask
             // for odata.metadata=none.
-            if (state.Comment != null && state.Comment.IndexOf("odata.metadata=none", StringComparison.InvariantCulture) < 0) {
+            if (state.Accept != null && state.Accept.IndexOf("odata.metadata=none", StringComparison.InvariantCulture) < 0) {
                 string typeName = request.NavigationSource?.TypeName ?? request.NavigationSource?.Path?.Facets.ElementType?.Element?.QualifiedName ?? request.Options?.Name;
-                result.NextPageLink = new Uri(state.Address, "$metadata#" + typeName);
+                result.NextPageLink = new Uri(state.ServiceRoot, "$metadata#" + typeName);
             }
 
             // $count=true counts every row the filter keeps, before paging.

@@ -27,10 +27,10 @@ namespace Galtario.Data.ODataDB {
         internal ODataRequestTranslator(QueryRequest request) {
             this.request = request;
             this.state = request.State;
-            this.dialect = state.Handler.Descriptor;
-            this.par = state.Handler.GetParameterPrefix();
+            this.dialect = state.Connection.Descriptor;
+            this.par = state.Connection.GetParameterPrefix();
 
-            QueryOptions options = new QueryOptions(request.Url, state.Address);
+            QueryOptions options = new QueryOptions(request.Url, state.ServiceRoot);
             List<string> segments = options.PathSegments.FindAll(item => item.Length > 0);
             if (options.HasError) throw new HttpStatusException(HttpStatusCode.BadRequest, request.Url.Query);
             if (segments.Count == 0) throw new HttpStatusException(HttpStatusCode.NotFound, request.Url.AbsolutePath);
@@ -41,11 +41,11 @@ namespace Galtario.Data.ODataDB {
             Descriptor import;
             if (!TryParseFunctionCall(segments[0], out name, keys))
                 throw new HttpStatusException(HttpStatusCode.NotFound, segments[0]);
-            if (segments.Count == 1 && state.Format.TryGetMember(name, out import) && import.Kind == SchemaElementKind.Function) {
+            if (segments.Count == 1 && state.Container.TryGetMember(name, out import) && import.Kind == SchemaElementKind.Function) {
                 BuildFunctionCall((DataBinding)import, keys);
                 return;
             }
-            if (!state.Format.TryGetEntityType(name, out set) || set.BaseType == null)
+            if (!state.Container.TryGetEntityType(name, out set) || set.BaseType == null)
                 throw new HttpStatusException(HttpStatusCode.NotFound, segments[0]);
 
             DerivedEntityType type = set.BaseType;
@@ -191,7 +191,7 @@ namespace Galtario.Data.ODataDB {
         /// </summary>
         private EntityType TargetSet(EntityType set, ComplexTypeNavigation navigation, ref Property binding) {
             EntityType target = null;
-            if (set.TryGetProperty(navigation.Name, out binding) && state.Format.TryGetEntityType(binding.TypeName, out target))
+            if (set.TryGetProperty(navigation.Name, out binding) && state.Container.TryGetEntityType(binding.TypeName, out target))
                 return target;
             var type = (DerivedEntityType)navigation.TargetType;
             if (type.EntityTypes.Count == 0) throw new HttpStatusException(HttpStatusCode.NotFound, navigation.Name);
@@ -350,7 +350,7 @@ namespace Galtario.Data.ODataDB {
                 DerivedEntityType target = (DerivedEntityType)navigation.TargetType;
                 child.Navigation = navigation;
                 child.EntityType = target;
-                child.Url = state.Address.ToString() + targetSet.Name;
+                child.Url = state.ServiceRoot.ToString() + targetSet.Name;
 
                 string next = NextAlias();
                 string childFrom = target.DatabaseObject.DelimitedName + " " + next;
