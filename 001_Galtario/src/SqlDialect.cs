@@ -110,7 +110,7 @@ internal class SqlDialect
                 this.subqueryFormat = "( SELECT {0}, RowNum = ROW_NUMBER() OVER(PARTITION BY {1} {2}) FROM {3} ) {4}";
                 this.rowNumberOrderBy = "ROW_NUMBER() OVER(ORDER BY {0})";
                 this.CatalogTable = "INFORMATION_SCHEMA.PARAMETERS";
-                this.paging = new ConnectionHandlerA();
+                this.paging = new SqlServerConnectionHandler();
                 this.identity = new SqlServerTypeMap();
                 return;
 
@@ -126,7 +126,7 @@ internal class SqlDialect
                 this.lastIdQuery = "SELECT @@IDENTITY AS LAST_ID";
                 this.subqueryFormat = "";
                 this.rowNumberOrderBy = "ROW_NUMBER() OVER(ORDER BY {1})";
-                this.paging = new ConnectionHandlerB();
+                this.paging = new SqlServerCeConnectionHandler();
                 this.identity = new SqlCeTypeMap();
                 return;
 
@@ -144,7 +144,7 @@ internal class SqlDialect
                 this.subqueryFormat = "";
                 this.rowNumberOrderBy = "";
                 this.CatalogTable = "SYS.ALL_ARGUMENTS";
-                this.paging = new ConnectionHandlerD();
+                this.paging = new OracleConnectionHandler();
                 this.identity = new OracleTypeMap();
                 return;
 
@@ -159,7 +159,7 @@ internal class SqlDialect
                 this.subqueryFormat = "";
                 this.rowNumberOrderBy = "";
                 this.CatalogTable = "SYSCAT.ROUTINEPARMS";
-                this.paging = new ConnectionHandlerE();
+                this.paging = new Db2ConnectionHandler();
                 this.identity = new Db2TypeMap();
                 return;
 
@@ -174,7 +174,7 @@ internal class SqlDialect
                 this.lastIdQuery = "SELECT LAST_INSERT_ID() AS LAST_ID";
                 this.subqueryFormat = "";
                 this.rowNumberOrderBy = "";
-                this.paging = new ConnectionHandlerF();
+                this.paging = new MySqlConnectionHandler();
                 this.identity = new MySqlTypeMap();
                 return;
 
@@ -191,7 +191,7 @@ internal class SqlDialect
                 this.subqueryFormat = "";
                 this.rowNumberOrderBy = "";
                 this.CatalogTable = "SYSTEM.PROCEDURECOLUMNS";
-                this.paging = new ConnectionHandlerG();
+                this.paging = new NuoDbConnectionHandler();
                 this.identity = new GenericSqlTypeMap();
                 return;
 
@@ -206,7 +206,7 @@ internal class SqlDialect
                 this.lastIdQuery = "SELECT currval(pg_get_serial_sequence('{0}.{1}','{2}')) AS LAST_ID";
                 this.subqueryFormat = "";
                 this.rowNumberOrderBy = "";
-                this.paging = new ConnectionHandlerH();
+                this.paging = new PostgreSqlConnectionHandler();
                 this.identity = new PostgresTypeMap();
                 return;
 
@@ -220,7 +220,7 @@ internal class SqlDialect
                 this.lastIdQuery = "SELECT last_insert_rowid() AS LAST_ID";
                 this.subqueryFormat = "";
                 this.rowNumberOrderBy = "ROW_NUMBER() OVER(ORDER BY {1})";
-                this.paging = new ConnectionHandlerC();
+                this.paging = new SQLiteConnectionHandler();
                 this.identity = new SqlTypeNameMap();
                 return;
 
