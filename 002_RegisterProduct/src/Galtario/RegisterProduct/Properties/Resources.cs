@@ -21,55 +21,55 @@ namespace Galtario.RegisterProduct.Properties {
     [EditorBrowsable(EditorBrowsableState.Advanced)]
     internal static ResourceManager ResourceManager {
       get {
-        if (Galtario.RegisterProduct.Properties.Resources.resourceMan == null)
-          Galtario.RegisterProduct.Properties.Resources.resourceMan = new ResourceManager("Galtario.RegisterProduct.Properties.Resources", typeof (Galtario.RegisterProduct.Properties.Resources).Assembly);
-        return Galtario.RegisterProduct.Properties.Resources.resourceMan;
+        if (resourceMan == null)
+          resourceMan = new ResourceManager("Galtario.RegisterProduct.Properties.Resources", typeof (Resources).Assembly);
+        return resourceMan;
       }
     }
 
     [EditorBrowsable(EditorBrowsableState.Advanced)]
     internal static CultureInfo Culture
     {
-      get => Galtario.RegisterProduct.Properties.Resources.resourceCulture;
-      set => Galtario.RegisterProduct.Properties.Resources.resourceCulture = value;
+      get => resourceCulture;
+      set => resourceCulture = value;
     }
 
-    internal static string AvailableProducts => Galtario.RegisterProduct.Properties.Resources.ResourceManager.GetString(nameof (AvailableProducts), Galtario.RegisterProduct.Properties.Resources.resourceCulture);
+    internal static string AvailableProducts => ResourceManager.GetString(nameof (AvailableProducts), resourceCulture);
 
-    internal static string Help => Galtario.RegisterProduct.Properties.Resources.ResourceManager.GetString(nameof (Help), Galtario.RegisterProduct.Properties.Resources.resourceCulture);
+    internal static string Help => ResourceManager.GetString(nameof (Help), resourceCulture);
 
-    internal static string LabelCompany => Galtario.RegisterProduct.Properties.Resources.ResourceManager.GetString(nameof (LabelCompany), Galtario.RegisterProduct.Properties.Resources.resourceCulture);
+    internal static string LabelCompany => ResourceManager.GetString(nameof (LabelCompany), resourceCulture);
 
-    internal static string LabelContactConsent => Galtario.RegisterProduct.Properties.Resources.ResourceManager.GetString(nameof (LabelContactConsent), Galtario.RegisterProduct.Properties.Resources.resourceCulture);
+    internal static string LabelContactConsent => ResourceManager.GetString(nameof (LabelContactConsent), resourceCulture);
 
-    internal static string LabelCountry => Galtario.RegisterProduct.Properties.Resources.ResourceManager.GetString(nameof (LabelCountry), Galtario.RegisterProduct.Properties.Resources.resourceCulture);
+    internal static string LabelCountry => ResourceManager.GetString(nameof (LabelCountry), resourceCulture);
 
-    internal static string LabelDataConsent => Galtario.RegisterProduct.Properties.Resources.ResourceManager.GetString(nameof (LabelDataConsent), Galtario.RegisterProduct.Properties.Resources.resourceCulture);
+    internal static string LabelDataConsent => ResourceManager.GetString(nameof (LabelDataConsent), resourceCulture);
 
-    internal static string LabelEmail => Galtario.RegisterProduct.Properties.Resources.ResourceManager.GetString(nameof (LabelEmail), Galtario.RegisterProduct.Properties.Resources.resourceCulture);
+    internal static string LabelEmail => ResourceManager.GetString(nameof (LabelEmail), resourceCulture);
 
-    internal static string LabelFirstName => Galtario.RegisterProduct.Properties.Resources.ResourceManager.GetString(nameof (LabelFirstName), Galtario.RegisterProduct.Properties.Resources.resourceCulture);
+    internal static string LabelFirstName => ResourceManager.GetString(nameof (LabelFirstName), resourceCulture);
 
-    internal static string LabelLastName => Galtario.RegisterProduct.Properties.Resources.ResourceManager.GetString(nameof (LabelLastName), Galtario.RegisterProduct.Properties.Resources.resourceCulture);
+    internal static string LabelLastName => ResourceManager.GetString(nameof (LabelLastName), resourceCulture);
 
-    internal static string LabelLeaveEmptyToActivateTrial => Galtario.RegisterProduct.Properties.Resources.ResourceManager.GetString(nameof (LabelLeaveEmptyToActivateTrial), Galtario.RegisterProduct.Properties.Resources.resourceCulture);
+    internal static string LabelLeaveEmptyToActivateTrial => ResourceManager.GetString(nameof (LabelLeaveEmptyToActivateTrial), resourceCulture);
 
-    internal static string LabelProductCode => Galtario.RegisterProduct.Properties.Resources.ResourceManager.GetString(nameof (LabelProductCode), Galtario.RegisterProduct.Properties.Resources.resourceCulture);
+    internal static string LabelProductCode => ResourceManager.GetString(nameof (LabelProductCode), resourceCulture);
 
-    internal static string NoProductsFound => Galtario.RegisterProduct.Properties.Resources.ResourceManager.GetString(nameof (NoProductsFound), Galtario.RegisterProduct.Properties.Resources.resourceCulture);
+    internal static string NoProductsFound => ResourceManager.GetString(nameof (NoProductsFound), resourceCulture);
 
-    internal static string NotRegistered => Galtario.RegisterProduct.Properties.Resources.ResourceManager.GetString(nameof (NotRegistered), Galtario.RegisterProduct.Properties.Resources.resourceCulture);
+    internal static string NotRegistered => ResourceManager.GetString(nameof (NotRegistered), resourceCulture);
 
-    internal static string PressAnyKeyToQuit => Galtario.RegisterProduct.Properties.Resources.ResourceManager.GetString(nameof (PressAnyKeyToQuit), Galtario.RegisterProduct.Properties.Resources.resourceCulture);
+    internal static string PressAnyKeyToQuit => ResourceManager.GetString(nameof (PressAnyKeyToQuit), resourceCulture);
 
-    internal static string SelectProduct => Galtario.RegisterProduct.Properties.Resources.ResourceManager.GetString(nameof (SelectProduct), Galtario.RegisterProduct.Properties.Resources.resourceCulture);
+    internal static string SelectProduct => ResourceManager.GetString(nameof (SelectProduct), resourceCulture);
 
-    internal static string Title => Galtario.RegisterProduct.Properties.Resources.ResourceManager.GetString(nameof (Title), Galtario.RegisterProduct.Properties.Resources.resourceCulture);
+    internal static string Title => ResourceManager.GetString(nameof (Title), resourceCulture);
 
-    internal static string UnknownOption => Galtario.RegisterProduct.Properties.Resources.ResourceManager.GetString(nameof (UnknownOption), Galtario.RegisterProduct.Properties.Resources.resourceCulture);
+    internal static string UnknownOption => ResourceManager.GetString(nameof (UnknownOption), resourceCulture);
 
-    internal static string UnknownOptions => Galtario.RegisterProduct.Properties.Resources.ResourceManager.GetString(nameof (UnknownOptions), Galtario.RegisterProduct.Properties.Resources.resourceCulture);
+    internal static string UnknownOptions => ResourceManager.GetString(nameof (UnknownOptions), resourceCulture);
 
-    internal static string UnknownProduct => Galtario.RegisterProduct.Properties.Resources.ResourceManager.GetString(nameof (UnknownProduct), Galtario.RegisterProduct.Properties.Resources.resourceCulture);
+    internal static string UnknownProduct => ResourceManager.GetString(nameof (UnknownProduct), resourceCulture);
   }
 }
