@@ -5,7 +5,7 @@ using System.IO;
 using System.Text;
 
 internal class RegistrationInfo {
-    private readonly IDictionary<RegistrationInfo.Options, string> values = (IDictionary<RegistrationInfo.Options, string>) new Dictionary<RegistrationInfo.Options, string>();
+    private readonly IDictionary<RegistrationInfo.Options, string> values = new Dictionary<RegistrationInfo.Options, string>();
     private string filePath;
 
     internal bool IsRegistrationComplete()
@@ -29,26 +29,26 @@ internal class RegistrationInfo {
     /// </summary>
     internal string DisplayName => this[RegistrationInfo.Options.FirstName] + " " + this[RegistrationInfo.Options.LastName] + " " + this[RegistrationInfo.Options.Company];
 
-    internal string this[RegistrationInfo.Options s]
+    internal string this[RegistrationInfo.Options option]
     {
       // Returns null for an option that was never set.
-      get => this.values.TryGetValue(s, out string s1) ? s1 : (string) null;
-      set => this.values[s] = value;
+      get => this.values.TryGetValue(option, out string value) ? value : null;
+      set => this.values[option] = value;
     }
 
-    internal void LoadFromFile(string s)
+    internal void LoadFromFile(string fileName)
     {
       // The path is stored even when the file is absent, so a later SaveToFile writes there. In
       // that case the current values are left untouched.
-      this.filePath = s;
-      if (!File.Exists(s))
+      this.filePath = fileName;
+      if (!File.Exists(fileName))
         return;
       this.values.Clear();
-      foreach (KeyValuePair<string, string> keyValuePair in (IEnumerable<KeyValuePair<string, string>>) RegistrationInfo.ParseSettingsFile(s))
+      foreach (KeyValuePair<string, string> keyValuePair in RegistrationInfo.ParseSettingsFile(fileName))
       {
         // Keys that name no option, case-insensitively, are dropped.
-        if (Enum.TryParse<RegistrationInfo.Options>(keyValuePair.Key, true, out RegistrationInfo.Options s1))
-          this.values[s1] = keyValuePair.Value;
+        if (Enum.TryParse<RegistrationInfo.Options>(keyValuePair.Key, true, out RegistrationInfo.Options option))
+          this.values[option] = keyValuePair.Value;
       }
     }
 
@@ -60,11 +60,11 @@ internal class RegistrationInfo {
       StringBuilder stringBuilder = new StringBuilder();
       foreach (RegistrationInfo.Options option in Enum.GetValues(typeof (RegistrationInfo.Options)))
       {
-        string s;
-        if (this.values.TryGetValue(option, out s))
-          stringBuilder.AppendFormat("\"{0}\"=\"{1}\"", (object) option.ToString(), (object) s).AppendLine();
+        string value;
+        if (this.values.TryGetValue(option, out value))
+          stringBuilder.AppendFormat("\"{0}\"=\"{1}\"", option.ToString(), value).AppendLine();
       }
-      File.WriteAllText(this.filePath, stringBuilder.ToString(), (Encoding) new UTF8Encoding(false));
+      File.WriteAllText(this.filePath, stringBuilder.ToString(), new UTF8Encoding(false));
     }
 
     /// <summary>
@@ -72,33 +72,30 @@ internal class RegistrationInfo {
     /// last character of each is dropped. For example "Email"="a@b" gives Email → a@b. A read
     /// failure or a missing file yields an empty dictionary. Keys are matched case-insensitively.
     /// </summary>
-    internal static IDictionary<string, string> ParseSettingsFile(string s)
+    internal static IDictionary<string, string> ParseSettingsFile(string fileName)
     {
-      IDictionary<string, string> dictionary = (IDictionary<string, string>) new Dictionary<string, string>((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
-      if (!File.Exists(s))
+      IDictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+      if (!File.Exists(fileName))
         return dictionary;
-      string[] strArray1;
+      string[] lines;
       try
       {
-        strArray1 = File.ReadAllLines(s);
+        lines = File.ReadAllLines(fileName);
       }
-      catch (Exception ex)
+      catch (Exception)
       {
         return dictionary;
       }
-      foreach (string str in strArray1)
+      foreach (string line in lines)
       {
         // The limit of 2 keeps any '=' inside the value. Removing empty entries means a line like
         // "=x" gives one part and is skipped.
-        string[] strArray2 = str.Split(new char[1]
+        string[] parts = line.Split('=', 2, StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length == 2 && parts[0].StartsWith("\"", StringComparison.Ordinal) && parts[1].StartsWith("\"", StringComparison.Ordinal))
         {
-          '='
-        }, 2, StringSplitOptions.RemoveEmptyEntries);
-        if (strArray2.Length == 2 && strArray2[0].StartsWith("\"", StringComparison.Ordinal) && strArray2[1].StartsWith("\"", StringComparison.Ordinal))
-        {
-          strArray2[0] = strArray2[0].Substring(1, strArray2[0].Length - 2);
-          strArray2[1] = strArray2[1].Substring(1, strArray2[1].Length - 2);
-          dictionary[strArray2[0]] = strArray2[1];
+          parts[0] = parts[0].Substring(1, parts[0].Length - 2);
+          parts[1] = parts[1].Substring(1, parts[1].Length - 2);
+          dictionary[parts[0]] = parts[1];
         }
       }
       return dictionary;
