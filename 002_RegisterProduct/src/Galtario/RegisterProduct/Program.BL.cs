@@ -91,8 +91,7 @@ namespace Galtario.RegisterProduct
 
         private string EscapeValue(RegistrationInfo.Options option)
         {
-            string s = this[option];
-            return EscapeValue(s);
+            return EscapeValue(this[option]);
         }
 
         private string EscapeValue(string s)
@@ -309,12 +308,12 @@ namespace Galtario.RegisterProduct
             // code, so a failed request still leaves the entered details on disk without
             // overwriting an earlier activation.
             if (!HasActivationCode()) SaveToFile();
-            int r = PostForm(url, data, out string responseString);
+            int status = PostForm(url, data, out string responseString);
             // The exit code is the HTTP status on a response and the WebExceptionStatus value on a
             // transport failure, so 200 means success and other values are not all HTTP codes.
-            Environment.ExitCode = r;
+            Environment.ExitCode = status;
 
-            if (r != 200)
+            if (status != 200)
             {
                 // On failure the server text or the exception message is kept as the result, while
                 // any previous activation code stays unchanged.
@@ -334,7 +333,7 @@ namespace Galtario.RegisterProduct
 
         internal static int PostForm(string url, string postData, out string response)
         {
-            int rvalue;
+            int status;
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
@@ -359,7 +358,7 @@ namespace Galtario.RegisterProduct
                         response = reader.ReadToEnd();
                     }
                 }
-                rvalue = (int)webResponse.StatusCode;
+                status = (int)webResponse.StatusCode;
             }
             catch (WebException ex)
             {
@@ -376,9 +375,9 @@ namespace Galtario.RegisterProduct
                 }
                 // The WebExceptionStatus value becomes the returned code here, even when the
                 // server sent an HTTP error page.
-                rvalue = (int)ex.Status;
+                status = (int)ex.Status;
             }
-            return rvalue;
+            return status;
         }
 
         internal void PrintLicenseStatus()
@@ -422,7 +421,7 @@ namespace Galtario.RegisterProduct
 
         internal static void Run(string productName, bool showInfo, bool interactive)
         {
-            ProductRegistrar action = new ProductRegistrar();
+            ProductRegistrar registrar = new ProductRegistrar();
 
             if (!string.IsNullOrEmpty(productName))
             {
@@ -431,7 +430,7 @@ namespace Galtario.RegisterProduct
                 // exit code 3 before any file is read.
                 if (Enum.TryParse(productName, true, out product))
                 {
-                    action.CurrentProduct = product;
+                    registrar.CurrentProduct = product;
                 }
                 else
                 {
@@ -451,33 +450,33 @@ namespace Galtario.RegisterProduct
                 }
                 if (products.Count == 1)
                 {
-                    action.CurrentProduct = products[0];
+                    registrar.CurrentProduct = products[0];
                 }
                 else
                 {
                     int selectedIndex = SelectProduct(products);
                     if (selectedIndex < 0)
                         return;
-                    action.CurrentProduct = products[selectedIndex];
+                    registrar.CurrentProduct = products[selectedIndex];
                 }
             }
 
             // The saved registration is loaded before the info check, so status printing and later
             // prompts both use the stored values as defaults.
-            action.LoadFromFile(action.GetRegFileName());
+            registrar.LoadFromFile(registrar.GetRegFileName());
 
             if (showInfo)
             {
-                action.PrintLicenseStatus();
+                registrar.PrintLicenseStatus();
                 return;
             }
 
             // The prompts appear when asked for or when stored details are incomplete; otherwise
             // the saved details are sent again without prompting.
-            if (interactive || !action.IsRegistrationComplete())
-                action.PromptRegistrationDetails();
+            if (interactive || !registrar.IsRegistrationComplete())
+                registrar.PromptRegistrationDetails();
             else
-                action.SubmitRegistration();
+                registrar.SubmitRegistration();
         }
     }
 }
