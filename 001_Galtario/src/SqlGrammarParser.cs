@@ -10,31 +10,31 @@ internal sealed class SqlGrammarParser
     readonly ParseOptions parseOptions;
 
     [System.Diagnostics.Conditional("DEBUG")]
-    internal static void DebugLog(string x) { }
+    internal static void DebugLog(string message) { }
     [System.Diagnostics.Conditional("DEBUG")]
-    internal static void DebugLog(string x, string y) { }
+    internal static void DebugLog(string category, string message) { }
 
     [System.Diagnostics.Conditional("DEBUG")]
-    internal static void PrintParsedFile( string x )
+    internal static void PrintParsedFile( string path )
     {
-        var _t_in = File.ReadAllText(x) ;
-        var _t_out = new SqlGrammarParser().Parse(_t_in, "AUTO");
+        var text = File.ReadAllText(path) ;
+        var result = new SqlGrammarParser().Parse(text, "AUTO");
 
-        Console.WriteLine(_t_out.BuildSql());
+        Console.WriteLine(result.BuildSql());
 
-        if(!string.IsNullOrEmpty(_t_out.RawText))
-            Console.WriteLine(_t_out.RawText);
+        if(!string.IsNullOrEmpty(result.RawText))
+            Console.WriteLine(result.RawText);
     }
 
     [System.Diagnostics.Conditional("DEBUG")]
-    internal static void PrintParsedFile( string x, string y )
+    internal static void PrintParsedFile( string path, string grammarPath )
     {
-        var _t_in = File.ReadAllText(x);
-        var _t_p  = new ParseOptions();
-            _t_p.LoadTables(y);
-        var _t_out = Parse(_t_in, "AUTO", _t_p);
+        var text = File.ReadAllText(path);
+        var options  = new ParseOptions();
+            options.LoadTables(grammarPath);
+        var result = Parse(text, "AUTO", options);
 
-        Console.WriteLine(_t_out.BuildSql());
+        Console.WriteLine(result.BuildSql());
     }
 
     internal SqlGrammarParser()
@@ -44,56 +44,56 @@ internal sealed class SqlGrammarParser
         parseOptions = LoadOptions("sql.egt");
     }
 
-    static ParseOptions LoadOptions( string x )
+    static ParseOptions LoadOptions( string fileName )
     {
-        Assembly _asm = Assembly.GetExecutingAssembly();
+        Assembly assembly = Assembly.GetExecutingAssembly();
 
-        string[] _T_Resources   = _asm.GetManifestResourceNames();
-        var _o_p = new ParseOptions();
+        string[] resourceNames   = assembly.GetManifestResourceNames();
+        var options = new ParseOptions();
 
-        for( int i_ = 0 ; i_ < _T_Resources.Length ; ++i_ )
+        for( int i = 0 ; i < resourceNames.Length ; ++i )
         {
-            if( !_T_Resources[i_].EndsWith(x, StringComparison.OrdinalIgnoreCase) )
+            if( !resourceNames[i].EndsWith(fileName, StringComparison.OrdinalIgnoreCase) )
                 continue;
 
-            using (var _O_buff = new BinaryReader( _asm.GetManifestResourceStream( _T_Resources[i_] ), Encoding.ASCII))
+            using (var reader = new BinaryReader( assembly.GetManifestResourceStream( resourceNames[i] ), Encoding.ASCII))
             {
-                _o_p.LoadTables( _O_buff );
+                options.LoadTables( reader );
 
                 // Only the first resource whose name ends with the requested file is read; if its
                 // contents fail validation, null is returned rather than trying another match.
-                return _o_p.TablesLoaded() ? _o_p : null;
+                return options.TablesLoaded() ? options : null;
             }
         }
         return null;
     }
 
-    internal ParseResult Parse( string x, string y )
+    internal ParseResult Parse( string text, string dbType )
     {
-        return Parse(x, y, parseOptions);
+        return Parse(text, dbType, parseOptions);
     }
 
-    internal static ParseResult Parse( string x, string y, ParseOptions p )
+    internal static ParseResult Parse( string text, string dbType, ParseOptions options )
     {
-        x = Sanitize(x, y);
+        text = Sanitize(text, dbType);
 
-        var _t_out = new ParseResult();
-        ParseNode _o_ast  = null;
-        string _o_name = null;
+        var result = new ParseResult();
+        ParseNode tree  = null;
+        string message = null;
 
-        // RawText takes whatever the parser reports through the name argument, whether or not
+        // RawText takes whatever the parser reports through the message argument, whether or not
         // parsing succeeded.
-        _t_out.IsParsed = ParserHelper.TryParse(x, p, ref _o_ast, ref _o_name);
-        _t_out.RawText = _o_name;
+        result.IsParsed = ParserHelper.TryParse(text, options, ref tree, ref message);
+        result.RawText = message;
 
-        if(_t_out.IsParsed)
-            Translate(_o_ast, _t_out);
+        if(result.IsParsed)
+            Translate(tree, result);
 
         // Runs even when parsing failed, so callers always get a result whose statements have been
         // processed.
-        _t_out.ProcessStatements();
+        result.ProcessStatements();
 
-        return _t_out;
+        return result;
     }
 
     private static string Sanitize(string x, string y)
