@@ -635,198 +635,198 @@ internal sealed class SqlGrammarParser
         TranslateUnhandled(x, y);
     }
 
-    static void TranslateValue(ParseNode x, ParseResult y)
+    static void TranslateValue(ParseNode node, ParseResult result)
     {
-        if (y.Target == QueryContext.ClauseKind.ColumnItemList)
+        if (result.Target == QueryContext.ClauseKind.ColumnItemList)
         {
-            ReadProjection(x, y.CurrentColumn);
+            ReadProjection(node, result.CurrentColumn);
         }
-        else if (y.Target == QueryContext.ClauseKind.WhereClause)
+        else if (result.Target == QueryContext.ClauseKind.WhereClause)
         {
-            y.Notes.Add(JoinTokens(x[0].Data));
+            result.Notes.Add(JoinTokens(node[0].Data));
         }
     }
 
-    static void TranslateUnhandled(ParseNode x, ParseResult y)
+    static void TranslateUnhandled(ParseNode node, ParseResult result)
     {
-        if (y.Target != QueryContext.ClauseKind.WhereClause)
+        if (result.Target != QueryContext.ClauseKind.WhereClause)
         {
             // Outside WHERE, an unrecognised node is kept as text; inside WHERE, its children are
             // walked so the column and variable names within can still be noted.
-            y.AppendLine(x.ToString());
+            result.AppendLine(node.ToString());
             return;
         }
-        TranslateChildren(x, y);
+        TranslateChildren(node, result);
     }
 
-    static void TranslateChildren(ParseNode x, ParseResult y)
+    static void TranslateChildren(ParseNode node, ParseResult result)
     {
-        for( int i_ = 0 ; i_ < x.Count; ++i_ )
+        for( int i = 0 ; i < node.Count; ++i )
         {
-            if (x[i_].Type == ParseSymbolKind.Nonterminal)
-                Translate(x[i_].Data, y);
+            if (node[i].Type == ParseSymbolKind.Nonterminal)
+                Translate(node[i].Data, result);
         }
     }
 
-    static string JoinTokens( object x )
+    static string JoinTokens( object node )
     {
-       return JoinTokens((ParseNode)x);
+       return JoinTokens((ParseNode)node);
     }
 
-    static string JoinTokens( ParseNode x )
+    static string JoinTokens( ParseNode node )
     {
-        var _o_r = new List<string>();
-        CollectTokens(x, _o_r);
-        return string.Join(" ", _o_r );
+        var tokens = new List<string>();
+        CollectTokens(node, tokens);
+        return string.Join(" ", tokens );
     }
 
-    static string LastToken( object x )
+    static string LastToken( object node )
     {
-        return LastToken((ParseNode)x);
+        return LastToken((ParseNode)node);
     }
 
-    static string LastToken( ParseNode x )
+    static string LastToken( ParseNode node )
     {
-        var _o_r = new List<string>();
-        CollectTokens(x, _o_r);
+        var tokens = new List<string>();
+        CollectTokens(node, tokens);
 
-        switch ( _o_r.Count ) {
+        switch ( tokens.Count ) {
             case 0: return null;
             // With one or two tokens the final token is unquoted, as in "x" or "AS x". Three or
             // more are joined without separators and are not unquoted.
-            case 1: return Unquote( _o_r[0] );
-            case 2: return Unquote( _o_r[1] );
+            case 1: return Unquote( tokens[0] );
+            case 2: return Unquote( tokens[1] );
         }
-        return string.Join("",_o_r );
+        return string.Join("",tokens );
     }
 
-    static void ReadReference( object x, ColumnRef y )
+    static void ReadReference( object node, ColumnRef reference )
     {
-        ReadReference((ParseNode)x, y);
+        ReadReference((ParseNode)node, reference);
     }
 
-    static void ReadReference( ParseNode x, ColumnRef y )
+    static void ReadReference( ParseNode node, ColumnRef reference )
     {
-        string _table = null;
-        string _column = null;
-        ReadReference(x, ref _table, ref _column);
-        y.Table = _table;
-        y.Column = _column;
+        string table = null;
+        string column = null;
+        ReadReference(node, ref table, ref column);
+        reference.Table = table;
+        reference.Column = column;
     }
 
-    static void ReadReference( ParseNode x, ref string y, ref string name )
+    static void ReadReference( ParseNode node, ref string table, ref string column )
     {
-        var _o_r = new List<string>();
-        CollectNameTokens(x, _o_r);
+        var parts = new List<string>();
+        CollectNameTokens(node, parts);
 
         // A two-part name is table.column. For three parts the first part is dropped and the last
         // two are used as table and column. Any other count leaves both values unchanged.
-        switch ( _o_r.Count ) {
+        switch ( parts.Count ) {
             case 1:
-                name = Unquote(_o_r[0]);
+                column = Unquote(parts[0]);
                 return;
             case 2:
-                y = Unquote(_o_r[0]);
-                name = Unquote(_o_r[1]);
+                table = Unquote(parts[0]);
+                column = Unquote(parts[1]);
                 return;
             case 3:
-                y = Unquote(_o_r[1]);
-                name = Unquote(_o_r[2]);
+                table = Unquote(parts[1]);
+                column = Unquote(parts[2]);
                 return;
         }
     }
 
-    static void ReadProjection( object x, ProjectionItem y )
+    static void ReadProjection( object node, ProjectionItem item )
     {
-        ReadProjection((ParseNode)x, y);
+        ReadProjection((ParseNode)node, item);
     }
 
-    static void ReadProjection( ParseNode x, ProjectionItem y )
+    static void ReadProjection( ParseNode node, ProjectionItem item )
     {
-        string _definition, _owner, _rawName;
+        string definition, owner, rawName;
 
-        if (y == null)
+        if (item == null)
             return;
 
         // If a name is already recorded, the projection is not overwritten. A later value that
         // names something different marks the item as an expression instead.
-        if (!string.IsNullOrEmpty(y.Owner) || !string.IsNullOrEmpty(y.RawName))
+        if (!string.IsNullOrEmpty(item.Owner) || !string.IsNullOrEmpty(item.RawName))
         {
-            SplitName(x, out _definition, out _owner, out _rawName);
-            if (!string.Equals(y.RawName, _rawName, StringComparison.OrdinalIgnoreCase)
-                || !string.Equals(y.Owner, _owner, StringComparison.OrdinalIgnoreCase)
-                || !string.Equals(y.Definition, _definition, StringComparison.OrdinalIgnoreCase))
+            SplitName(node, out definition, out owner, out rawName);
+            if (!string.Equals(item.RawName, rawName, StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(item.Owner, owner, StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(item.Definition, definition, StringComparison.OrdinalIgnoreCase))
             {
-                y.IsExpression = true;
+                item.IsExpression = true;
             }
             return;
         }
 
-        SplitName(x, out _definition, out _owner, out _rawName);
-        y.Definition = _definition;
-        y.Owner = _owner;
-        y.RawName = _rawName;
+        SplitName(node, out definition, out owner, out rawName);
+        item.Definition = definition;
+        item.Owner = owner;
+        item.RawName = rawName;
     }
 
-    static void SplitName( ParseNode x, out string y, out string owner, out string name )
+    static void SplitName( ParseNode node, out string definition, out string owner, out string name )
     {
-        var _o_r = new List<string>();
-        CollectNameTokens(x, _o_r);
+        var parts = new List<string>();
+        CollectNameTokens(node, parts);
 
         // Names of 1 to 3 parts map from the right onto name, owner and the first part; any other
         // part count sets all three to null.
-        switch ( _o_r.Count ) {
+        switch ( parts.Count ) {
             case 1:
-                y = null;
+                definition = null;
                 owner = null;
-                name = Unquote(_o_r[0]);
+                name = Unquote(parts[0]);
                 return;
             case 2:
-                y = null;
-                owner = Unquote(_o_r[0]);
-                name = Unquote(_o_r[1]);
+                definition = null;
+                owner = Unquote(parts[0]);
+                name = Unquote(parts[1]);
                 return;
             case 3:
-                y = Unquote(_o_r[0]);
-                owner = Unquote(_o_r[1]);
-                name = Unquote(_o_r[2]);
+                definition = Unquote(parts[0]);
+                owner = Unquote(parts[1]);
+                name = Unquote(parts[2]);
                 return;
         }
-        y = null;
+        definition = null;
         owner = null;
         name = null;
     }
 
-    static string Unquote( string x )
+    static string Unquote( string name )
     {
-        return TypeNameUnescaper.Unescape(x);
+        return TypeNameUnescaper.Unescape(name);
     }
 
-    static void CollectNameTokens( ParseNode x, IList<string> y)
+    static void CollectNameTokens( ParseNode node, IList<string> tokens)
     {
-        string _t7;
-        for( int i_ = 0 ; i_ < x.Count ; ++i_ )
+        string text;
+        for( int i = 0 ; i < node.Count ; ++i )
         {
             // Dots are skipped, so "a.b.c" gives three parts.
-            if( (_t7 = x[i_].Data as string) != null
-                && _t7 == ".")
+            if( (text = node[i].Data as string) != null
+                && text == ".")
                 continue;
 
-            if (x[i_].Type == ParseSymbolKind.Nonterminal)
-                CollectNameTokens((ParseNode)x[i_].Data, y);
+            if (node[i].Type == ParseSymbolKind.Nonterminal)
+                CollectNameTokens((ParseNode)node[i].Data, tokens);
             else
-                y.Add((string)x[i_].Data);
+                tokens.Add((string)node[i].Data);
         }
     }
 
-    static void CollectTokens(ParseNode x, IList<string> y)
+    static void CollectTokens(ParseNode node, IList<string> tokens)
     {
-        for( int i_ = 0 ; i_ < x.Count ; ++i_ )
+        for( int i = 0 ; i < node.Count ; ++i )
         {
-            if (x[i_].Type == ParseSymbolKind.Nonterminal)
-                CollectTokens((ParseNode)x[i_].Data, y);
+            if (node[i].Type == ParseSymbolKind.Nonterminal)
+                CollectTokens((ParseNode)node[i].Data, tokens);
             else
-                y.Add((string)x[i_].Data);
+                tokens.Add((string)node[i].Data);
         }
     }
 }
