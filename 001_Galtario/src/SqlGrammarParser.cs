@@ -266,17 +266,17 @@ internal sealed class SqlGrammarParser
         }
     }
 
-    static void Translate( object x, ParseResult y ) {
-        Translate((ParseNode)x, y);
+    static void Translate( object node, ParseResult result ) {
+        Translate((ParseNode)node, result);
     }
 
-    static void Translate(ParseNode x, ParseResult y)
+    static void Translate(ParseNode node, ParseResult result)
     {
         // The node's symbol index selects the handling. Symbols not listed fall through to
         // TranslateUnhandled, which records the node text unless inside a WHERE clause.
-        SqlParseSymbol _t = (SqlParseSymbol)x.Parent.TableIndex;
+        SqlParseSymbol symbol = (SqlParseSymbol)node.Parent.TableIndex;
 
-        switch (_t)
+        switch (symbol)
         {
             case SqlParseSymbol.Objectnamequalified:
             case SqlParseSymbol.Functionnamequalified:
@@ -341,61 +341,61 @@ internal sealed class SqlGrammarParser
             case SqlParseSymbol.Expressionnegate2:
             case SqlParseSymbol.Expressioncase:
             case SqlParseSymbol.Value5:
-                TranslateChildren(x, y);
+                TranslateChildren(node, result);
                 return;
 
             case SqlParseSymbol.Declaration_Create_View_As:
                 // Child indexes follow the grammar's production: the defining query sits at
                 // position 4 for a view, 6 for a procedure and 10 for a function. Changing the
                 // grammar means changing these indexes.
-                Translate(x[4].Data, y);
+                Translate(node[4].Data, result);
                 return;
 
             case SqlParseSymbol.Declaration_Create_Procedure_As:
-                Translate(x[6].Data, y);
+                Translate(node[6].Data, result);
                 return;
 
             case SqlParseSymbol.Declaration_Create_Function_Lparen_Rparen_Returns_As_Return:
-                Translate(x[10].Data, y);
+                Translate(node[10].Data, result);
                 return;
 
             case SqlParseSymbol.Statementlistblock_Begin_End:
             case SqlParseSymbol.Statementblock_Begin_End:
-                Translate(x[1].Data, y);
+                Translate(node[1].Data, result);
                 return;
 
             case SqlParseSymbol.Statementlist:
                 // Each statement in a list starts with no statement kind, so state left over from
                 // an earlier statement does not leak into the next one.
-                y.Origin = QueryContext.StatementKind.Undefined;
-                Translate(x[0].Data, y);
-                Translate(x[2].Data, y);
+                result.Origin = QueryContext.StatementKind.Undefined;
+                Translate(node[0].Data, result);
+                Translate(node[2].Data, result);
                 return;
 
             case SqlParseSymbol.Statementlist2:
-                y.Origin = QueryContext.StatementKind.Undefined;
-                Translate(x[0].Data, y);
+                result.Origin = QueryContext.StatementKind.Undefined;
+                Translate(node[0].Data, result);
                 return;
 
             case SqlParseSymbol.Statement2:
-                y.Origin = QueryContext.StatementKind.Declare;
-                TranslateChildren(x, y);
+                result.Origin = QueryContext.StatementKind.Declare;
+                TranslateChildren(node, result);
                 return;
 
             case SqlParseSymbol.Statement3:
-                y.Origin = QueryContext.StatementKind.Set;
-                TranslateChildren(x, y);
+                result.Origin = QueryContext.StatementKind.Set;
+                TranslateChildren(node, result);
                 return;
 
             case SqlParseSymbol.Ifstatement_If_Else:
                 // Only the two statement branches are walked; the condition at index 1 is skipped.
-                Translate(x[2].Data, y);
-                Translate(x[4].Data, y);
+                Translate(node[2].Data, result);
+                Translate(node[4].Data, result);
                 return;
 
             case SqlParseSymbol.Ifstatement_If:
             case SqlParseSymbol.Whilestatement_While:
-                Translate(x[2].Data, y);
+                Translate(node[2].Data, result);
                 return;
 
             case SqlParseSymbol.Executecode:
@@ -403,236 +403,236 @@ internal sealed class SqlGrammarParser
                     // EXEC of a variable is resolved through the literal text built Column from
                     // earlier SET or DECLARE assignments. An unknown name sets "Unknown" and
                     // stops. Several EXECs are joined with newlines.
-                    LiteralBuilder _literal = y.FindEntry(JoinTokens(x[0].Data));
-                    if (_literal == null)
+                    LiteralBuilder literal = result.FindEntry(JoinTokens(node[0].Data));
+                    if (literal == null)
                     {
-                        y.ExecCommand = "Unknown";
+                        result.ExecCommand = "Unknown";
                         return;
                     }
 
-                    if (string.IsNullOrEmpty(y.ExecCommand))
-                        y.ExecCommand = _literal.Text;
+                    if (string.IsNullOrEmpty(result.ExecCommand))
+                        result.ExecCommand = literal.Text;
                     else
-                        y.ExecCommand = string.Concat(y.ExecCommand, Environment.NewLine, _literal.Text);
+                        result.ExecCommand = string.Concat(result.ExecCommand, Environment.NewLine, literal.Text);
                     return;
                 }
 
             case SqlParseSymbol.Declareitem_As_Eq:
-                y.Origin = QueryContext.StatementKind.Set;
+                result.Origin = QueryContext.StatementKind.Set;
                 // The entry must exist before the right-hand side is walked, because literals
                 // found there are appended to CurrentEntry.
-                y.EnsureEntry(JoinTokens(x[0].Data));
-                Translate(x[4].Data, y);
+                result.EnsureEntry(JoinTokens(node[0].Data));
+                Translate(node[4].Data, result);
                 return;
 
             case SqlParseSymbol.Declareitem_Eq:
-                y.Origin = QueryContext.StatementKind.Set;
-                y.EnsureEntry(JoinTokens(x[0].Data));
-                Translate(x[3].Data, y);
+                result.Origin = QueryContext.StatementKind.Set;
+                result.EnsureEntry(JoinTokens(node[0].Data));
+                Translate(node[3].Data, result);
                 return;
 
             case SqlParseSymbol.Setvariablestatement_Set_Eq:
-                y.Origin = QueryContext.StatementKind.Set;
-                y.EnsureEntry(JoinTokens(x[1].Data));
-                Translate(x[3].Data, y);
+                result.Origin = QueryContext.StatementKind.Set;
+                result.EnsureEntry(JoinTokens(node[1].Data));
+                Translate(node[3].Data, result);
                 return;
 
             case SqlParseSymbol.Selectstatement:
-                y.Origin = QueryContext.StatementKind.Select;
-                y.Target = QueryContext.ClauseKind.Undefined;
+                result.Origin = QueryContext.StatementKind.Select;
+                result.Target = QueryContext.ClauseKind.Undefined;
                 // A new statement and its first scope are added before the clauses are walked, so
                 // Current* properties point at this SELECT.
-                y.Statements.Add(new QueryContext());
-                y.CurrentStatement.Scopes.Add(new QueryScope());
-                Translate(x[0].Data, y);
-                Translate(x[1].Data, y);
+                result.Statements.Add(new QueryContext());
+                result.CurrentStatement.Scopes.Add(new QueryScope());
+                Translate(node[0].Data, result);
+                Translate(node[1].Data, result);
                 return;
 
             case SqlParseSymbol.Cte_As_Lparen_Rparen:
-                y.CurrentStatement.KnownAliases.Add(JoinTokens(x[0].Data));
+                result.CurrentStatement.KnownAliases.Add(JoinTokens(node[0].Data));
                 return;
 
             case SqlParseSymbol.Selectquery_Select:
                 // Target is switched before each clause, because value handlers act differently
                 // per clause: select-list values become projections and WHERE values are noted as
                 // names.
-                y.Target = QueryContext.ClauseKind.ColumnItemList;
-                Translate(x[3].Data, y);
-                y.Target = QueryContext.ClauseKind.FromClause;
-                Translate(x[4].Data, y);
-                y.Target = QueryContext.ClauseKind.WhereClause;
-                Translate(x[5].Data, y);
-                y.Target = QueryContext.ClauseKind.GroupClause;
-                Translate(x[6].Data, y);
-                y.Target = QueryContext.ClauseKind.RowsetCombineClause;
-                Translate(x[10].Data, y);
+                result.Target = QueryContext.ClauseKind.ColumnItemList;
+                Translate(node[3].Data, result);
+                result.Target = QueryContext.ClauseKind.FromClause;
+                Translate(node[4].Data, result);
+                result.Target = QueryContext.ClauseKind.WhereClause;
+                Translate(node[5].Data, result);
+                result.Target = QueryContext.ClauseKind.GroupClause;
+                Translate(node[6].Data, result);
+                result.Target = QueryContext.ClauseKind.RowsetCombineClause;
+                Translate(node[10].Data, result);
                 return;
 
             case SqlParseSymbol.Selectquery_Select2:
-                y.Target = QueryContext.ClauseKind.ColumnItemList;
-                Translate(x[3].Data, y);
-                y.Target = QueryContext.ClauseKind.RowsetCombineClause;
-                Translate(x[5].Data, y);
+                result.Target = QueryContext.ClauseKind.ColumnItemList;
+                Translate(node[3].Data, result);
+                result.Target = QueryContext.ClauseKind.RowsetCombineClause;
+                Translate(node[5].Data, result);
                 return;
 
             case SqlParseSymbol.Columnitemlist_Comma:
             case SqlParseSymbol.Columnitemlist:
                 // Every item in the select list gets its own projection, which CurrentColumn then
                 // refers to.
-                y.CurrentSource.Projections.Add(new ProjectionItem());
-                TranslateChildren(x, y);
+                result.CurrentSource.Projections.Add(new ProjectionItem());
+                TranslateChildren(node, result);
                 return;
 
             case SqlParseSymbol.Columnitem:
-                ReadProjection(x, y.CurrentColumn);
+                ReadProjection(node, result.CurrentColumn);
                 return;
 
             case SqlParseSymbol.Columnitem3:
-                y.CurrentColumn.RawAlias = LastToken(x[1].Data);
-                Translate(x[0].Data, y);
+                result.CurrentColumn.RawAlias = LastToken(node[1].Data);
+                Translate(node[0].Data, result);
                 return;
 
             case SqlParseSymbol.Columnitem_As:
-                y.CurrentColumn.RawAlias = LastToken(x[2].Data);
-                Translate(x[0].Data, y);
+                result.CurrentColumn.RawAlias = LastToken(node[2].Data);
+                Translate(node[0].Data, result);
                 return;
 
             case SqlParseSymbol.Columnitem_Eq:
-                y.CurrentColumn.RawAlias = LastToken(x[0].Data);
-                Translate(x[2].Data, y);
+                result.CurrentColumn.RawAlias = LastToken(node[0].Data);
+                Translate(node[2].Data, result);
                 return;
 
             case SqlParseSymbol.Columnitem_Eq2:
-                y.CurrentColumn.IsWildcard = true;
+                result.CurrentColumn.IsWildcard = true;
                 return;
 
             case SqlParseSymbol.Fromclause_From:
-                y.CurrentSource.Columns.Add(new ColumnRef());
-                TranslateChildren(x, y);
+                result.CurrentSource.Columns.Add(new ColumnRef());
+                TranslateChildren(node, result);
                 return;
 
             case SqlParseSymbol.Sourcerowset2:
-                ReadReference(x[0].Data, y.CurrentReference);
-                y.CurrentReference.Alias = LastToken(x[1].Data);
+                ReadReference(node[0].Data, result.CurrentReference);
+                result.CurrentReference.Alias = LastToken(node[1].Data);
                 return;
 
             case SqlParseSymbol.Join_On:
             case SqlParseSymbol.Join:
-                y.CurrentSource.Columns.Add(new ColumnRef());
-                y.CurrentReference.Schema = JoinTokens(x[0].Data);
-                Translate(x[1].Data, y);
+                result.CurrentSource.Columns.Add(new ColumnRef());
+                result.CurrentReference.Schema = JoinTokens(node[0].Data);
+                Translate(node[1].Data, result);
                 return;
 
             case SqlParseSymbol.Whereclause_Where:
-                Translate(x[1].Data, y);
+                Translate(node[1].Data, result);
                 return;
 
             case SqlParseSymbol.Groupclause_Group_By:
-                y.CurrentStatement.IsAggregate = true;
+                result.CurrentStatement.IsAggregate = true;
                 return;
 
             case SqlParseSymbol.Rowsetcombineclause:
                 // Each UNION-style branch opens a new scope named by its combine keyword, so its
                 // columns are kept apart from the first query's columns.
-                y.CurrentStatement.Scopes.Add(new QueryScope() { Name = JoinTokens(x[0].Data) });
-                Translate(x[1].Data, y);
+                result.CurrentStatement.Scopes.Add(new QueryScope() { Name = JoinTokens(node[0].Data) });
+                Translate(node[1].Data, result);
                 return;
 
             case SqlParseSymbol.Expressionadd:
             case SqlParseSymbol.Expressionmult:
-                Translate(x[0].Data, y);
-                Translate(x[2].Data, y);
+                Translate(node[0].Data, result);
+                Translate(node[2].Data, result);
                 return;
 
             case SqlParseSymbol.Expressionadd2:
             case SqlParseSymbol.Expressioncase_Collate:
-                Translate(x[0].Data, y);
+                Translate(node[0].Data, result);
                 return;
 
             case SqlParseSymbol.Expressionnegate:
-                Translate(x[1].Data, y);
+                Translate(node[1].Data, result);
                 return;
 
             case SqlParseSymbol.Expressioncase2:
-                switch (y.Origin)
+                switch (result.Origin)
                 {
                     case QueryContext.StatementKind.Select:
-                        if (y.Target == QueryContext.ClauseKind.ColumnItemList)
-                            y.CurrentColumn.Suffix = JoinTokens(x[0].Data);
+                        if (result.Target == QueryContext.ClauseKind.ColumnItemList)
+                            result.CurrentColumn.Suffix = JoinTokens(node[0].Data);
                         return;
                     case QueryContext.StatementKind.Set:
-                        y.CurrentEntry.AppendLiteral(JoinTokens(x[0].Data));
+                        result.CurrentEntry.AppendLiteral(JoinTokens(node[0].Data));
                         return;
                 }
                 return;
 
             case SqlParseSymbol.Value:
-                if (y.Origin != QueryContext.StatementKind.Select)
+                if (result.Origin != QueryContext.StatementKind.Select)
                     return;
 
-                if (y.Target == QueryContext.ClauseKind.ColumnItemList)
+                if (result.Target == QueryContext.ClauseKind.ColumnItemList)
                 {
-                    ReadProjection(x[0].Data, y.CurrentColumn);
+                    ReadProjection(node[0].Data, result.CurrentColumn);
                 }
-                else if (y.Target == QueryContext.ClauseKind.WhereClause)
+                else if (result.Target == QueryContext.ClauseKind.WhereClause)
                 {
-                    SplitName((ParseNode)x[0].Data, out _, out _, out string _column);
-                    y.Notes.Add(_column);
+                    SplitName((ParseNode)node[0].Data, out _, out _, out string column);
+                    result.Notes.Add(column);
                 }
                 return;
 
             case SqlParseSymbol.Value2:
-                switch (y.Origin)
+                switch (result.Origin)
                 {
                     case QueryContext.StatementKind.Select:
-                        TranslateValue(x, y);
+                        TranslateValue(node, result);
                         return;
                     case QueryContext.StatementKind.Declare:
                         return;
                     case QueryContext.StatementKind.Set:
                         {
-                            LiteralBuilder _literal = y.FindEntry(JoinTokens(x[0].Data));
+                            LiteralBuilder literal = result.FindEntry(JoinTokens(node[0].Data));
                             // The reference check stops a variable from appending its own text to
                             // itself, as in SET @s = @s + '...'.
-                            if (_literal != null && (object)_literal != (object)y.CurrentEntry)
-                                y.CurrentEntry.AppendLiteral(_literal.Text);
+                            if (literal != null && (object)literal != (object)result.CurrentEntry)
+                                result.CurrentEntry.AppendLiteral(literal.Text);
                             return;
                         }
                 }
                 return;
 
             case SqlParseSymbol.Value3:
-                if (y.Origin == QueryContext.StatementKind.Select)
-                    TranslateValue(x, y);
+                if (result.Origin == QueryContext.StatementKind.Select)
+                    TranslateValue(node, result);
                 return;
 
             case SqlParseSymbol.Functioncall_Cast_Lparen_As_Rparen:
-                Translate(x[2].Data, y);
+                Translate(node[2].Data, result);
                 return;
 
             case SqlParseSymbol.Functioncall_Convert_Lparen_Comma_Rparen:
             case SqlParseSymbol.Functioncall_Convert_Lparen_Comma_Comma_Integerliteral_Rparen:
-                Translate(x[4].Data, y);
+                Translate(node[4].Data, result);
                 return;
 
             case SqlParseSymbol.Functioncall_Lparen_Rparen2:
                 {
-                    string _name = JoinTokens(x[0].Data);
-                    if (!string.Equals(_name, "COALESCE", StringComparison.OrdinalIgnoreCase))
+                    string name = JoinTokens(node[0].Data);
+                    if (!string.Equals(name, "COALESCE", StringComparison.OrdinalIgnoreCase))
                         return;
 
                     // Notes are cleared so that only this COALESCE's WHERE values are seen. With
                     // two or more values, the first is stored as a parameter name mapped to the
                     // second.
-                    y.Notes.Clear();
-                    TranslateChildren(x, y);
-                    if (y.Notes.Count > 1 && !string.IsNullOrEmpty(y.Notes[0]))
-                        y.Parameters[y.Notes[0]] = y.Notes[1];
+                    result.Notes.Clear();
+                    TranslateChildren(node, result);
+                    if (result.Notes.Count > 1 && !string.IsNullOrEmpty(result.Notes[0]))
+                        result.Parameters[result.Notes[0]] = result.Notes[1];
                     return;
                 }
         }
 
-        TranslateUnhandled(x, y);
+        TranslateUnhandled(node, result);
     }
 
     static void TranslateValue(ParseNode node, ParseResult result)
