@@ -28,8 +28,8 @@ internal class SqlConstraintParser
 
      internal bool MoveNextSegment()
      {
-          int num;
-          int num2;
+          int open;
+          int close;
           this.start = this.end + 1;
           if (this.start >= this.text.Length)
           {
@@ -43,21 +43,21 @@ internal class SqlConstraintParser
                // drops the table's closing ')'.
                this.end = this.text.Length - 1;
           }
-          num = this.text.IndexOf('(', this.start);
+          open = this.text.IndexOf('(', this.start);
           // A comma inside parentheses does not end the segment. For "b DECIMAL(10,2), c", end
           // moves to the comma after the ')', so the whole "b DECIMAL(10,2)" stays one segment.
-          while (num > 0 && num < this.end)
+          while (open > 0 && open < this.end)
           {
-               num2 = this.text.IndexOf(')', num);
-               if (num2 > this.end)
+               close = this.text.IndexOf(')', open);
+               if (close > this.end)
                {
-                    this.end = this.text.IndexOf(',', num2);
+                    this.end = this.text.IndexOf(',', close);
                     if (this.end < 0)
                     {
                          this.end = this.text.Length - 1;
                     }
                }
-               num = this.text.IndexOf('(', num2);
+               open = this.text.IndexOf('(', close);
           }
           return true;
      }
@@ -80,27 +80,27 @@ internal class SqlConstraintParser
           {
                // Only the first word decides the kind. A segment with no space is Unknown, even if
                // it is a lone column name.
-               int num = segment.IndexOf(' ');
-               if (num > 0)
+               int space = segment.IndexOf(' ');
+               if (space > 0)
                {
-                    string a = segment.Substring(0, num).ToUpperInvariant();
-                    if (a == "CONSTRAINT")
+                    string keyword = segment.Substring(0, space).ToUpperInvariant();
+                    if (keyword == "CONSTRAINT")
                     {
                          return SqlConstraintParser.SqlPartKind.Constraint;
                     }
-                    if (a == "CHECK")
+                    if (keyword == "CHECK")
                     {
                          return SqlConstraintParser.SqlPartKind.Check;
                     }
-                    if (a == "PRIMARY")
+                    if (keyword == "PRIMARY")
                     {
                          return SqlConstraintParser.SqlPartKind.PrimaryKey;
                     }
-                    if (a == "FOREIGN")
+                    if (keyword == "FOREIGN")
                     {
                          return SqlConstraintParser.SqlPartKind.ForeignKey;
                     }
-                    if (a == "UNIQUE")
+                    if (keyword == "UNIQUE")
                     {
                          return SqlConstraintParser.SqlPartKind.Unique;
                     }
@@ -112,7 +112,7 @@ internal class SqlConstraintParser
 
      internal static void ParseColumn(string definition, ref string name, ref string dataType, ref long? length, ref int? precision, ref int? scale, ref bool isPrimaryKey, ref bool isAutoIncrement, ref bool isNullable)
      {
-          int num;
+          int open;
           // Splitting on single spaces means the type must be the second token with no space
           // before its '('. A definition with fewer than two tokens has no parts[1].
           string[] parts = definition.Split(' ', StringSplitOptions.None);
@@ -120,24 +120,24 @@ internal class SqlConstraintParser
           if (!string.IsNullOrEmpty(parts[1]))
           {
                dataType = parts[1];
-               num = parts[1].IndexOf('(');
-               if (num >= 0)
+               open = parts[1].IndexOf('(');
+               if (open >= 0)
                {
-                    dataType = parts[1].Substring(0, num).TrimEnd();
+                    dataType = parts[1].Substring(0, open).TrimEnd();
                     if (parts[1].EndsWith(")", StringComparison.Ordinal))
                     {
                          // The text between the parentheses is split on commas. "DECIMAL(10,2)"
                          // gives precision 10 and scale 2. "VARCHAR(50)" gives length 50, and
                          // "INT(11)" gives precision 11.
-                         string[] array = parts[1].Substring(0, parts[1].Length - 1).Substring(num + 1).Trim().Split(',', StringSplitOptions.None);
-                         if (array.Length == 2)
+                         string[] sizes = parts[1].Substring(0, parts[1].Length - 1).Substring(open + 1).Trim().Split(',', StringSplitOptions.None);
+                         if (sizes.Length == 2)
                          {
                               int number;
-                              if (int.TryParse(array[0], out number))
+                              if (int.TryParse(sizes[0], out number))
                               {
                                    precision = number;
                               }
-                              if (int.TryParse(array[1], out number))
+                              if (int.TryParse(sizes[1], out number))
                               {
                                    scale = number;
                               }
@@ -145,7 +145,7 @@ internal class SqlConstraintParser
                          else
                          {
                               long value;
-                              if (long.TryParse(array[0], out value))
+                              if (long.TryParse(sizes[0], out value))
                               {
                                    if (dataType.IndexOf("char", StringComparison.OrdinalIgnoreCase) >= 0 || dataType.IndexOf("string", StringComparison.OrdinalIgnoreCase) >= 0)
                                    {
@@ -180,32 +180,32 @@ internal class SqlConstraintParser
 
      internal static void ParseConstraintColumns(string tableName, string definition, ref SqlConstraintParser.ConstraintType type, ref string name, IList<string> columns)
      {
-          int num;
+          int position;
           definition = SqlConstraintParser.NormalizeWhitespace(definition);
           type = SqlConstraintParser.ConstraintType.Unknown;
           // The search starts at 11, the length of "CONSTRAINT ", so only a UNIQUE keyword after a
           // named constraint prefix is found here; a bare leading UNIQUE is handled by the
           // StartsWith branch below.
-          num = definition.IndexOf(" UNIQUE ", Math.Min(11, definition.Length), StringComparison.OrdinalIgnoreCase);
-          if (num > 0)
+          position = definition.IndexOf(" UNIQUE ", Math.Min(11, definition.Length), StringComparison.OrdinalIgnoreCase);
+          if (position > 0)
           {
                type = SqlConstraintParser.ConstraintType.Unique;
           }
           else if (definition.StartsWith("UNIQUE ", StringComparison.OrdinalIgnoreCase))
           {
-               num = 0;
+               position = 0;
                type = SqlConstraintParser.ConstraintType.Unique;
           }
           else
           {
-               num = definition.IndexOf(" PRIMARY ", StringComparison.OrdinalIgnoreCase);
-               if (num > 0)
+               position = definition.IndexOf(" PRIMARY ", StringComparison.OrdinalIgnoreCase);
+               if (position > 0)
                {
                     type = SqlConstraintParser.ConstraintType.PrimaryKey;
                }
                else if (definition.StartsWith("PRIMARY", StringComparison.OrdinalIgnoreCase))
                {
-                    num = 0;
+                    position = 0;
                     type = SqlConstraintParser.ConstraintType.PrimaryKey;
                }
           }
@@ -215,7 +215,7 @@ internal class SqlConstraintParser
           }
           // A keyword at position 11 or earlier means no constraint name was given. The fallback
           // uses the "pk_" prefix even when the type is Unique.
-          if (num <= 11)
+          if (position <= 11)
           {
                name = "pk_" + tableName;
           }
@@ -223,63 +223,63 @@ internal class SqlConstraintParser
           {
                // This takes the text between "CONSTRAINT " and the keyword. For example,
                // "CONSTRAINT uq_a UNIQUE (x)" has the keyword at 15, so the name is "uq_a".
-               name = definition.Substring(0, num).Trim().Substring(11)
+               name = definition.Substring(0, position).Trim().Substring(11)
                     .Trim();
           }
           // Only the first parenthesised list after the keyword is read as the column list.
-          num = definition.IndexOf('(', num);
-          if (num < 0)
+          position = definition.IndexOf('(', position);
+          if (position < 0)
           {
                return;
           }
-          int num2 = definition.IndexOf(')', num);
-          if (num2 < 0)
+          int close = definition.IndexOf(')', position);
+          if (close < 0)
           {
                return;
           }
-          num++;
-          string[] array = definition.Substring(num, num2 - num).Split(',', StringSplitOptions.None);
-          for(int i=0;i < array.Length;i++)
+          position++;
+          string[] names = definition.Substring(position, close - position).Split(',', StringSplitOptions.None);
+          for(int i=0;i < names.Length;i++)
           {
-               columns.Add(SqlConstraintParser.Unquote(array[i].Trim()));
+               columns.Add(SqlConstraintParser.Unquote(names[i].Trim()));
           }
      }
 
      internal static void ParseForeignKey(string tableName, string definition, ref string name, IList<string> columns, ref string referencedTable, IList<string> referencedColumns)
      {
-          char[] separator = new char[]
+          char[] parentheses = new char[]
           {
                '(',
                ')'
           };
-          char[] separator2 = new char[]
+          char[] space = new char[]
           {
                ' '
           };
 
           // Splitting on the parentheses into at most five pieces turns "FOREIGN KEY (a,b)
           // REFERENCES t (x,y)" into "FOREIGN KEY ", "a,b", " REFERENCES t ", "x,y" and "".
-          string[] array = definition.Split(separator, 5, StringSplitOptions.None);
-          string[] array2 = array[1].Split(',', StringSplitOptions.None);
+          string[] pieces = definition.Split(parentheses, 5, StringSplitOptions.None);
+          string[] columnNames = pieces[1].Split(',', StringSplitOptions.None);
           // The referenced table is the word after the first space in the middle piece, after
           // trimming.
-          referencedTable = SqlConstraintParser.Unquote(array[2].Trim().Split(separator2, 2, StringSplitOptions.None)[1]);
-          string[] array3 = array[3].Split(',', StringSplitOptions.None);
+          referencedTable = SqlConstraintParser.Unquote(pieces[2].Trim().Split(space, 2, StringSplitOptions.None)[1]);
+          string[] referencedNames = pieces[3].Split(',', StringSplitOptions.None);
           // The name is built from the two table names, so two foreign keys between the same pair
           // of tables get the same name.
           name = "fk_" + tableName + "_" + referencedTable;
           // Columns are paired by position, so the referenced list needs at least as many entries
           // as the local list.
-          for(int i=0;i < array2.Length;i++)
+          for(int i=0;i < columnNames.Length;i++)
           {
-               columns.Add(SqlConstraintParser.Unquote(array2[i].Trim()));
-               referencedColumns.Add(SqlConstraintParser.Unquote(array3[i].Trim()));
+               columns.Add(SqlConstraintParser.Unquote(columnNames[i].Trim()));
+               referencedColumns.Add(SqlConstraintParser.Unquote(referencedNames[i].Trim()));
           }
      }
 
      internal static void ParseIndex(string sql, ref SqlConstraintParser.ConstraintType type, ref string name, IList<string> columns)
      {
-          int num;
+          int position;
           if (!string.IsNullOrEmpty(sql))
           {
                // Line breaks and tabs become spaces so that the space-delimited keyword searches
@@ -292,46 +292,46 @@ internal class SqlConstraintParser
                {
                     type = SqlConstraintParser.ConstraintType.Unique;
                }
-               num = sql.IndexOf(" INDEX ", StringComparison.OrdinalIgnoreCase);
-               if (num < 0)
+               position = sql.IndexOf(" INDEX ", StringComparison.OrdinalIgnoreCase);
+               if (position < 0)
                {
                     return;
                }
                // 7 is the length of " INDEX ". The name is the text between it and " ON ".
-               sql = sql.Substring(num + 7).Trim();
-               num = sql.IndexOf(" ON ", StringComparison.OrdinalIgnoreCase);
-               if (num < 0)
+               sql = sql.Substring(position + 7).Trim();
+               position = sql.IndexOf(" ON ", StringComparison.OrdinalIgnoreCase);
+               if (position < 0)
                {
                     return;
                }
-               name = sql.Substring(0, num).Trim();
-               num = sql.IndexOf('(', num);
-               if (num < 0)
+               name = sql.Substring(0, position).Trim();
+               position = sql.IndexOf('(', position);
+               if (position < 0)
                {
                     return;
                }
-               int num2 = sql.IndexOf(')', num);
-               if (num2 < 0)
+               int close = sql.IndexOf(')', position);
+               if (close < 0)
                {
                     return;
                }
-               num++;
-               string[] array = sql.Substring(num, num2 - num).Split(',', StringSplitOptions.None);
-               for(int i=0;i < array.Length;i++)
+               position++;
+               string[] names = sql.Substring(position, close - position).Split(',', StringSplitOptions.None);
+               for(int i=0;i < names.Length;i++)
                {
-                    columns.Add(SqlConstraintParser.Unquote(array[i].Trim()));
+                    columns.Add(SqlConstraintParser.Unquote(names[i].Trim()));
                }
           }
      }
 
-     internal static string Unquote(string x)
+     internal static string Unquote(string name)
      {
-          return TypeNameHelper.Unquote(x);
+          return TypeNameHelper.Unquote(name);
      }
 
-     internal static string NormalizeWhitespace(string x)
+     internal static string NormalizeWhitespace(string text)
      {
-          return x.Replace('\r', ' ').Replace('\n', ' ').Replace('\t', ' ');
+          return text.Replace('\r', ' ').Replace('\n', ' ').Replace('\t', ' ');
      }
 
      internal enum ConstraintType
