@@ -13,8 +13,8 @@ internal class SqlDialect
     /// dialects depend only on this value.
     /// </summary>
     private readonly DbServerType serverType;
-    private readonly ConnectionHandlerBase paging;
-    private readonly DbTypeLookup identity;
+    private readonly ConnectionHandlerBase connectionHandler;
+    private readonly DbTypeLookup typeMap;
 
     private readonly string quoteFormat = "{0}";
     private readonly string aliasFormat = "{0}";
@@ -110,8 +110,8 @@ internal class SqlDialect
                 this.subqueryFormat = "( SELECT {0}, RowNum = ROW_NUMBER() OVER(PARTITION BY {1} {2}) FROM {3} ) {4}";
                 this.rowNumberOrderBy = "ROW_NUMBER() OVER(ORDER BY {0})";
                 this.CatalogTable = "INFORMATION_SCHEMA.PARAMETERS";
-                this.paging = new SqlServerConnectionHandler();
-                this.identity = new SqlServerTypeMap();
+                this.connectionHandler = new SqlServerConnectionHandler();
+                this.typeMap = new SqlServerTypeMap();
                 return;
 
             case DbServerType.SqlServerCE:
@@ -126,8 +126,8 @@ internal class SqlDialect
                 this.lastIdQuery = "SELECT @@IDENTITY AS LAST_ID";
                 this.subqueryFormat = "";
                 this.rowNumberOrderBy = "ROW_NUMBER() OVER(ORDER BY {1})";
-                this.paging = new SqlServerCeConnectionHandler();
-                this.identity = new SqlCeTypeMap();
+                this.connectionHandler = new SqlServerCeConnectionHandler();
+                this.typeMap = new SqlCeTypeMap();
                 return;
 
             case DbServerType.Oracle:
@@ -144,8 +144,8 @@ internal class SqlDialect
                 this.subqueryFormat = "";
                 this.rowNumberOrderBy = "";
                 this.CatalogTable = "SYS.ALL_ARGUMENTS";
-                this.paging = new OracleConnectionHandler();
-                this.identity = new OracleTypeMap();
+                this.connectionHandler = new OracleConnectionHandler();
+                this.typeMap = new OracleTypeMap();
                 return;
 
             case DbServerType.DB2:
@@ -159,8 +159,8 @@ internal class SqlDialect
                 this.subqueryFormat = "";
                 this.rowNumberOrderBy = "";
                 this.CatalogTable = "SYSCAT.ROUTINEPARMS";
-                this.paging = new Db2ConnectionHandler();
-                this.identity = new Db2TypeMap();
+                this.connectionHandler = new Db2ConnectionHandler();
+                this.typeMap = new Db2TypeMap();
                 return;
 
             case DbServerType.MySql:
@@ -174,8 +174,8 @@ internal class SqlDialect
                 this.lastIdQuery = "SELECT LAST_INSERT_ID() AS LAST_ID";
                 this.subqueryFormat = "";
                 this.rowNumberOrderBy = "";
-                this.paging = new MySqlConnectionHandler();
-                this.identity = new MySqlTypeMap();
+                this.connectionHandler = new MySqlConnectionHandler();
+                this.typeMap = new MySqlTypeMap();
                 return;
 
             case DbServerType.NuoDB:
@@ -191,8 +191,8 @@ internal class SqlDialect
                 this.subqueryFormat = "";
                 this.rowNumberOrderBy = "";
                 this.CatalogTable = "SYSTEM.PROCEDURECOLUMNS";
-                this.paging = new NuoDbConnectionHandler();
-                this.identity = new GenericSqlTypeMap();
+                this.connectionHandler = new NuoDbConnectionHandler();
+                this.typeMap = new GenericSqlTypeMap();
                 return;
 
             case DbServerType.PostgreSQL:
@@ -206,8 +206,8 @@ internal class SqlDialect
                 this.lastIdQuery = "SELECT currval(pg_get_serial_sequence('{0}.{1}','{2}')) AS LAST_ID";
                 this.subqueryFormat = "";
                 this.rowNumberOrderBy = "";
-                this.paging = new PostgreSqlConnectionHandler();
-                this.identity = new PostgresTypeMap();
+                this.connectionHandler = new PostgreSqlConnectionHandler();
+                this.typeMap = new PostgresTypeMap();
                 return;
 
             case DbServerType.SQLite:
@@ -220,8 +220,8 @@ internal class SqlDialect
                 this.lastIdQuery = "SELECT last_insert_rowid() AS LAST_ID";
                 this.subqueryFormat = "";
                 this.rowNumberOrderBy = "ROW_NUMBER() OVER(ORDER BY {1})";
-                this.paging = new SQLiteConnectionHandler();
-                this.identity = new SqlTypeNameMap();
+                this.connectionHandler = new SQLiteConnectionHandler();
+                this.typeMap = new SqlTypeNameMap();
                 return;
 
             default:
@@ -260,19 +260,19 @@ internal class SqlDialect
         return this.ServerType.ToString();
     }
 
-    internal ConnectionHandlerBase Paging
+    internal ConnectionHandlerBase ConnectionHandler
     {
         get
         {
-            return this.paging;
+            return this.connectionHandler;
         }
     }
 
-    internal DbTypeLookup Identity
+    internal DbTypeLookup TypeMap
     {
         get
         {
-            return this.identity;
+            return this.typeMap;
         }
     }
 
