@@ -21,24 +21,24 @@ internal class LiteralBuilder
     /// Strips one pair of quotes from '...' or N'...' and turns doubled quotes into one; other text
     /// is appended unchanged.
     /// </summary>
-    internal void AppendLiteral(string x)
+    internal void AppendLiteral(string literal)
     {
-        if (string.IsNullOrEmpty(x))
+        if (string.IsNullOrEmpty(literal))
             return;
 
-        if (x.StartsWith("'", StringComparison.Ordinal))
+        if (literal.StartsWith("'", StringComparison.Ordinal))
         {
             // A lone "'" has length 1 and is appended as is.
-            if (x.Length > 1 && x.EndsWith("'", StringComparison.Ordinal))
-                x = x.Substring(1, x.Length - 2).Replace("''", "'");
+            if (literal.Length > 1 && literal.EndsWith("'", StringComparison.Ordinal))
+                literal = literal.Substring(1, literal.Length - 2).Replace("''", "'");
         }
-        else if (x.StartsWith("N'", StringComparison.Ordinal))
+        else if (literal.StartsWith("N'", StringComparison.Ordinal))
         {
             // Length above 2 keeps "N'" from matching its own opening quote.
-            if (x.Length > 2 && x.EndsWith("'", StringComparison.Ordinal))
-                x = x.Substring(2, x.Length - 3).Replace("''", "'");
+            if (literal.Length > 2 && literal.EndsWith("'", StringComparison.Ordinal))
+                literal = literal.Substring(2, literal.Length - 3).Replace("''", "'");
         }
-        builder.Append(x);
+        builder.Append(literal);
     }
 
     private readonly StringBuilder builder = new StringBuilder();
