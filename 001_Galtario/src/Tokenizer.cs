@@ -12,11 +12,11 @@ internal partial class Tokenizer
 
     internal char QuoteChar => quoteChar == '\x0000' ? '\x0022' : quoteChar;
 
-    internal IList<string> Tokenize(string x)
+    internal IList<string> Tokenize(string commandText)
     {
-        if (!string.Equals(text, x, StringComparison.Ordinal))
+        if (!string.Equals(text, commandText, StringComparison.Ordinal))
         {
-            text = x;
+            text = commandText;
 
             do
             {
