@@ -96,158 +96,158 @@ internal sealed class SqlGrammarParser
         return result;
     }
 
-    private static string Sanitize(string x, string y)
+    private static string Sanitize(string text, string dbType)
     {
         // Null or empty input yields null, which then reaches the parser as it stands.
-        if (string.IsNullOrEmpty(x))
+        if (string.IsNullOrEmpty(text))
             return null;
 
-        x = x.Trim();
-        var DBTYPE = y.ToUpperInvariant();
+        text = text.Trim();
+        var dbTypeName = dbType.ToUpperInvariant();
 
-        switch (DBTYPE)
+        switch (dbTypeName)
         {
             case "POSTGRESQL":
                 {
-                    if (x.StartsWith("BEGIN", StringComparison.OrdinalIgnoreCase) && x.EndsWith("END", StringComparison.OrdinalIgnoreCase))
+                    if (text.StartsWith("BEGIN", StringComparison.OrdinalIgnoreCase) && text.EndsWith("END", StringComparison.OrdinalIgnoreCase))
                     {
                         // "BEGIN" is 5 characters and "END" is 3, so Substring(5, Length - 8)
                         // keeps only the text between them; for "BEGIN x END" it yields " x " and
                         // Trim leaves "x".
-                        x = x.Substring(5, x.Length - 8).Trim();
+                        text = text.Substring(5, text.Length - 8).Trim();
                     }
 
-                    if (x.StartsWith("RETURN QUERY", StringComparison.OrdinalIgnoreCase))
+                    if (text.StartsWith("RETURN QUERY", StringComparison.OrdinalIgnoreCase))
                     {
                         // "RETURN QUERY" is 12 characters; removing them leaves the query that
                         // follows.
-                        x = x.Remove(0, 12).TrimStart();
+                        text = text.Remove(0, 12).TrimStart();
                     }
-                    else if (x.IndexOf("RETURN", StringComparison.OrdinalIgnoreCase) > 0)
+                    else if (text.IndexOf("RETURN", StringComparison.OrdinalIgnoreCase) > 0)
                     {
                         // Only runs when RETURN appears after position 0. The pattern keeps the
                         // SELECT opened by a cursor and drops the DECLARE, OPEN ... FOR, RETURN
                         // name; and END around it; text that does not match is returned unchanged.
-                        x = Regex.Replace(x, @"[\s]*?DECLARE[\s\S]*?BEGIN[\s]*?OPEN[\s\S]*?FOR[\s]*?(SELECT[\s\S]*)RETURN\s*[\w\d_]+;\s*END", "$1", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                        text = Regex.Replace(text, @"[\s]*?DECLARE[\s\S]*?BEGIN[\s]*?OPEN[\s\S]*?FOR[\s]*?(SELECT[\s\S]*)RETURN\s*[\w\d_]+;\s*END", "$1", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                     }
-                    return x;
+                    return text;
                 }
             case "MYSQL":
                 {
-                    if (x.StartsWith("BEGIN", StringComparison.OrdinalIgnoreCase) && x.EndsWith("END", StringComparison.OrdinalIgnoreCase))
+                    if (text.StartsWith("BEGIN", StringComparison.OrdinalIgnoreCase) && text.EndsWith("END", StringComparison.OrdinalIgnoreCase))
                     {
                         // Same arithmetic as for POSTGRESQL: 5 characters of BEGIN and 3 of END
                         // are cut, then the inner text is returned without further unwrapping.
-                        return x.Substring(5, x.Length - 8).Trim();
+                        return text.Substring(5, text.Length - 8).Trim();
                     }
 
-                    if (!x.StartsWith("CREATE ", StringComparison.OrdinalIgnoreCase))
-                        return x;
+                    if (!text.StartsWith("CREATE ", StringComparison.OrdinalIgnoreCase))
+                        return text;
 
                     // Only definitions carrying ALGORITHM= are cut down to their SELECT; other
                     // CREATE statements pass through as written.
-                    if (x.IndexOf("ALGORITHM=", StringComparison.OrdinalIgnoreCase) < 0)
-                        return x;
+                    if (text.IndexOf("ALGORITHM=", StringComparison.OrdinalIgnoreCase) < 0)
+                        return text;
 
                     // The search for " VIEW" is case-sensitive, unlike the later searches, so a
                     // lower-case "view" leaves the text untouched.
-                    int _index = x.IndexOf(" VIEW");
+                    int _index = text.IndexOf(" VIEW");
                     if (_index > 0)
                     {
-                        _index = x.IndexOf(" AS ", _index, StringComparison.OrdinalIgnoreCase);
+                        _index = text.IndexOf(" AS ", _index, StringComparison.OrdinalIgnoreCase);
                         if (_index > 0)
                         {
                             // The match starts at the space before select, so Substring(_index +
                             // 1) begins exactly at the select keyword.
-                            _index = x.IndexOf(" select ", _index, StringComparison.OrdinalIgnoreCase);
+                            _index = text.IndexOf(" select ", _index, StringComparison.OrdinalIgnoreCase);
                             if (_index > 0)
                             {
-                                x = x.Substring(_index + 1);
+                                text = text.Substring(_index + 1);
                             }
                         }
                     }
-                    return x;
+                    return text;
                 }
             case "SNOWFLAKE":
                 {
-                    if (!x.StartsWith("CREATE", StringComparison.OrdinalIgnoreCase))
-                        return x;
+                    if (!text.StartsWith("CREATE", StringComparison.OrdinalIgnoreCase))
+                        return text;
 
-                    int _index = x.IndexOf(" VIEW ", StringComparison.Ordinal);
+                    int _index = text.IndexOf(" VIEW ", StringComparison.Ordinal);
                     if (_index > 0)
                     {
                         // Everything between CREATE and " VIEW " is dropped, so "CREATE OR REPLACE
                         // SECURE VIEW v AS ..." becomes "CREATE VIEW v AS ...".
-                        x = "CREATE" + x.Substring(_index);
+                        text = "CREATE" + text.Substring(_index);
                     }
-                    return x;
+                    return text;
                 }
             case "ORACLE":
                 {
-                    if (!x.StartsWith("CREATE", StringComparison.OrdinalIgnoreCase))
-                        return x;
+                    if (!text.StartsWith("CREATE", StringComparison.OrdinalIgnoreCase))
+                        return text;
 
-                    int _index = x.IndexOf(" VIEW ", StringComparison.Ordinal);
+                    int _index = text.IndexOf(" VIEW ", StringComparison.Ordinal);
                     if (_index > 0)
                     {
                         // ") AS" marks the end of a column list after the view name; the SELECT is
                         // cut out only when it comes after that marker, so a SELECT appearing
                         // earlier is never taken.
-                        int _asIndex = x.IndexOf(") AS", StringComparison.Ordinal);
+                        int _asIndex = text.IndexOf(") AS", StringComparison.Ordinal);
                         if (_asIndex > 0)
                         {
-                            int _selectIndex = x.IndexOf("SELECT", StringComparison.OrdinalIgnoreCase);
+                            int _selectIndex = text.IndexOf("SELECT", StringComparison.OrdinalIgnoreCase);
                             if (_selectIndex > _asIndex)
                             {
-                                x = x.Substring(_selectIndex);
+                                text = text.Substring(_selectIndex);
                             }
                         }
                         // A view definition returns here whether or not it was cut, so the
                         // procedure handling below never applies to views.
-                        return x;
+                        return text;
                     }
 
-                    _index = x.IndexOf("PROCEDURE", StringComparison.Ordinal);
-                    if (_index > 0 && x.EndsWith("END;", StringComparison.OrdinalIgnoreCase))
+                    _index = text.IndexOf("PROCEDURE", StringComparison.Ordinal);
+                    if (_index > 0 && text.EndsWith("END;", StringComparison.OrdinalIgnoreCase))
                     {
                         // Keeps what follows OPEN DATA FOR Column to the final END;, which is the
                         // procedure's result query. A body without that phrase is left unchanged
                         // by Regex.Replace.
-                        string _body = Regex.Replace(x, @"[\S\s]*?OPEN\s*DATA\s*FOR[ \s]*(.*)END;", "$1", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-                        if (!string.IsNullOrEmpty(x))
+                        string _body = Regex.Replace(text, @"[\S\s]*?OPEN\s*DATA\s*FOR[ \s]*(.*)END;", "$1", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                        if (!string.IsNullOrEmpty(text))
                         {
-                            x = _body;
+                            text = _body;
                         }
                     }
-                    return x;
+                    return text;
                 }
             case "NUODB":
                 {
-                    if (x.StartsWith("VIEWDEF", StringComparison.OrdinalIgnoreCase))
+                    if (text.StartsWith("VIEWDEF", StringComparison.OrdinalIgnoreCase))
                     {
                         // The search starts at index 9 so the "VIEW" inside the leading "VIEWDEF"
                         // keyword is skipped and the next VIEW keyword is found.
-                        int _index = x.IndexOf("VIEW", 9, StringComparison.OrdinalIgnoreCase);
+                        int _index = text.IndexOf("VIEW", 9, StringComparison.OrdinalIgnoreCase);
                         if (_index > 0)
                         {
-                            x = "CREATE " + x.Remove(0, _index);
+                            text = "CREATE " + text.Remove(0, _index);
                         }
-                        return x;
+                        return text;
                     }
 
-                    if (x.EndsWith("END_PROCEDURE", StringComparison.OrdinalIgnoreCase))
+                    if (text.EndsWith("END_PROCEDURE", StringComparison.OrdinalIgnoreCase))
                     {
-                        int _index = x.IndexOf("RETURNS", StringComparison.OrdinalIgnoreCase);
+                        int _index = text.IndexOf("RETURNS", StringComparison.OrdinalIgnoreCase);
                         if (_index > 0)
                         {
                             // The back-reference \1 requires the INSERT INTO target to be the same
                             // name declared after RETURNS; group 2 keeps the rows inserted, Column to
                             // END_PROCEDURE.
                             string _pattern = @"[\s\S]*?RETURNS\s*([\w\d_]+)\s[\S\s]*?INSERT\s*INTO\s*\1[ \s]*(.*)END_PROCEDURE";
-                            x = Regex.Replace(x, _pattern, "$2", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                            text = Regex.Replace(text, _pattern, "$2", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                         }
                     }
-                    return x;
+                    return text;
                 }
             case "DB2":
                 {
@@ -255,14 +255,14 @@ internal sealed class SqlGrammarParser
                     // cursor name is later opened; the trailing [\s\S]* drops the rest of the
                     // procedure.
                     string _pattern = @"[\s\S]*?DECLARE\s+(\S+)\s+CURSOR\s+WITH\s+RETURN\s+FOR\s+([\s\S]*?)OPEN\s+\1\s*;[\s\S]*";
-                    x = Regex.Replace(x, _pattern, "$2", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-                    return x;
+                    text = Regex.Replace(text, _pattern, "$2", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                    return text;
                 }
             case "SQLSERVER":
             case "SQLITE":
             default:
                 // These dialects and any unknown type are parsed as given, after trimming.
-                return x;
+                return text;
         }
     }
 
