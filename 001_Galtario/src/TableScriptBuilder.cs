@@ -232,7 +232,7 @@ internal class TableScriptBuilder
 
         sb.AppendLine(string.Format(System.Globalization.CultureInfo.InvariantCulture, @"CREATE TABLE {0}`{1}` (", schema, tableName));
 
-        string trig = null;
+        string trigger = null;
         foreach (Column field in fields)
         {
             if (string.IsNullOrEmpty(field.Name))
@@ -249,7 +249,7 @@ internal class TableScriptBuilder
                 // fills the row-GUID column when its first character code is zero, as with an
                 // empty value. The trigger text is held back and written after the table, and only
                 // when dropTableExists is false; only the last row-GUID column gets a trigger.
-                trig = Environment.NewLine + string.Format(System.Globalization.CultureInfo.InvariantCulture, @"CREATE TRIGGER {0}`before_insert_{1}` BEFORE INSERT ON {0}`{1}` FOR EACH ROW IF ASCII(new.`{2}`)=0 THEN SET new.`{2}` = uuid(); END IF;", schema, tableName, field.Name) + Environment.NewLine + Environment.NewLine + string.Format(System.Globalization.CultureInfo.InvariantCulture, @"-- print Trigger {0}`before_insert_{1}` created;", schema, tableName);
+                trigger = Environment.NewLine + string.Format(System.Globalization.CultureInfo.InvariantCulture, @"CREATE TRIGGER {0}`before_insert_{1}` BEFORE INSERT ON {0}`{1}` FOR EACH ROW IF ASCII(new.`{2}`)=0 THEN SET new.`{2}` = uuid(); END IF;", schema, tableName, field.Name) + Environment.NewLine + Environment.NewLine + string.Format(System.Globalization.CultureInfo.InvariantCulture, @"-- print Trigger {0}`before_insert_{1}` created;", schema, tableName);
             }
             else if (field.IsPrimaryKey)
                 sb.AppendLine(string.Format(System.Globalization.CultureInfo.InvariantCulture, @"    `{0}` {1} NOT NULL,", field.Name, ident));
@@ -270,8 +270,8 @@ internal class TableScriptBuilder
         {
             sb.AppendLine();
             sb.AppendLine(string.Format(System.Globalization.CultureInfo.InvariantCulture, @"-- print Table {0}`{1}` created;", schema, tableName));
-            if (trig != null)
-                sb.AppendLine(trig);
+            if (trigger != null)
+                sb.AppendLine(trigger);
             sb.AppendLine();
         }
 
