@@ -451,7 +451,7 @@ internal sealed class SqlParser
         }
         while (index < tokens.Count)
         {
-            string key = TypeNameHelper.GetSecondaryFlag(Tokenizer.ReadQualifiedName(tokens, index));
+            string key = TypeNameHelper.GetTableName(Tokenizer.ReadQualifiedName(tokens, index));
             index = Tokenizer.SkipQualifiedName(tokens, index);
             if (index + 1 >= tokens.Count)
                 return;
@@ -707,7 +707,7 @@ internal sealed class SqlParser
                 index = SkipParentheses(tokens, index);
                 continue;
             }
-            string name = TypeNameHelper.GetSecondaryFlag(Tokenizer.ReadQualifiedName(tokens, index));
+            string name = TypeNameHelper.GetTableName(Tokenizer.ReadQualifiedName(tokens, index));
             index = Tokenizer.SkipQualifiedName(tokens, index);
             bool function = false;
             switch (name.ToUpperInvariant())
@@ -716,7 +716,7 @@ internal sealed class SqlParser
                     if (index + 1 < tokens.Count && tokens[index] == "(")
                     {
                         // For CAST, the field is the column being cast, not the CAST keyword.
-                        name = TypeNameHelper.GetSecondaryFlag(Tokenizer.ReadQualifiedName(tokens, index + 1));
+                        name = TypeNameHelper.GetTableName(Tokenizer.ReadQualifiedName(tokens, index + 1));
                         index = SkipParentheses(tokens, index);
                     }
                     break;
@@ -739,12 +739,12 @@ internal sealed class SqlParser
             string alias = null;
             if (index + 1 < tokens.Count && string.Equals(tokens[index], "AS", StringComparison.OrdinalIgnoreCase))
             {
-                alias = TypeNameHelper.GetSecondaryFlag(Tokenizer.ReadQualifiedName(tokens, index + 1));
+                alias = TypeNameHelper.GetTableName(Tokenizer.ReadQualifiedName(tokens, index + 1));
                 index = Tokenizer.SkipQualifiedName(tokens, index + 1);
             }
             else if (index + 1 < tokens.Count && tokens[index] != "," && !string.Equals(tokens[index], "FROM", StringComparison.OrdinalIgnoreCase) && !tokens[index].StartsWith("--", StringComparison.Ordinal) && (tokens[index + 1] == "," || string.Equals(tokens[index + 1], "FROM", StringComparison.OrdinalIgnoreCase) || tokens[index + 1].StartsWith("--", StringComparison.Ordinal)))
             {
-                alias = TypeNameHelper.GetSecondaryFlag(Tokenizer.ReadQualifiedName(tokens, index));
+                alias = TypeNameHelper.GetTableName(Tokenizer.ReadQualifiedName(tokens, index));
                 index = Tokenizer.SkipQualifiedName(tokens, index);
             }
             if (alias != null)

@@ -152,7 +152,7 @@ internal sealed class TypeNameHelper
         return schema;
     }
 
-    internal static string GetSecondaryFlag(string name)
+    internal static string GetTableName(string name)
     {
         if (string.IsNullOrEmpty(name))
         {
