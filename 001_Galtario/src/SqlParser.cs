@@ -653,11 +653,11 @@ internal sealed class SqlParser
     /// <summary>Collects the names of the selected fields.</summary>
     /// <param name="commandText">The input statement.</param>
     /// <param name="fields">The destination collection of fields.</param>
-    public static void SplitStatements(string commandText, ICollection<string> fields)
+    public static void CollectFieldNames(string commandText, ICollection<string> fields)
     {
         var tokenizer = new Tokenizer();
         IList<string> tokens = tokenizer.Tokenize(commandText);
-        SplitStatements(commandText, fields, false, tokens);
+        CollectFieldNames(commandText, fields, false, tokens);
     }
 
     /// <summary>Collects the names of the selected fields.</summary>
@@ -665,7 +665,7 @@ internal sealed class SqlParser
     /// <param name="fields">The destination collection of fields.</param>
     /// <param name="includeFunctions">Whether function columns without an alias are collected.</param>
     /// <param name="tokens">The tokens of the statement.</param>
-    public static void SplitStatements(string commandText, ICollection<string> fields, bool includeFunctions, IList<string> tokens)
+    public static void CollectFieldNames(string commandText, ICollection<string> fields, bool includeFunctions, IList<string> tokens)
     {
         // Fields are cleared first, so an early return always leaves the collection empty.
         if (fields == null)
