@@ -213,10 +213,10 @@ internal sealed class SqlGrammarParser
                         // Keeps what follows OPEN DATA FOR Column to the final END;, which is the
                         // procedure's result query. A body without that phrase is left unchanged
                         // by Regex.Replace.
-                        string _body = Regex.Replace(text, @"[\S\s]*?OPEN\s*DATA\s*FOR[ \s]*(.*)END;", "$1", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                        string body = Regex.Replace(text, @"[\S\s]*?OPEN\s*DATA\s*FOR[ \s]*(.*)END;", "$1", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                         if (!string.IsNullOrEmpty(text))
                         {
-                            text = _body;
+                            text = body;
                         }
                     }
                     return text;
