@@ -82,11 +82,11 @@ internal sealed class ParserHelper {
                     break;
                 case ParserMessageKind.LexicalError:
                     // Both position values are printed with 1 added.
-                    message = string.Format(System.Globalization.CultureInfo.InvariantCulture, "Lexical Error:{0}Position: {1},{2}{0}Read:{3}{0}", new object[]{System.Environment.NewLine, parser.CurrentPosition().Line + 1, parser.CurrentPosition().Column + 1, parser.CurrentToken().Data.ToString()});
+                    message = string.Format(System.Globalization.CultureInfo.InvariantCulture, "Lexical Error:{0}Position: {1},{2}{0}Read:{3}{0}", System.Environment.NewLine, parser.CurrentPosition().Line + 1, parser.CurrentPosition().Column + 1, parser.CurrentToken().Data.ToString());
                     done = true;
                     break;
                 case ParserMessageKind.SyntaxError:
-                    message = string.Format(System.Globalization.CultureInfo.InvariantCulture, "Syntax Error:{0}Position: {1},{2}{0}Read:{3}{0}Expecting: {4}{0}Rule: {5}{0}", new object[]{System.Environment.NewLine, parser.CurrentPosition().Line + 1, parser.CurrentPosition().Column + 1, parser.CurrentToken().Data.ToString(), parser.ExpectedSymbols().Text(), parser.CurrentReduction?.ToString()});
+                    message = string.Format(System.Globalization.CultureInfo.InvariantCulture, "Syntax Error:{0}Position: {1},{2}{0}Read:{3}{0}Expecting: {4}{0}Rule: {5}{0}", System.Environment.NewLine, parser.CurrentPosition().Line + 1, parser.CurrentPosition().Column + 1, parser.CurrentToken().Data.ToString(), parser.ExpectedSymbols().Text(), parser.CurrentReduction?.ToString());
                     done = true;
                     break;
                 case ParserMessageKind.GroupError:
