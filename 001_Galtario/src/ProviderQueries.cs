@@ -10,88 +10,88 @@ using System.Text;
 /// ".provider.".
 /// </summary>
 class ProviderQueries {
-    static readonly Dictionary<string, ProviderQueries> DatabaseVsSqlStrings =
+    static readonly Dictionary<string, ProviderQueries> Instances =
         new Dictionary<string, ProviderQueries>(StringComparer.OrdinalIgnoreCase);
 
     static readonly object SyncRoot = new object();
     readonly ResourceManager DatabaseResxFile;
-    readonly string OracleHiddenSchemas2;
+    readonly string HiddenSchemaList;
     static readonly string DefaultOracleHiddenSchemas =
         "'ANONYMOUS','APPQOSSYS','AUDSYS','CTXSYS','DBSFWUSER','DBSNMP','DIP','DVF','DVSYS','GGSYS','GSMADMIN_INTERNAL','GSMCATUSER','GSMUSER','LBACSYS','MDDATA','MDSYS','OJVMSYS','OLAPSYS','ORACLE_OCM','ORDDATA','ORDPLUGINS','ORDSYS','OUTLN','REMOTE_SCHEDULER_AGENT','SI_INFORMTN_SCHEMA','SYS','SYS$UMF','SYSBACKUP','SYSDG','SYSKM','SYSRAC','SYSTEM','WMSYS','XDB','XS$NULL','APEX_030200','EXFSYS','FLOWS_FILES','IX','OWBSYS','SYSMAN'";
-    static string ohs1;
+    static string ConfiguredOracleHiddenSchemas;
 
     /// <summary>
     /// One cached instance per provider name, ignoring case; the lock keeps concurrent first calls
     /// from building two.
     /// </summary>
-    internal static ProviderQueries ForProvider(string K) {
-        ProviderQueries V;
+    internal static ProviderQueries ForProvider(string providerName) {
+        ProviderQueries queries;
         lock (SyncRoot) {
-            if (!DatabaseVsSqlStrings.TryGetValue(K, out V)) {
-                V = new ProviderQueries(K);
-                DatabaseVsSqlStrings[K] = V;
+            if (!Instances.TryGetValue(providerName, out queries)) {
+                queries = new ProviderQueries(providerName);
+                Instances[providerName] = queries;
             }
         }
-        return V;
+        return queries;
     }
 
-    ProviderQueries(string K) {
-        string X = "." + K + ".";
-        foreach (var Z in Assembly.GetExecutingAssembly().GetManifestResourceNames()) {
+    ProviderQueries(string providerName) {
+        string marker = "." + providerName + ".";
+        foreach (var resourceName in Assembly.GetExecutingAssembly().GetManifestResourceNames()) {
             // Takes the first matching resource and strips ".resources" so ResourceManager gets
             // the base name; with no match every query returns null.
-            if (Z.IndexOf(X, StringComparison.OrdinalIgnoreCase) > 0) {
-                DatabaseResxFile = new ResourceManager(Z.Substring(0, Z.Length - ".resources".Length),
+            if (resourceName.IndexOf(marker, StringComparison.OrdinalIgnoreCase) > 0) {
+                DatabaseResxFile = new ResourceManager(resourceName.Substring(0, resourceName.Length - ".resources".Length),
                     Assembly.GetExecutingAssembly());
                 break;
             }
         }
         // Hidden schemas are read once at construction, so setting OracleHiddenSchemas later has
         // no effect on cached instances.
-        if (string.Equals(K, "Oracle", comparisonType: StringComparison.OrdinalIgnoreCase))
-            OracleHiddenSchemas2 = TokenizeOracleHiddenSchema(OracleHiddenSchemas, DefaultOracleHiddenSchemas);
+        if (string.Equals(providerName, "Oracle", comparisonType: StringComparison.OrdinalIgnoreCase))
+            HiddenSchemaList = TokenizeOracleHiddenSchema(OracleHiddenSchemas, DefaultOracleHiddenSchemas);
     }
 
-    string GetQueryText(string K) {
-        string Z;
+    string GetQueryText(string name) {
+        string text;
 
         if (DatabaseResxFile == null) {
             return null;
         }
 
-        Z = DatabaseResxFile.GetString(K, null);
+        text = DatabaseResxFile.GetString(name, null);
 
-        return string.IsNullOrEmpty(OracleHiddenSchemas2)
-            ? Z
-            : Z?.Replace("'hiddenschemas'", OracleHiddenSchemas2);
+        return string.IsNullOrEmpty(HiddenSchemaList)
+            ? text
+            : text?.Replace("'hiddenschemas'", HiddenSchemaList);
     }
 
     /// <summary>
     /// Splits on newlines, spaces, commas and quotes, then re-quotes each name: "sys, xdb" gives
     /// 'sys','xdb'. Empty input or nothing left falls back to the defaults.
     /// </summary>
-    string TokenizeOracleHiddenSchema(string oracleHiddenSchema1, string defaultHiddenSchemas) {
-        if (string.IsNullOrEmpty(oracleHiddenSchema1)) {
+    string TokenizeOracleHiddenSchema(string hiddenSchemas, string defaultHiddenSchemas) {
+        if (string.IsNullOrEmpty(hiddenSchemas)) {
             return defaultHiddenSchemas.Replace(" ", "").Replace(Environment.NewLine, "");
         }
-        var Z = new StringBuilder();
-        var Z1 = oracleHiddenSchema1.Split(new[] {'\r', '\n', ' ', ',', '\''},
+        var sb = new StringBuilder();
+        var names = hiddenSchemas.Split(new[] {'\r', '\n', ' ', ',', '\''},
             StringSplitOptions.RemoveEmptyEntries);
-        for (var i = 0; i < Z1.Length; i++) {
-            var N = Z1[i];
-            Z.AppendFormat(CultureInfo.InvariantCulture, "'{0}',", N);
+        for (var i = 0; i < names.Length; i++) {
+            var name = names[i];
+            sb.AppendFormat(CultureInfo.InvariantCulture, "'{0}',", name);
         }
-        if (Z.Length == 0) {
+        if (sb.Length == 0) {
             return defaultHiddenSchemas.Replace(" ", "").Replace(Environment.NewLine, "");
         }
         // Drops the trailing comma left by the loop.
-        Z.Remove(Z.Length - 1, 1);
-        return Z.ToString();
+        sb.Remove(sb.Length - 1, 1);
+        return sb.ToString();
     }
 
     internal static string OracleHiddenSchemas {
-        get => ohs1;
-        set => ohs1 = value;
+        get => ConfiguredOracleHiddenSchemas;
+        set => ConfiguredOracleHiddenSchemas = value;
     }
 
     internal string GetObjects => GetQueryText("GetObjects");
