@@ -65,25 +65,25 @@ internal sealed class ObjectEnricher
 		db.Handlers.Add(dbObject.Schema, dbObject.Name, h);
 	}
 
-	private static void EnrichWebColumns(DbObject x)
+	private static void EnrichWebColumns(DbObject dbObject)
 	{
-		if (x == null)
+		if (dbObject == null)
 			return;
 
-		var isTable = x.ObjectTypeKind == DbObjectTypeKind.Table;
+		var isTable = dbObject.ObjectTypeKind == DbObjectTypeKind.Table;
 
-		DbObject table = isTable ? x : x.UnderlyingTable;
+		DbObject table = isTable ? dbObject : dbObject.UnderlyingTable;
 
 		if (table == null)
 			return;
 
-		var db = x.Database;
+		var db = dbObject.Database;
 
 		bool hasStateColumn = false;
 
 		var columnNames = new HashSet<string>();//columns that take their values from other data
 
-		var handlers = db.Handlers.Get(x.FriendlyName);
+		var handlers = db.Handlers.Get(dbObject.FriendlyName);
 
 		if (handlers != null)
 		{
@@ -141,25 +141,25 @@ internal sealed class ObjectEnricher
 		foreach (var constCol in pk.Columns)
 		{
 			var newHandler = new DbEventHandler() { EventType = DbEventType.ManyToMany, ColumnName = constCol.Name };
-			db.Handlers.Add(x.Schema, x.Name, newHandler);
+			db.Handlers.Add(dbObject.Schema, dbObject.Name, newHandler);
 		}
 
 		// The state column handler is added only when none exists yet.
 		if (!hasStateColumn)
 		{
 			var newHandler = new DbEventHandler() { EventType = DbEventType.AddStateColumn };
-			db.Handlers.Add(x.Schema, x.Name, newHandler);
+			db.Handlers.Add(dbObject.Schema, dbObject.Name, newHandler);
 		}
 	}
 
-	internal static void AddReferenceHandlers(DbObject x)
+	internal static void AddReferenceHandlers(DbObject dbObject)
 	{
-		if (x == null)
+		if (dbObject == null)
 			return;
 
-		var isTable = x.ObjectTypeKind == DbObjectTypeKind.Table;
+		var isTable = dbObject.ObjectTypeKind == DbObjectTypeKind.Table;
 
-		DbObject table = isTable ? x : x.UnderlyingTable;
+		DbObject table = isTable ? dbObject : dbObject.UnderlyingTable;
 
 		if (table == null)
 			return;
@@ -167,11 +167,11 @@ internal sealed class ObjectEnricher
 		// Any explicit list handler, or an object-wide DoNotAddValidation, turns off all automatic
 		// lists. A per-column DoNotAddValidation is stored as a null entry, and the ContainsKey
 		// check below skips that column.
-		IDictionary<string, DbEventHandler> dict = GetValidations(x, out var hasValidation);
+		IDictionary<string, DbEventHandler> dict = GetValidations(dbObject, out var hasValidation);
 
 		if (hasValidation)
 		{
-			EnrichWebParameters(x, dict);
+			EnrichWebParameters(dbObject, dict);
 			return;
 		}
 
@@ -179,11 +179,11 @@ internal sealed class ObjectEnricher
 
 		if (constraints.Count == 0)
 		{
-			EnrichWebParameters(x, dict);
+			EnrichWebParameters(dbObject, dict);
 			return;
 		}
 
-		foreach (var dbCol in x.Columns)
+		foreach (var dbCol in dbObject.Columns)
 		{
 			var c = isTable ? dbCol : dbCol.UnderlyingColumn;
 
@@ -241,24 +241,24 @@ internal sealed class ObjectEnricher
 				Obj = refObj
 			};
 
-			x.Database.Handlers.Add(x.Schema, x.Name, validationHandler);
+			dbObject.Database.Handlers.Add(dbObject.Schema, dbObject.Name, validationHandler);
 
 			dict[c.Name] = validationHandler;
 		}
 
-		EnrichWebParameters(x, dict);
+		EnrichWebParameters(dbObject, dict);
 	}
 
-	private static void EnrichWebParameters(DbObject x, IDictionary<string, DbEventHandler> validations)
+	private static void EnrichWebParameters(DbObject dbObject, IDictionary<string, DbEventHandler> validations)
 	{
-		if (x.Parameters.Count == 0)
+		if (dbObject.Parameters.Count == 0)
 		{
 			return;
 		}
 
 		bool first = true;
 
-		foreach (var p in x.Parameters)
+		foreach (var p in dbObject.Parameters)
 		{
 			if (!p.IsInputParameter)
 				continue;
@@ -267,21 +267,21 @@ internal sealed class ObjectEnricher
 			// exists, no parameter lists are added automatically.
 			if (first)
 			{
-				if (HasHandlers(x))
+				if (HasHandlers(dbObject))
 					return;
 
 				first = false;
 			}
 
 			// Parameters that already have a value select keep it.
-			if (x.Database.ValueSelects.Get(x.Schema, x.Name, p.Name) != null)
+			if (dbObject.Database.ValueSelects.Get(dbObject.Schema, dbObject.Name, p.Name) != null)
 				continue;
 
 			var c = p.UnderlyingColumn;
 
 			string columnName = c != null ? c.Name : p.Name;
 
-			DbEventHandler paramH = null;
+			DbEventHandler parameterHandler = null;
 
 			// A parameter maps to its underlying column name, or to its own name when it has none,
 			// and reuses that column's list. The target "_addnull" is set only for lists reused
@@ -291,7 +291,7 @@ internal sealed class ObjectEnricher
 				if (validation == null)
 					continue;
 
-				paramH = new DbEventHandler()
+				parameterHandler = new DbEventHandler()
 				{
 					ColumnName = p.Name,
 					EventType = DbEventType.ParameterValues,
@@ -305,7 +305,7 @@ internal sealed class ObjectEnricher
 			}
 			else if (c != null)
 			{
-				paramH = new DbEventHandler()
+				parameterHandler = new DbEventHandler()
 				{
 					ColumnName = p.Name,
 					EventType = DbEventType.ParameterValues,
@@ -317,10 +317,10 @@ internal sealed class ObjectEnricher
 				};
 			}
 
-			if (paramH != null)
+			if (parameterHandler != null)
 			{
-				x.Database.Handlers.Add(x.Schema, x.Name, paramH);
-				x.Database.ValueSelects.Add(x.Schema, x.Name, p.Name, paramH);
+				dbObject.Database.Handlers.Add(dbObject.Schema, dbObject.Name, parameterHandler);
+				dbObject.Database.ValueSelects.Add(dbObject.Schema, dbObject.Name, p.Name, parameterHandler);
 			}
 		}
 	}
@@ -393,14 +393,14 @@ internal sealed class ObjectEnricher
 		return result;
 	}
 
-	private static IDictionary<string, DbEventHandler> GetValidations(DbObject x, out bool hasValidation)
+	private static IDictionary<string, DbEventHandler> GetValidations(DbObject dbObject, out bool hasValidation)
 	{
 		hasValidation = false;
 
 		// Column names are matched without regard to case.
 		var dict = new Dictionary<string, DbEventHandler>(StringComparer.OrdinalIgnoreCase);
 
-		var handlers = x.Database.Handlers.Get(x.FriendlyName);
+		var handlers = dbObject.Database.Handlers.Get(dbObject.FriendlyName);
 
 		if (handlers == null)
 		{
@@ -436,13 +436,13 @@ internal sealed class ObjectEnricher
 		return dict;
 	}
 
-	private static IDictionary<Column, TableMetadata> GetForeignKeyConstraints(DbObject x)
+	private static IDictionary<Column, TableMetadata> GetForeignKeyConstraints(DbObject table)
 	{
 		TableMetadata dc;
 
 		var constraints = new Dictionary<Column, TableMetadata>();
 
-		foreach (var constraint in x.Constraints)
+		foreach (var constraint in table.Constraints)
 		{
 			dc = constraint;
 
@@ -492,7 +492,7 @@ internal sealed class ObjectEnricher
 			if (object.Equals(currColumn, displayColumn))
 				return null;
 
-			if (!fkColumns.TryGetValue(currColumn, out var dc))
+			if (!fkColumns.TryGetValue(currColumn, out var columnKey))
 				return null;
 
 			if (!refObj.TryGetColumn(currColumn.Name, out refColumn))
@@ -509,26 +509,26 @@ internal sealed class ObjectEnricher
 			if (lookup.Count == 0)
 				return null;
 
-			if (!lookup.TryGetValue(refColumn, out var dc2))
+			if (!lookup.TryGetValue(refColumn, out var referencedKey))
 				continue;
 
-			if (dc2.ColumnCount != 1 || dc.ColumnCount != 1)
+			if (referencedKey.ColumnCount != 1 || columnKey.ColumnCount != 1)
 				continue;
 
-			if (!object.Equals(dc.ReferentialTable, dc2.ReferentialTable))
+			if (!object.Equals(columnKey.ReferentialTable, referencedKey.ReferentialTable))
 				continue;
 
 			//both columns point to the same referenced column, so the current column can filter the list
-			if (object.Equals(dc.ReferentialColumns[0], dc2.ReferentialColumns[0]))
+			if (object.Equals(columnKey.ReferentialColumns[0], referencedKey.ReferentialColumns[0]))
 				return refColumn;
 		}
 
 		return null;
 	}
 
-	private static bool HasHandlers(DbObject x)
+	private static bool HasHandlers(DbObject dbObject)
 	{
-		var handlers = x.Database.Handlers.Get(x.FriendlyName);
+		var handlers = dbObject.Database.Handlers.Get(dbObject.FriendlyName);
 
 		// This loop runs at most once and acts as a null check.
 		while (handlers != null)
@@ -564,21 +564,21 @@ internal sealed class ObjectEnricher
 		// qualifies.
 		columnList.Sort(new TypeRankComparer());
 
-		int n = columnList[0].UserFriendlyRank;
+		int rank = columnList[0].UserFriendlyRank;
 
-		if (n >= 100)
+		if (rank >= 100)
 		{
 			return columnList[0];
 		}
 
-		int m = refObjPk.UserFriendlyRank;
+		int keyRank = refObjPk.UserFriendlyRank;
 
-		if (n > m)
+		if (rank > keyRank)
 		{
 			return columnList[0];
 		}
 
-		if (m >= 230)
+		if (keyRank >= 230)
 		{
 			return refObjPk;
 		}
@@ -586,19 +586,19 @@ internal sealed class ObjectEnricher
 		return null;
 	}
 
-	private static void EnrichWebChangeObjects(DbObject x)
+	private static void EnrichWebChangeObjects(DbObject dbObject)
 	{
 		Column c;
 		ProcedureParameter p;
 		DbType dataType;
 
-		if (x == null)
+		if (dbObject == null)
 		{
 			return;
 		}
 
-		// This reads x.Handlers, while the earlier steps add handlers through x.Database.Handlers.
-		IList<DbEventHandler> dataHandlerList = x.Handlers;
+		// This reads dbObject.Handlers, while the earlier steps add handlers through dbObject.Database.Handlers.
+		IList<DbEventHandler> dataHandlerList = dbObject.Handlers;
 
 		if (dataHandlerList == null || dataHandlerList.Count == 0)
 		{
@@ -614,7 +614,7 @@ internal sealed class ObjectEnricher
 					if (string.IsNullOrEmpty(currHandler.ColumnName))
 						continue;
 
-					if (x.TryGetColumn(currHandler.ColumnName, out c))
+					if (dbObject.TryGetColumn(currHandler.ColumnName, out c))
 					{
 						c.ValidationList = currHandler;
 					}
@@ -636,11 +636,11 @@ internal sealed class ObjectEnricher
 
 					dataType = DbEventHandler.GetDbType(currHandler.EventType);
 
-					x.DataTypes[currHandler.ColumnName] = dataType;
+					dbObject.DataTypes[currHandler.ColumnName] = dataType;
 
 					// Only parameters still typed as Object get the data type from the handler, so
 					// a known type is never replaced.
-					if (x.TryGetParameter(currHandler.ColumnName, out p) && p.DbType == DbType.Object)
+					if (dbObject.TryGetParameter(currHandler.ColumnName, out p) && p.DbType == DbType.Object)
 					{
 						p.DbType = dataType;
 					}
@@ -649,11 +649,11 @@ internal sealed class ObjectEnricher
 				case DbEventType.DoNotSave:
 					if (string.IsNullOrEmpty(currHandler.ColumnName))
 					{
-						x.DoNotSave = true;
+						dbObject.DoNotSave = true;
 						continue;
 					}
 
-					if (x.TryGetColumn(currHandler.ColumnName, out c))
+					if (dbObject.TryGetColumn(currHandler.ColumnName, out c))
 					{
 						c.DoNotSave = true;
 					}
@@ -662,18 +662,18 @@ internal sealed class ObjectEnricher
 				case DbEventType.DoNotChange:
 					if (string.IsNullOrEmpty(currHandler.ColumnName))
 					{
-						x.DoNotChange = true;
+						dbObject.DoNotChange = true;
 						continue;
 					}
 
-					if (x.TryGetColumn(currHandler.ColumnName, out c))
+					if (dbObject.TryGetColumn(currHandler.ColumnName, out c))
 					{
 						c.DoNotChange = true;
 					}
 
 					// The name is recorded even when no such column exists, so the setting still
 					// applies by name.
-					x.DoNotChangeColumns.Add(currHandler.ColumnName);
+					dbObject.DoNotChangeColumns.Add(currHandler.ColumnName);
 					break;
 
 				// Row protection applies only to the whole object. Handlers that name a column are
@@ -681,7 +681,7 @@ internal sealed class ObjectEnricher
 				case DbEventType.ProtectRows:
 					if (string.IsNullOrEmpty(currHandler.ColumnName))
 					{
-						x.ProtectRows = true;
+						dbObject.ProtectRows = true;
 					}
 					break;
 
@@ -691,7 +691,7 @@ internal sealed class ObjectEnricher
 
 					// A default value is set only on a parameter with that name, and only when
 					// HandlerCode is non-empty.
-					if (!string.IsNullOrEmpty(currHandler.HandlerCode) && x.TryGetParameter(currHandler.ColumnName, out p))
+					if (!string.IsNullOrEmpty(currHandler.HandlerCode) && dbObject.TryGetParameter(currHandler.ColumnName, out p))
 					{
 						p.DefaultValue = currHandler.HandlerCode;
 					}
@@ -700,11 +700,11 @@ internal sealed class ObjectEnricher
 				case DbEventType.DoNotSelect:
 					if (string.IsNullOrEmpty(currHandler.ColumnName))
 					{
-						x.DoNotSelect = true;
+						dbObject.DoNotSelect = true;
 						continue;
 					}
 
-					if (x.TryGetColumn(currHandler.ColumnName, out c))
+					if (dbObject.TryGetColumn(currHandler.ColumnName, out c))
 					{
 						c.DoNotSelect = true;
 					}
@@ -713,13 +713,13 @@ internal sealed class ObjectEnricher
 				case DbEventType.DoNotSort:
 					if (string.IsNullOrEmpty(currHandler.ColumnName))
 					{
-						x.DoNotSort = true;
+						dbObject.DoNotSort = true;
 						continue;
 					}
 
 					// The name is recorded even when no such column exists.
-					x.DoNotSortColumns.Add(currHandler.ColumnName);
-					if (x.TryGetColumn(currHandler.ColumnName, out c))
+					dbObject.DoNotSortColumns.Add(currHandler.ColumnName);
+					if (dbObject.TryGetColumn(currHandler.ColumnName, out c))
 					{
 						c.DoNotSort = true;
 					}
@@ -728,12 +728,12 @@ internal sealed class ObjectEnricher
 				case DbEventType.DoNotTranslate:
 					if (string.IsNullOrEmpty(currHandler.ColumnName))
 					{
-						x.DoNotTranslate = true;
+						dbObject.DoNotTranslate = true;
 						continue;
 					}
 
-					x.DoNotTranslateColumns.Add(currHandler.ColumnName);
-					if (x.TryGetColumn(currHandler.ColumnName, out c))
+					dbObject.DoNotTranslateColumns.Add(currHandler.ColumnName);
+					if (dbObject.TryGetColumn(currHandler.ColumnName, out c))
 					{
 						c.DoNotTranslate = true;
 					}
