@@ -438,24 +438,20 @@ internal sealed class ObjectEnricher
 
 	private static IDictionary<Column, TableMetadata> GetForeignKeyConstraints(DbObject table)
 	{
-		TableMetadata dc;
-
 		var constraints = new Dictionary<Column, TableMetadata>();
 
 		foreach (var constraint in table.Constraints)
 		{
-			dc = constraint;
-
-			if (dc.ReferentialTable == null)
+			if (constraint.ReferentialTable == null)
 				continue;
 
-			if (dc.Columns.Count != 1)
+			if (constraint.Columns.Count != 1)
 				continue;
 
-			if (dc.ReferentialColumns.Count == 1)
+			if (constraint.ReferentialColumns.Count == 1)
 			{
 				//we only support a handler by referential table when there is one column, else we can't know which referential column to use
-				constraints[dc.Columns[0]] = dc;
+				constraints[constraint.Columns[0]] = constraint;
 			}
 		}
 
