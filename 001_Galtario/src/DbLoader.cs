@@ -42,7 +42,7 @@ internal abstract class DbLoader
         TryExecuteConnection(null, null, (Database.IsSqlServer2005 ? queries.GetColumns2005 : null) ?? queries.GetColumns, ReadColumns, "GetColumns");
         TryExecuteConnection(null, null, queries.GetParameters, ReadParameters, "GetParameters");
         TryExecuteConnection(null, null, (Database.IsSqlServer2005 ? queries.GetConstraints2005 : null) ?? queries.GetConstraints, ReadDefinitions, "GetConstraints");
-        OnSqlDataWarehouseLoad();
+        OnCatalogLoaded();
         Database.Loaded = true;
         return true;
     }
@@ -50,7 +50,7 @@ internal abstract class DbLoader
     /// <summary>
     /// Returns the name of the object that a parameter row belongs to; by default the name as read.
     /// </summary>
-    protected virtual string ResolveSchemaName(string objectType, string name)
+    protected virtual string ResolveObjectName(string objectType, string name)
     {
         return name;
     }
@@ -119,7 +119,7 @@ internal abstract class DbLoader
     /// <summary>
     /// Runs once the catalog is loaded; nothing to do by default.
     /// </summary>
-    protected virtual void OnSqlDataWarehouseLoad()
+    protected virtual void OnCatalogLoaded()
     {
     }
 
@@ -163,7 +163,7 @@ internal abstract class DbLoader
     }
 
     /// <summary>
-    /// One row of GetParameters: schema, routine name (resolved by ResolveSchemaName), routine
+    /// One row of GetParameters: schema, routine name (resolved by ResolveObjectName), routine
     /// type, parameter name, ordinal position, mode, data type, maximum length, precision and
     /// scale.
     /// </summary>
@@ -171,7 +171,7 @@ internal abstract class DbLoader
     {
         DbObject obj;
 
-        var name = ResolveSchemaName(GetString(reader, 2), GetString(reader, 1));
+        var name = ResolveObjectName(GetString(reader, 2), GetString(reader, 1));
         if (!Database.Objects.TryGetObject(GetString(reader, 0), name, out obj))
         {
             return;

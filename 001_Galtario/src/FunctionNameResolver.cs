@@ -13,7 +13,7 @@ internal class FunctionNameResolver : DbLoader
     /// For functions, drops the last underscore and what follows: "pkg_calc" gives "pkg". With no
     /// underscore, or only one at index 0, the name is returned unchanged.
     /// </summary>
-    protected override string ResolveSchemaName(string objectType, string name)
+    protected override string ResolveObjectName(string objectType, string name)
     {
         if (string.Equals(objectType, "FUNCTION", StringComparison.OrdinalIgnoreCase))
         {

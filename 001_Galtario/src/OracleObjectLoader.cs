@@ -12,7 +12,7 @@ internal class OracleObjectLoader : DbLoader
     {
     }
 
-    protected override void OnSqlDataWarehouseLoad()
+    protected override void OnCatalogLoaded()
     {
         CheckObjectColumnLayouts();
     }

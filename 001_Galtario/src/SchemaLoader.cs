@@ -9,9 +9,9 @@ internal class SchemaLoader : DbLoader
     }
 
     /// <summary>
-    /// Only checks column layouts during the warehouse load; nothing else is overridden.
+    /// Only checks column layouts once the catalog is loaded; nothing else is overridden.
     /// </summary>
-    protected override void OnSqlDataWarehouseLoad()
+    protected override void OnCatalogLoaded()
     {
         CheckObjectColumnLayouts();
     }

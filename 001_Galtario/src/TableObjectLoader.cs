@@ -43,11 +43,11 @@ internal class TableObjectLoader : DbLoader
         }
     }
 
-    protected override void OnSqlDataWarehouseLoad()
+    protected override void OnCatalogLoaded()
     {
         foreach (var table in Database.Objects.Tables)
         {
-            // Re-processes every table from its stored remarks once the warehouse load runs.
+            // Re-processes every table from its stored remarks once the catalog is loaded.
             SchemaImporter.ProcessDefinition(table, table.remarks);
         }
     }
