@@ -15,31 +15,31 @@ internal class TableObjectLoader : DbLoader
     /// </summary>
     protected override void ReadObjects(IDataReader reader)
     {
-        var objectType = new DbObject(Database, GetString(reader, 0), GetString(reader, 1))
+        var obj = new DbObject(Database, GetString(reader, 0), GetString(reader, 1))
         {
             ObjectType = GetString(reader, 2),
             remarks = GetString(reader, 3),
         };
         // Added before column import, so the object sits in the collection even when import works
         // only on tables.
-        Database.Objects.Add(objectType);
-        if (objectType.ObjectTypeKind == DbObjectTypeKind.Table)
+        Database.Objects.Add(obj);
+        if (obj.ObjectTypeKind == DbObjectTypeKind.Table)
         {
             // For tables, remarks are handed over as the source from which columns are imported.
-            SchemaImporter.ImportColumns(objectType, objectType.remarks);
+            SchemaImporter.ImportColumns(obj, obj.remarks);
         }
     }
 
     protected override void ReadDefinitions(IDataReader reader)
     {
-        DbObject lastObject;
+        DbObject obj;
 
         var name = GetString(reader, 2);
         // Looks up by name alone with a null schema; a name with no loaded object is skipped.
-        if (Database.Objects.TryGetObject(null, name, out lastObject))
+        if (Database.Objects.TryGetObject(null, name, out obj))
         {
             var definition = GetString(reader, 3);
-            SchemaImporter.SplitDefinitionParts(lastObject, definition);
+            SchemaImporter.SplitDefinitionParts(obj, definition);
         }
     }
 
