@@ -233,13 +233,13 @@ internal class DatabaseConnector
         }
         // The fallback looks for "<providerName>.dll" beside this assembly and takes the first
         // exported type ending in Factory whose namespace starts with the provider name.
-        string text = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
-        string text2 = Path.Combine(Path.GetDirectoryName(text), providerName + ".dll");
-        if (!File.Exists(text2))
+        string assemblyPath = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
+        string providerPath = Path.Combine(Path.GetDirectoryName(assemblyPath), providerName + ".dll");
+        if (!File.Exists(providerPath))
         {
             return null;
         }
-        Assembly assembly = Assembly.LoadFrom(text2);
+        Assembly assembly = Assembly.LoadFrom(providerPath);
         Type[] exportedTypes = assembly.GetExportedTypes();
         for (int i = 0; i < exportedTypes.Length; i++)
         {
@@ -291,25 +291,25 @@ internal class DatabaseConnector
         // Replaces just the first %NAME% token. For "Dir=%TEMP%\db" with TEMP set to "C:\t" the
         // result is "Dir=C:\t\db". A single %, an unset variable or an empty value leaves the text
         // unchanged.
-        int num = text.IndexOf('%');
-        if (num < 0)
+        int start = text.IndexOf('%');
+        if (start < 0)
         {
             return text;
         }
-        int num2 = text.IndexOf('%', num + 1);
-        if (num2 < 0)
+        int end = text.IndexOf('%', start + 1);
+        if (end < 0)
         {
             return text;
         }
-        var name = text.Substring(num + 1, num2 - num - 1);
+        var name = text.Substring(start + 1, end - start - 1);
         var environmentVariable = Environment.GetEnvironmentVariable(name);
         if (string.IsNullOrEmpty(environmentVariable))
         {
             return text;
         }
-        // num2 - num + 1 covers both percent signs; for "%A%" at index 0 that is 2 - 0 + 1 = 3
+        // end - start + 1 covers both percent signs; for "%A%" at index 0 that is 2 - 0 + 1 = 3
         // characters removed.
-        return text.Remove(num, num2 - num + 1).Insert(num, environmentVariable);
+        return text.Remove(start, end - start + 1).Insert(start, environmentVariable);
     }
 
     internal static DbConnection CreateDbConnection(string providerName, string connectionString, ref string errorMessage)
