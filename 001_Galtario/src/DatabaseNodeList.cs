@@ -7,8 +7,8 @@ class DatabaseNodeList : ObjectCollection<DatabaseNode>
     {
     }
 
-    internal void AddNode(DatabaseNode x)
+    internal void AddNode(DatabaseNode node)
     {
-        Add(x.FriendlyName, x);
+        Add(node.FriendlyName, node);
     }
 }

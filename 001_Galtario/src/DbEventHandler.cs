@@ -60,8 +60,8 @@ internal class DbEventHandler {
             this.eventName = value;
             // Matching is case-insensitive, so "change" and "Change" give the same event type; any
             // unrecognized name sets Unknown, while EventName keeps the raw text.
-            if (Enum.TryParse(value, true, out DbEventType x)) {
-                this.eventType = x;
+            if (Enum.TryParse(value, true, out DbEventType parsed)) {
+                this.eventType = parsed;
                 return;
             }
             this.eventType = DbEventType.Unknown;
@@ -266,8 +266,8 @@ internal class DbEventHandler {
     /// Maps data-type events to a DbType; BitColumn counts as Boolean, and every other event gives
     /// DbType.Object.
     /// </summary>
-    internal static DbType GetDbType(DbEventType x) {
-        switch (x) {
+    internal static DbType GetDbType(DbEventType eventType) {
+        switch (eventType) {
         case DbEventType.DataTypeBoolean:
         case DbEventType.BitColumn:
         case DbEventType.DataTypeBit:

@@ -19,14 +19,14 @@ class ObjectCatalog : ObjectCollection<DbObject>
     {
     }
 
-    internal void Add(DbObject x)
+    internal void Add(DbObject dbObject)
     {
         // Objects without a schema are still catalogued but add no schema entry.
-        if (!string.IsNullOrEmpty(x.Schema))
+        if (!string.IsNullOrEmpty(dbObject.Schema))
         {
-            Schemas.Add(x.Schema);
+            Schemas.Add(dbObject.Schema);
         }
-        Add(x.FriendlyName, x);
+        Add(dbObject.FriendlyName, dbObject);
     }
 
     internal IList<DbObject> Tables => FilterByKind(DbObjectTypeKind.Table);
