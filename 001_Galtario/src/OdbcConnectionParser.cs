@@ -211,9 +211,9 @@ internal sealed class OdbcConnectionParser
 
     private static string GetPrivateProfileValue(string fileName, string section, string key, string defaultValue)
     {
-        var buffer = new StringBuilder(32768);
+        var buffer = new StringBuilder(BufferSize);
         // A zero return (nothing copied) maps to an empty string rather than the default value.
-        if (NativeMethods.GetPrivateProfileString(section, key, defaultValue, buffer, 32768, fileName) == 0) return string.Empty;
+        if (NativeMethods.GetPrivateProfileString(section, key, defaultValue, buffer, BufferSize, fileName) == 0) return string.Empty;
 
         return buffer.ToString();
     }
