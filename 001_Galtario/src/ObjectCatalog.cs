@@ -40,14 +40,14 @@ class ObjectCatalog : ObjectCollection<DbObject>
     /// Kind is a flag mask: an object matches when it shares any bit with it. A zero mask returns
     /// an empty list.
     /// </summary>
-    internal IList<DbObject> FilterByKind(DbObjectTypeKind x)
+    internal IList<DbObject> FilterByKind(DbObjectTypeKind kind)
     {
         DbObject y;
         var z = new List<DbObject>();
         foreach (var f in Objects)
         {
             y = f;
-            if ((y.ObjectTypeKind & x) > 0)
+            if ((y.ObjectTypeKind & kind) > 0)
             {
                 z.Add(y);
             }
@@ -56,7 +56,7 @@ class ObjectCatalog : ObjectCollection<DbObject>
         return new System.Collections.ObjectModel.ReadOnlyCollection<DbObject>(z);
     }
 
-    internal IList<DbObject> FilterBySchema(string x)
+    internal IList<DbObject> FilterBySchema(string schema)
     {
         DbObject y;
         var z = new List<DbObject>();
@@ -65,7 +65,7 @@ class ObjectCatalog : ObjectCollection<DbObject>
             y = f;
             // Only objects marked for the query list are returned; a null schema matches only
             // objects that have no schema.
-            if (string.Equals(x, y.Schema, StringComparison.OrdinalIgnoreCase) && y.IsInQueryList)
+            if (string.Equals(schema, y.Schema, StringComparison.OrdinalIgnoreCase) && y.IsInQueryList)
             {
                 z.Add(y);
             }
@@ -118,7 +118,7 @@ class ProcedureParameter : ColumnSchema
     private string Mode { get; set; }
 
 
-    internal ProcedureParameter(DbObject x) : base(x)
+    internal ProcedureParameter(DbObject dbObject) : base(dbObject)
     {
     }
 
