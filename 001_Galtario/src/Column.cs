@@ -326,12 +326,12 @@ internal class Column : ColumnSchema
             return true;
           }
 
-          var x = this.DataType.ToUpperInvariant();
+          var dataType = this.DataType.ToUpperInvariant();
 
           // On SQL Server, rowversion and timestamp columns are not insertable, so this branch is
           // left empty to fall through to false.
-          if ( x == "ROWVERSION" ||
-               x == "TIMESTAMP" )
+          if ( dataType == "ROWVERSION" ||
+               dataType == "TIMESTAMP" )
           {
           }
           else
