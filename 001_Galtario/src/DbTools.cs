@@ -9,14 +9,14 @@ using System.Text;
 public sealed class ImageFormatDetector
 {
   ImageFormatDetector() { }
-  internal static void SniffImage(ref object x, ref string y)
+  internal static void SniffImage(ref object data, ref string contentType)
   {
-    byte[] images; int ib;
-    if(x != null) {
-      if(x is byte[]) {
-        images = (byte[])x; FindSignature(images, out ib, out y); x = SkipPrefix(images, ib);
-        if(ib > 0)
-          y = GetMimeType((byte[])x);
+    byte[] bytes; int offset;
+    if(data != null) {
+      if(data is byte[]) {
+        bytes = (byte[])data; FindSignature(bytes, out offset, out contentType); data = SkipPrefix(bytes, offset);
+        if(offset > 0)
+          contentType = GetMimeType((byte[])data);
       }
     }
   }
@@ -25,109 +25,109 @@ public sealed class ImageFormatDetector
   private const string GifSignature = "GIF8";
   private static readonly string TiffSignature = "II\x2a\0";
   private const string BmpSignature = "BM";
-  private static void FindSignature(byte[] x, out int y, out string z)
+  private static void FindSignature(byte[] bytes, out int offset, out string mimeType)
   {
-    System.Text.Encoding ib = System.Text.Encoding.UTF7;
-    string str = ib.GetString(x, 0, Math.Min(300, x.Length)); string cut300 = str.Substring(0, Math.Min(300, str.Length));
-    string[] signatures = { BmpSignature, JpegSignature, PngSignature, GifSignature, TiffSignature }; int iter; string coef; int position;
-    for(iter = 0;iter < signatures.Length;iter++) {
-      coef = signatures[iter]; position = cut300.IndexOf(coef, System.StringComparison.Ordinal);
+    System.Text.Encoding encoding = System.Text.Encoding.UTF7;
+    string text = encoding.GetString(bytes, 0, Math.Min(300, bytes.Length)); string head = text.Substring(0, Math.Min(300, text.Length));
+    string[] signatures = { BmpSignature, JpegSignature, PngSignature, GifSignature, TiffSignature }; int i; string signature; int position;
+    for(i = 0;i < signatures.Length;i++) {
+      signature = signatures[i]; position = head.IndexOf(signature, System.StringComparison.Ordinal);
       if(position < 0)
         continue;
-      y = position;
-      if(coef == JpegSignature) {
-        z = "image/jpeg";
+      offset = position;
+      if(signature == JpegSignature) {
+        mimeType = "image/jpeg";
         return;
-      } if(coef == PngSignature) {
-        z = "image/png";
+      } if(signature == PngSignature) {
+        mimeType = "image/png";
         return;
-      } if(coef == GifSignature) {
-        z = "image/gif";
+      } if(signature == GifSignature) {
+        mimeType = "image/gif";
         return;
-      } if(coef == TiffSignature) {
-        z = "image/tiff";
+      } if(signature == TiffSignature) {
+        mimeType = "image/tiff";
         return;
-      } if(coef == BmpSignature) {
-        z = "image/bmp";
+      } if(signature == BmpSignature) {
+        mimeType = "image/bmp";
         return;
       }
     }
-    z = null; y = 0;
+    mimeType = null; offset = 0;
   }
-  private static byte[] SkipPrefix(byte[] x, int y)
+  private static byte[] SkipPrefix(byte[] bytes, int offset)
   {
-    if(x == null)return null; else if(y <= 0 || y >= x.Length) return x;
-    using(MemoryStream ms = new MemoryStream(x, y, x.Length - y))
+    if(bytes == null)return null; else if(offset <= 0 || offset >= bytes.Length) return bytes;
+    using(MemoryStream ms = new MemoryStream(bytes, offset, bytes.Length - offset))
       return ms.ToArray();
   }
-  internal static string ReadFileFormat(string x)
+  internal static string ReadFileFormat(string path)
   {
-    byte[] y = new byte[8];
-    using(BinaryReader br = new BinaryReader(new FileStream(x, FileMode.Open, FileAccess.Read)))
-      br.Read(y, 0, y.Length);
-    return GetImageFormat(y);
+    byte[] header = new byte[8];
+    using(BinaryReader br = new BinaryReader(new FileStream(path, FileMode.Open, FileAccess.Read)))
+      br.Read(header, 0, header.Length);
+    return GetImageFormat(header);
   }
 
-  private static string ToHexPrefix(byte[] x)
+  private static string ToHexPrefix(byte[] bytes)
   {
-    int ix = Math.Min(8, x.Length); StringBuilder sb = new StringBuilder();
-    for(int i = 0;i < ix;i++)
-      sb.Append(x[i].ToString("X2"));
+    int count = Math.Min(8, bytes.Length); StringBuilder sb = new StringBuilder();
+    for(int i = 0;i < count;i++)
+      sb.Append(bytes[i].ToString("X2"));
     return sb.ToString().ToUpperInvariant();
   }
-  internal static string GetImageFormat(byte[] x)
+  internal static string GetImageFormat(byte[] bytes)
   {
-    string y = ToHexPrefix(x);
-    return GetImageFormat(y);
+    string hex = ToHexPrefix(bytes);
+    return GetImageFormat(hex);
   }
-  private static string GetImageFormat(string x)
+  private static string GetImageFormat(string hex)
   {
-    if(x.StartsWith("FFD8FF", System.StringComparison.Ordinal)) { return "JPG"; } else if(x.StartsWith("89504E470D0A1A0A", System.StringComparison.Ordinal)) { return "PNG"; } else if(x.StartsWith("474946", System.StringComparison.Ordinal)) {
+    if(hex.StartsWith("FFD8FF", System.StringComparison.Ordinal)) { return "JPG"; } else if(hex.StartsWith("89504E470D0A1A0A", System.StringComparison.Ordinal)) { return "PNG"; } else if(hex.StartsWith("474946", System.StringComparison.Ordinal)) {
       return "GIF";
-    } else if(x.StartsWith("424D", System.StringComparison.Ordinal)) {
+    } else if(hex.StartsWith("424D", System.StringComparison.Ordinal)) {
       return "BMP";
-    } else if(x.StartsWith("49492A", System.StringComparison.Ordinal)) {
+    } else if(hex.StartsWith("49492A", System.StringComparison.Ordinal)) {
       return "TIFF";
     } else { return null; }
   }
 
-  internal static string GetMimeType(byte[] x)
+  internal static string GetMimeType(byte[] bytes)
   {
-    string y = ToHexPrefix(x);
-    return GetMimeType(y);
+    string hex = ToHexPrefix(bytes);
+    return GetMimeType(hex);
   }
 
-  private static string GetMimeType(string x)
+  private static string GetMimeType(string hex)
   {
-    if(x.StartsWith("FFD8FF", System.StringComparison.Ordinal)) { return "image/jpeg"; } else if(x.StartsWith("89504E470D0A1A0A", System.StringComparison.Ordinal)) { return "image/png"; } else if(x.StartsWith("474946", System.StringComparison.Ordinal)) {
+    if(hex.StartsWith("FFD8FF", System.StringComparison.Ordinal)) { return "image/jpeg"; } else if(hex.StartsWith("89504E470D0A1A0A", System.StringComparison.Ordinal)) { return "image/png"; } else if(hex.StartsWith("474946", System.StringComparison.Ordinal)) {
       return "image/gif";
-    } else if(x.StartsWith("424D", System.StringComparison.Ordinal)) {
+    } else if(hex.StartsWith("424D", System.StringComparison.Ordinal)) {
       return "image/bmp";
-    } else if(x.StartsWith("49492A", System.StringComparison.Ordinal)) {
+    } else if(hex.StartsWith("49492A", System.StringComparison.Ordinal)) {
       return "image/tiff";
     } else { return null; }
   }
 }
 internal class SearchClauseBuilder
 {
-  internal SearchClauseBuilder(string x, System.Collections.Generic.IList<string> y)
+  internal SearchClauseBuilder(string search, System.Collections.Generic.IList<string> searchColumns)
   {
     QueryParser parser;
-    columns = y; parser = new QueryParser(x, true); _ = parser.HasErrors; Filter = BuildClause(parser.Root);
+    columns = searchColumns; parser = new QueryParser(search, true); _ = parser.HasErrors; Filter = BuildClause(parser.Root);
   }
 
-  private string BuildClause(QueryNode k)
+  private string BuildClause(QueryNode node)
   {
-    string i; bool isanon; string coef;
-    FormulaTokenKind exj = k.NodeType; switch(exj) { case FormulaTokenKind.Value: i = (string)k.Value; break; case FormulaTokenKind.UnaryOperator: return string.Format(global::System.Globalization.CultureInfo.InvariantCulture, "{0} {1}", k.Value, this.BuildClause(k.Children[0])); case FormulaTokenKind.BinaryOperator: return string.Format(global::System.Globalization.CultureInfo.InvariantCulture, "{0}{3}{4}{1} {2}", this.BuildClause(k.Children[0]), k.Value, this.BuildClause(k.Children[1]), global::System.Environment.NewLine, "    "); case FormulaTokenKind.Function:
-        if(string.IsNullOrEmpty((string)k.Value)) {
-          return "(" + this.BuildClause(k.Children[0]) + ")";
+    string term; bool isFirst; string column;
+    switch(node.NodeType) { case FormulaTokenKind.Value: term = (string)node.Value; break; case FormulaTokenKind.UnaryOperator: return string.Format(global::System.Globalization.CultureInfo.InvariantCulture, "{0} {1}", node.Value, this.BuildClause(node.Children[0])); case FormulaTokenKind.BinaryOperator: return string.Format(global::System.Globalization.CultureInfo.InvariantCulture, "{0}{3}{4}{1} {2}", this.BuildClause(node.Children[0]), node.Value, this.BuildClause(node.Children[1]), global::System.Environment.NewLine, "    "); case FormulaTokenKind.Function:
+        if(string.IsNullOrEmpty((string)node.Value)) {
+          return "(" + this.BuildClause(node.Children[0]) + ")";
         } throw new global::System.Exception(); default: throw new global::System.Exception(); }
-    if(i.StartsWith("\"", global::System.StringComparison.Ordinal) && i.EndsWith("\"", global::System.StringComparison.Ordinal)) i = i.Substring(1, i.Length - 2);
-    i = i.Replace("'", "''");
+    if(term.StartsWith("\"", global::System.StringComparison.Ordinal) && term.EndsWith("\"", global::System.StringComparison.Ordinal)) term = term.Substring(1, term.Length - 2);
+    term = term.Replace("'", "''");
     if(columns.Count == 1) {
-      return columns[0] + " LIKE '%" + i + "%'";
-    } global::System.Text.StringBuilder sb = new global::System.Text.StringBuilder(); string surround = "("; isanon = true; var item = this.columns.GetEnumerator(); using(item) { while(item.MoveNext()) { coef = item.Current; sb.Append(surround); sb.Append(coef + " LIKE '%" + i + "%'"); if(isanon) { surround = " OR "; isanon = false; } } } sb.Append(")"); return sb.ToString();
+      return columns[0] + " LIKE '%" + term + "%'";
+    } global::System.Text.StringBuilder sb = new global::System.Text.StringBuilder(); string separator = "("; isFirst = true; var enumerator = this.columns.GetEnumerator(); using(enumerator) { while(enumerator.MoveNext()) { column = enumerator.Current; sb.Append(separator); sb.Append(column + " LIKE '%" + term + "%'"); if(isFirst) { separator = " OR "; isFirst = false; } } } sb.Append(")"); return sb.ToString();
   }
 
   private string filter;
