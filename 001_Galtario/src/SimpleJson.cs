@@ -379,25 +379,25 @@ internal sealed class SimpleJson {
 			Console.WriteLine ("{0}", (prefix + y));
 	}
 
-	internal static void MergeInto(IDictionary<string, object> x, IDictionary<string, object> y) {
-		MergeInto (x, y, true);
+	internal static void MergeInto(IDictionary<string, object> target, IDictionary<string, object> source) {
+		MergeInto (target, source, true);
 	}
 
 	/// <summary>
-	/// Copies y into x one level deep. Objects inside lists become key_index_field entries, for
+	/// Copies source into target one level deep. Objects inside lists become key_index_field entries, for
 	/// example items_0_name. Nested object fields become key_field entries. Deeper levels are
 	/// dropped, and an empty nested object is stored as null.
 	/// </summary>
-	internal static void MergeInto(IDictionary<string, object> x, IDictionary<string, object> y, bool flattenLists) {
+	internal static void MergeInto(IDictionary<string, object> target, IDictionary<string, object> source, bool flattenLists) {
 		IList<object> list;
 		int position;
 		object item;
 		IDictionary<string, object> itemDictionary;
 		IDictionary<string, object> nested;
 
-		foreach (KeyValuePair<string, object> entry in y) {
+		foreach (KeyValuePair<string, object> entry in source) {
 			if (entry.Value == null) {
-				x[entry.Key] = entry.Value;
+				target[entry.Key] = entry.Value;
 				continue;
 			}
 
@@ -420,7 +420,7 @@ internal sealed class SimpleJson {
 						if (field.Value is IList<object> || field.Value is IDictionary<string, object>)
 							continue;
 
-						x[entry.Key + "_" + position.ToString ("G", CultureInfo.InvariantCulture) + "_" + field.Key] = field.Value;
+						target[entry.Key + "_" + position.ToString ("G", CultureInfo.InvariantCulture) + "_" + field.Key] = field.Value;
 					}
 				}
 
@@ -429,12 +429,12 @@ internal sealed class SimpleJson {
 
 			nested = entry.Value as IDictionary<string, object>;
 			if (nested == null) {
-				x[entry.Key] = entry.Value;
+				target[entry.Key] = entry.Value;
 				continue;
 			}
 
 			if (nested.Count == 0) {
-				x[entry.Key] = null;
+				target[entry.Key] = null;
 				continue;
 			}
 
@@ -442,37 +442,37 @@ internal sealed class SimpleJson {
 				if (field.Value is IList<object> || field.Value is IDictionary<string, object>)
 					continue;
 
-				x[entry.Key + "_" + field.Key] = field.Value;
+				target[entry.Key + "_" + field.Key] = field.Value;
 			}
 		}
 	}
 
-	internal static void ParseInto(string x, IDictionary<string, object> y, IList<string> @as) {
-		ParseInto (x, y, @as, null, null);
+	internal static void ParseInto(string json, IDictionary<string, object> target, IList<string> stripPrefixes) {
+		ParseInto (json, target, stripPrefixes, null, null);
 	}
 
-	internal static void ParseInto(string x, IDictionary<string, object> y, IList<string> @as, IList<string> by, IList<string> @do) {
+	internal static void ParseInto(string json, IDictionary<string, object> target, IList<string> stripPrefixes, IList<string> includePrefixes, IList<string> excludePrefixes) {
 		Dictionary<string, string> values = new Dictionary<string, string> ();
 
-		ParseInto (x, values, @as, by, @do);
+		ParseInto (json, values, stripPrefixes, includePrefixes, excludePrefixes);
 
 		foreach (KeyValuePair<string, string> entry in values) {
-			y[entry.Key] = ParseScalar (entry.Value);
+			target[entry.Key] = ParseScalar (entry.Value);
 		}
 	}
 
-	internal static void ParseInto(string x, IDictionary<string, string> y, IList<string> @as) {
-		ParseInto (x, y, @as, null, null);
+	internal static void ParseInto(string json, IDictionary<string, string> target, IList<string> stripPrefixes) {
+		ParseInto (json, target, stripPrefixes, null, null);
 	}
 
-	internal static void ParseInto(string x, IDictionary<string, string> y, IList<string> @as, IList<string> by, IList<string> @do) {
-		if (string.IsNullOrEmpty (x))
+	internal static void ParseInto(string json, IDictionary<string, string> target, IList<string> stripPrefixes, IList<string> includePrefixes, IList<string> excludePrefixes) {
+		if (string.IsNullOrEmpty (json))
 			return;
 
-		if (!IsPlainToken (x))
+		if (!IsPlainToken (json))
 			return;
 
-		x = ConvertDateLiterals (x);
+		json = ConvertDateLiterals (json);
 
 		List<PathSegment> path = new List<PathSegment> ();
 		bool inString = false;
@@ -484,14 +484,14 @@ internal sealed class SimpleJson {
 		PathSegment segment;
 		string name, value;
 		bool include;
-		while (index < x.Length) {
-			current = x[index];
+		while (index < json.Length) {
+			current = json[index];
 
 			// Quotes toggle string mode here without any stack of containers, so brackets inside
 			// strings are ignored.
 			if (current == '"') {
 				escaped = false;
-				for (back = index - 1; back >= 0 && x[back] == '\\'; back--)
+				for (back = index - 1; back >= 0 && json[back] == '\\'; back--)
 					escaped = !escaped;
 
 				if (!escaped)
@@ -520,7 +520,7 @@ internal sealed class SimpleJson {
 				start = index + 1;
 				break;
 			case ':':
-				name = x.Substring (start, index - start).Trim ();
+				name = json.Substring (start, index - start).Trim ();
 
 				if (name.StartsWith ("\"", StringComparison.Ordinal))
 					name = name.Substring (1, name.Length - 2);
@@ -531,12 +531,12 @@ internal sealed class SimpleJson {
 			case ',':
 			case ']':
 			case '}':
-				if (start > 0 && (current == ',' || x.Substring (start, index - start).Trim ().Length > 0)) {
+				if (start > 0 && (current == ',' || json.Substring (start, index - start).Trim ().Length > 0)) {
 					name = path[path.Count - 1].Name;
 					include = true;
 
-					if (@do != null) {
-						foreach (string excluded in @do) {
+					if (excludePrefixes != null) {
+						foreach (string excluded in excludePrefixes) {
 							if (string.IsNullOrEmpty (excluded))
 								continue;
 
@@ -547,9 +547,9 @@ internal sealed class SimpleJson {
 						}
 					}
 
-					if (include && by != null) {
+					if (include && includePrefixes != null) {
 						include = false;
-						foreach (string included in by) {
+						foreach (string included in includePrefixes) {
 							if (string.IsNullOrEmpty (included))
 								continue;
 
@@ -561,8 +561,8 @@ internal sealed class SimpleJson {
 					}
 
 					if (include) {
-						if (@as != null) {
-							foreach (string stripped in @as) {
+						if (stripPrefixes != null) {
+							foreach (string stripped in stripPrefixes) {
 								if (string.IsNullOrEmpty (stripped))
 									continue;
 
@@ -573,9 +573,9 @@ internal sealed class SimpleJson {
 							}
 						}
 
-						value = x.Substring (start, index - start);
+						value = json.Substring (start, index - start);
 						value = UnescapeString (value);
-						y[name] = value;
+						target[name] = value;
 					}
 				}
 
