@@ -126,7 +126,7 @@ class QueryParser
                 case JsonTokenKind.OpenSquare:
                     // this is the start of an anonymous collection
                     add(ref root, child, FormulaTokenKind.Value);
-                    child.Value = tok(tokenizer);
+                    child.Value = readArray(tokenizer);
                     break;
                 case JsonTokenKind.Colon:
                     add(ref root, child, FormulaTokenKind.Value);
@@ -355,64 +355,64 @@ class QueryParser
     /// input it returns whatever it has collected. A value token seen before any colon indexes an
     /// empty list and throws.
     /// </summary>
-    System.Collections.Generic.IList<QueryNode> readObject(JsonTokenizer y)
+    System.Collections.Generic.IList<ObjectMember> readObject(JsonTokenizer tokenizer)
     {
-        var x = new List<QueryNode>();
-        while (y.ReadToken())
+        var members = new List<ObjectMember>();
+        while (tokenizer.ReadToken())
         {
-            switch (y.Kind)
+            switch (tokenizer.Kind)
             {
                 case JsonTokenKind.Colon:
-                    x.Add(new QueryNode { Name = y.Text });
+                    members.Add(new ObjectMember { Name = tokenizer.Text });
                     break;
                 case JsonTokenKind.OpenCurly:
-                    x[x.Count - 1].Value = readObject(y);
+                    members[members.Count - 1].Value = readObject(tokenizer);
                     break;
                 case JsonTokenKind.CloseCurly:
                     // No text comes before the brace of an empty object or after a nested value.
-                    if (y.Text.Length > 0) x[x.Count - 1].Value = y.Text;
-                    return x;
+                    if (tokenizer.Text.Length > 0) members[members.Count - 1].Value = tokenizer.Text;
+                    return members;
                 case JsonTokenKind.Comma:
-                    if (y.Text.Length > 0) x[x.Count - 1].Value = y.Text;
+                    if (tokenizer.Text.Length > 0) members[members.Count - 1].Value = tokenizer.Text;
                     break;
                 case JsonTokenKind.OpenSquare:
-                    x[x.Count - 1].Value = tok(y);
+                    members[members.Count - 1].Value = readArray(tokenizer);
                     break;
             }
         }
 
-        return x;
+        return members;
     }
 
     /// <summary>
     /// Reads array items up to the matching close square bracket, descending into nested arrays and
     /// objects. The closing bracket's token text is appended as the last item.
     /// </summary>
-    System.Collections.Generic.IList<object> tok(JsonTokenizer x)
+    System.Collections.Generic.IList<object> readArray(JsonTokenizer tokenizer)
     {
-        var y = new List<object>();
-        while (x.ReadToken())
+        var items = new List<object>();
+        while (tokenizer.ReadToken())
         {
-            switch (x.Kind)
+            switch (tokenizer.Kind)
             {
                 case JsonTokenKind.OpenCurly:
-                    y.Add(readObject(x));
+                    items.Add(readObject(tokenizer));
                     break;
                 case JsonTokenKind.CloseSquare:
-                    y.Add(x.Text);
-                    return y;
+                    items.Add(tokenizer.Text);
+                    return items;
                 case JsonTokenKind.Comma:
-                    y.Add(x.Text);
+                    items.Add(tokenizer.Text);
                     break;
                 case JsonTokenKind.OpenSquare:
-                    y.Add(tok(x));
+                    items.Add(readArray(tokenizer));
                     break;
             }
         }
-        return y;
+        return items;
     }
 
-    private class QueryNode
+    private class ObjectMember
     {
         string _name;
         object _value;
@@ -454,12 +454,12 @@ class QueryParser
         }
     }
 
-    private static int GetPrecedence(string x)
+    private static int GetPrecedence(string name)
     {
-        int y;
-        if (_precedences.TryGetValue(x.ToLowerInvariant(), out y))
+        int precedence;
+        if (_precedences.TryGetValue(name.ToLowerInvariant(), out precedence))
         {
-            return y;
+            return precedence;
         }
 
         return 0;
