@@ -17,7 +17,7 @@ internal class JsonTokenizer
 
 	private int _tokenEnd;
 	
-	private readonly int _textLength;
+	private readonly int _lastIndex;
 	
 	private JsonTokenKind _tokenKind;
 
@@ -40,7 +40,7 @@ internal class JsonTokenizer
 		this._text = new StringBuilder(text);
 		this.Kind = JsonTokenKind.Bof;
 		// Holds the last valid index, not the length, so "{}" gives 1 and empty text gives -1.
-		this._textLength = this._text.Length - 1;
+		this._lastIndex = this._text.Length - 1;
 		// Starts before the first character so the first ReadToken lands on index 0.
 		this._position = -1;
 	}
@@ -50,7 +50,7 @@ internal class JsonTokenizer
 	internal bool ReadToken()
 	{
 		// Once the last index has been consumed, every further call reports Eof.
-		if (this._position >= this._textLength)
+		if (this._position >= this._lastIndex)
 		{
 			this.Kind = JsonTokenKind.Eof;
 			return false;
@@ -62,7 +62,7 @@ internal class JsonTokenizer
 		// Leading spaces are skipped; the token starts after the last one.
 		if (this._text[this._position] == ' ')
 		{
-			while (this._position < this._textLength && this._text[this._position] == ' ')
+			while (this._position < this._lastIndex && this._text[this._position] == ' ')
 			{
 				this._tokenStart = this._position + 1;
 				this._position++;
@@ -70,7 +70,7 @@ internal class JsonTokenizer
 
 			// Text that ends in spaces yields Eof with an empty token instead of a whitespace
 			// token.
-			if (this._tokenStart == this._textLength && this._text[this._position] == ' ')
+			if (this._tokenStart == this._lastIndex && this._text[this._position] == ' ')
 			{
 				this.Kind = JsonTokenKind.Eof;
 				this._tokenEnd = this._tokenStart;
@@ -81,7 +81,7 @@ internal class JsonTokenizer
 		this._tokenEnd = this._position;
 
 		// Plain characters widen the token until a structural character or a space ends it.
-		while (this._position <= this._textLength)
+		while (this._position <= this._lastIndex)
 		{
 			char ch = this._text[this._position];
 			switch (ch)
@@ -132,12 +132,12 @@ internal class JsonTokenizer
 
 				case ' ':
 					// Runs of spaces are folded into one whitespace token.
-					while (this._position < this._textLength && this._text[this._position + 1] == ' ')
+					while (this._position < this._lastIndex && this._text[this._position + 1] == ' ')
 					{
 						this._position++;
 					}
 
-					if (this._position < this._textLength)
+					if (this._position < this._lastIndex)
 					{
 						char nextChar = this._text[this._position + 1];
 						// Spaces just before a closing or separating character are absorbed so no
@@ -161,15 +161,15 @@ internal class JsonTokenizer
 		return true;
 	}
 
-	internal bool SkipQuoted(char ackSymbol)
+	internal bool SkipQuoted(char quote)
 	{
 		// Steps past the opening quote; a double quote preceded by a backslash does not close the
 		// value, but single quotes ignore backslashes.
 		this._position++;
-		while (this._position <= this._textLength)
+		while (this._position <= this._lastIndex)
 		{
-			if (this._text[this._position] == ackSymbol
-				&& (this._text[this._position - 1] != '\\' || ackSymbol != '"'))
+			if (this._text[this._position] == quote
+				&& (this._text[this._position - 1] != '\\' || quote != '"'))
 			{
 				break;
 			}
@@ -179,7 +179,7 @@ internal class JsonTokenizer
 
 		// On success the token ends on the closing quote, which is then excluded from Text.
 		this._tokenEnd = this._position;
-		if (this._position > this._textLength)
+		if (this._position > this._lastIndex)
 		{
 			this.Kind = JsonTokenKind.ValueError;
 			return false;
