@@ -13,27 +13,27 @@ internal sealed class TemplateFormatter
 	{
 	}
 
-	public static void ExtractPlaceholders(String inString, IList<String> searchFor, IDictionary<String, String> replaceWith)
+	public static void ExtractPlaceholders(String inString, IList<String> names, IDictionary<String, String> values)
 	{
-		SqlParser.BindParameters(inString, PlaceholderPattern, searchFor, replaceWith);
+		SqlParser.BindParameters(inString, PlaceholderPattern, names, values);
 	}
 
-	public static void ReplacePlaceholders(String inString, String searchFor, IDictionary<String, String> replaceWith)
+	public static void ReplacePlaceholders(String inString, String text, IDictionary<String, String> values)
 	{
-		SqlParser.RewriteParameters(inString, PlaceholderPattern, searchFor, replaceWith);
+		SqlParser.RewriteParameters(inString, PlaceholderPattern, text, values);
 	}
 
-	public static String Format(String inString, IDictionary<String, Object> searchFor)
+	public static String Format(String inString, IDictionary<String, Object> values)
 	{
-		return Format(inString, searchFor, false);
+		return Format(inString, values, false);
 	}
 
-	public static String Format(String inString, IDictionary<String, Object> searchFor, Boolean urlEncode)
+	public static String Format(String inString, IDictionary<String, Object> values, Boolean keepUnknown)
 	{
-		return FormatCore(inString, PlaceholderPattern, searchFor, urlEncode);
+		return FormatCore(inString, PlaceholderPattern, values, keepUnknown);
 	}
 
-	public static String FormatCore(String inString, String regex, IDictionary<String, Object> searchFor, Boolean urlEncode)
+	public static String FormatCore(String inString, String pattern, IDictionary<String, Object> values, Boolean keepUnknown)
 	{
 		if (String.IsNullOrEmpty(inString))
 		{
@@ -43,40 +43,40 @@ internal sealed class TemplateFormatter
 		{
 			return inString;
 		}
-		var r = new Regex(regex);
-		var searchForList = new List<String>();
+		var regex = new Regex(pattern);
+		var placeholders = new List<String>();
 		// The trailing space is appended before matching; matches are taken from group 1 of the
 		// pattern.
-		foreach (Match entryMatch in r.Matches(inString+" "))
+		foreach (Match match in regex.Matches(inString+" "))
 		{
-			searchForList.Add(entryMatch.Groups[1].Value);
+			placeholders.Add(match.Groups[1].Value);
 		}
-		if (searchForList.Count == 0)
+		if (placeholders.Count == 0)
 		{
 			return inString.Replace("{}", "");
 		}
-		foreach (String entryMatch in searchForList)
+		foreach (String placeholder in placeholders)
 		{
-			var index = entryMatch.Replace("{", "").Replace("}", "");
-			var indexOf = index.IndexOf('=');
+			var key = placeholder.Replace("{", "").Replace("}", "");
+			var equalsIndex = key.IndexOf('=');
 			string extraValue;
 			// An '=' at position 1 or later marks an inline default, as in "{name=guest}"; a
 			// leading '=' stays part of the key.
-			if (indexOf>=1)
+			if (equalsIndex>=1)
 			{
-				extraValue = index.Substring(indexOf + 1);
-				index = index.Substring(0, indexOf);
+				extraValue = key.Substring(equalsIndex + 1);
+				key = key.Substring(0, equalsIndex);
 			}else
 			{
 				extraValue = string.Empty;
 			}
 			Object value;
 			string replaceValue;
-			if (searchFor == null || !searchFor.TryGetValue(index, out value))
+			if (values == null || !values.TryGetValue(key, out value))
 			{
-				// With urlEncode set, an unknown placeholder is left untouched instead of taking
+				// With keepUnknown set, an unknown placeholder is left untouched instead of taking
 				// its default.
-				if (urlEncode)
+				if (keepUnknown)
 				{
 					continue;
 				}
@@ -91,7 +91,7 @@ internal sealed class TemplateFormatter
 					replaceValue = string.Empty;
 				}
 			}
-			inString = inString.Replace(entryMatch, replaceValue);
+			inString = inString.Replace(placeholder, replaceValue);
 		}
 		// Any "{}" still in the text after substitution is stripped, including empty braces
 		// produced by substituted values.

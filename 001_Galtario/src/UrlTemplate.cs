@@ -351,7 +351,7 @@ internal sealed class UrlTemplate
         return FillPlaceholders(template, values, false);
     }
 
-    internal static string FillPlaceholders(string template, IDictionary<string, object> values, bool option)
+    internal static string FillPlaceholders(string template, IDictionary<string, object> values, bool keepUnknown)
     {
         if (string.IsNullOrEmpty(template))
         {
@@ -386,7 +386,7 @@ internal sealed class UrlTemplate
             }
         }
 
-        return TemplateFormatter.FormatCore(template, PlaceholderPattern, values, option);
+        return TemplateFormatter.FormatCore(template, PlaceholderPattern, values, keepUnknown);
     }
 
     internal static string ExtractFromClause(string url)
