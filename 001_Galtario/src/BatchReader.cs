@@ -13,38 +13,38 @@ internal class BatchReader
 
 	internal BatchReader(IODataMessage message)
 	{
-		this.GetMultipartBoundary(message.Content, message.GetHeader("Content-Type"));
+		this.OpenMultipartReader(message.Content, message.GetHeader("Content-Type"));
 	}
 
-	private void GetMultipartBoundary(string content, string contentType)
+	private void OpenMultipartReader(string content, string contentType)
 	{
-		var value = GetMultipartBoundaryValue(contentType);
+		var boundary = GetMultipartBoundaryValue(contentType);
 		// Without a boundary the reader enters Exception and ReadNext always returns false.
-		if (string.IsNullOrEmpty(value))
+		if (string.IsNullOrEmpty(boundary))
 		{
 			this._state = BatchState.Exception;
 			return;
 		}
 
-		this._currentPart = new MultipartReader(content, value);
+		this._currentPart = new MultipartReader(content, boundary);
 	}
 	
 	private static string GetMultipartBoundaryValue(string contentType)
 	{
-		const string bnd = "boundary=";
+		const string marker = "boundary=";
 		if (string.IsNullOrEmpty(contentType))
 		{
 			return null;
 		}
 
-		var index = contentType.IndexOf(bnd, StringComparison.Ordinal);
+		var index = contentType.IndexOf(marker, StringComparison.Ordinal);
 		if (index < 0)
 		{
 			return null;
 		}
 		
 		// Takes everything after "boundary=", so any parameters following it stay in the value.
-		return contentType.Substring(index + bnd.Length);
+		return contentType.Substring(index + marker.Length);
 	}
 
 	internal BatchState GetState()
@@ -93,8 +93,8 @@ internal class BatchReader
 			// A nested multipart part opens a change set; any other part is an operation of its own.
 			if (contentType.StartsWith("multipart/mixed", StringComparison.Ordinal))
 			{
-				var nestedContentType = GetMultipartBoundaryValue(contentType);
-				this._currentSubpart = new MultipartReader(currentPart.Content, nestedContentType);
+				var nestedBoundary = GetMultipartBoundaryValue(contentType);
+				this._currentSubpart = new MultipartReader(currentPart.Content, nestedBoundary);
 				this._state = BatchState.ChangeSetStart;
 				return true;
 			}
