@@ -8,14 +8,14 @@ internal class MultipartReader
     private int _pos;
     private int _sepStart;
 
-    internal MultipartReader(string text, string sep)
+    internal MultipartReader(string text, string boundary)
     {
         _text = text;
         // Boundaries in Content-Type omit the leading "--" that appears in the body.
-        if (!sep.StartsWith("--", System.StringComparison.Ordinal))
-            sep = "--" + sep;
-        _sep = sep;
-        _sepStart = _text.IndexOf(sep, System.StringComparison.Ordinal);
+        if (!boundary.StartsWith("--", System.StringComparison.Ordinal))
+            boundary = "--" + boundary;
+        _sep = boundary;
+        _sepStart = _text.IndexOf(boundary, System.StringComparison.Ordinal);
     }
 
     internal string Boundary => _sep;
@@ -35,7 +35,6 @@ internal class MultipartReader
 
     internal string ReadSegment()
     {
-        string part = _sepStart < 0 ? _text.Substring(_pos) : _text.Substring(_pos, _sepStart - _pos);
-        return part;
+        return _sepStart < 0 ? _text.Substring(_pos) : _text.Substring(_pos, _sepStart - _pos);
     }
 }
