@@ -214,15 +214,15 @@ internal class ODataResponseMessage : IDisposable, IODataMessage
         }
         var line = str.Substring(0, pos).TrimStart();
         // A status description may hold spaces, so a status line is split into three parts at most.
-        var lines = line.Split(new[] { ' ' }, line.StartsWith("HTTP/1", StringComparison.Ordinal) ? 3 : int.MaxValue);
+        var parts = line.Split(' ', line.StartsWith("HTTP/1", StringComparison.Ordinal) ? 3 : int.MaxValue);
         int index = 0;
-        if (lines.Length == 3)
+        if (parts.Length == 3)
         {
-            if (lines[0].StartsWith("HTTP/1", StringComparison.Ordinal))
+            if (parts[0].StartsWith("HTTP/1", StringComparison.Ordinal))
             {
-                if (int.TryParse(lines[1], out int code))
+                if (int.TryParse(parts[1], out int code))
                     _statusCode = code;
-                _statusDescription = lines[2];
+                _statusDescription = parts[2];
                 // Headers start just past the CRLF ending the start line.
                 index = pos + 2;
             }
@@ -230,7 +230,7 @@ internal class ODataResponseMessage : IDisposable, IODataMessage
             {
                 // Only these verbs count as a request line; otherwise the first line is read as a
                 // header.
-                switch (lines[0])
+                switch (parts[0])
                 {
                     case "GET":
                     case "POST":
@@ -239,17 +239,17 @@ internal class ODataResponseMessage : IDisposable, IODataMessage
                     case "MERGE":
                     case "DELETE":
                     case "HEAD":
-                        _method = lines[0];
+                        _method = parts[0];
                         // The URL must be absolute, or the Uri constructor throws.
-                        _requestUriValue = new Uri(lines[1]);
+                        _requestUriValue = new Uri(parts[1]);
                         index = pos + 2;
                         break;
                 }
             }
         }
-        else if (lines.Length == 2 && lines[0].StartsWith("HTTP/1", StringComparison.Ordinal))
+        else if (parts.Length == 2 && parts[0].StartsWith("HTTP/1", StringComparison.Ordinal))
         {
-            if (int.TryParse(lines[1], out int code))
+            if (int.TryParse(parts[1], out int code))
                 _statusCode = code;
             index = pos + 2;
         }
@@ -266,9 +266,9 @@ internal class ODataResponseMessage : IDisposable, IODataMessage
         foreach (var header in headers)
         {
             // Splits on the first colon only, so values such as URLs keep theirs; a line with no
-            // colon makes lines[1] throw.
-            lines = header.Split(new char[] { ':' }, 2);
-            _headers[lines[0]] = lines[1].Trim();
+            // colon makes parts[1] throw.
+            parts = header.Split(':', 2);
+            _headers[parts[0]] = parts[1].Trim();
         }
 
         _text = str.Substring(endHeader + 4);
