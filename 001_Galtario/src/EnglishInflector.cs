@@ -11,9 +11,8 @@ class EnglishInflector
     private static readonly CultureInfo Culture;
     static EnglishInflector()
     {
-        PluralizationApiBuilder pluralizationApiBuilder;
-        PluralizationApiBuilder builder = (pluralizationApiBuilder = new PluralizationApiBuilder());
-        pluralizationApiBuilder.AddEnglishProvider();
+        PluralizationApiBuilder builder = new PluralizationApiBuilder();
+        builder.AddEnglishProvider();
         Api = builder.Build();
         Culture = new CultureInfo("en-US");
     }
