@@ -24,9 +24,9 @@ internal class JsonPayloadReader
         this.tokenizer = new JsonTokenizer(message.Content);
     }
 
-    internal JsonPayloadReader(string x)
+    internal JsonPayloadReader(string text)
     {
-        this.tokenizer = new JsonTokenizer(x);
+        this.tokenizer = new JsonTokenizer(text);
     }
 
     /// <summary>
@@ -61,43 +61,43 @@ internal class JsonPayloadReader
     /// Builds the entry from the separators. A colon opens a property named by the text before it,
     /// and a comma or close brace sets that property's value from the text before it.
     /// </summary>
-    private FeedEntry ReadEntry(JsonTokenizer x)
+    private FeedEntry ReadEntry(JsonTokenizer tokenizer)
     {
         FeedEntry entry = new FeedEntry();
         // Any exception, such as a value token arriving before any property name, ends the read
         // silently and returns the properties gathered so far.
         try
         {
-            while (x.ReadToken())
+            while (tokenizer.ReadToken())
             {
-                switch (x.Kind)
+                switch (tokenizer.Kind)
                 {
                     case JsonTokenKind.OpenCurly:
                         // A nested object becomes the value of the property whose colon came just
                         // before it.
-                        entry.Properties[entry.Properties.Count - 1].Value = this.ReadEntry(x);
+                        entry.Properties[entry.Properties.Count - 1].Value = this.ReadEntry(tokenizer);
                         break;
                     case JsonTokenKind.CloseCurly:
                         // An empty object has no property to assign the trailing text to, and blank
                         // text after a nested object or array leaves that value in place.
-                        if (entry.Properties.Count > 0 && !string.IsNullOrWhiteSpace(x.Text))
+                        if (entry.Properties.Count > 0 && !string.IsNullOrWhiteSpace(tokenizer.Text))
                         {
-                            entry.Properties[entry.Properties.Count - 1].Value = JsonPayloadReader.ParseValue(x.Text.TrimEnd());
+                            entry.Properties[entry.Properties.Count - 1].Value = JsonPayloadReader.ParseValue(tokenizer.Text.TrimEnd());
                         }
                         return entry;
                     case JsonTokenKind.OpenSquare:
-                        entry.Properties[entry.Properties.Count - 1].Value = this.ReadArray(x);
+                        entry.Properties[entry.Properties.Count - 1].Value = this.ReadArray(tokenizer);
                         break;
                     case JsonTokenKind.Comma:
-                        if (!string.IsNullOrWhiteSpace(x.Text))
+                        if (!string.IsNullOrWhiteSpace(tokenizer.Text))
                         {
-                            entry.Properties[entry.Properties.Count - 1].Value = JsonPayloadReader.ParseValue(x.Text);
+                            entry.Properties[entry.Properties.Count - 1].Value = JsonPayloadReader.ParseValue(tokenizer.Text);
                         }
                         break;
                     case JsonTokenKind.Colon:
                         entry.Properties.Add(new ODataProperty
                         {
-                            Name = JsonPayloadReader.Unquote(x.Text)
+                            Name = JsonPayloadReader.Unquote(tokenizer.Text)
                         });
                         break;
                     default:
@@ -115,24 +115,24 @@ internal class JsonPayloadReader
     /// Array items stay as raw token text, not parsed values. The closing bracket adds its
     /// preceding text even when it is empty, so "[]" gives one item.
     /// </summary>
-    private IList<object> ReadArray(JsonTokenizer x)
+    private IList<object> ReadArray(JsonTokenizer tokenizer)
     {
         List<object> list = new List<object>();
-        while (x.ReadToken())
+        while (tokenizer.ReadToken())
         {
-            switch (x.Kind)
+            switch (tokenizer.Kind)
             {
                 case JsonTokenKind.OpenCurly:
-                    list.Add(this.ReadEntry(x));
+                    list.Add(this.ReadEntry(tokenizer));
                     break;
                 case JsonTokenKind.OpenSquare:
-                    list.Add(this.ReadArray(x));
+                    list.Add(this.ReadArray(tokenizer));
                     break;
                 case JsonTokenKind.CloseSquare:
-                    list.Add(x.Text);
+                    list.Add(tokenizer.Text);
                     return list;
                 case JsonTokenKind.Comma:
-                    list.Add(x.Text);
+                    list.Add(tokenizer.Text);
                     break;
                 default:
                     break;
@@ -194,23 +194,23 @@ internal class JsonPayloadReader
                 // integer parses and comes back as the raw string.
                 if (x.IndexOf('.') > 0)
                 {
-                    double num3;
-                    if (double.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out num3))
+                    double doubleValue;
+                    if (double.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out doubleValue))
                     {
-                        return num3;
+                        return doubleValue;
                     }
                     return x;
                 }
-                int num;
+                int intValue;
                 // "123" gives an int, and "3000000000" overflows int and gives a long.
-                if (int.TryParse(x, NumberStyles.Integer, CultureInfo.InvariantCulture, out num))
+                if (int.TryParse(x, NumberStyles.Integer, CultureInfo.InvariantCulture, out intValue))
                 {
-                    return num;
+                    return intValue;
                 }
-                long num2;
-                if (long.TryParse(x, NumberStyles.Integer, CultureInfo.InvariantCulture, out num2))
+                long longValue;
+                if (long.TryParse(x, NumberStyles.Integer, CultureInfo.InvariantCulture, out longValue))
                 {
-                    return num2;
+                    return longValue;
                 }
                 return x;
             }
@@ -218,11 +218,11 @@ internal class JsonPayloadReader
         return null;
     }
 
-    private static string DecodeUnicodeEscape(Match x)
+    private static string DecodeUnicodeEscape(Match match)
     {
         // A backslash, slash or control character escape is read as its character; an escaped
         // quote is left for the unquoting.
-        return x.Groups["Value"].Success ? ((char)int.Parse(x.Groups["Value"].Value, NumberStyles.HexNumber, CultureInfo.InvariantCulture)).ToString() : Regex.Unescape(x.Value);
+        return match.Groups["Value"].Success ? ((char)int.Parse(match.Groups["Value"].Value, NumberStyles.HexNumber, CultureInfo.InvariantCulture)).ToString() : Regex.Unescape(match.Value);
     }
 
     private static readonly Regex UnicodeEscapeRegex = new Regex("\\\\(?:u(?<Value>[0-9a-fA-F]{4})|[\\\\/bfnrt])");
