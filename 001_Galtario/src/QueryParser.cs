@@ -225,105 +225,105 @@ class QueryParser
  
 
     /// <summary>
-    /// Attaches y to the tree at the cursor x and moves x to y. The first node becomes the root, a
-    /// lone top-level value becomes y's child, and otherwise precedence decides whether y goes
+    /// Attaches node to the tree at the cursor and moves the cursor to it. The first node is the root, a
+    /// lone top-level value becomes node's child, and otherwise precedence decides whether node goes
     /// under the current operator or above it.
     /// </summary>
-    static void add(ref global::QueryNode x, global::QueryNode y, FormulaTokenKind newType)
+    static void add(ref global::QueryNode cursor, global::QueryNode node, FormulaTokenKind newType)
     {
-        global::QueryNode node;
+        global::QueryNode current;
 
-        y.NodeType = newType;
+        node.NodeType = newType;
 
-        if (x == null)
+        if (cursor == null)
         {
-            x = y;
+            cursor = node;
             return;
         }
 
         // Example: for "a eq 1" the operator "eq" arrives while "a" is the lone root value, so
         // "eq" takes "a" as its first child.
-        if (x.Parent == null && x.NodeType == FormulaTokenKind.Value)
+        if (cursor.Parent == null && cursor.NodeType == FormulaTokenKind.Value)
         {
             // a lone value becomes the operand of the new node
-            swapOut(x, y);
-            x = y;
+            swapOut(cursor, node);
+            cursor = node;
             return;
         }
 
-        if (add(ref x, y))
+        if (add(ref cursor, node))
         {
             return;
         }
 
-        if (x.Parent != null && x.NodeType == FormulaTokenKind.Value)
+        if (cursor.Parent != null && cursor.NodeType == FormulaTokenKind.Value)
         {
-            node = x.Parent;
+            current = cursor.Parent;
         } else
         {
-            node = x;
+            current = cursor;
         }
 
         // the node with the lower precedence ends up higher in the tree; of two operators with
         // the same precedence the earlier one ends up lower, so they group from the left
-        if (GetPrecedence(node) < GetPrecedence(y) || GetPrecedence(node) == 0)
+        if (GetPrecedence(current) < GetPrecedence(node) || GetPrecedence(current) == 0)
         {
-            swapOut(x, y);
+            swapOut(cursor, node);
         } else
         {
-            swapOut(node, y);
+            swapOut(current, node);
         }
 
-        x = y;
+        cursor = node;
     }
     /// <summary>
-    /// Puts y where x was in the tree and makes x a child of y; x is re-linked under y's new parent
-    /// only if x had one.
+    /// Puts node where existing was in the tree and makes existing a child of node; existing is
+    /// re-linked under node's new parent only if it had one.
     /// </summary>
-    static void swapOut(global::QueryNode x, global::QueryNode y)
+    static void swapOut(global::QueryNode existing, global::QueryNode node)
     {
-        y.Parent = x.Parent;
-        x.Parent = y;
-        y.Children.Add(x);
+        node.Parent = existing.Parent;
+        existing.Parent = node;
+        node.Children.Add(existing);
 
-        if (y.Parent != null)
+        if (node.Parent != null)
         {
-            y.Parent.Children.Remove(x);
-            y.Parent.Children.Add(y);
+            node.Parent.Children.Remove(existing);
+            node.Parent.Children.Add(node);
         }
     }
 
     /// <summary>
-    /// Tries to attach y directly below or beside the cursor x. It returns false when precedence
-    /// has to decide placement, and it sets y's parent but leaves x's own position unchanged.
+    /// Tries to attach node directly below or beside the cursor. It returns false when precedence
+    /// has to decide placement, and it sets node's parent without moving the cursor node in the tree.
     /// </summary>
-    static bool add(ref global::QueryNode x, global::QueryNode y)
+    static bool add(ref global::QueryNode cursor, global::QueryNode node)
     {
-        FormulaTokenKind type = x.NodeType;
+        FormulaTokenKind type = cursor.NodeType;
         if (type == FormulaTokenKind.Value)
         {
-            if (x.Parent == null) return false;
-            if (x.Parent.NodeType == FormulaTokenKind.UnaryOperator) return false;
-            if (x.DataType == JsonTokenKind.Whitespace) return false;
+            if (cursor.Parent == null) return false;
+            if (cursor.Parent.NodeType == FormulaTokenKind.UnaryOperator) return false;
+            if (cursor.DataType == JsonTokenKind.Whitespace) return false;
 
-            y.Parent = x.Parent;
+            node.Parent = cursor.Parent;
         } else if (type == FormulaTokenKind.UnaryOperator)
         {
-            y.Parent = x;
+            node.Parent = cursor;
 
             // An operator already holding two children cannot take another; the extra node is kept
             // in the tree but marked as an error.
-            if (x.Children.Count == 2)
+            if (cursor.Children.Count == 2)
             {
-                y.NodeType = FormulaTokenKind.Error;
+                node.NodeType = FormulaTokenKind.Error;
             }
         } else if (type == FormulaTokenKind.BinaryOperator)
         {
-            y.Parent = x;
+            node.Parent = cursor;
 
-            if (x.Children.Count == 2)
+            if (cursor.Children.Count == 2)
             {
-                y.NodeType = FormulaTokenKind.Error;
+                node.NodeType = FormulaTokenKind.Error;
             }
         }
         else if (type == FormulaTokenKind.Function)
@@ -332,21 +332,21 @@ class QueryParser
         }
         else if (type == FormulaTokenKind.Error)
         {
-            y.NodeType = FormulaTokenKind.Error;
-            y.Parent = x;
+            node.NodeType = FormulaTokenKind.Error;
+            node.Parent = cursor;
         }
         else if (type == FormulaTokenKind.OpenFunction)
         {
             // An open bracket, of a function or of a group, keeps new nodes as its children.
-            y.Parent = x;
+            node.Parent = cursor;
         } else
         {
-            x = y;
+            cursor = node;
             return true;
         }
 
-        y.Parent.Children.Add(y);
-        x = y;
+        node.Parent.Children.Add(node);
+        cursor = node;
         return true;
     }
 
