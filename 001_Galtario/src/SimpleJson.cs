@@ -107,7 +107,7 @@ internal sealed class SimpleJson {
 		return DeserializeObject (x, null);
 	}
 
-	internal static object DeserializeObject(string x, Func<string, object> y) {
+	internal static object DeserializeObject(string x, Func<string, object> converter) {
 		if (!string.IsNullOrEmpty (x))
 			x = ConvertDateLiterals (x);
 		else
@@ -195,8 +195,8 @@ internal sealed class SimpleJson {
 						value = null;
 					} else {
 						value = UnescapeString ((string)value);
-						if (y != null)
-							value = y.Invoke ((string)value);
+						if (converter != null)
+							value = converter.Invoke ((string)value);
 					}
 
 					stack[stack.Count - 1].AddValue (key, value);
@@ -269,9 +269,8 @@ internal sealed class SimpleJson {
 		return result as IDictionary<string, object>;
 	}
 
-	internal static object QueryValue(object x, object[] y) {
-		object current = x;
-		object[] path = y;
+	internal static object QueryValue(object root, object[] path) {
+		object current = root;
 		int step = 0;
 		object segment;
 		int position;
@@ -718,80 +717,80 @@ internal sealed class SimpleJson {
 		return (long)x.Subtract (UnixEpoch).TotalSeconds;
 	}
 
-	internal static string SerializeToString(object x) {
-		StringBuilder y = new StringBuilder ();
-		WriteValue (y, x);
+	internal static string SerializeToString(object value) {
+		StringBuilder sb = new StringBuilder ();
+		WriteValue (sb, value);
 
-		return y.ToString ();
+		return sb.ToString ();
 	}
 
-	static void WriteValue(StringBuilder x, object y) {
-		if (y == null) {
-			x.Append ("null");
+	static void WriteValue(StringBuilder sb, object value) {
+		if (value == null) {
+			sb.Append ("null");
 			return;
 		}
 
-		IDictionary<string, object> dictionary = y as IDictionary<string, object>;
+		IDictionary<string, object> dictionary = value as IDictionary<string, object>;
 		if (dictionary != null) {
-			x.Append ('{');
+			sb.Append ('{');
 
 			if (dictionary.Count > 0) {
 				foreach (KeyValuePair<string, object> entry in dictionary) {
-					x.Append (EscapeString (entry.Key));
-					x.Append (':');
-					WriteValue (x, entry.Value);
-					x.Append (',');
+					sb.Append (EscapeString (entry.Key));
+					sb.Append (':');
+					WriteValue (sb, entry.Value);
+					sb.Append (',');
 				}
 
 				// Removes the trailing comma left by the loop.
-				x.Remove (x.Length - 1, 1);
+				sb.Remove (sb.Length - 1, 1);
 			}
 
-			x.Append ('}');
+			sb.Append ('}');
 			return;
 		}
 
-		IList<object> list = y as IList<object>;
+		IList<object> list = value as IList<object>;
 		if (list != null) {
-			x.Append ('[');
+			sb.Append ('[');
 
 			if (list.Count > 0) {
 				foreach (object item in list) {
-					WriteValue (x, item);
-					x.Append (',');
+					WriteValue (sb, item);
+					sb.Append (',');
 				}
 
-				x.Remove (x.Length - 1, 1);
+				sb.Remove (sb.Length - 1, 1);
 			}
 
-			x.Append (']');
+			sb.Append (']');
 			return;
 		}
 
-		x.Append (ToJsonLiteral (y));
+		sb.Append (ToJsonLiteral (value));
 	}
 
-	internal static string SerializeMatrixRow(object[,] x, int y, bool byColumn) {
+	internal static string SerializeMatrixRow(object[,] matrix, int index, bool byColumn) {
 		int row, column;
 		StringBuilder builder = new StringBuilder ();
 
 		builder.Append ("[");
 
-		// byColumn reads column y down all rows; otherwise it reads row y across all columns.
+		// byColumn reads column index down all rows; otherwise it reads row index across all columns.
 		if (byColumn) {
-			for (row = x.GetLowerBound (0); row <= x.GetUpperBound (0); row++) {
+			for (row = matrix.GetLowerBound (0); row <= matrix.GetUpperBound (0); row++) {
 				// A length above 1 means something follows the '[', so a separator is needed.
 				if (builder.Length > 1)
 					builder.Append (",");
 
-				builder.Append (ToJsonLiteral (x[row, y]));
+				builder.Append (ToJsonLiteral (matrix[row, index]));
 			}
 		} else {
-			for (column = x.GetLowerBound (1); column <= x.GetUpperBound (1); column++) {
+			for (column = matrix.GetLowerBound (1); column <= matrix.GetUpperBound (1); column++) {
 				if (builder.Length > 1)
 					builder.Append (",");
 
-				builder.Append (ToJsonLiteral (x[y, column]));
+				builder.Append (ToJsonLiteral (matrix[index, column]));
 			}
 		}
 
@@ -804,16 +803,16 @@ internal sealed class SimpleJson {
 		if (x == null)
 			return "null";
 
-		Type y = x.GetType ();
-		if (IsStringType (y))
+		Type type = x.GetType ();
+		if (IsStringType (type))
 			return EscapeString (x.ToString ());
-		else if (IsIntegerType (y))
+		else if (IsIntegerType (type))
 			return Convert.ToString (x, CultureInfo.InvariantCulture);
-		else if (IsDecimalType (y))
+		else if (IsDecimalType (type))
 			return Convert.ToString (x, CultureInfo.InvariantCulture);
-		else if (IsDateTimeType (y))
+		else if (IsDateTimeType (type))
 			return "\"" + ((DateTime)x).ToString ("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fffzzz", CultureInfo.InvariantCulture) + "\"";
-		else if (IsBooleanType (y))
+		else if (IsBooleanType (type))
 			return (bool)x ? "1" : "0";
 		else
 			return x.ToString ();
@@ -866,29 +865,29 @@ internal sealed class SimpleJson {
 		readonly IDictionary<string, object> dictionary;
 		readonly IList<object> list;
 
-		public JsonContainer(bool x) {
-			isArray = x;
-			if (x)
+		public JsonContainer(bool isArray) {
+			this.isArray = isArray;
+			if (isArray)
 				list = new List<object> ();
 			else
 				dictionary = new Dictionary<string, object> ();
 		}
 
-		internal void AddValue(string x, JsonContainer y) {
+		internal void AddValue(string key, JsonContainer container) {
 			if (isArray) {
-				list.Add (y.Value);
-			} else if (!string.IsNullOrEmpty (x)) {
+				list.Add (container.Value);
+			} else if (!string.IsNullOrEmpty (key)) {
 				// Values without a key are dropped in objects, and a repeated key keeps the last
 				// value.
-				dictionary[x] = y.Value;
+				dictionary[key] = container.Value;
 			}
 		}
 
-		internal void AddValue(string x, object y) {
+		internal void AddValue(string key, object value) {
 			if (isArray) {
-				list.Add (y);
-			} else if (!string.IsNullOrEmpty (x)) {
-				dictionary[x] = y;
+				list.Add (value);
+			} else if (!string.IsNullOrEmpty (key)) {
+				dictionary[key] = value;
 			}
 		}
 
