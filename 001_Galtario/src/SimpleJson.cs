@@ -257,14 +257,14 @@ internal sealed class SimpleJson {
 		return x;
 	}
 
-	internal static IList<object> QueryList(object x, object[] y) {
-		object result = QueryValue (x, y);
+	internal static IList<object> QueryList(object root, object[] path) {
+		object result = QueryValue (root, path);
 
 		return result as IList<object>;
 	}
 
-	internal static IDictionary<string, object> QueryDictionary(object x, object[] y) {
-		object result = QueryValue (x, y);
+	internal static IDictionary<string, object> QueryDictionary(object root, object[] path) {
+		object result = QueryValue (root, path);
 
 		return result as IDictionary<string, object>;
 	}
@@ -301,17 +301,17 @@ internal sealed class SimpleJson {
 		return current;
 	}
 
-	internal static void PrintObject(object x) {
-		PrintObject (x, null, "");
+	internal static void PrintObject(object value) {
+		PrintObject (value, null, "");
 	}
 
-	static void PrintObject(object x, string y, string indent) {
-		if (x == null)
+	static void PrintObject(object value, string name, string indent) {
+		if (value == null)
 			return;
 
-		IDictionary<string, object> dictionary = x as IDictionary<string, object>;
+		IDictionary<string, object> dictionary = value as IDictionary<string, object>;
 		if (dictionary != null) {
-			Console.WriteLine ("{0}{1}{{", indent, y + (string.IsNullOrEmpty (y) ? "" : " "));
+			Console.WriteLine ("{0}{1}{{", indent, name + (string.IsNullOrEmpty (name) ? "" : " "));
 
 			foreach (KeyValuePair<string, object> entry in dictionary) {
 				PrintObject (entry.Value, entry.Key, indent + "  ");
@@ -321,9 +321,9 @@ internal sealed class SimpleJson {
 			return;
 		}
 
-		IList<object> list = x as IList<object>;
+		IList<object> list = value as IList<object>;
 		if (list != null) {
-			Console.WriteLine ("{0}{1}[", indent, y + (string.IsNullOrEmpty (y) ? "" : " "));
+			Console.WriteLine ("{0}{1}[", indent, name + (string.IsNullOrEmpty (name) ? "" : " "));
 
 			foreach (object item in list) {
 				PrintObject (item, null, indent + "  ");
@@ -333,39 +333,39 @@ internal sealed class SimpleJson {
 			return;
 		}
 
-		if (!string.IsNullOrEmpty (y))
-			Console.WriteLine ("{0}{1}:{2}", indent, y, x);
+		if (!string.IsNullOrEmpty (name))
+			Console.WriteLine ("{0}{1}:{2}", indent, name, value);
 		else
-			Console.WriteLine ("{0}{1}", indent, x);
+			Console.WriteLine ("{0}{1}", indent, value);
 	}
 
-	internal static void PrintFlat(object x, bool y) {
-		PrintFlat (x, null, "", y);
+	internal static void PrintFlat(object value, bool padded) {
+		PrintFlat (value, null, "", padded);
 	}
 
-	static void PrintFlat(object x, string y, string prefix, bool padded) {
-		if (x == null)
+	static void PrintFlat(object value, string name, string prefix, bool padded) {
+		if (value == null)
 			return;
 
-		IDictionary<string, object> dictionary = x as IDictionary<string, object>;
+		IDictionary<string, object> dictionary = value as IDictionary<string, object>;
 		if (dictionary != null) {
 			foreach (KeyValuePair<string, object> entry in dictionary) {
 				// Nested keys are joined with '_', so {a:{b:1}} prints as a_b.
 				PrintFlat (entry.Value, entry.Key, string.Format (CultureInfo.InvariantCulture, "{0}{1}{2}", 
-					prefix, y, (string.IsNullOrEmpty (y) && string.IsNullOrEmpty (prefix) ? "" : "_")), padded);
+					prefix, name, (string.IsNullOrEmpty (name) && string.IsNullOrEmpty (prefix) ? "" : "_")), padded);
 			}
 
 			return;
 		}
 
-		IList<object> list = x as IList<object>;
+		IList<object> list = value as IList<object>;
 		if (list != null) {
 			// Only the first item of a list is printed, under index 0; an empty list prints its
 			// own name.
 			if (list.Count > 0) {
 				PrintFlat (list[0], null, 
 					string.Format (CultureInfo.InvariantCulture, "{0}{1}{2}{3}", 
-						prefix, y, (string.IsNullOrEmpty (y) && string.IsNullOrEmpty (prefix) ? "" : "_"), 
+						prefix, name, (string.IsNullOrEmpty (name) && string.IsNullOrEmpty (prefix) ? "" : "_"), 
 						0), padded);
 
 				return;
@@ -373,9 +373,9 @@ internal sealed class SimpleJson {
 		}
 
 		if (padded)
-			Console.WriteLine ("{0,-49} {1}", (prefix + y), x);
+			Console.WriteLine ("{0,-49} {1}", (prefix + name), value);
 		else
-			Console.WriteLine ("{0}", (prefix + y));
+			Console.WriteLine ("{0}", (prefix + name));
 	}
 
 	internal static void MergeInto(IDictionary<string, object> target, IDictionary<string, object> source) {
