@@ -25,53 +25,53 @@ class QueryParser
         { "and", 6 },
         { "or", 5 },
     };
-    internal QueryParser(string x)
+    internal QueryParser(string text)
     {
-        init(x, false);
+        init(text, false);
     }
-    internal QueryParser(string x, bool y)
+    internal QueryParser(string text, bool search)
     {
-        init(x, y);
+        init(text, search);
     }
 
     /// <summary>
-    /// A "$filter=" or "$search=" prefix selects the parser whatever y says; without a prefix, y
-    /// chooses search over filter. Null or empty input leaves Root null and HasErrors false.
+    /// A "$filter=" or "$search=" prefix selects the parser whatever search says; without a prefix, a
+    /// true search chooses search over filter. Null or empty input leaves Root null and HasErrors false.
     /// </summary>
-    private void init (string x, bool y)
+    private void init (string text, bool search)
     {
-        if (string.IsNullOrEmpty(x)) return;
+        if (string.IsNullOrEmpty(text)) return;
 
-        if (x.StartsWith("$filter=", System.StringComparison.OrdinalIgnoreCase))
+        if (text.StartsWith("$filter=", System.StringComparison.OrdinalIgnoreCase))
         {
-            parsefilterSQL(x.Substring("$filter=".Length));
+            parseFilter(text.Substring("$filter=".Length));
         }
-        else if (x.StartsWith("$search=", System.StringComparison.OrdinalIgnoreCase))
+        else if (text.StartsWith("$search=", System.StringComparison.OrdinalIgnoreCase))
         {
-            parsesearchSQL(x.Substring("$search=".Length));
+            parseSearch(text.Substring("$search=".Length));
             return;
-        } else if (y)
+        } else if (search)
         {
-            parsesearchSQL(x);
+            parseSearch(text);
         } else
         {
-            parsefilterSQL(x);
+            parseFilter(text);
         }
     }
 
-    private void parsefilterSQL(string x)
+    private void parseFilter(string text)
     {
         JsonTokenizer tokenizer;
         global::QueryNode root = null;
         global::QueryNode child = null;
 
-        if (string.IsNullOrEmpty(x)) return;
+        if (string.IsNullOrEmpty(text)) return;
         // A filter that is exactly the word "null", compared case-sensitively, is treated like no
         // filter at all.
-        if (string.Equals(x, "null", System.StringComparison.Ordinal)) return;
+        if (string.Equals(text, "null", System.StringComparison.Ordinal)) return;
 
         // convert the input string into a tree of nodes
-        tokenizer = new JsonTokenizer(x);
+        tokenizer = new JsonTokenizer(text);
 
         while (tokenizer.ReadToken())
         {
@@ -156,14 +156,14 @@ class QueryParser
         this.Root = root;
     }
 
-    private void parsesearchSQL(string x)
+    private void parseSearch(string text)
     {
         global::QueryNode root = null;
         global::QueryNode child = null;
 
         // convert the input string into an object tree
 
-        JsonTokenizer tokenizer = new JsonTokenizer(x);
+        JsonTokenizer tokenizer = new JsonTokenizer(text);
         while (tokenizer.ReadToken())
         {
             child = new global::QueryNode { DataType = tokenizer.Kind, Value = tokenizer.Text };
