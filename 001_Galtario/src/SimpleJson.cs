@@ -107,9 +107,9 @@ internal sealed class SimpleJson {
 		return DeserializeObject (x, null);
 	}
 
-	internal static object DeserializeObject(string x, Func<string, object> converter) {
-		if (!string.IsNullOrEmpty (x))
-			x = ConvertDateLiterals (x);
+	internal static object DeserializeObject(string json, Func<string, object> converter) {
+		if (!string.IsNullOrEmpty (json))
+			json = ConvertDateLiterals (json);
 		else
 			return null;
 
@@ -124,15 +124,15 @@ internal sealed class SimpleJson {
 		bool escaped;
 		int back;
 		JsonContainer container = null;
-		while (index < x.Length) {
-			current = x[index];
+		while (index < json.Length) {
+			current = json[index];
 
 			if (inString) {
 				if (current == '"') {
 					escaped = false;
 					// A quote is escaped only when preceded by an odd number of backslashes; for
 					// example `\\"` has two, so the quote still ends the string.
-					for (back = index - 1; back >= 0 && x[back] == '\\'; back--)
+					for (back = index - 1; back >= 0 && json[back] == '\\'; back--)
 						escaped = !escaped;
 
 					if (!escaped) {
@@ -166,7 +166,7 @@ internal sealed class SimpleJson {
 				key = null;
 				break;
 			case ':':
-				key = x.Substring (start, index - start).Trim ();
+				key = json.Substring (start, index - start).Trim ();
 
 				// Surrounding quotes are stripped by position only, so a key such as `"a"` becomes
 				// `a`; escapes inside keys are left as they are.
@@ -181,13 +181,13 @@ internal sealed class SimpleJson {
 				// After a container closes, start is set to -1, so a following ',' or closing
 				// bracket does not add an empty value for the container just ended; nor does the
 				// closing bracket of an empty container.
-				if (start > 0 && (current == ',' || x.Substring (start, index - start).Trim ().Length > 0)) {
+				if (start > 0 && (current == ',' || json.Substring (start, index - start).Trim ().Length > 0)) {
 					// When a string closed after the value began, the value runs to the closing
 					// quote, so the quotes stay on the value and trailing spaces are excluded.
 					if (closingQuote > start)
-						value = x.Substring (start, closingQuote + 1 - start);
+						value = json.Substring (start, closingQuote + 1 - start);
 					else
-						value = x.Substring (start, index - start).TrimEnd ();
+						value = json.Substring (start, index - start).TrimEnd ();
 
 					// The literal null is checked before unescaping, so it becomes a real null and
 					// never reaches the converter.
@@ -219,7 +219,7 @@ internal sealed class SimpleJson {
 		// If no container was found, the input after date conversion is returned unchanged as a
 		// string.
 		if (root == null)
-			return x;
+			return json;
 
 		return root;
 	}
