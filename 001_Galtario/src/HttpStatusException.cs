@@ -47,10 +47,10 @@ public class HttpStatusException : InvalidOperationException
         info.AddValue("StatusCode", StatusCode);
     }
 
-    HttpStatusCode __StatusCode;
+    HttpStatusCode _statusCode;
     public HttpStatusCode StatusCode
     {
-        get { return __StatusCode; }
-        set { __StatusCode = value; }
+        get { return _statusCode; }
+        set { _statusCode = value; }
     }
 }
