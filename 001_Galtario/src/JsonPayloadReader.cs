@@ -144,16 +144,16 @@ internal class JsonPayloadReader
     /// <summary>
     /// Only strips a matching pair of outer quotes. Escapes inside are left as they are.
     /// </summary>
-    private static string Unquote(string x)
+    private static string Unquote(string text)
     {
-        if (!string.IsNullOrEmpty(x))
+        if (!string.IsNullOrEmpty(text))
         {
-            if (x.StartsWith("\"", StringComparison.Ordinal) && x.EndsWith("\"", StringComparison.Ordinal))
+            if (text.StartsWith("\"", StringComparison.Ordinal) && text.EndsWith("\"", StringComparison.Ordinal))
             {
-                return x.Substring(1, x.Length - 2);
+                return text.Substring(1, text.Length - 2);
             }
         }
-        return x;
+        return text;
     }
 
     /// <summary>
