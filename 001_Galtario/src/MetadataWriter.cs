@@ -25,7 +25,7 @@ internal class MetadataWriter
     private static readonly object _syncRoot = new object();
     private static readonly Dictionary<string, TranslationLoader> _models = new Dictionary<string, TranslationLoader>(StringComparer.OrdinalIgnoreCase);
 
-    private readonly TranslationLoader _names = new TranslationLoader();
+    private readonly TranslationLoader _nameEncoder = new TranslationLoader();
     private readonly Dictionary<string, HashSet<string>> _usedNames = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _usedSetNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     private readonly List<string> _namespaces = new List<string>();
@@ -70,9 +70,9 @@ internal class MetadataWriter
         var writer = new MetadataWriter();
         var model = MetadataReader.LoadMetadata(writer.Write(dbName, database));
 
-        foreach (var o in writer._objects)
+        foreach (var names in writer._objects)
         {
-            o.Bind(model);
+            names.Bind(model);
         }
 
         model.DatabaseModel = database;
@@ -142,39 +142,39 @@ internal class MetadataWriter
 
         using (var stream = new MemoryStream())
         {
-            using (var w = XmlWriter.Create(stream, settings))
+            using (var writer = XmlWriter.Create(stream, settings))
             {
-                w.WriteStartElement("edmx", "Edmx", EdmxNamespace);
-                w.WriteAttributeString("Version", "4.0");
-                w.WriteAttributeString("xmlns", "annotation", null, AnnotationNamespace);
-                w.WriteStartElement("edmx", "DataServices", EdmxNamespace);
+                writer.WriteStartElement("edmx", "Edmx", EdmxNamespace);
+                writer.WriteAttributeString("Version", "4.0");
+                writer.WriteAttributeString("xmlns", "annotation", null, AnnotationNamespace);
+                writer.WriteStartElement("edmx", "DataServices", EdmxNamespace);
 
                 foreach (var ns in _namespaces)
                 {
-                    w.WriteStartElement("Schema", EdmNamespace);
-                    w.WriteAttributeString("Namespace", ns);
+                    writer.WriteStartElement("Schema", EdmNamespace);
+                    writer.WriteAttributeString("Namespace", ns);
 
-                    foreach (var o in _objects)
+                    foreach (var names in _objects)
                     {
-                        if (o.Namespace == ns)
-                            WriteTypes(w, o);
+                        if (names.Namespace == ns)
+                            WriteTypes(writer, names);
                     }
 
-                    foreach (var o in _objects)
+                    foreach (var names in _objects)
                     {
-                        if (o.Namespace == ns && o.IsOperation)
-                            WriteOperation(w, o);
+                        if (names.Namespace == ns && names.IsOperation)
+                            WriteOperation(writer, names);
                     }
 
                     // The container is written in the first schema, where its name was reserved.
                     if (ns == _namespaces[0])
-                        WriteContainer(w);
+                        WriteContainer(writer);
 
-                    w.WriteEndElement();
+                    writer.WriteEndElement();
                 }
 
-                w.WriteEndElement();
-                w.WriteEndElement();
+                writer.WriteEndElement();
+                writer.WriteEndElement();
             }
 
             return Encoding.UTF8.GetString(stream.ToArray());
@@ -188,7 +188,7 @@ internal class MetadataWriter
     /// </summary>
     private void NameObjects(string dbName, DatabaseServerInfo database)
     {
-        _containerName = _names.EncodeXmlName(dbName);
+        _containerName = _nameEncoder.EncodeXmlName(dbName);
 
         foreach (var obj in database.Objects.Objects)
         {
@@ -200,40 +200,40 @@ internal class MetadataWriter
                 && kind != DbObjectTypeKind.Procedure && kind != DbObjectTypeKind.Function)
                 continue;
 
-            var o = new ObjectNames() { DbObject = obj, Namespace = string.IsNullOrEmpty(obj.Schema) ? _containerName : obj.Schema };
+            var names = new ObjectNames() { DbObject = obj, Namespace = string.IsNullOrEmpty(obj.Schema) ? _containerName : obj.Schema };
 
-            if (!_usedNames.ContainsKey(o.Namespace))
+            if (!_usedNames.ContainsKey(names.Namespace))
             {
-                _namespaces.Add(o.Namespace);
-                _usedNames[o.Namespace] = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                _namespaces.Add(names.Namespace);
+                _usedNames[names.Namespace] = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 // The container shares the first schema with the types.
                 if (_namespaces.Count == 1)
-                    _usedNames[o.Namespace].Add(_containerName);
+                    _usedNames[names.Namespace].Add(_containerName);
             }
 
-            o.Name = UniqueName(_usedNames[o.Namespace], _names.EncodeXmlName(obj.Name));
-            o.SetName = UniqueName(_usedSetNames, _names.EncodeXmlName(obj.Name));
-            o.IsOperation = kind == DbObjectTypeKind.Procedure || kind == DbObjectTypeKind.Function;
+            names.Name = UniqueName(_usedNames[names.Namespace], _nameEncoder.EncodeXmlName(obj.Name));
+            names.SetName = UniqueName(_usedSetNames, _nameEncoder.EncodeXmlName(obj.Name));
+            names.IsOperation = kind == DbObjectTypeKind.Procedure || kind == DbObjectTypeKind.Function;
 
             // The properties of an entity type, or of the complex type a procedure's result rows
             // take when its columns are known.
-            if (obj.Columns.Count > 0 || !o.IsOperation)
+            if (obj.Columns.Count > 0 || !names.IsOperation)
             {
-                if (o.IsOperation)
-                    o.ResultName = UniqueName(_usedNames[o.Namespace], o.Name + "Result");
+                if (names.IsOperation)
+                    names.ResultName = UniqueName(_usedNames[names.Namespace], names.Name + "Result");
 
-                o.Members.Add(o.IsOperation ? o.ResultName : o.Name);
+                names.Members.Add(names.IsOperation ? names.ResultName : names.Name);
 
                 foreach (var column in obj.Columns)
                 {
                     if (EdmTypeMapper.GetEdmKind(column.DbType) == EdmPrimitiveTypeKind.None)
                         continue;
 
-                    o.Columns.Add(new KeyValuePair<string, Column>(UniqueName(o.Members, _names.EncodeXmlName(column.Name)), column));
+                    names.Columns.Add(new KeyValuePair<string, Column>(UniqueName(names.Members, _nameEncoder.EncodeXmlName(column.Name)), column));
                 }
             }
 
-            if (o.IsOperation)
+            if (names.IsOperation)
             {
                 var parameters = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -244,22 +244,22 @@ internal class MetadataWriter
                     if (kind == DbObjectTypeKind.Function && parameter.OrdinalPosition == 0)
                     {
                         if (EdmTypeMapper.GetEdmKind(parameter.DbType) != EdmPrimitiveTypeKind.None)
-                            o.ReturnValue = parameter;
+                            names.ReturnValue = parameter;
                         continue;
                     }
 
                     if (!parameter.IsInputParameter || EdmTypeMapper.GetEdmKind(parameter.DbType) == EdmPrimitiveTypeKind.None)
                         continue;
 
-                    o.Parameters.Add(new KeyValuePair<string, ProcedureParameter>(UniqueName(parameters, _names.EncodeXmlName(parameter.Name)), parameter));
+                    names.Parameters.Add(new KeyValuePair<string, ProcedureParameter>(UniqueName(parameters, _nameEncoder.EncodeXmlName(parameter.Name)), parameter));
                 }
             }
             else
             {
-                _entities[obj] = o;
+                _entities[obj] = names;
             }
 
-            _objects.Add(o);
+            _objects.Add(names);
         }
 
         if (_namespaces.Count == 0)
@@ -267,13 +267,13 @@ internal class MetadataWriter
             _namespaces.Add(_containerName);
         }
 
-        foreach (var o in _objects)
+        foreach (var names in _objects)
         {
-            foreach (var key in o.DbObject.Constraints)
+            foreach (var key in names.DbObject.Constraints)
             {
                 ObjectNames target;
 
-                if (key.Type != KeyConstraintKind.ForeignKey || o.IsOperation || !_entities.TryGetValue(key.ReferentialTable, out target))
+                if (key.Type != KeyConstraintKind.ForeignKey || names.IsOperation || !_entities.TryGetValue(key.ReferentialTable, out target))
                     continue;
 
                 var columns = key.Columns;
@@ -283,7 +283,7 @@ internal class MetadataWriter
 
                 for (int i = 0; i < columns.Count; i++)
                 {
-                    string name = o.FindName(columns[i]);
+                    string name = names.FindName(columns[i]);
                     string referentialName = target.FindName(referentialColumns[i]);
 
                     if (name == null || referentialName == null)
@@ -301,8 +301,8 @@ internal class MetadataWriter
 
                 // The dependent end is named after the referenced table and the principal end
                 // after the referencing one; each names the other as its partner.
-                var dependent = new NavigationNames() { Name = UniqueName(o.Members, _names.EncodeXmlName(target.DbObject.Name)), Target = target, IsNullable = isNullable };
-                var principal = new NavigationNames() { Name = UniqueName(target.Members, _names.EncodeXmlName(o.DbObject.Name)), Target = o, IsCollection = true };
+                var dependent = new NavigationNames() { Name = UniqueName(names.Members, _nameEncoder.EncodeXmlName(target.DbObject.Name)), Target = target, IsNullable = isNullable };
+                var principal = new NavigationNames() { Name = UniqueName(target.Members, _nameEncoder.EncodeXmlName(names.DbObject.Name)), Target = names, IsCollection = true };
 
                 dependent.Partner = principal.Name;
                 principal.Partner = dependent.Name;
@@ -313,7 +313,7 @@ internal class MetadataWriter
                     principal.Constraints.Add(new KeyValuePair<string, string>(pair.Value, pair.Key));
                 }
 
-                o.Navigations.Add(dependent);
+                names.Navigations.Add(dependent);
                 target.Navigations.Add(principal);
             }
         }
@@ -338,26 +338,26 @@ internal class MetadataWriter
         return result;
     }
 
-    private static void WriteTypes(XmlWriter w, ObjectNames o)
+    private static void WriteTypes(XmlWriter writer, ObjectNames names)
     {
-        if (o.IsOperation && o.ResultName == null)
+        if (names.IsOperation && names.ResultName == null)
             return;
 
-        w.WriteStartElement(o.IsOperation ? "ComplexType" : "EntityType", EdmNamespace);
-        w.WriteAttributeString("Name", o.IsOperation ? o.ResultName : o.Name);
+        writer.WriteStartElement(names.IsOperation ? "ComplexType" : "EntityType", EdmNamespace);
+        writer.WriteAttributeString("Name", names.IsOperation ? names.ResultName : names.Name);
 
-        if (!o.IsOperation)
+        if (!names.IsOperation)
         {
             var keyNames = new List<string>();
 
-            foreach (var key in o.DbObject.Constraints)
+            foreach (var key in names.DbObject.Constraints)
             {
                 if (key.Type != KeyConstraintKind.PrimaryKey)
                     continue;
 
                 foreach (var column in key.Columns)
                 {
-                    string name = o.FindName(column);
+                    string name = names.FindName(column);
                     if (name != null)
                         keyNames.Add(name);
                 }
@@ -365,152 +365,152 @@ internal class MetadataWriter
 
             if (keyNames.Count > 0)
             {
-                w.WriteStartElement("Key", EdmNamespace);
+                writer.WriteStartElement("Key", EdmNamespace);
 
                 foreach (var name in keyNames)
                 {
-                    w.WriteStartElement("PropertyRef", EdmNamespace);
-                    w.WriteAttributeString("Name", name);
-                    w.WriteEndElement();
+                    writer.WriteStartElement("PropertyRef", EdmNamespace);
+                    writer.WriteAttributeString("Name", name);
+                    writer.WriteEndElement();
                 }
 
-                w.WriteEndElement();
+                writer.WriteEndElement();
             }
         }
 
-        foreach (var pair in o.Columns)
+        foreach (var pair in names.Columns)
         {
             var column = pair.Value;
 
-            w.WriteStartElement("Property", EdmNamespace);
-            w.WriteAttributeString("Name", pair.Key);
-            WriteFacets(w, column);
-            w.WriteAttributeString("Nullable", XmlConvert.ToString(column.IsNullable));
+            writer.WriteStartElement("Property", EdmNamespace);
+            writer.WriteAttributeString("Name", pair.Key);
+            WriteFacets(writer, column);
+            writer.WriteAttributeString("Nullable", XmlConvert.ToString(column.IsNullable));
             if (column.IsIdentity)
-                w.WriteAttributeString("StoreGeneratedPattern", AnnotationNamespace, "Identity");
-            w.WriteEndElement();
+                writer.WriteAttributeString("StoreGeneratedPattern", AnnotationNamespace, "Identity");
+            writer.WriteEndElement();
         }
 
-        foreach (var navigation in o.Navigations)
+        foreach (var navigation in names.Navigations)
         {
-            w.WriteStartElement("NavigationProperty", EdmNamespace);
-            w.WriteAttributeString("Name", navigation.Name);
-            w.WriteAttributeString("Type", navigation.IsCollection ? "Collection(" + navigation.Target.QualifiedName + ")" : navigation.Target.QualifiedName);
+            writer.WriteStartElement("NavigationProperty", EdmNamespace);
+            writer.WriteAttributeString("Name", navigation.Name);
+            writer.WriteAttributeString("Type", navigation.IsCollection ? "Collection(" + navigation.Target.QualifiedName + ")" : navigation.Target.QualifiedName);
             if (!navigation.IsCollection)
-                w.WriteAttributeString("Nullable", XmlConvert.ToString(navigation.IsNullable));
-            w.WriteAttributeString("Partner", navigation.Partner);
+                writer.WriteAttributeString("Nullable", XmlConvert.ToString(navigation.IsNullable));
+            writer.WriteAttributeString("Partner", navigation.Partner);
 
             foreach (var pair in navigation.Constraints)
             {
-                w.WriteStartElement("ReferentialConstraint", EdmNamespace);
-                w.WriteAttributeString("Property", pair.Key);
-                w.WriteAttributeString("ReferencedProperty", pair.Value);
-                w.WriteEndElement();
+                writer.WriteStartElement("ReferentialConstraint", EdmNamespace);
+                writer.WriteAttributeString("Property", pair.Key);
+                writer.WriteAttributeString("ReferencedProperty", pair.Value);
+                writer.WriteEndElement();
             }
 
-            w.WriteEndElement();
+            writer.WriteEndElement();
         }
 
-        w.WriteEndElement();
+        writer.WriteEndElement();
     }
 
     /// <summary>
     /// A function with a known return value, or a procedure with known result columns, becomes a
     /// Function; any other procedure or function becomes an Action.
     /// </summary>
-    private static void WriteOperation(XmlWriter w, ObjectNames o)
+    private static void WriteOperation(XmlWriter writer, ObjectNames names)
     {
-        w.WriteStartElement(o.IsFunction ? "Function" : "Action", EdmNamespace);
-        w.WriteAttributeString("Name", o.Name);
+        writer.WriteStartElement(names.IsFunction ? "Function" : "Action", EdmNamespace);
+        writer.WriteAttributeString("Name", names.Name);
 
-        foreach (var pair in o.Parameters)
+        foreach (var pair in names.Parameters)
         {
-            w.WriteStartElement("Parameter", EdmNamespace);
-            w.WriteAttributeString("Name", pair.Key);
-            WriteFacets(w, pair.Value);
-            w.WriteEndElement();
+            writer.WriteStartElement("Parameter", EdmNamespace);
+            writer.WriteAttributeString("Name", pair.Key);
+            WriteFacets(writer, pair.Value);
+            writer.WriteEndElement();
         }
 
-        if (o.ReturnValue != null)
+        if (names.ReturnValue != null)
         {
-            w.WriteStartElement("ReturnType", EdmNamespace);
-            WriteFacets(w, o.ReturnValue);
-            w.WriteEndElement();
+            writer.WriteStartElement("ReturnType", EdmNamespace);
+            WriteFacets(writer, names.ReturnValue);
+            writer.WriteEndElement();
         }
-        else if (o.ResultName != null)
+        else if (names.ResultName != null)
         {
-            w.WriteStartElement("ReturnType", EdmNamespace);
-            w.WriteAttributeString("Type", "Collection(" + o.Namespace + "." + o.ResultName + ")");
-            w.WriteEndElement();
+            writer.WriteStartElement("ReturnType", EdmNamespace);
+            writer.WriteAttributeString("Type", "Collection(" + names.Namespace + "." + names.ResultName + ")");
+            writer.WriteEndElement();
         }
 
-        w.WriteEndElement();
+        writer.WriteEndElement();
     }
 
-    private void WriteContainer(XmlWriter w)
+    private void WriteContainer(XmlWriter writer)
     {
-        w.WriteStartElement("EntityContainer", EdmNamespace);
-        w.WriteAttributeString("Name", _containerName);
+        writer.WriteStartElement("EntityContainer", EdmNamespace);
+        writer.WriteAttributeString("Name", _containerName);
 
-        foreach (var o in _objects)
+        foreach (var names in _objects)
         {
-            if (o.IsOperation)
+            if (names.IsOperation)
                 continue;
 
-            w.WriteStartElement("EntitySet", EdmNamespace);
-            w.WriteAttributeString("Name", o.SetName);
-            w.WriteAttributeString("EntityType", o.QualifiedName);
+            writer.WriteStartElement("EntitySet", EdmNamespace);
+            writer.WriteAttributeString("Name", names.SetName);
+            writer.WriteAttributeString("EntityType", names.QualifiedName);
 
-            foreach (var navigation in o.Navigations)
+            foreach (var navigation in names.Navigations)
             {
-                w.WriteStartElement("NavigationPropertyBinding", EdmNamespace);
-                w.WriteAttributeString("Path", navigation.Name);
-                w.WriteAttributeString("Target", navigation.Target.SetName);
-                w.WriteEndElement();
+                writer.WriteStartElement("NavigationPropertyBinding", EdmNamespace);
+                writer.WriteAttributeString("Path", navigation.Name);
+                writer.WriteAttributeString("Target", navigation.Target.SetName);
+                writer.WriteEndElement();
             }
 
-            w.WriteEndElement();
+            writer.WriteEndElement();
         }
 
-        foreach (var o in _objects)
+        foreach (var names in _objects)
         {
-            if (!o.IsOperation)
+            if (!names.IsOperation)
                 continue;
 
-            w.WriteStartElement(o.IsFunction ? "FunctionImport" : "ActionImport", EdmNamespace);
-            w.WriteAttributeString("Name", o.SetName);
-            w.WriteAttributeString(o.IsFunction ? "Function" : "Action", o.QualifiedName);
-            if (o.IsFunction)
-                w.WriteAttributeString("IncludeInServiceDocument", "true");
-            w.WriteEndElement();
+            writer.WriteStartElement(names.IsFunction ? "FunctionImport" : "ActionImport", EdmNamespace);
+            writer.WriteAttributeString("Name", names.SetName);
+            writer.WriteAttributeString(names.IsFunction ? "Function" : "Action", names.QualifiedName);
+            if (names.IsFunction)
+                writer.WriteAttributeString("IncludeInServiceDocument", "true");
+            writer.WriteEndElement();
         }
 
-        w.WriteEndElement();
+        writer.WriteEndElement();
     }
 
     /// <summary>
     /// Type and facets from the column's DbType: the length of strings and binaries (-1 for
     /// max, lengths beyond an int are written as max), precision and scale of decimals.
     /// </summary>
-    private static void WriteFacets(XmlWriter w, ColumnSchema column)
+    private static void WriteFacets(XmlWriter writer, ColumnSchema column)
     {
         var kind = EdmTypeMapper.GetEdmKind(column.DbType);
 
-        w.WriteAttributeString("Type", "Edm." + kind.ToString());
+        writer.WriteAttributeString("Type", "Edm." + kind.ToString());
 
         if (kind == EdmPrimitiveTypeKind.String || kind == EdmPrimitiveTypeKind.Binary)
         {
             if (column.MaxLength == -1 || column.MaxLength > int.MaxValue)
-                w.WriteAttributeString("MaxLength", "max");
+                writer.WriteAttributeString("MaxLength", "max");
             else if (column.MaxLength > 0)
-                w.WriteAttributeString("MaxLength", column.MaxLength.Value.ToString(CultureInfo.InvariantCulture));
+                writer.WriteAttributeString("MaxLength", column.MaxLength.Value.ToString(CultureInfo.InvariantCulture));
         }
         else if (kind == EdmPrimitiveTypeKind.Decimal)
         {
             if (column.Precision > 0)
-                w.WriteAttributeString("Precision", column.Precision.Value.ToString(CultureInfo.InvariantCulture));
+                writer.WriteAttributeString("Precision", column.Precision.Value.ToString(CultureInfo.InvariantCulture));
             if (column.Scale.HasValue)
-                w.WriteAttributeString("Scale", column.Scale.Value.ToString(CultureInfo.InvariantCulture));
+                writer.WriteAttributeString("Scale", column.Scale.Value.ToString(CultureInfo.InvariantCulture));
         }
     }
 
