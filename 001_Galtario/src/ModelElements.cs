@@ -103,26 +103,26 @@ internal class EntityContainer : SchemaElement
         return y != null;
     }
     /// <summary>
-    /// Gives x an XML-encoded name from y that no existing member already uses, case-insensitively.
-    /// The name is set on x before the check, so x must not already be in the dictionary or it
-    /// would collide with itself. For example, if "Order" and "Order1" are taken, x becomes
-    /// "Order2".
+    /// Gives the member an XML-encoded name from the given name that no existing member already
+    /// uses, case-insensitively. The name is set on the member before the check, so it must not
+    /// already be in the dictionary or it would collide with itself. For example, if "Order" and
+    /// "Order1" are taken, the member becomes "Order2".
     /// </summary>
-    internal void AssignUniqueName(Descriptor x, string y)
+    internal void AssignUniqueName(Descriptor member, string name)
     {
         // Encoding first means characters that are not valid in an XML name are escaped before
         // uniqueness is checked, so two raw names that encode alike still get distinct names.
-        x.Name = System.Xml.XmlConvert.EncodeName(y);
-        var tempName = x.Name;
+        member.Name = System.Xml.XmlConvert.EncodeName(name);
+        var tempName = member.Name;
         int tempCount = 0;
         // The suffix is added to the encoded base name every time rather than to the previous
         // attempt, so the candidates run "Order1", "Order2" and so on, never "Order12".
-        while (_memberDictionary.ContainsKey(x.Name))
+        while (_memberDictionary.ContainsKey(member.Name))
         {
             tempCount++;
             // The invariant culture keeps the digits the same whatever the server's regional
             // settings are.
-            x.Name = tempName + tempCount.ToString("G", System.Globalization.CultureInfo.InvariantCulture);
+            member.Name = tempName + tempCount.ToString("G", System.Globalization.CultureInfo.InvariantCulture);
         }
     }
     internal string Namespace
@@ -242,7 +242,7 @@ internal class EntityType : Descriptor
 internal class DerivedEntityType : StructuredType
 {
     DerivedEntityType _parentType;
-    bool _abstract;
+    bool _hasStream;
     NavigationMapping _fromEnd;
     NavigationMapping _toEnd;
     readonly List<DerivedEntityType> _derivedTypes = new List<DerivedEntityType>();
@@ -293,11 +293,11 @@ internal class DerivedEntityType : StructuredType
     {
         get
         {
-            return _abstract;
+            return _hasStream;
         }
         set
         {
-            _abstract = value;
+            _hasStream = value;
         }
     }
     internal List<EntityType> EntityTypes
@@ -312,10 +312,10 @@ internal class DerivedEntityType : StructuredType
     /// ones go to OwnedProperties, and a collection one becomes FromEnd. When several collection
     /// mappings are added, the last one wins. A mapping can land in both.
     /// </summary>
-    internal override void AddChild(ModelElement x, int y)
+    internal override void AddChild(ModelElement member, int position)
     {
-        base.AddChild(x, y);
-        NavigationMapping mapping = x as NavigationMapping;
+        base.AddChild(member, position);
+        NavigationMapping mapping = member as NavigationMapping;
         if (mapping == null)
         {
             return;
@@ -473,9 +473,9 @@ internal class SortOrderComparer : IComparer<ModelElement>
         if (y == null) throw new ArgumentNullException("y");
         // Multiplying by -1 reverses the order to descending. This is safe because CompareTo on
         // int returns -1, 0 or 1, never int.MinValue.
-        var rslt = x.StorageSize.CompareTo(y.StorageSize) * -1;
-        if (rslt == 0) rslt = x.Ordinal.CompareTo(y.Ordinal);
-        return rslt;
+        var result = x.StorageSize.CompareTo(y.StorageSize) * -1;
+        if (result == 0) result = x.Ordinal.CompareTo(y.Ordinal);
+        return result;
     }
 }
 
@@ -608,7 +608,7 @@ internal class ModelElement
 
 internal class ComplexTypeNavigation : ModelElement
 {
-    string _alias;
+    string _partner;
     ComplexTypeNavigation _parent;
     string _qualifier;
     readonly List<RelationshipEnds> _navigations = new List<RelationshipEnds>();
@@ -618,8 +618,8 @@ internal class ComplexTypeNavigation : ModelElement
     }
     internal string Partner
     {
-        get { return _alias; }
-        set { _alias = value; }
+        get { return _partner; }
+        set { _partner = value; }
     }
     internal ComplexTypeNavigation Parent
     {

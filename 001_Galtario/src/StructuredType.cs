@@ -58,19 +58,19 @@ internal class StructuredType : SchemaElement
         AddChild(x, Members.Count);
     }
 
-    internal virtual void AddChild(ModelElement x, int position)
+    internal virtual void AddChild(ModelElement member, int position)
     {
-        x.Container = this;
+        member.Container = this;
 
         if (position >= Members.Count)
         {
-            _Members.Add(x);
+            _Members.Add(member);
             // Ordinals are 1-based, so the first member gets 1.
-            x.Ordinal = _Members.Count;
+            member.Ordinal = _Members.Count;
         }
         else
         {
-            _Members.Insert(position, x);
+            _Members.Insert(position, member);
             // Renumbers from the insertion point on so ordinals stay contiguous; inserting at 0
             // into three members gives 1 to 4.
             for (int i = position; i < _Members.Count; i++)
@@ -81,32 +81,32 @@ internal class StructuredType : SchemaElement
 
         // A later member with the same name replaces the earlier one in the index, but both stay
         // in Members, so names should be made unique first.
-        _MembersByName[x.Name] = x;
+        _MembersByName[member.Name] = member;
     }
 
     internal SchemaElement BaseType { get => _BaseType; set => _BaseType = value; }
 
     internal Descriptor Scope { get => _Scope; set => _Scope = value; }
 
-    internal void AssignUniqueName(ModelElement x, string name)
+    internal void AssignUniqueName(ModelElement member, string name)
     {
         // Encodes characters not valid in an XML name, so the stored name may differ from the
         // input.
-        x.Name = XmlConvert.EncodeName(name);
-        string baseName = x.Name;
+        member.Name = XmlConvert.EncodeName(name);
+        string baseName = member.Name;
         int counter = 0;
         // A member may not share its type's name (ignoring case), so such a name starts as name1
         // and counting continues from 1.
-        if (string.Equals(x.Name, LocalName, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(member.Name, LocalName, StringComparison.OrdinalIgnoreCase))
         {
-            x.Name += "1";
+            member.Name += "1";
             counter = 1;
         }
         // Appends the next free number: if Price and Price1 exist, the new member becomes Price2.
-        while (_MembersByName.ContainsKey(x.Name))
+        while (_MembersByName.ContainsKey(member.Name))
         {
             counter++;
-            x.Name = baseName + counter.ToString("G", CultureInfo.InvariantCulture);
+            member.Name = baseName + counter.ToString("G", CultureInfo.InvariantCulture);
         }
     }
 
