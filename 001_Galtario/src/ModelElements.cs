@@ -642,7 +642,7 @@ internal class ComplexTypeNavigation : ModelElement
             // For a collection, the target is the element type of the collection; otherwise it is
             // the referenced element itself. The cast throws if that element is not an
             // StructuredType.
-            return (StructuredType)(object)(Facets.Kind == SchemaElementKind.Collection ? Facets.ElementType.Element : Facets.Element);
+            return (StructuredType)(Facets.Kind == SchemaElementKind.Collection ? Facets.ElementType.Element : Facets.Element);
         }
     }
     internal bool IsCollection
