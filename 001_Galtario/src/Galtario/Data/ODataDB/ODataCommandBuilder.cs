@@ -16,15 +16,15 @@ namespace Galtario.Data.ODataDB
     /// </summary>
     internal class ODataCommandBuilder
     {
-        readonly RequestState parent;
-        readonly SqlDialect resources;
-        readonly string par;
+        readonly RequestState state;
+        readonly SqlDialect dialect;
+        readonly string placeholderFormat;
 
-        internal ODataCommandBuilder(RequestState parent)
+        internal ODataCommandBuilder(RequestState state)
         {
-            this.parent = parent;
-            this.resources = parent.Connection.Descriptor;
-            this.par = parent.Connection.GetParameterPrefix();
+            this.state = state;
+            this.dialect = state.Connection.Descriptor;
+            this.placeholderFormat = state.Connection.GetParameterPrefix();
         }
 
         /// <summary>
@@ -32,27 +32,27 @@ namespace Galtario.Data.ODataDB
         /// collects its key values. Named keys are matched by name; positional keys are matched in
         /// order and must equal the key count, or an HttpStatusException is thrown.
         /// </summary>
-        static bool TryResolveTarget(Uri url, Uri serviceRootUrl, EntityContainer model, out DataBinding e, out EntityType c, IList<KeyValuePair<NavigationMapping, object>> kv)
+        static bool TryResolveTarget(Uri url, Uri serviceRootUrl, EntityContainer container, out DataBinding import, out EntityType set, IList<KeyValuePair<NavigationMapping, object>> keys)
         {
-            e = null;
-            c = null;
-            QueryOptions rsr = new QueryOptions(url, serviceRootUrl);
-            List<KeyValuePair<string, object>> lkv = new List<KeyValuePair<string, object>>();
-            string rte;
-            Descriptor op;
+            import = null;
+            set = null;
+            QueryOptions options = new QueryOptions(url, serviceRootUrl);
+            List<KeyValuePair<string, object>> arguments = new List<KeyValuePair<string, object>>();
+            string name;
+            Descriptor member;
 
-            if (rsr.PathSegments.Count == 0) return false;
-            if (!ODataRequestTranslator.TryParseFunctionCall(rsr.PathSegments[0], out rte, lkv)) return false;
-            if (model.TryGetMember(rte, out op) == false) return false;
+            if (options.PathSegments.Count == 0) return false;
+            if (!ODataRequestTranslator.TryParseFunctionCall(options.PathSegments[0], out name, arguments)) return false;
+            if (container.TryGetMember(name, out member) == false) return false;
 
-            if (op.Kind == SchemaElementKind.Entity)
+            if (member.Kind == SchemaElementKind.Entity)
             {
-                c = (EntityType)op;
+                set = (EntityType)member;
             }
-            else if (op.Kind == SchemaElementKind.Action || op.Kind == SchemaElementKind.Function)
+            else if (member.Kind == SchemaElementKind.Action || member.Kind == SchemaElementKind.Function)
             {
-                e = (DataBinding)op;
-                c = e.Binding;
+                import = (DataBinding)member;
+                set = import.Binding;
             }
             else
             {
@@ -61,134 +61,134 @@ namespace Galtario.Data.ODataDB
 
             // No key arguments resolves successfully with an empty key list, as in a POST to a
             // collection.
-            if (lkv.Count == 0) return true;
+            if (arguments.Count == 0) return true;
 
             // A non-empty first name means the named form. Names that match no child are dropped.
-            if (string.IsNullOrEmpty(lkv[0].Key) == false)
+            if (string.IsNullOrEmpty(arguments[0].Key) == false)
             {
-                foreach (KeyValuePair<string, object> kvp in lkv)
+                foreach (KeyValuePair<string, object> argument in arguments)
                 {
-                    if (c.BaseType.TryGetChild(kvp.Key, out NavigationMapping fld))
+                    if (set.BaseType.TryGetChild(argument.Key, out NavigationMapping property))
                     {
-                        kv.Add(new KeyValuePair<NavigationMapping, object>(fld, kvp.Value));
+                        keys.Add(new KeyValuePair<NavigationMapping, object>(property, argument.Value));
                     }
                 }
                 return true;
             }
 
-            List<NavigationMapping> fs = ODataRequestTranslator.KeysOf(c.BaseType);
+            List<NavigationMapping> keyProperties = ODataRequestTranslator.KeysOf(set.BaseType);
 
-            if (lkv.Count != fs.Count)
+            if (arguments.Count != keyProperties.Count)
             {
-                if (fs.Count == 0)
+                if (keyProperties.Count == 0)
                 {
-                    throw new HttpStatusException($"{c.BaseType.LocalName} has no keys");
+                    throw new HttpStatusException($"{set.BaseType.LocalName} has no keys");
                 }
-                else if (fs.Count == 1)
+                else if (keyProperties.Count == 1)
                 {
-                    throw new HttpStatusException($"{c.BaseType.LocalName} has one key while the query has {lkv.Count}");
+                    throw new HttpStatusException($"{set.BaseType.LocalName} has one key while the query has {arguments.Count}");
                 }
                 else
                 {
-                    throw new HttpStatusException($"{c.BaseType.LocalName} has {fs.Count} keys while the query has {lkv.Count}");
+                    throw new HttpStatusException($"{set.BaseType.LocalName} has {keyProperties.Count} keys while the query has {arguments.Count}");
                 }
             }
             int j = 0;
-            foreach (NavigationMapping f in fs)
+            foreach (NavigationMapping key in keyProperties)
             {
                 // Positional form: the nth value goes to the nth key property.
-                kv.Add(new KeyValuePair<NavigationMapping, object>(f, lkv[j].Value));
+                keys.Add(new KeyValuePair<NavigationMapping, object>(key, arguments[j].Value));
                 j++;
             }
             return true;
         }
 
-        static FeedEntry ReadEntry(JsonPayloadReader rr)
+        static FeedEntry ReadEntry(JsonPayloadReader reader)
         {
-            FeedEntry by = null;
+            FeedEntry entry = null;
             // Keeps the last finished entry. Returns null if the payload holds none.
-            while (rr.Advance()) // move to next element
+            while (reader.Advance()) // move to next element
             {
-                if (rr.GetState() == ODataReaderState.EntryEnd)
+                if (reader.GetState() == ODataReaderState.EntryEnd)
                 {
-                    by = (FeedEntry)rr.GetResult();
+                    entry = (FeedEntry)reader.GetResult();
                 }
             }
 
-            return by;
+            return entry;
         }
 
-        internal ServiceRequest BuildOperationCommands(string operation, Uri url, IODataMessage message, bool isUpdateUpdate, bool isUpdateUpsert)
+        internal ServiceRequest BuildOperationCommands(string operation, Uri url, IODataMessage message, bool allowUpdate, bool allowInsert)
         {
-            ServiceRequest ac = new ServiceRequest() { IncludeEntries = isUpdateUpdate, IncludeMetadata = isUpdateUpsert };
-            if (!TryResolveTarget(url, this.parent.ServiceRoot, this.parent.Container, out DataBinding dfv, out EntityType c, ac.ArgumentPairs))
+            ServiceRequest request = new ServiceRequest() { IncludeEntries = allowUpdate, IncludeMetadata = allowInsert };
+            if (!TryResolveTarget(url, this.state.ServiceRoot, this.state.Container, out DataBinding import, out EntityType set, request.ArgumentPairs))
             {
                 return null;
             }
 
-            if (c != null)
+            if (set != null)
             {
-                ac.Endpoint = c;
-                ac.Format = c.BaseType;
+                request.Endpoint = set;
+                request.Format = set.BaseType;
             }
 
             // Without a resolved type or without keys only a POST can go on; the other operations
             // need a record to address.
-            if (ac.Format == null || ac.ArgumentPairs.Count == 0)
+            if (request.Format == null || request.ArgumentPairs.Count == 0)
             {
                 if (operation != "POST") return null;
             }
 
-            FeedEntry by = null;
+            FeedEntry entry = null;
             if (operation != "DELETE")
             {
-                var er = new JsonPayloadReader(message);
-                by = ReadEntry(er);
+                var reader = new JsonPayloadReader(message);
+                entry = ReadEntry(reader);
                 // A body without an entry leaves nothing to write.
-                if (by == null) return null;
-                by.Type = ac.Endpoint;
+                if (entry == null) return null;
+                entry.Type = request.Endpoint;
             }
 
             // The type's database object is preferred, then the bound operation's owner.
-            DbObject der = ac.Format?.DatabaseObject ?? dfv?.Operation?.DatabaseObject;
+            DbObject dbObject = request.Format?.DatabaseObject ?? import?.Operation?.DatabaseObject;
 
             if (operation == "POST")
             {
-                if (ac.Endpoint == null)
+                if (request.Endpoint == null)
                 {
                     // No record type means a bound action or function, always run as a procedure
                     // call.
-                    return BuildProcedureCommand(ac, operation, by, ac.PrimaryCommand, der);
+                    return BuildProcedureCommand(request, operation, entry, request.PrimaryCommand, dbObject);
                 }
-                if (IsExecutable(der.InsertObject))
+                if (IsExecutable(dbObject.InsertObject))
                 {
-                    return BuildProcedureCommand(ac, operation, by, ac.PrimaryCommand, der.InsertObject);
+                    return BuildProcedureCommand(request, operation, entry, request.PrimaryCommand, dbObject.InsertObject);
                 }
             }
             else if (operation == "DELETE")
             {
-                if (IsExecutable(der.DeleteObject))
+                if (IsExecutable(dbObject.DeleteObject))
                 {
-                    return BuildProcedureCommand(ac, operation, by, ac.TertiaryCommand, der.DeleteObject);
+                    return BuildProcedureCommand(request, operation, entry, request.TertiaryCommand, dbObject.DeleteObject);
                 }
             }
-            else if (IsExecutable(der.UpdateObject))
+            else if (IsExecutable(dbObject.UpdateObject))
             {
-                return BuildProcedureCommand(ac, operation, by, ac.SecondaryCommand, der.UpdateObject);
+                return BuildProcedureCommand(request, operation, entry, request.SecondaryCommand, dbObject.UpdateObject);
             }
 
-            return BuildSqlCommands(ac, operation, by);
+            return BuildSqlCommands(request, operation, entry);
         }
 
         /// <summary>
         /// Only code blocks and procedures are run directly; a function or any other kind falls
         /// back to generated SQL.
         /// </summary>
-        static bool IsExecutable(DbObject op)
+        static bool IsExecutable(DbObject dbObject)
         {
-            if (op != null)
+            if (dbObject != null)
             {
-                switch (op.ObjectTypeKind)
+                switch (dbObject.ObjectTypeKind)
                 {
                     case DbObjectTypeKind.Code:
                         return true;
@@ -201,385 +201,385 @@ namespace Galtario.Data.ODataDB
             return false;
         }
 
-        ServiceRequest BuildProcedureCommand(ServiceRequest req, string op, FeedEntry by, DbCommandInfo cmd, DbObject op2)
+        ServiceRequest BuildProcedureCommand(ServiceRequest request, string operation, FeedEntry entry, DbCommandInfo cmd, DbObject dbObject)
         {
             object foundParameterValue;
 
-            if (op2.ObjectTypeKind == DbObjectTypeKind.Code)
+            if (dbObject.ObjectTypeKind == DbObjectTypeKind.Code)
             {
-                cmd.CommandText = op2.remarks;
+                cmd.CommandText = dbObject.remarks;
                 cmd.CommandType = CommandType.Text;
             }
             else
             {
-                cmd.CommandText = op2.DelimitedName;
+                cmd.CommandText = dbObject.DelimitedName;
                 cmd.CommandType = CommandType.StoredProcedure;
             }
 
             // Parameter names are matched without regard to case.
-            Dictionary<string, object> avs = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, object> arguments = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
-            if (op == "DELETE")
+            if (operation == "DELETE")
             {
-                foreach (KeyValuePair<NavigationMapping, object> kvp in req.ArgumentPairs)
+                foreach (KeyValuePair<NavigationMapping, object> pair in request.ArgumentPairs)
                 {
                     // For a delete, the key values are the only inputs, named by the key's
                     // TableName.
-                    avs[kvp.Key.TableName] = kvp.Value;
+                    arguments[pair.Key.TableName] = pair.Value;
                 }
             }
             else
             {
-                FunctionDefinition cra = op2.Tag as FunctionDefinition;
-                if (cra != null)
+                FunctionDefinition function = dbObject.Tag as FunctionDefinition;
+                if (function != null)
                 {
-                    foreach (ODataProperty hk in by.Properties)
+                    foreach (ODataProperty property in entry.Properties)
                     {
                         // A property may map to a parameter under another name; if it does not,
                         // its own name is used.
-                        ColumnMapping ct = cra.FindParameter(hk.Name);
-                        if (ct != null)
-                            avs[ct.ColumnName] = hk.Value;
+                        ColumnMapping mapping = function.FindParameter(property.Name);
+                        if (mapping != null)
+                            arguments[mapping.ColumnName] = property.Value;
                         else
-                            avs[hk.Name] = hk.Value;
+                            arguments[property.Name] = property.Value;
                     }
                 }
                 else
                 {
-                    foreach (ODataProperty hk in by.Properties)
+                    foreach (ODataProperty property in entry.Properties)
                     {
-                        avs[hk.Name] = hk.Value;
+                        arguments[property.Name] = property.Value;
                     }
                 }
             }
 
-            for (int i = 0; i < op2.Parameters.Count; i++)
+            for (int i = 0; i < dbObject.Parameters.Count; i++)
             {
-                ProcedureParameter val = op2.Parameters[i];
+                ProcedureParameter parameter = dbObject.Parameters[i];
                 foundParameterValue = null;
 
                 // Only procedure parameters with a supplied value are added; the rest are left out
                 // of the call.
-                if (avs.TryGetValue(val.Name, out foundParameterValue))
+                if (arguments.TryGetValue(parameter.Name, out foundParameterValue))
                 {
-                    OdbcParameter pr = new OdbcParameter() { ParameterName = val.Name, DbType = val.DbType };
+                    OdbcParameter odbcParameter = new OdbcParameter() { ParameterName = parameter.Name, DbType = parameter.DbType };
                     // String values are URL-unescaped before being bound.
                     if (foundParameterValue is string)
-                        pr.Value = Uri.UnescapeDataString(Convert.ToString(foundParameterValue));
+                        odbcParameter.Value = Uri.UnescapeDataString(Convert.ToString(foundParameterValue));
                     else
-                        pr.Value = foundParameterValue;
-                    cmd.Parameters.Add(pr);
+                        odbcParameter.Value = foundParameterValue;
+                    cmd.Parameters.Add(odbcParameter);
                 }
             }
 
             // CALL runs only procedures, so a function is run as a row source, its arguments in
             // order.
-            if (op2.ObjectTypeKind == DbObjectTypeKind.Function)
+            if (dbObject.ObjectTypeKind == DbObjectTypeKind.Function)
             {
                 StringBuilder values = new StringBuilder();
                 for (int i = 0; i < cmd.Parameters.Count; i++)
                 {
-                    cmd.Parameters[i].ParameterName = string.Format(CultureInfo.InvariantCulture, resources.ParameterFormat, i);
-                    values.Append(i > 0 ? ", " : string.Empty).AppendFormat(CultureInfo.InvariantCulture, par, i);
+                    cmd.Parameters[i].ParameterName = string.Format(CultureInfo.InvariantCulture, dialect.ParameterFormat, i);
+                    values.Append(i > 0 ? ", " : string.Empty).AppendFormat(CultureInfo.InvariantCulture, placeholderFormat, i);
                 }
-                cmd.CommandText = "SELECT * FROM " + op2.DelimitedName + "(" + values.ToString() + ")";
+                cmd.CommandText = "SELECT * FROM " + dbObject.DelimitedName + "(" + values.ToString() + ")";
                 cmd.CommandType = CommandType.Text;
             }
 
-            return req;
+            return request;
         }
 
-        ServiceRequest BuildSqlCommands(ServiceRequest rt, string op, FeedEntry by)
+        ServiceRequest BuildSqlCommands(ServiceRequest request, string operation, FeedEntry entry)
         {
-            DerivedEntityType entType = rt.Format;
-            DerivedEntityType coj = entType.ParentType;
-            DbObject der = entType.DatabaseObject;
+            DerivedEntityType type = request.Format;
+            DerivedEntityType parentType = type.ParentType;
+            DbObject dbObject = type.DatabaseObject;
 
             // A derived type backed by a procedure or code block has no table to write to, so SQL
             // statements go against the parent type's database object instead.
-            if (coj != null && (der.ObjectTypeKind == DbObjectTypeKind.Procedure || der.ObjectTypeKind == DbObjectTypeKind.Code))
+            if (parentType != null && (dbObject.ObjectTypeKind == DbObjectTypeKind.Procedure || dbObject.ObjectTypeKind == DbObjectTypeKind.Code))
             {
-                der = coj.DatabaseObject;
-                entType = coj;
-                coj = null;
+                dbObject = parentType.DatabaseObject;
+                type = parentType;
+                parentType = null;
             }
 
             StringBuilder where = new StringBuilder();
-            if (op == "DELETE")
+            if (operation == "DELETE")
             {
                 // A delete needs only the key conditions; no body is read.
-                AppendConditions(rt.ArgumentPairs, where, rt.TertiaryCommand.Parameters);
-                rt.TertiaryCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.resources.DeleteFormat, der.DelimitedName, where.ToString());
-                rt.TertiaryCommand.CommandType = CommandType.Text;
-                return rt;
+                AppendConditions(request.ArgumentPairs, where, request.TertiaryCommand.Parameters);
+                request.TertiaryCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.dialect.DeleteFormat, dbObject.DelimitedName, where.ToString());
+                request.TertiaryCommand.CommandType = CommandType.Text;
+                return request;
             }
 
-            StringBuilder sb = new StringBuilder();
-            StringBuilder sp_p = new StringBuilder();
-            StringBuilder sb2 = new StringBuilder();
-            bool isInsert = op == "POST";
+            StringBuilder columns = new StringBuilder();
+            StringBuilder values = new StringBuilder();
+            StringBuilder assignments = new StringBuilder();
+            bool isInsert = operation == "POST";
 
             if (isInsert)
             {
                 // The insert list is always built. An update also fills the SET list for the
                 // secondary command from the same properties, so both commands share one pass.
-                AppendEntryValues(by, sb, sp_p, rt.PrimaryCommand.Parameters, null, null);
+                AppendEntryValues(entry, columns, values, request.PrimaryCommand.Parameters, null, null);
             }
             else
             {
-                AppendEntryValues(by, sb, sp_p, rt.PrimaryCommand.Parameters, sb2, rt.SecondaryCommand.Parameters);
+                AppendEntryValues(entry, columns, values, request.PrimaryCommand.Parameters, assignments, request.SecondaryCommand.Parameters);
             }
 
-            Column _id = entType.FromEnd?.DatabaseField ?? coj?.FromEnd?.DatabaseField;
+            Column idColumn = type.FromEnd?.DatabaseField ?? parentType?.FromEnd?.DatabaseField;
 
             // When the dialect can return the id from the insert, one statement is enough.
             // Otherwise the quinary command fetches the last id after the insert.
-            if (_id != null && this.resources.HasInsertReturning)
+            if (idColumn != null && this.dialect.HasInsertReturning)
             {
-                rt.HasContent = true;
-                rt.PrimaryCommand.CommandType = CommandType.Text;
-                rt.PrimaryCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.resources.InsertReturningFormat, der.DelimitedName, sb.ToString(), sp_p.ToString(), _id.Name);
+                request.HasContent = true;
+                request.PrimaryCommand.CommandType = CommandType.Text;
+                request.PrimaryCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.dialect.InsertReturningFormat, dbObject.DelimitedName, columns.ToString(), values.ToString(), idColumn.Name);
             }
             else
             {
-                rt.PrimaryCommand.CommandType = CommandType.Text;
-                rt.PrimaryCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.resources.InsertFormat, der.DelimitedName, sb.ToString(), sp_p.ToString());
-                if (_id != null)
+                request.PrimaryCommand.CommandType = CommandType.Text;
+                request.PrimaryCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.dialect.InsertFormat, dbObject.DelimitedName, columns.ToString(), values.ToString());
+                if (idColumn != null)
                 {
-                    rt.QuinaryCommand.CommandType = CommandType.Text;
-                    rt.QuinaryCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.resources.LastIdQuery, der.Schema, der.Name, _id.Name);
+                    request.QuinaryCommand.CommandType = CommandType.Text;
+                    request.QuinaryCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.dialect.LastIdQuery, dbObject.Schema, dbObject.Name, idColumn.Name);
                 }
             }
 
             // An insert finds the written row by its generated id or submitted key values. An
             // update finds it by the URL keys.
-            BuildSelectCommand(by, rt, isInsert ? null : rt.ArgumentPairs);
+            BuildSelectCommand(entry, request, isInsert ? null : request.ArgumentPairs);
 
             if (!isInsert)
             {
                 // Runs after the SET list was filled, so the WHERE parameters continue its
                 // numbering. With three assigned columns the SET uses indexes 0 to 2 and the first
                 // key condition gets index 3.
-                AppendConditions(rt.ArgumentPairs, where, rt.SecondaryCommand.Parameters);
-                rt.SecondaryCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.resources.UpdateFormat, der.DelimitedName, sb2.ToString(), where.ToString());
-                rt.SecondaryCommand.CommandType = CommandType.Text;
+                AppendConditions(request.ArgumentPairs, where, request.SecondaryCommand.Parameters);
+                request.SecondaryCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.dialect.UpdateFormat, dbObject.DelimitedName, assignments.ToString(), where.ToString());
+                request.SecondaryCommand.CommandType = CommandType.Text;
             }
 
-            return rt;
+            return request;
         }
 
-        void AppendEntryValues(FeedEntry by, StringBuilder sb1, StringBuilder sb2, IList<OdbcParameter> odbcParameters, StringBuilder sbe, IList<OdbcParameter> edbcParameters)
+        void AppendEntryValues(FeedEntry entry, StringBuilder columns, StringBuilder values, IList<OdbcParameter> parameters, StringBuilder assignments, IList<OdbcParameter> assignmentParameters)
         {
-            NavigationMapping f;
-            DerivedEntityType ent = by.Type.BaseType;
-            DerivedEntityType vt = ent.ParentType;
+            NavigationMapping mapping;
+            DerivedEntityType type = entry.Type.BaseType;
+            DerivedEntityType parentType = type.ParentType;
 
-            foreach (ODataProperty hk in by.Properties)
+            foreach (ODataProperty property in entry.Properties)
             {
                 // A property not found on the type, or found without a database column, is looked
                 // up on the parent type.
-                if (!ent.TryGetChild(hk.Name, out f) || f.DatabaseField == null)
+                if (!type.TryGetChild(property.Name, out mapping) || mapping.DatabaseField == null)
                 {
-                    if (vt == null || !vt.TryGetChild(hk.Name, out f))
+                    if (parentType == null || !parentType.TryGetChild(property.Name, out mapping))
                         continue;
                 }
 
                 // Computed columns and collections are never written.
-                if (f.DatabaseField.IsComputed || f.IsCollection)
+                if (mapping.DatabaseField.IsComputed || mapping.IsCollection)
                     continue;
 
-                AppendValue(sb1, sb2, odbcParameters, f.DatabaseField.DelimitedName, f.DatabaseField.DbType, hk.Value);
-                if (sbe != null)
+                AppendValue(columns, values, parameters, mapping.DatabaseField.DelimitedName, mapping.DatabaseField.DbType, property.Value);
+                if (assignments != null)
                 {
-                    AppendAssignment(sbe, edbcParameters, f.DatabaseField.DelimitedName, f.DatabaseField.DbType, hk.Value);
+                    AppendAssignment(assignments, assignmentParameters, mapping.DatabaseField.DelimitedName, mapping.DatabaseField.DbType, property.Value);
                 }
             }
         }
 
-        void BuildSelectCommand(FeedEntry by, ServiceRequest rt, List<KeyValuePair<NavigationMapping, object>> rr)
+        void BuildSelectCommand(FeedEntry entry, ServiceRequest request, List<KeyValuePair<NavigationMapping, object>> keys)
         {
-            EntityType t = rt.Endpoint;
-            DerivedEntityType coj = rt.Format;
-            DerivedEntityType coj2 = coj.ParentType;
-            DbObject op = coj.DatabaseObject;
+            EntityType set = request.Endpoint;
+            DerivedEntityType type = request.Format;
+            DerivedEntityType parentType = type.ParentType;
+            DbObject dbObject = type.DatabaseObject;
 
             // Same redirect to the parent as for the write statements, so the select reads the
             // table the row was written to.
-            if (coj2 != null && (op.ObjectTypeKind == DbObjectTypeKind.Procedure || op.ObjectTypeKind == DbObjectTypeKind.Code))
+            if (parentType != null && (dbObject.ObjectTypeKind == DbObjectTypeKind.Procedure || dbObject.ObjectTypeKind == DbObjectTypeKind.Code))
             {
-                coj = coj2;
-                coj2 = null;
-                op = coj.DatabaseObject;
-                if (coj.EntityTypes.Count > 0)
+                type = parentType;
+                parentType = null;
+                dbObject = type.DatabaseObject;
+                if (type.EntityTypes.Count > 0)
                 {
-                    t = coj.EntityTypes[0];
+                    set = type.EntityTypes[0];
                 }
             }
 
             /* BEGIN select part */
-            StringBuilder sb1 = new StringBuilder();
-            foreach (ModelElement element in coj.Members)
+            StringBuilder columns = new StringBuilder();
+            foreach (ModelElement element in type.Members)
             {
-                NavigationMapping f = element as NavigationMapping;
+                NavigationMapping mapping = element as NavigationMapping;
                 // Sealed members are not selected. The members added to Changes follow the column
                 // order of the select list.
-                if (f == null || f.IsSealed)
+                if (mapping == null || mapping.IsSealed)
                     continue;
-                if (sb1.Length > 0)
-                    sb1.Append(", ");
-                sb1.Append(f.DatabaseField.BuildSelectExpression(null));
-                rt.Changes.Add(f);
+                if (columns.Length > 0)
+                    columns.Append(", ");
+                columns.Append(mapping.DatabaseField.BuildSelectExpression(null));
+                request.Changes.Add(mapping);
             }
             /* END select part */
 
-            StringBuilder sb2p = new StringBuilder();
-            Column _id = coj.FromEnd?.DatabaseField ?? coj2?.FromEnd?.DatabaseField;
+            StringBuilder where = new StringBuilder();
+            Column idColumn = type.FromEnd?.DatabaseField ?? parentType?.FromEnd?.DatabaseField;
 
-            if (rr != null && rr.Count > 0)
+            if (keys != null && keys.Count > 0)
             {
-                Dictionary<string, object> ukv = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                foreach (var hk in by.Properties)
+                Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                foreach (var property in entry.Properties)
                 {
-                    ukv[hk.Name] = hk.Value;
+                    values[property.Name] = property.Value;
                 }
 
-                foreach (KeyValuePair<NavigationMapping, object> kv in rr)
+                foreach (KeyValuePair<NavigationMapping, object> pair in keys)
                 {
                     object value;
                     // A key value in the submitted body wins over the one in the URL, so an update
                     // that changes a key still selects the row under its new value.
-                    if (!ukv.TryGetValue(kv.Key.Name, out value))
+                    if (!values.TryGetValue(pair.Key.Name, out value))
                     {
-                        value = kv.Value;
+                        value = pair.Value;
                     }
-                    AppendCondition(sb2p, rt.QuaternaryCommand.Parameters, kv.Key.DatabaseField.Name, kv.Key.DatabaseField.DbType, value, this.resources.ParameterFormat, this.par);
+                    AppendCondition(where, request.QuaternaryCommand.Parameters, pair.Key.DatabaseField.Name, pair.Key.DatabaseField.DbType, value, this.dialect.ParameterFormat, this.placeholderFormat);
                 }
             }
-            else if (_id != null)
+            else if (idColumn != null)
             {
-                sb2p.Append(_id.DelimitedName);
+                where.Append(idColumn.DelimitedName);
 
-                if (_id.DbType != DbType.Guid)
+                if (idColumn.DbType != DbType.Guid)
                 {
                     // The {0} is left in the text to be filled with the generated id later. Guid
                     // ids are quoted, other ids are not.
-                    sb2p.Append(" = {0}");
+                    where.Append(" = {0}");
                 }
                 else
                 {
-                    sb2p.Append(" = '{0}'");
+                    where.Append(" = '{0}'");
                 }
                 // Same {0} placeholder, used to build the address of the new record.
-                rt.FormatTemplate = this.parent.ServiceRoot.ToString() + t.Name + "({0})";
+                request.FormatTemplate = this.state.ServiceRoot.ToString() + set.Name + "({0})";
             }
             else
             {
                 StringBuilder keyText = new StringBuilder();
-                foreach (ODataProperty hk in by.Properties)
+                foreach (ODataProperty property in entry.Properties)
                 {
-                    NavigationMapping f;
+                    NavigationMapping mapping;
                     // Only properties the child lookup marks IsOptional become conditions and
                     // parts of the record address.
-                    if (!coj.TryGetChild(hk.Name, out f) || !f.IsOptional)
+                    if (!type.TryGetChild(property.Name, out mapping) || !mapping.IsOptional)
                         continue;
 
-                    AppendCondition(sb2p, rt.QuaternaryCommand.Parameters, f.DatabaseField.DelimitedName, f.DatabaseField.DbType, hk.Value, this.resources.ParameterFormat, this.par);
+                    AppendCondition(where, request.QuaternaryCommand.Parameters, mapping.DatabaseField.DelimitedName, mapping.DatabaseField.DbType, property.Value, this.dialect.ParameterFormat, this.placeholderFormat);
 
                     if (keyText.Length > 0)
                         keyText.Append(",");
-                    if (hk.Value is string)
-                        keyText.AppendFormat(CultureInfo.InvariantCulture, "{0}='{1}'", f.Name, hk.Value);
+                    if (property.Value is string)
+                        keyText.AppendFormat(CultureInfo.InvariantCulture, "{0}='{1}'", mapping.Name, property.Value);
                     else
-                        keyText.AppendFormat(CultureInfo.InvariantCulture, "{0}={1}", f.Name, hk.Value);
+                        keyText.AppendFormat(CultureInfo.InvariantCulture, "{0}={1}", mapping.Name, property.Value);
                 }
 
                 if (keyText.Length > 0)
                 {
-                    rt.FormattedText = this.parent.ServiceRoot.ToString() + t.Name + "(" + keyText.ToString() + ")";
+                    request.FormattedText = this.state.ServiceRoot.ToString() + set.Name + "(" + keyText.ToString() + ")";
                 }
             }
 
             // The select has no ordering, paging or extra clauses.
-            rt.QuaternaryCommand.CommandText = this.resources.BuildSelect(sb1.ToString(), op.DelimitedName, sb2p.ToString(), null, null, null);
-            rt.QuaternaryCommand.CommandType = CommandType.Text;
+            request.QuaternaryCommand.CommandText = this.dialect.BuildSelect(columns.ToString(), dbObject.DelimitedName, where.ToString(), null, null, null);
+            request.QuaternaryCommand.CommandType = CommandType.Text;
         }
 
-        void AppendConditions(IList<KeyValuePair<NavigationMapping, object>> kv, StringBuilder sb1, IList<OdbcParameter> odbcParameters)
+        void AppendConditions(IList<KeyValuePair<NavigationMapping, object>> keys, StringBuilder where, IList<OdbcParameter> parameters)
         {
-            foreach (KeyValuePair<NavigationMapping, object> kvp in kv)
+            foreach (KeyValuePair<NavigationMapping, object> pair in keys)
             {
-                AppendCondition(sb1, odbcParameters, kvp.Key.DatabaseField.DelimitedName, kvp.Key.DatabaseField.DbType, kvp.Value, this.resources.ParameterFormat, this.par);
+                AppendCondition(where, parameters, pair.Key.DatabaseField.DelimitedName, pair.Key.DatabaseField.DbType, pair.Value, this.dialect.ParameterFormat, this.placeholderFormat);
             }
         }
 
-        void AppendValue(StringBuilder lsb, StringBuilder sb2, IList<OdbcParameter> pr, string nme, DbType dbt, object val)
+        void AppendValue(StringBuilder columns, StringBuilder values, IList<OdbcParameter> parameters, string column, DbType dbType, object value)
         {
-            OdbcParameter prm = new OdbcParameter()
+            OdbcParameter parameter = new OdbcParameter()
             {
-                ParameterName = string.Format(CultureInfo.InvariantCulture, this.resources.ParameterFormat, pr.Count),
-                DbType = dbt,
-                Value = val ?? DBNull.Value
+                ParameterName = string.Format(CultureInfo.InvariantCulture, this.dialect.ParameterFormat, parameters.Count),
+                DbType = dbType,
+                Value = value ?? DBNull.Value
             };
 
             // Column and value lists get their separators together, so both builders must start
             // empty and be filled only here.
-            if (lsb.Length > 0)
+            if (columns.Length > 0)
             {
-                lsb.Append(", ");
-                sb2.Append(", ");
+                columns.Append(", ");
+                values.Append(", ");
             }
-            lsb.Append(nme);
-            sb2.AppendFormat(CultureInfo.InvariantCulture, this.par, pr.Count);
-            pr.Add(prm);
+            columns.Append(column);
+            values.AppendFormat(CultureInfo.InvariantCulture, this.placeholderFormat, parameters.Count);
+            parameters.Add(parameter);
         }
 
-        void AppendAssignment(StringBuilder lsb, IList<OdbcParameter> pr, string nme, DbType dbt, object val)
+        void AppendAssignment(StringBuilder assignments, IList<OdbcParameter> parameters, string column, DbType dbType, object value)
         {
-            OdbcParameter prm = new OdbcParameter()
+            OdbcParameter parameter = new OdbcParameter()
             {
-                ParameterName = string.Format(CultureInfo.InvariantCulture, this.resources.ParameterFormat, pr.Count),
-                DbType = dbt,
-                Value = val ?? DBNull.Value
+                ParameterName = string.Format(CultureInfo.InvariantCulture, this.dialect.ParameterFormat, parameters.Count),
+                DbType = dbType,
+                Value = value ?? DBNull.Value
             };
 
-            if (lsb.Length > 0)
+            if (assignments.Length > 0)
             {
-                lsb.Append(", ");
+                assignments.Append(", ");
             }
-            lsb.Append(nme);
-            lsb.Append(" = ");
-            lsb.AppendFormat(CultureInfo.InvariantCulture, this.par, pr.Count);
-            pr.Add(prm);
+            assignments.Append(column);
+            assignments.Append(" = ");
+            assignments.AppendFormat(CultureInfo.InvariantCulture, this.placeholderFormat, parameters.Count);
+            parameters.Add(parameter);
         }
 
-        internal static void AppendCondition(StringBuilder lsb, IList<OdbcParameter> pr, string nme, DbType dbt, object val, string format, string par)
+        internal static void AppendCondition(StringBuilder where, IList<OdbcParameter> parameters, string column, DbType dbType, object value, string parameterFormat, string placeholderFormat)
         {
-            OdbcParameter prm;
-            if (lsb.Length > 0)
+            OdbcParameter parameter;
+            if (where.Length > 0)
             {
-                lsb.Append(" AND ");
+                where.Append(" AND ");
             }
 
-            lsb.Append(nme);
+            where.Append(column);
 
             // A null value becomes IS NULL and adds no parameter, so the parameter count and later
             // indexes do not advance.
-            if (val == null)
+            if (value == null)
             {
-                lsb.Append(" IS NULL");
+                where.Append(" IS NULL");
                 return;
             }
 
-            lsb.Append(" = ");
-            prm = new OdbcParameter
+            where.Append(" = ");
+            parameter = new OdbcParameter
             {
-                ParameterName = string.Format(CultureInfo.InvariantCulture, format, pr.Count),
-                DbType = dbt,
-                Value = val
+                ParameterName = string.Format(CultureInfo.InvariantCulture, parameterFormat, parameters.Count),
+                DbType = dbType,
+                Value = value
             };
-            lsb.AppendFormat(CultureInfo.InvariantCulture, par, pr.Count);
+            where.AppendFormat(CultureInfo.InvariantCulture, placeholderFormat, parameters.Count);
 
-            pr.Add(prm);
+            parameters.Add(parameter);
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Galtario.Data.ODataDB {
         private readonly QueryRequest request;
         private readonly RequestState state;
         private readonly SqlDialect dialect;
-        private readonly string par;
+        private readonly string placeholderFormat;
         private int aliasCount;
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace Galtario.Data.ODataDB {
             this.request = request;
             this.state = request.State;
             this.dialect = state.Connection.Descriptor;
-            this.par = state.Connection.GetParameterPrefix();
+            this.placeholderFormat = state.Connection.GetParameterPrefix();
 
             QueryOptions options = new QueryOptions(request.Url, state.ServiceRoot);
             List<string> segments = options.PathSegments.FindAll(item => item.Length > 0);
@@ -93,7 +93,7 @@ namespace Galtario.Data.ODataDB {
             request.Mode = type;
             request.CommandType = System.Data.CommandType.Text;
 
-            AppendCondition(where, new FilterClauseBuilder(dialect, type, alias, options.Filter, request.Parameters, par).Sql);
+            AppendCondition(where, new FilterClauseBuilder(dialect, type, alias, options.Filter, request.Parameters, placeholderFormat).Sql);
             if (!string.IsNullOrEmpty(options.Search)) {
                 var columns = new List<string>();
                 foreach (ModelElement element in type.Members) {
@@ -163,7 +163,7 @@ namespace Galtario.Data.ODataDB {
                 foreach (KeyValuePair<string, object> argument in arguments)
                     if (string.Equals(argument.Key, parameter.Name, StringComparison.OrdinalIgnoreCase)) value = argument.Value;
                 if (values.Length > 0) values.Append(", ");
-                values.AppendFormat(CultureInfo.InvariantCulture, par, request.Parameters.Count);
+                values.AppendFormat(CultureInfo.InvariantCulture, placeholderFormat, request.Parameters.Count);
                 request.Parameters.Add(new OdbcParameter(string.Format(CultureInfo.InvariantCulture, dialect.ParameterFormat, request.Parameters.Count), value) { DbType = parameter.DatabaseField.DbType });
             }
             request.CommandType = System.Data.CommandType.Text;
@@ -246,7 +246,7 @@ namespace Galtario.Data.ODataDB {
                 NavigationMapping field = fields[i];
                 if (!string.IsNullOrEmpty(keys[i].Key) && !TryGetColumn(type, keys[i].Key, out field))
                     throw new HttpStatusException(HttpStatusCode.BadRequest, keys[i].Key);
-                ODataCommandBuilder.AppendCondition(where, parameters, alias + "." + field.DatabaseField.DelimitedName, field.DatabaseField.DbType, keys[i].Value, dialect.ParameterFormat, par);
+                ODataCommandBuilder.AppendCondition(where, parameters, alias + "." + field.DatabaseField.DelimitedName, field.DatabaseField.DbType, keys[i].Value, dialect.ParameterFormat, placeholderFormat);
             }
         }
 
@@ -361,7 +361,7 @@ namespace Galtario.Data.ODataDB {
                     string[] pair = option.Split('=', 2);
                     string value = pair.Length == 2 ? pair[1] : null;
                     switch (pair[0].Trim().ToLowerInvariant()) {
-                        case "$filter": AppendCondition(childWhere, new FilterClauseBuilder(dialect, target, next, value, child.Parameters, par).Sql); break;
+                        case "$filter": AppendCondition(childWhere, new FilterClauseBuilder(dialect, target, next, value, child.Parameters, placeholderFormat).Sql); break;
                         case "$select": select = value; break;
                         case "$orderby": orderBy = value; break;
                         case "$expand": childExpand = value; break;
