@@ -28,15 +28,15 @@ namespace Galtario.Data.ODataDB {
         }
 
         private void Process() {
-            var dax = new QueryRequest(this.RequestMessage.Method, this.RequestMessage.Url, this.RequestMessage.Content, this.state);
-            new ODataRequestTranslator(dax);
+            var request = new QueryRequest(this.RequestMessage.Method, this.RequestMessage.Url, this.RequestMessage.Content, this.state);
+            new ODataRequestTranslator(request);
 
-            var baseUrl = this.connector.GetParameterPrefix();
+            var placeholderFormat = this.connector.GetParameterPrefix();
             // Counts, raw values and function values skip feed writing and come from a single
             // scalar, the first two as plain text.
-            if (dax.IsCount || dax.IsRawValue || dax.Context != null) {
-                WriteScalarResult(dax);
-            } else if (!this.connector.ExecuteScalar(string.Empty, System.Data.CommandType.Text, false, this.WriteFeed<QueryRequest>, ref dax)) {
+            if (request.IsCount || request.IsRawValue || request.Context != null) {
+                WriteScalarResult(request);
+            } else if (!this.connector.ExecuteScalar(string.Empty, System.Data.CommandType.Text, false, this.WriteFeed<QueryRequest>, ref request)) {
                 throw new HttpStatusException(System.Net.HttpStatusCode.InternalServerError, this.connector.LastError);
             }
 
@@ -243,7 +243,7 @@ namespace Galtario.Data.ODataDB {
         private static bool ReadRows(System.Data.IDataReader reader, ODataJsonWriter writer, DerivedEntityType entityType, IList<NavigationMapping> columns, string pathFormat, long top, bool hasNextLink, IList<ChildRequest> children, bool isReference, ref long recordCount) {
             bool hasKeys = false;
             string name;
-            NavigationMapping type;
+            NavigationMapping column;
             Type netType;
             int index;
             FeedEntry meta;
@@ -270,19 +270,19 @@ namespace Galtario.Data.ODataDB {
                     continue;
                 }
                 name = reader.GetName(index);
-                if (entityType != null && entityType.TryGetAssociation(name, out type)) {
-                } else if (entityType != null && entityType.ParentType != null && entityType.ParentType.TryGetAssociation(name, out type)) {
+                if (entityType != null && entityType.TryGetAssociation(name, out column)) {
+                } else if (entityType != null && entityType.ParentType != null && entityType.ParentType.TryGetAssociation(name, out column)) {
                 } else {
-                    type = new NavigationMapping() { Name = System.Xml.XmlConvert.EncodeName(name) };
+                    column = new NavigationMapping() { Name = System.Xml.XmlConvert.EncodeName(name) };
                     netType = reader.GetFieldType(index);
-                    type.Facets.PrimitiveKind = EdmTypeMapper.GetEdmKind(netType);
+                    column.Facets.PrimitiveKind = EdmTypeMapper.GetEdmKind(netType);
                     // A field type with no EDM kind is sealed and left out of the written
                     // properties, except plain object fields, which are still written.
-                    if (type.Facets.PrimitiveKind == Galtario.Data.ODataModel.EdmPrimitiveTypeKind.None && netType != typeof(object)) {
-                        type.IsSealed = true;
+                    if (column.Facets.PrimitiveKind == Galtario.Data.ODataModel.EdmPrimitiveTypeKind.None && netType != typeof(object)) {
+                        column.IsSealed = true;
                     }
                 }
-                columns.Add(type);
+                columns.Add(column);
             }
 
             // Reads up to top rows; e.g. top 10 reads index 0..9. With a next link one more row is
@@ -386,21 +386,21 @@ namespace Galtario.Data.ODataDB {
 
         private static string BuildKey(FeedEntry entry, IList<int> indexes) {
             int index;
-            StringBuilder idA = new StringBuilder();
+            StringBuilder key = new StringBuilder();
 
             using (var iterator = indexes.GetEnumerator()) {
                 while (iterator.MoveNext()) {
                     index = iterator.Current;
-                    if (idA.Length > 0) {
-                        idA.Append('\t');
+                    if (key.Length > 0) {
+                        key.Append('\t');
                     }
                     if (entry.Properties[index].Value != null) {
-                        idA.Append(entry.Properties[index].Value.ToString());
+                        key.Append(entry.Properties[index].Value.ToString());
                     }
                 }
             }
 
-            return idA.ToString();
+            return key.ToString();
         }
 
         /// <summary>
@@ -423,17 +423,17 @@ namespace Galtario.Data.ODataDB {
 
             // The key text is built the same way as the child row keys, with tabs between values,
             // so a parent entry finds the child rows that share its join values.
-            var idA = new StringBuilder();
+            var key = new StringBuilder();
             foreach (var element in child.KeyIndexes) {
                 int index = element;
-                if (idA.Length > 0) {
-                    idA.Append('\t');
+                if (key.Length > 0) {
+                    key.Append('\t');
                 }
                 if (entry.Properties[index].Value != null) {
-                    idA.Append(entry.Properties[index].Value.ToString());
+                    key.Append(entry.Properties[index].Value.ToString());
                 }
             }
-            return idA.ToString();
+            return key.ToString();
         }
     }
 }
