@@ -17,9 +17,9 @@ internal class ODataBatchProcessor
 	{
         // The processor instance is passed by ref as the callback state; ExecuteBatch runs against
         // the command the handler supplies.
-        var x = new ODataBatchProcessor(context, requestMessage, responseMessage);
+        var processor = new ODataBatchProcessor(context, requestMessage, responseMessage);
 		// A false result from the handler becomes a 500 carrying the handler's last error.
-		if (!context.Connection.ExecuteScalar(string.Empty, CommandType.Text, false, x.ExecuteBatch, ref x))
+		if (!context.Connection.ExecuteScalar(string.Empty, CommandType.Text, false, processor.ExecuteBatch, ref processor))
 		{
 			throw new HttpStatusException(System.Net.HttpStatusCode.InternalServerError, context.Connection.LastError);
 		}
@@ -27,8 +27,8 @@ internal class ODataBatchProcessor
 
     internal static void HandleOperation(RequestState context, IODataMessage requestMessage, IODataMessage responseMessage)
     {
-        var x = new ODataBatchProcessor(context, requestMessage, responseMessage);
-        if (!context.Connection.ExecuteScalar(string.Empty, CommandType.Text, true, x.ExecuteOperation, ref x))
+        var processor = new ODataBatchProcessor(context, requestMessage, responseMessage);
+        if (!context.Connection.ExecuteScalar(string.Empty, CommandType.Text, true, processor.ExecuteOperation, ref processor))
         {
             // Raise a generic 500 only when no specific status was set. ExecuteOperation already
             // throws with its own status, so this avoids masking it.
@@ -118,9 +118,9 @@ internal class ODataBatchProcessor
     private bool ExecuteCommand(DbCommand command, IODataMessage requestMessage, IODataMessage responseMessage)
     {
         ServiceRequest commands = null;
-        // commandHeaders and ifMatchMissing only change for update verbs. Delete and insert always
+        // allowUpdate and ifMatchMissing only change for update verbs. Delete and insert always
         // build with true and false.
-        bool commandHeaders = true, result = false, ifMatchMissing = false;
+        bool allowUpdate = true, result = false, ifMatchMissing = false;
 
         try
         {
@@ -143,11 +143,11 @@ internal class ODataBatchProcessor
                 case "PUT":
                 case "PATCH":
                 case "MERGE":
-                    // An If-None-Match of exactly "*" (ordinal match) clears commandHeaders. Any
+                    // An If-None-Match of exactly "*" (ordinal match) clears allowUpdate. Any
                     // other value, or no header, leaves it true.
-                    commandHeaders = !string.Equals(requestMessage.GetHeader("If-None-Match"), "*", StringComparison.Ordinal);
+                    allowUpdate = !string.Equals(requestMessage.GetHeader("If-None-Match"), "*", StringComparison.Ordinal);
                     ifMatchMissing = string.IsNullOrEmpty(requestMessage.GetHeader("If-Match"));
-                    commands = _commandBuilder.BuildOperationCommands(requestMessage.Method, requestMessage.Url, requestMessage, commandHeaders, ifMatchMissing);
+                    commands = _commandBuilder.BuildOperationCommands(requestMessage.Method, requestMessage.Url, requestMessage, allowUpdate, ifMatchMissing);
                     // Only the update path maps a null build result to 400. Delete and insert pass
                     // null on and get 404 from their handlers.
                     if (commands == null)
