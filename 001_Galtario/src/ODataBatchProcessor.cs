@@ -187,7 +187,7 @@ internal class ODataBatchProcessor
         var reader = command.ExecuteReader(CommandBehavior.Default);
         try
         {
-            ODataRequestProcessor.ReadRows(reader, writer, commands.Format, (IList<NavigationMapping>)commands.Changes, resourcePath);
+            ODataRequestProcessor.ReadRows(reader, writer, commands.Format, commands.Changes, resourcePath);
         }
         finally
         {
