@@ -60,8 +60,8 @@ internal class ServiceRequest
     internal DbCommandInfo TertiaryCommand { get { return tertiaryCommand; } }
     internal DbCommandInfo QuaternaryCommand { get { return quaternaryCommand; } }
     internal DbCommandInfo QuinaryCommand { get { return quinaryCommand; } }
-    internal bool IncludeMetadata { get { return includeMetadata; } set { includeMetadata = value; } }
-    internal bool IncludeEntries { get { return includeEntries; } set { includeEntries = value; } }
+    internal bool AllowInsert { get { return allowInsert; } set { allowInsert = value; } }
+    internal bool AllowUpdate { get { return allowUpdate; } set { allowUpdate = value; } }
     internal bool HasContent { get { return hasContent; } set { hasContent = value; } }
     internal object Argument
     {
@@ -83,8 +83,8 @@ internal class ServiceRequest
     private DbCommandInfo tertiaryCommand = new DbCommandInfo();
     private DbCommandInfo quaternaryCommand = new DbCommandInfo();
     private DbCommandInfo quinaryCommand = new DbCommandInfo();
-    private bool includeMetadata = true;
-    private bool includeEntries = true;
+    private bool allowInsert = true;
+    private bool allowUpdate = true;
     private System.Collections.Generic.List<NavigationMapping> changes = new System.Collections.Generic.List<NavigationMapping>();
     private System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<NavigationMapping, object>> argumentPairs = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<NavigationMapping, object>>();
     

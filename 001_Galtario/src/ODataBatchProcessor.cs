@@ -352,7 +352,7 @@ internal class ODataBatchProcessor
         }
 
         var updateFailed = false;
-        if (commands.IncludeEntries)
+        if (commands.AllowUpdate)
         {
             // The secondary command is the update. Its affected-row count decides between
             // representation, 404 and upsert.
@@ -366,9 +366,9 @@ internal class ODataBatchProcessor
             if (recordCount > 0)
                 return ReturnEntityRepresentation(command, commands, responseMessage, System.Net.HttpStatusCode.OK);
 
-            // No row updated and no IncludeMetadata gives 404. Otherwise the flow falls through to
+            // No row updated and no AllowInsert gives 404. Otherwise the flow falls through to
             // the insert/lookup logic below.
-            if (!commands.IncludeMetadata)
+            if (!commands.AllowInsert)
             {
                 responseMessage.StatusCode = (int)System.Net.HttpStatusCode.NotFound;
                 return true;
@@ -381,9 +381,9 @@ internal class ODataBatchProcessor
         {
             if (!updateFailed)
             {
-                // This branch is reached only when no update ran. Without IncludeMetadata there is
+                // This branch is reached only when no update ran. Without AllowInsert there is
                 // nothing to do, so 204.
-                if (!commands.IncludeMetadata)
+                if (!commands.AllowInsert)
                 {
                     responseMessage.StatusCode = (int)System.Net.HttpStatusCode.NoContent;
                     return true;

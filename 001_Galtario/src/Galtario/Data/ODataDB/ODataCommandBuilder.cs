@@ -120,7 +120,7 @@ namespace Galtario.Data.ODataDB
 
         internal ServiceRequest BuildOperationCommands(string operation, Uri url, IODataMessage message, bool allowUpdate, bool allowInsert)
         {
-            ServiceRequest request = new ServiceRequest() { IncludeEntries = allowUpdate, IncludeMetadata = allowInsert };
+            ServiceRequest request = new ServiceRequest() { AllowUpdate = allowUpdate, AllowInsert = allowInsert };
             if (!TryResolveTarget(url, this.state.ServiceRoot, this.state.Container, out DataBinding import, out EntityType set, request.ArgumentPairs))
             {
                 return null;
