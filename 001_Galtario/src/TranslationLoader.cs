@@ -114,19 +114,19 @@ internal class TranslationLoader
         }
     }
 
-    internal void AddContainer(SchemaContainer o)
+    internal void AddContainer(SchemaContainer container)
     {
-        _Containers.Add(o);
+        _Containers.Add(container);
         // A null namespace is keyed as "", matching how TryGetContainer maps null or empty ids; a
         // duplicate name replaces the earlier lookup entry but both stay in the list.
-        _ContainersByName[o.NamespaceName ?? ""] = o;
+        _ContainersByName[container.NamespaceName ?? ""] = container;
     }
 
-    internal bool TryGetContainer(string id, out SchemaContainer o)
+    internal bool TryGetContainer(string id, out SchemaContainer container)
     {
         if (string.IsNullOrEmpty(id))
             id = "";
-        return (_ContainersByName.TryGetValue(id, out o));
+        return (_ContainersByName.TryGetValue(id, out container));
     }
 
     internal void AddItem(SchemaElement element)
@@ -241,14 +241,14 @@ internal class TranslationLoader
         return result;
     }
 
-    internal string MakeUniqueName(string dn, string name)
+    internal string MakeUniqueName(string prefix, string name)
     {
         var orig = EncodeXmlName(name);
         name = orig;
         var n = 0;
-        // Appends 1, 2, ... until dn + name is unused, e.g. "Order" then "Order1"; the caller's dn
+        // Appends 1, 2, ... until prefix + name is unused, e.g. "Order" then "Order1"; the caller's prefix
         // must already include any separator, since none is added here.
-        while (_ItemsByName.ContainsKey(dn + name))
+        while (_ItemsByName.ContainsKey(prefix + name))
         {
             n++;
             name = orig + n.ToString("G", CultureInfo.InvariantCulture);
@@ -294,20 +294,20 @@ internal class TranslationLoader
         }
     }
 
-    internal void ApplyTranslations(string xx)
+    internal void ApplyTranslations(string language)
     {
-        var t = DatabaseModel;
+        var database = DatabaseModel;
         // Skips work when this language is already applied, and leaves everything untouched when
         // there are no translated databases.
-        if (t.Translations.Language == xx)
+        if (database.Translations.Language == language)
             return;
-        var entries = t.Translations.entries;
+        var entries = database.Translations.entries;
         if (entries.Count == 0)
             return;
 
         // Language is recorded before the members are rewritten, so a repeated call with the same
         // language returns early.
-        t.Translations.Language = xx;
+        database.Translations.Language = language;
 
         foreach (var descriptor in CurrentItem.Members)
         {
@@ -322,13 +322,13 @@ internal class TranslationLoader
             if (dbObject != null && item.LocalName != dbObject.Name)
                 objectName = dbObject.Name;
 
-            DescriptionEntry xd;
-            if (t.Translations.TryGetValue(schemaName, item.LocalName, out xd)
-                || (objectName != null && t.Translations.TryGetValue(schemaName, objectName, out xd)))
+            DescriptionEntry translation;
+            if (database.Translations.TryGetValue(schemaName, item.LocalName, out translation)
+                || (objectName != null && database.Translations.TryGetValue(schemaName, objectName, out translation)))
             {
-                descriptor.Path = xd.Name;
-                descriptor.Url = xd.Desc;
-                descriptor.Version = xd.Comment;
+                descriptor.Path = translation.Name;
+                descriptor.Url = translation.Desc;
+                descriptor.Version = translation.Comment;
             }
             else
             {
@@ -342,13 +342,13 @@ internal class TranslationLoader
             {
                 foreach (var parameter in function.Parameters)
                 {
-                    DescriptionEntry p1;
-                    if (t.Translations.TryGetValue(schemaName, item.LocalName, parameter.Name, out p1)
+                    DescriptionEntry parameterTranslation;
+                    if (database.Translations.TryGetValue(schemaName, item.LocalName, parameter.Name, out parameterTranslation)
                         || (objectName != null && parameter.DatabaseField != null
-                            && t.Translations.TryGetValue(schemaName, objectName, parameter.DatabaseField.Name, out p1)))
+                            && database.Translations.TryGetValue(schemaName, objectName, parameter.DatabaseField.Name, out parameterTranslation)))
                     {
-                        parameter.NamespaceName = p1.Name;
-                        parameter.Alias = p1.Desc;
+                        parameter.NamespaceName = parameterTranslation.Name;
+                        parameter.Alias = parameterTranslation.Desc;
                     }
                     else
                     {
@@ -373,11 +373,11 @@ internal class TranslationLoader
 
             foreach (var member in entityType.Members)
             {
-                DescriptionEntry pz;
-                if (t.Translations.TryGetValue(schemaName, item.LocalName, member.Name, out pz))
+                DescriptionEntry memberTranslation;
+                if (database.Translations.TryGetValue(schemaName, item.LocalName, member.Name, out memberTranslation))
                 {
-                    member.NamespaceName = pz.Name;
-                    member.Alias = pz.Desc;
+                    member.NamespaceName = memberTranslation.Name;
+                    member.Alias = memberTranslation.Desc;
                     continue;
                 }
 
@@ -385,10 +385,10 @@ internal class TranslationLoader
                 // underlying column name.
                 var navigation = member as NavigationMapping;
                 if (objectName != null && navigation != null && navigation.DatabaseField != null
-                    && t.Translations.TryGetValue(schemaName, objectName, navigation.DatabaseField.Name, out pz))
+                    && database.Translations.TryGetValue(schemaName, objectName, navigation.DatabaseField.Name, out memberTranslation))
                 {
-                    member.NamespaceName = pz.Name;
-                    member.Alias = pz.Desc;
+                    member.NamespaceName = memberTranslation.Name;
+                    member.Alias = memberTranslation.Desc;
                 }
                 else
                 {
@@ -407,7 +407,7 @@ internal class TranslationLoader
         {
             if (entry.ColumnName == null || entry.ObjectSchema == null || entry.ObjectName == null)
                 continue;
-            if (entry.Language != xx || entry.Name == null)
+            if (entry.Language != language || entry.Name == null)
                 continue;
 
             SchemaContainer container;
