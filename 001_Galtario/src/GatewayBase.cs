@@ -17,7 +17,7 @@ internal class GatewayBase
     private static string registrationFile;
     private static int ClientsAllowed = 2;
     private static string regKey;
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> imageEditPages = new System.Collections.Concurrent.ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> editPages = new System.Collections.Concurrent.ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, System.Globalization.CultureInfo> customCultures = new System.Collections.Concurrent.ConcurrentDictionary<string, System.Globalization.CultureInfo>
     {
         ["dbo"] = null,
@@ -62,7 +62,7 @@ internal class GatewayBase
         Initialize();
     }
 
-    private static readonly char[] DataSourceNamePrefix = { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9' };
+    private static readonly char[] Digits = { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9' };
 
     private static void Initialize()
     {
@@ -213,7 +213,7 @@ internal class GatewayBase
             text = File.ReadAllText(fileName);
         }
 
-        imageEditPages[key] = text;
+        editPages[key] = text;
 
         invalidationToken = HostEnvironment.WebRootFileProvider.Watch(fileKey);
 
@@ -232,7 +232,7 @@ internal class GatewayBase
 
         string text;
 
-        if (!imageEditPages.TryGetValue(requestPage, out text))
+        if (!editPages.TryGetValue(requestPage, out text))
             text = GetEditPage(requestPage);
 
         return string.IsNullOrEmpty(text)
@@ -240,21 +240,21 @@ internal class GatewayBase
             : httpContext.Response.WriteAsync(text);
     }
 
-    protected static Task WriteResponse(HttpResponse page, int statusCode, System.Collections.Generic.IDictionary<string, string> headers, string message)
+    protected static Task WriteResponse(HttpResponse response, int statusCode, System.Collections.Generic.IDictionary<string, string> headers, string message)
     {
-        if (page.StatusCode != 0 && statusCode != 0 && statusCode != 200)
-            page.StatusCode = statusCode;
+        if (response.StatusCode != 0 && statusCode != 0 && statusCode != 200)
+            response.StatusCode = statusCode;
 
         if (headers != null)
         {
             foreach (var respHeader in headers)
                 if (string.Equals(respHeader.Key, "Content-Type", StringComparison.OrdinalIgnoreCase))
-                    page.ContentType = respHeader.Value;
+                    response.ContentType = respHeader.Value;
                 else
-                    page.Headers[respHeader.Key] = respHeader.Value;
+                    response.Headers[respHeader.Key] = respHeader.Value;
         }
 
-        return string.IsNullOrEmpty(message) ? Task.CompletedTask : page.WriteAsync(message);
+        return string.IsNullOrEmpty(message) ? Task.CompletedTask : response.WriteAsync(message);
     }
 
     protected static Task WriteErrorResponse(HttpResponse response, HttpStatusCode statusCode, string errorResponse)
@@ -308,17 +308,17 @@ internal class GatewayBase
         return true;
     }
 
-    protected static bool IsLoginFailure(string exetext)
+    protected static bool IsLoginFailure(string message)
     {
-        if (exetext == null) return false;
+        if (message == null) return false;
 
-        if (exetext.IndexOf("Login failed", StringComparison.OrdinalIgnoreCase) >= 0 ||
-            exetext.IndexOf("Access denied", StringComparison.OrdinalIgnoreCase) >= 0) return true;
+        if (message.IndexOf("Login failed", StringComparison.OrdinalIgnoreCase) >= 0 ||
+            message.IndexOf("Access denied", StringComparison.OrdinalIgnoreCase) >= 0) return true;
 
-        return exetext.IndexOf("FATAL: 28P01:", StringComparison.OrdinalIgnoreCase) >= 0;
+        return message.IndexOf("FATAL: 28P01:", StringComparison.OrdinalIgnoreCase) >= 0;
     }
 
-    protected static bool TryGetRequestConnection(Microsoft.AspNetCore.Http.HttpRequest Request, string apiName, out DatabaseConnector connection, out string username)
+    protected static bool TryGetRequestConnection(Microsoft.AspNetCore.Http.HttpRequest request, string apiName, out DatabaseConnector connection, out string username)
     {
         string providerName, connectionString, password;
         connection = null;
@@ -332,7 +332,7 @@ internal class GatewayBase
             return false;
         }
 
-        if (TryParseBasicAuth((string)Request.Headers["Authorization"], out username, out password))
+        if (TryParseBasicAuth((string)request.Headers["Authorization"], out username, out password))
         {
             connectionString = ConnectionStringHelper.ApplyCredentials(providerName, connectionString, username, password);
         }
@@ -360,11 +360,11 @@ internal class GatewayBase
         return true;
     }
 
-    protected static string[] SplitList(string exetext)
+    protected static string[] SplitList(string text)
     {
-        if (string.IsNullOrEmpty(exetext)) return new string[] { };
+        if (string.IsNullOrEmpty(text)) return new string[] { };
 
-        return exetext.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        return text.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
     }
 
     protected static System.Globalization.CultureInfo GetCulture(string key)
@@ -381,7 +381,7 @@ internal class GatewayBase
             return cultureInfo;
         }
 
-        if (key.IndexOfAny(DataSourceNamePrefix) > 0)
+        if (key.IndexOfAny(Digits) > 0)
         {
             customCultures[key] = null;
             return null;
