@@ -246,7 +246,7 @@ namespace Galtario.Data.ODataDB {
             NavigationMapping column;
             Type netType;
             int index;
-            FeedEntry meta;
+            FeedEntry entry;
             string path;
 
             // Entry links are written only when the entity has key properties, has no ToEnd, and
@@ -288,24 +288,24 @@ namespace Galtario.Data.ODataDB {
             // Reads up to top rows; e.g. top 10 reads index 0..9. With a next link one more row is
             // read below only to learn whether more data remains.
             for (index = 0; index <= top - 1 && reader.Read(); index++) {
-                meta = new FeedEntry();
+                entry = new FeedEntry();
 
                 // Reference-only feeds skip property reading unless keys are available to build
                 // the edit link.
                 if (!isReference | hasKeys) {
                     path = null;
-                    ReadProperties(reader, entityType, columns, meta.Properties, ref path);
+                    ReadProperties(reader, entityType, columns, entry.Properties, ref path);
                     if (hasKeys) {
-                        meta.EditLink = new Uri(string.Format(CultureInfo.InvariantCulture, pathFormat, path), UriKind.Absolute);
+                        entry.EditLink = new Uri(string.Format(CultureInfo.InvariantCulture, pathFormat, path), UriKind.Absolute);
                     }
                     // A reference is written with its address only.
                     if (isReference) {
-                        meta.Properties = null;
+                        entry.Properties = null;
                     }
                 }
 
-                writer.WriteEntry(meta);
-                WriteExpansions(writer, children, meta);
+                writer.WriteEntry(entry);
+                WriteExpansions(writer, children, entry);
                 writer.CloseScope();
                 recordCount = recordCount + 1;
             }
