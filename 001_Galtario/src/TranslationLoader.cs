@@ -237,8 +237,7 @@ internal class TranslationLoader
     {
         // EncodeName leaves ':', '.' and '-' intact, so they are escaped too, e.g. "a.b" becomes
         // "a_x002E_b", keeping the result free of qualifier separators.
-        var result = XmlConvert.EncodeName(csdl).Replace(":", "_x003A_").Replace(".", "_x002E_").Replace("-", "_x002D_");
-        return result;
+        return XmlConvert.EncodeName(csdl).Replace(":", "_x003A_").Replace(".", "_x002E_").Replace("-", "_x002D_");
     }
 
     internal string MakeUniqueName(string prefix, string name)
