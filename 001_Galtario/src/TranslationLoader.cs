@@ -233,11 +233,11 @@ internal class TranslationLoader
         return container != null;
     }
 
-    internal string EncodeXmlName(string csdl)
+    internal string EncodeXmlName(string name)
     {
         // EncodeName leaves ':', '.' and '-' intact, so they are escaped too, e.g. "a.b" becomes
         // "a_x002E_b", keeping the result free of qualifier separators.
-        return XmlConvert.EncodeName(csdl).Replace(":", "_x003A_").Replace(".", "_x002E_").Replace("-", "_x002D_");
+        return XmlConvert.EncodeName(name).Replace(":", "_x003A_").Replace(".", "_x002E_").Replace("-", "_x002D_");
     }
 
     internal string MakeUniqueName(string prefix, string name)
