@@ -3,15 +3,15 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>
-/// Paging details of a result feed: its id, link to the next page, item count and own link.
+/// Paging details of a result feed: its id, context link, item count and link to the next page.
 /// </summary>
-[DebuggerDisplay("{Id} : {NextPageLink}")]
+[DebuggerDisplay("{Id} : {ContextLink}")]
 internal class FeedPage
 {
 	private Uri _id;
-	private Uri _nextPageLink;
+	private Uri _contextLink;
 	private long _itemCount;
-	private Uri _selfLink;
+	private Uri _nextLink;
 	private long? _count;
 
 	internal Uri Id
@@ -20,10 +20,10 @@ internal class FeedPage
 		set { this._id = value; }
 	}
 
-	internal Uri NextPageLink
+	internal Uri ContextLink
 	{
-		get { return this._nextPageLink; }
-		set { this._nextPageLink = value; }
+		get { return this._contextLink; }
+		set { this._contextLink = value; }
 	}
 
 	internal long ItemCount
@@ -32,10 +32,10 @@ internal class FeedPage
 		set { this._itemCount = value; }
 	}
 
-	internal Uri SelfLink
+	internal Uri NextLink
 	{
-		get { return this._selfLink; }
-		set { this._selfLink = value; }
+		get { return this._nextLink; }
+		set { this._nextLink = value; }
 	}
 
 	internal long? Count

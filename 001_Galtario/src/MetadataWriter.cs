@@ -101,7 +101,7 @@ internal class MetadataWriter
     {
         message.StatusCode = (int)HttpStatusCode.OK;
         var writer = new ODataJsonWriter(message);
-        writer.WriteFeedStart(new FeedPage() { Id = serviceRoot, NextPageLink = new Uri(serviceRoot, "$metadata") });
+        writer.WriteFeedStart(new FeedPage() { Id = serviceRoot, ContextLink = new Uri(serviceRoot, "$metadata") });
 
         foreach (var member in model.CurrentItem.Members)
         {

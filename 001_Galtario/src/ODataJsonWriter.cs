@@ -54,10 +54,10 @@ class ODataJsonWriter
             {
                 return;
             }
-            if (feed.SelfLink != null)
+            if (feed.NextLink != null)
             {
                 buffer.Append(",\"@odata.nextLink\":\"");
-                buffer.Append(feed.SelfLink);
+                buffer.Append(feed.NextLink);
                 buffer.Append("\"");
             }
             buffer.AppendLine("}");
@@ -75,10 +75,10 @@ class ODataJsonWriter
             return;
         }
         buffer.Append("{");
-        if (feed.NextPageLink != null)
+        if (feed.ContextLink != null)
         {
             buffer.Append("\"@odata.context\":\"");
-            buffer.Append(feed.NextPageLink.ToString());
+            buffer.Append(feed.ContextLink.ToString());
             buffer.Append("\",");
         }
         if (feed.Count.HasValue)

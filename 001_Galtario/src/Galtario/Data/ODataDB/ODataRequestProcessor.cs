@@ -92,7 +92,7 @@ namespace Galtario.Data.ODataDB {
             // for odata.metadata=none.
             if (state.Accept != null && state.Accept.IndexOf("odata.metadata=none", StringComparison.InvariantCulture) < 0) {
                 string typeName = request.NavigationSource?.TypeName ?? request.NavigationSource?.Path?.Facets.ElementType?.Element?.QualifiedName ?? request.Options?.Name;
-                result.NextPageLink = new Uri(state.ServiceRoot, "$metadata#" + typeName);
+                result.ContextLink = new Uri(state.ServiceRoot, "$metadata#" + typeName);
             }
 
             // $count=true counts every row the filter keeps, before paging.
@@ -113,9 +113,9 @@ namespace Galtario.Data.ODataDB {
                 using (var reader = command.ExecuteReader()) {
                     long recordCount = result.ItemCount;
                     // ReadRows returns false only when a next link was requested and rows remain
-                    // past the page, so SelfLink is set only then.
+                    // past the page, so NextLink is set only then.
                     if (!ReadRows(reader, writer, request.Mode, request.Changes, collectionPath, request.Top, request.NextLink != null, request.Children, request.IsReference, ref recordCount)) {
-                        result.SelfLink = request.NextLink;
+                        result.NextLink = request.NextLink;
                     }
                     result.ItemCount = recordCount;
                 }
