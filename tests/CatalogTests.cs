@@ -88,8 +88,8 @@ public class CatalogTests
     <EntityContainer Name=""Container""><EntitySet Name=""Customers"" EntityType=""NS.Customer""/></EntityContainer>
   </Schema></edmx:DataServices></edmx:Edmx>");
 
-        model.TryGetComplexType("NS.Customer", out var customer);
-        model.TryGetComplexType("NS.Party", out var party);
+        model.TryGetEntityType("NS.Customer", out var customer);
+        model.TryGetEntityType("NS.Party", out var party);
         Assert.Same(party, customer.ParentType);
         model.TryGetItem("NS.Color", out var color);
         Assert.Equal(new[] { "Red", "Blue" }, ((EnumType)color).Members.Select(m => m.Name));

@@ -465,7 +465,7 @@ internal class MetadataReader
 
                 // This lookup is not deferred. An entity type that is unknown at this point leaves
                 // BaseType null and is noted.
-                if (_loader.TryGetComplexType(attribute.Value, out type))
+                if (_loader.TryGetEntityType(attribute.Value, out type))
                 {
                     entitySet.BaseType = type;
                     type.EntityTypes.Add(entitySet);
@@ -542,7 +542,7 @@ internal class MetadataReader
                 hasOperation = true;
                 FunctionDefinition operation;
 
-                if (_loader.TryGetAssociationType(attribute.Value, out operation))
+                if (_loader.TryGetOperation(attribute.Value, out operation))
                 {
                     binding.Operation = operation;
                     operation.Associations.Add(binding);
@@ -673,7 +673,7 @@ internal class MetadataReader
             {
                 DerivedEntityType type;
 
-                if (_loader.TryGetComplexType(attribute.Value, out type))
+                if (_loader.TryGetEntityType(attribute.Value, out type))
                 {
                     singleton.Entities = type;
                     continue;
@@ -818,7 +818,7 @@ internal class MetadataReader
 
                 // When the base type is already known it is linked now. Otherwise the name is
                 // queued with this type, and the deferred pass links it.
-                if (_loader.TryGetComplexType(attribute.Value, out baseType))
+                if (_loader.TryGetEntityType(attribute.Value, out baseType))
                 {
                     ty.ParentType = baseType;
                     continue;

@@ -162,54 +162,54 @@ internal class TranslationLoader
         return _ItemsByName.TryGetValue(name, out element);
     }
 
-    internal bool TryGetEntityType(string name, out StructuredType entityType)
+    internal bool TryGetStructuredType(string name, out StructuredType structuredType)
+    {
+        structuredType = null;
+        SchemaElement element;
+        if (!TryGetItem(name, out element))
+            return false;
+        structuredType = element as StructuredType;
+        return structuredType != null;
+    }
+
+    internal bool TryGetEntityType(string name, out DerivedEntityType entityType)
     {
         entityType = null;
         SchemaElement element;
         if (!TryGetItem(name, out element))
             return false;
-        entityType = element as StructuredType;
+        entityType = element as DerivedEntityType;
         return entityType != null;
     }
 
-    internal bool TryGetComplexType(string name, out DerivedEntityType complexType)
+    internal bool TryGetComplexType(string name, out ComplexHandler complexType)
     {
         complexType = null;
         SchemaElement element;
         if (!TryGetItem(name, out element))
             return false;
-        complexType = element as DerivedEntityType;
+        complexType = element as ComplexHandler;
         return complexType != null;
     }
 
-    internal bool TryGetEntitySet(string name, out ComplexHandler entitySet)
+    internal bool TryGetOperation(string name, out FunctionDefinition operation)
     {
-        entitySet = null;
+        operation = null;
         SchemaElement element;
         if (!TryGetItem(name, out element))
             return false;
-        entitySet = element as ComplexHandler;
-        return entitySet != null;
+        operation = element as FunctionDefinition;
+        return operation != null;
     }
 
-    internal bool TryGetAssociationType(string name, out FunctionDefinition association)
+    internal bool TryGetEnumType(string name, out EnumType enumType)
     {
-        association = null;
+        enumType = null;
         SchemaElement element;
         if (!TryGetItem(name, out element))
             return false;
-        association = element as FunctionDefinition;
-        return association != null;
-    }
-
-    internal bool TryGetNavigationProperty(string name, out EnumType navigation)
-    {
-        navigation = null;
-        SchemaElement element;
-        if (!TryGetItem(name, out element))
-            return false;
-        navigation = element as EnumType;
-        return navigation != null;
+        enumType = element as EnumType;
+        return enumType != null;
     }
 
     internal bool TryGetModelItem(string name, out EntityContainer container)
