@@ -898,7 +898,7 @@ internal class MetadataReader
                     // names an inherited or missing property is noted.
                     if (ty.TryGetChild(attribute.Value, out property))
                     {
-                        ty.OwnedProperties.Add(property);
+                        ty.KeyProperties.Add(property);
                         continue;
                     }
 

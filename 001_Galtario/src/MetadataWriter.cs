@@ -548,7 +548,7 @@ internal class MetadataWriter
         /// <summary>
         /// Sets DatabaseObject on the entity type, operation and result type read back, the
         /// column on each property and the parameter on each operation parameter. Key properties
-        /// are marked IsOptional, as the query code reads keys, identity columns being FromEnd
+        /// are marked IsKey, as the query code reads keys, identity columns being FromEnd
         /// already; columns not to select are sealed. The object's Tag holds its operation.
         /// </summary>
         internal void Bind(TranslationLoader model)
@@ -590,9 +590,9 @@ internal class MetadataWriter
             var entityType = element as DerivedEntityType;
             if (entityType != null)
             {
-                foreach (var property in entityType.OwnedProperties)
+                foreach (var property in entityType.KeyProperties)
                 {
-                    property.IsOptional = true;
+                    property.IsKey = true;
                 }
             }
         }

@@ -247,7 +247,7 @@ internal class DerivedEntityType : StructuredType
     NavigationMapping _toEnd;
     readonly List<DerivedEntityType> _derivedTypes = new List<DerivedEntityType>();
     readonly List<EntityType> _entityTypes = new List<EntityType>();
-    readonly List<NavigationMapping> _ownedProperties = new List<NavigationMapping>();
+    readonly List<NavigationMapping> _keyProperties = new List<NavigationMapping>();
     readonly List<List<NavigationMapping>> _propertyGroups = new List<List<NavigationMapping>>();
 
     internal DerivedEntityType(SchemaContainer x) : base(x, SchemaElementKind.Entity)
@@ -308,8 +308,8 @@ internal class DerivedEntityType : StructuredType
         }
     }
     /// <summary>
-    /// After the base class adds the child, a navigation mapping is also recorded by kind: optional
-    /// ones go to OwnedProperties, and a collection one becomes FromEnd. When several collection
+    /// After the base class adds the child, a navigation mapping is also recorded by kind: key
+    /// ones go to KeyProperties, and a collection one becomes FromEnd. When several collection
     /// mappings are added, the last one wins. A mapping can land in both.
     /// </summary>
     internal override void AddChild(ModelElement member, int position)
@@ -320,9 +320,9 @@ internal class DerivedEntityType : StructuredType
         {
             return;
         }
-        if (mapping.IsOptional)
+        if (mapping.IsKey)
         {
-            OwnedProperties.Add(mapping);
+            KeyProperties.Add(mapping);
         }
         if (mapping.IsCollection)
         {
@@ -351,11 +351,11 @@ internal class DerivedEntityType : StructuredType
             _toEnd = value;
         }
     }
-    internal List<NavigationMapping> OwnedProperties
+    internal List<NavigationMapping> KeyProperties
     {
         get
         {
-            return _ownedProperties;
+            return _keyProperties;
         }
     }
     internal List<List<NavigationMapping>> PropertyGroups

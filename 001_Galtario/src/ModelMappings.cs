@@ -41,7 +41,7 @@ internal class ColumnMapping : ModelElement
 
 internal class NavigationMapping : ModelElement
 {
-    private bool _IsOptional;
+    private bool _IsKey;
     private bool _IsCollection;
     private string _Role;
     private string _Target;
@@ -53,7 +53,7 @@ internal class NavigationMapping : ModelElement
     private bool _IsCached;
     private NavigationMapping _Inverse;
     private Column _DatabaseField;
-    internal bool IsOptional { get => _IsOptional; set => _IsOptional = value; }
+    internal bool IsKey { get => _IsKey; set => _IsKey = value; }
     internal bool IsCollection { get => _IsCollection; set => _IsCollection = value; }
     internal string Role { get => _Role; set => _Role = value; }
     internal string Target { get => _Target; set => _Target = value; }

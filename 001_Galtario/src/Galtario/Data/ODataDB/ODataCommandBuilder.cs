@@ -478,9 +478,9 @@ namespace Galtario.Data.ODataDB
                 foreach (ODataProperty property in entry.Properties)
                 {
                     NavigationMapping mapping;
-                    // Only properties the child lookup marks IsOptional become conditions and
+                    // Only properties the child lookup marks IsKey become conditions and
                     // parts of the record address.
-                    if (!type.TryGetChild(property.Name, out mapping) || !mapping.IsOptional)
+                    if (!type.TryGetChild(property.Name, out mapping) || !mapping.IsKey)
                         continue;
 
                     AppendCondition(where, request.QuaternaryCommand.Parameters, mapping.DatabaseField.DelimitedName, mapping.DatabaseField.DbType, property.Value, this.dialect.ParameterFormat, this.placeholderFormat);

@@ -207,9 +207,9 @@ namespace Galtario.Data.ODataDB {
                 // commas of the key text.
                 object value = reader.IsDBNull(i) ? null : EdmTypeMapper.ConvertValue(reader.GetValue(i), item.Facets.PrimitiveKind);
                 properties.Add(new ODataProperty { Name = item.Name, Value = value });
-                // Only mappings marked IsOptional contribute to the entity key text; every other
+                // Only mappings marked IsKey contribute to the entity key text; every other
                 // unsealed column is just a property.
-                if (!item.IsOptional) {
+                if (!item.IsKey) {
                     continue;
                 }
                 if (id.Length > 0) {
@@ -217,7 +217,7 @@ namespace Galtario.Data.ODataDB {
                 }
                 // A compound key is written as Name=value pairs and a single key as the bare
                 // value; e.g. keys A=1 and B='x' give "A=1,B='x'", a single key 5 gives "5".
-                if (entityType.OwnedProperties.Count > 1) {
+                if (entityType.KeyProperties.Count > 1) {
                     id.Append(item.Name);
                     id.Append("=");
                 }
@@ -252,9 +252,9 @@ namespace Galtario.Data.ODataDB {
             // Entry links are written only when the entity has key properties, has no ToEnd, and
             // every key property is among the selected columns; otherwise hasKeys stays false and
             // entries get no edit link.
-            if (pathFormat != null && entityType.OwnedProperties.Count > 0 && entityType.ToEnd == null) {
+            if (pathFormat != null && entityType.KeyProperties.Count > 0 && entityType.ToEnd == null) {
                 hasKeys = true;
-                foreach (var item in entityType.OwnedProperties) {
+                foreach (var item in entityType.KeyProperties) {
                     if (!columns.Contains(item)) {
                         hasKeys = false;
                         break;

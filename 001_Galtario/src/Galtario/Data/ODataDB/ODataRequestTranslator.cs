@@ -223,8 +223,8 @@ namespace Galtario.Data.ODataDB {
 
         internal static List<NavigationMapping> KeysOf(DerivedEntityType type) {
             // A type with no owned key properties uses its parent's.
-            if (type.OwnedProperties.Count == 0 && type.ParentType != null) return type.ParentType.OwnedProperties;
-            return type.OwnedProperties;
+            if (type.KeyProperties.Count == 0 && type.ParentType != null) return type.ParentType.KeyProperties;
+            return type.KeyProperties;
         }
 
         private static bool TryGetColumn(DerivedEntityType type, string name, out NavigationMapping column) {
