@@ -40,7 +40,7 @@ namespace Tests
         {
             var names = new List<string>();
             var values = new Dictionary<string, string>();
-            SqlParser.BindParameters("x = {a=5} AND y = {b}", TemplateFormatter.PlaceholderPattern, names, values);
+            SqlParser.CollectParameterNames("x = {a=5} AND y = {b}", TemplateFormatter.PlaceholderPattern, names, values);
             Assert.Equal(new[] { "a", "b" }, names);
             Assert.Equal("5", values["a"]);
             Assert.Single(SqlParser.GetParameterNames("{a=5} {a}", TemplateFormatter.PlaceholderPattern));

@@ -934,7 +934,7 @@ internal sealed class SqlParser
     /// <param name="parameterNames">The destination list of names.</param>
     public static void CollectParameterNames(string commandFormat, string pattern, IList<string> parameterNames)
     {
-        BindParameters(commandFormat, pattern, parameterNames, null);
+        CollectParameterNames(commandFormat, pattern, parameterNames, null);
     }
 
     internal static MatchCollection MatchParameterTokens(string commandText, string pattern)
@@ -1005,7 +1005,7 @@ internal sealed class SqlParser
     /// <param name="pattern">The optional marker pattern.</param>
     /// <param name="parameterNames">The destination list of names.</param>
     /// <param name="values">The optional destination of default values.</param>
-    public static void BindParameters(string commandFormat, string pattern, IList<string> parameterNames, IDictionary<string, string> values)
+    public static void CollectParameterNames(string commandFormat, string pattern, IList<string> parameterNames, IDictionary<string, string> values)
     {
         if (commandFormat == null)
             throw new ArgumentNullException("commandFormat");
@@ -1065,7 +1065,7 @@ internal sealed class SqlParser
     /// <param name="pattern">The marker pattern.</param>
     /// <param name="commandText">The command text.</param>
     /// <param name="values">The destination of values.</param>
-    public static void RewriteParameters(string commandFormat, string pattern, string commandText, IDictionary<string, string> values)
+    public static void ReadParameterValues(string commandFormat, string pattern, string commandText, IDictionary<string, string> values)
     {
         if (values == null)
             throw new ArgumentNullException("values");

@@ -15,12 +15,12 @@ internal sealed class TemplateFormatter
 
 	public static void ExtractPlaceholders(String inString, IList<String> names, IDictionary<String, String> values)
 	{
-		SqlParser.BindParameters(inString, PlaceholderPattern, names, values);
+		SqlParser.CollectParameterNames(inString, PlaceholderPattern, names, values);
 	}
 
 	public static void ReplacePlaceholders(String inString, String text, IDictionary<String, String> values)
 	{
-		SqlParser.RewriteParameters(inString, PlaceholderPattern, text, values);
+		SqlParser.ReadParameterValues(inString, PlaceholderPattern, text, values);
 	}
 
 	public static String Format(String inString, IDictionary<String, Object> values)

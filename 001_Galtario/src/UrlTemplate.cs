@@ -42,7 +42,7 @@ internal sealed class UrlTemplate
 
     internal static void ExtractPlaceholders(string url, IList<string> names, IDictionary<string, string> values)
     {
-        SqlParser.BindParameters(url, PlaceholderPattern, names, values);
+        SqlParser.CollectParameterNames(url, PlaceholderPattern, names, values);
     }
 
     internal static void ResolveTemplate(string template, string url, IDictionary<string, string> values)
@@ -54,7 +54,7 @@ internal sealed class UrlTemplate
 
         if (HasPlaceholder(template))
         {
-            SqlParser.RewriteParameters(template, PlaceholderPattern, url, values);
+            SqlParser.ReadParameterValues(template, PlaceholderPattern, url, values);
             // Placeholder values come back still escaped. They are unescaped in place, and empty
             // values are left as they are.
             string[] keys = values.Keys.ToArray();
