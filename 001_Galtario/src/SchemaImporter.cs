@@ -10,7 +10,7 @@ internal static class SchemaImporter
 {
     /// <summary>
     /// Reads only column segments and ignores every constraint segment. Call it before
-    /// ProcessDefinition so that primary key columns can be looked up by name.
+    /// ImportConstraints so that primary key columns can be looked up by name.
     /// </summary>
     internal static void ImportColumns(DbObject table, string definition)
     {
@@ -37,7 +37,7 @@ internal static class SchemaImporter
     /// Reads only the table-level constraint segments. Primary key, constraint and unique segments
     /// all go through ImportConstraint, which records only primary keys.
     /// </summary>
-    internal static void ProcessDefinition(DbObject table, string definition)
+    internal static void ImportConstraints(DbObject table, string definition)
     {
         string segment = null;
 
@@ -77,7 +77,7 @@ internal static class SchemaImporter
     /// Treats the whole definition as one index. Column ordinals start at 1 in the order the
     /// columns are listed.
     /// </summary>
-    internal static void SplitDefinitionParts(DbObject table, string definition)
+    internal static void ImportIndex(DbObject table, string definition)
     {
         string name = null;
 

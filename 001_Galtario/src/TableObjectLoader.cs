@@ -39,7 +39,7 @@ internal class TableObjectLoader : DbLoader
         if (Database.Objects.TryGetObject(null, name, out obj))
         {
             var definition = GetString(reader, 3);
-            SchemaImporter.SplitDefinitionParts(obj, definition);
+            SchemaImporter.ImportIndex(obj, definition);
         }
     }
 
@@ -48,7 +48,7 @@ internal class TableObjectLoader : DbLoader
         foreach (var table in Database.Objects.Tables)
         {
             // Re-processes every table from its stored remarks once the catalog is loaded.
-            SchemaImporter.ProcessDefinition(table, table.remarks);
+            SchemaImporter.ImportConstraints(table, table.remarks);
         }
     }
 }
