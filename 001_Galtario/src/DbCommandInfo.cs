@@ -55,11 +55,11 @@ internal class ServiceRequest
     internal System.Uri Address { get { return address; } set { address = value; } }
     internal EntityType Endpoint { get { return endpoint; } set { endpoint = value; } }
     internal DerivedEntityType Format { get { return format; } set { format = value; } }
-    internal DbCommandInfo PrimaryCommand { get { return primaryCommand; } }
-    internal DbCommandInfo SecondaryCommand { get { return secondaryCommand; } }
-    internal DbCommandInfo TertiaryCommand { get { return tertiaryCommand; } }
-    internal DbCommandInfo QuaternaryCommand { get { return quaternaryCommand; } }
-    internal DbCommandInfo QuinaryCommand { get { return quinaryCommand; } }
+    internal DbCommandInfo InsertCommand { get { return insertCommand; } }
+    internal DbCommandInfo UpdateCommand { get { return updateCommand; } }
+    internal DbCommandInfo DeleteCommand { get { return deleteCommand; } }
+    internal DbCommandInfo SelectCommand { get { return selectCommand; } }
+    internal DbCommandInfo LastIdCommand { get { return lastIdCommand; } }
     internal bool AllowInsert { get { return allowInsert; } set { allowInsert = value; } }
     internal bool AllowUpdate { get { return allowUpdate; } set { allowUpdate = value; } }
     internal bool HasContent { get { return hasContent; } set { hasContent = value; } }
@@ -69,8 +69,8 @@ internal class ServiceRequest
         set
         {
             argument = value;
-            if (!string.IsNullOrEmpty(QuaternaryCommand.CommandText))
-                QuaternaryCommand.CommandText = string.Format(CultureInfo.InvariantCulture, QuaternaryCommand.CommandText, value);
+            if (!string.IsNullOrEmpty(SelectCommand.CommandText))
+                SelectCommand.CommandText = string.Format(CultureInfo.InvariantCulture, SelectCommand.CommandText, value);
             FormattedText = string.Format(CultureInfo.InvariantCulture, FormatTemplate, value);
         }
     }
@@ -78,11 +78,11 @@ internal class ServiceRequest
     internal string FormatTemplate { get { return formatTemplate; } set { formatTemplate = value; } }
     internal System.Collections.Generic.List<NavigationMapping> Changes { get { return changes; } }
     internal System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<NavigationMapping, object>> ArgumentPairs { get { return argumentPairs; } }
-    private DbCommandInfo primaryCommand = new DbCommandInfo();
-    private DbCommandInfo secondaryCommand = new DbCommandInfo();
-    private DbCommandInfo tertiaryCommand = new DbCommandInfo();
-    private DbCommandInfo quaternaryCommand = new DbCommandInfo();
-    private DbCommandInfo quinaryCommand = new DbCommandInfo();
+    private DbCommandInfo insertCommand = new DbCommandInfo();
+    private DbCommandInfo updateCommand = new DbCommandInfo();
+    private DbCommandInfo deleteCommand = new DbCommandInfo();
+    private DbCommandInfo selectCommand = new DbCommandInfo();
+    private DbCommandInfo lastIdCommand = new DbCommandInfo();
     private bool allowInsert = true;
     private bool allowUpdate = true;
     private System.Collections.Generic.List<NavigationMapping> changes = new System.Collections.Generic.List<NavigationMapping>();

@@ -181,7 +181,7 @@ internal class ODataBatchProcessor
         // Braces are doubled so {0} stays a placeholder. For example, Address "base/" and endpoint
         // "Orders" give "base/Orders({0})".
         var resourcePath = $"{_context.ServiceRoot}{commands.Endpoint.Name}({{0}})";
-        _database.PrepareCommand(command, commands.QuaternaryCommand.CommandText, commands.QuaternaryCommand.CommandType, commands.QuaternaryCommand.Parameters);
+        _database.PrepareCommand(command, commands.SelectCommand.CommandText, commands.SelectCommand.CommandType, commands.SelectCommand.Parameters);
         _database.BeginTrace(command);
         // The reader is disposed before the writer is flushed, so rows are fully consumed first.
         var reader = command.ExecuteReader(CommandBehavior.Default);
@@ -206,14 +206,14 @@ internal class ODataBatchProcessor
             return false;
         }
 
-        if (string.IsNullOrEmpty(commands.TertiaryCommand.CommandText))
+        if (string.IsNullOrEmpty(commands.DeleteCommand.CommandText))
         {
             responseMessage.StatusCode = (int)System.Net.HttpStatusCode.InternalServerError;
             responseMessage.StatusDescription = "DeleteCommand is null";
             return false;
         }
 
-        _database.PrepareCommand(command, commands.TertiaryCommand.CommandText, commands.TertiaryCommand.CommandType, commands.TertiaryCommand.Parameters);
+        _database.PrepareCommand(command, commands.DeleteCommand.CommandText, commands.DeleteCommand.CommandType, commands.DeleteCommand.Parameters);
         _database.BeginTrace(command);
         var count = command.ExecuteNonQuery();
         _database.EndTrace(command);
@@ -237,7 +237,7 @@ internal class ODataBatchProcessor
             return false;
         }
 
-        if (string.IsNullOrEmpty(commands.PrimaryCommand.CommandText))
+        if (string.IsNullOrEmpty(commands.InsertCommand.CommandText))
         {
             responseMessage.StatusCode = (int)System.Net.HttpStatusCode.InternalServerError;
             responseMessage.StatusDescription = "InsertCommand is null";
@@ -246,7 +246,7 @@ internal class ODataBatchProcessor
 
         // The prepared insert is run as a scalar when the request has content, and as a non-query
         // otherwise.
-        _database.PrepareCommand(command, commands.PrimaryCommand.CommandText, commands.PrimaryCommand.CommandType, commands.PrimaryCommand.Parameters);
+        _database.PrepareCommand(command, commands.InsertCommand.CommandText, commands.InsertCommand.CommandType, commands.InsertCommand.Parameters);
 
         if (commands.HasContent)
         {
@@ -274,7 +274,7 @@ internal class ODataBatchProcessor
 
             // A procedure reports the rows of its last statement, none for one that ends in a
             // query, so only a plain insert of no row is refused.
-            if (count == 0 && commands.PrimaryCommand.CommandType != CommandType.StoredProcedure)
+            if (count == 0 && commands.InsertCommand.CommandType != CommandType.StoredProcedure)
             {
                 responseMessage.StatusCode = (int)System.Net.HttpStatusCode.BadRequest;
                 return true;
@@ -282,9 +282,9 @@ internal class ODataBatchProcessor
 
             // Without content the key is fetched by an optional separate scalar query after the
             // insert.
-            if (!string.IsNullOrEmpty(commands.QuinaryCommand.CommandText))
+            if (!string.IsNullOrEmpty(commands.LastIdCommand.CommandText))
             {
-                _database.PrepareCommand(command, commands.QuinaryCommand.CommandText, CommandType.Text, commands.QuinaryCommand.Parameters);
+                _database.PrepareCommand(command, commands.LastIdCommand.CommandText, CommandType.Text, commands.LastIdCommand.Parameters);
                 _database.BeginTrace(command);
                 var value = command.ExecuteScalar();
                 _database.EndTrace(command);
@@ -354,9 +354,9 @@ internal class ODataBatchProcessor
         var updateFailed = false;
         if (commands.AllowUpdate)
         {
-            // The secondary command is the update. Its affected-row count decides between
-            // representation, 404 and upsert.
-            _database.PrepareCommand(command, commands.SecondaryCommand.CommandText, commands.SecondaryCommand.CommandType, commands.SecondaryCommand.Parameters);
+            // The update command's affected-row count decides between representation, 404 and
+            // upsert.
+            _database.PrepareCommand(command, commands.UpdateCommand.CommandText, commands.UpdateCommand.CommandType, commands.UpdateCommand.Parameters);
             _database.BeginTrace(command);
             var recordCount = command.ExecuteNonQuery();
             _database.EndTrace(command);
@@ -391,7 +391,7 @@ internal class ODataBatchProcessor
 
                 // When an insert command exists, the update becomes an insert, and its status and
                 // Location apply.
-                if (!string.IsNullOrEmpty(commands.PrimaryCommand.CommandText))
+                if (!string.IsNullOrEmpty(commands.InsertCommand.CommandText))
                     return ExecuteInsertCommand(command, commands, responseMessage);
             }
 
@@ -412,7 +412,7 @@ internal class ODataBatchProcessor
             }
 
             // Without an insert command the next pass has nothing left to try, so no row was found.
-            if (string.IsNullOrEmpty(commands.PrimaryCommand.CommandText))
+            if (string.IsNullOrEmpty(commands.InsertCommand.CommandText))
             {
                 responseMessage.StatusCode = (int)System.Net.HttpStatusCode.NotFound;
                 return true;

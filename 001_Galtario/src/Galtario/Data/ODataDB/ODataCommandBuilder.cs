@@ -158,23 +158,23 @@ namespace Galtario.Data.ODataDB
                 {
                     // No record type means a bound action or function, always run as a procedure
                     // call.
-                    return BuildProcedureCommand(request, operation, entry, request.PrimaryCommand, dbObject);
+                    return BuildProcedureCommand(request, operation, entry, request.InsertCommand, dbObject);
                 }
                 if (IsExecutable(dbObject.InsertObject))
                 {
-                    return BuildProcedureCommand(request, operation, entry, request.PrimaryCommand, dbObject.InsertObject);
+                    return BuildProcedureCommand(request, operation, entry, request.InsertCommand, dbObject.InsertObject);
                 }
             }
             else if (operation == "DELETE")
             {
                 if (IsExecutable(dbObject.DeleteObject))
                 {
-                    return BuildProcedureCommand(request, operation, entry, request.TertiaryCommand, dbObject.DeleteObject);
+                    return BuildProcedureCommand(request, operation, entry, request.DeleteCommand, dbObject.DeleteObject);
                 }
             }
             else if (IsExecutable(dbObject.UpdateObject))
             {
-                return BuildProcedureCommand(request, operation, entry, request.SecondaryCommand, dbObject.UpdateObject);
+                return BuildProcedureCommand(request, operation, entry, request.UpdateCommand, dbObject.UpdateObject);
             }
 
             return BuildSqlCommands(request, operation, entry);
@@ -308,9 +308,9 @@ namespace Galtario.Data.ODataDB
             if (operation == "DELETE")
             {
                 // A delete needs only the key conditions; no body is read.
-                AppendConditions(request.ArgumentPairs, where, request.TertiaryCommand.Parameters);
-                request.TertiaryCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.dialect.DeleteFormat, dbObject.DelimitedName, where.ToString());
-                request.TertiaryCommand.CommandType = CommandType.Text;
+                AppendConditions(request.ArgumentPairs, where, request.DeleteCommand.Parameters);
+                request.DeleteCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.dialect.DeleteFormat, dbObject.DelimitedName, where.ToString());
+                request.DeleteCommand.CommandType = CommandType.Text;
                 return request;
             }
 
@@ -322,32 +322,32 @@ namespace Galtario.Data.ODataDB
             if (isInsert)
             {
                 // The insert list is always built. An update also fills the SET list for the
-                // secondary command from the same properties, so both commands share one pass.
-                AppendEntryValues(entry, columns, values, request.PrimaryCommand.Parameters, null, null);
+                // update command from the same properties, so both commands share one pass.
+                AppendEntryValues(entry, columns, values, request.InsertCommand.Parameters, null, null);
             }
             else
             {
-                AppendEntryValues(entry, columns, values, request.PrimaryCommand.Parameters, assignments, request.SecondaryCommand.Parameters);
+                AppendEntryValues(entry, columns, values, request.InsertCommand.Parameters, assignments, request.UpdateCommand.Parameters);
             }
 
             Column idColumn = type.FromEnd?.DatabaseField ?? parentType?.FromEnd?.DatabaseField;
 
             // When the dialect can return the id from the insert, one statement is enough.
-            // Otherwise the quinary command fetches the last id after the insert.
+            // Otherwise the last-id command fetches the last id after the insert.
             if (idColumn != null && this.dialect.HasInsertReturning)
             {
                 request.HasContent = true;
-                request.PrimaryCommand.CommandType = CommandType.Text;
-                request.PrimaryCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.dialect.InsertReturningFormat, dbObject.DelimitedName, columns.ToString(), values.ToString(), idColumn.Name);
+                request.InsertCommand.CommandType = CommandType.Text;
+                request.InsertCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.dialect.InsertReturningFormat, dbObject.DelimitedName, columns.ToString(), values.ToString(), idColumn.Name);
             }
             else
             {
-                request.PrimaryCommand.CommandType = CommandType.Text;
-                request.PrimaryCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.dialect.InsertFormat, dbObject.DelimitedName, columns.ToString(), values.ToString());
+                request.InsertCommand.CommandType = CommandType.Text;
+                request.InsertCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.dialect.InsertFormat, dbObject.DelimitedName, columns.ToString(), values.ToString());
                 if (idColumn != null)
                 {
-                    request.QuinaryCommand.CommandType = CommandType.Text;
-                    request.QuinaryCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.dialect.LastIdQuery, dbObject.Schema, dbObject.Name, idColumn.Name);
+                    request.LastIdCommand.CommandType = CommandType.Text;
+                    request.LastIdCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.dialect.LastIdQuery, dbObject.Schema, dbObject.Name, idColumn.Name);
                 }
             }
 
@@ -360,9 +360,9 @@ namespace Galtario.Data.ODataDB
                 // Runs after the SET list was filled, so the WHERE parameters continue its
                 // numbering. With three assigned columns the SET uses indexes 0 to 2 and the first
                 // key condition gets index 3.
-                AppendConditions(request.ArgumentPairs, where, request.SecondaryCommand.Parameters);
-                request.SecondaryCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.dialect.UpdateFormat, dbObject.DelimitedName, assignments.ToString(), where.ToString());
-                request.SecondaryCommand.CommandType = CommandType.Text;
+                AppendConditions(request.ArgumentPairs, where, request.UpdateCommand.Parameters);
+                request.UpdateCommand.CommandText = string.Format(CultureInfo.InvariantCulture, this.dialect.UpdateFormat, dbObject.DelimitedName, assignments.ToString(), where.ToString());
+                request.UpdateCommand.CommandType = CommandType.Text;
             }
 
             return request;
@@ -452,7 +452,7 @@ namespace Galtario.Data.ODataDB
                     {
                         value = pair.Value;
                     }
-                    AppendCondition(where, request.QuaternaryCommand.Parameters, pair.Key.DatabaseField.Name, pair.Key.DatabaseField.DbType, value, this.dialect.ParameterFormat, this.placeholderFormat);
+                    AppendCondition(where, request.SelectCommand.Parameters, pair.Key.DatabaseField.Name, pair.Key.DatabaseField.DbType, value, this.dialect.ParameterFormat, this.placeholderFormat);
                 }
             }
             else if (idColumn != null)
@@ -483,7 +483,7 @@ namespace Galtario.Data.ODataDB
                     if (!type.TryGetChild(property.Name, out mapping) || !mapping.IsKey)
                         continue;
 
-                    AppendCondition(where, request.QuaternaryCommand.Parameters, mapping.DatabaseField.DelimitedName, mapping.DatabaseField.DbType, property.Value, this.dialect.ParameterFormat, this.placeholderFormat);
+                    AppendCondition(where, request.SelectCommand.Parameters, mapping.DatabaseField.DelimitedName, mapping.DatabaseField.DbType, property.Value, this.dialect.ParameterFormat, this.placeholderFormat);
 
                     if (keyText.Length > 0)
                         keyText.Append(",");
@@ -500,8 +500,8 @@ namespace Galtario.Data.ODataDB
             }
 
             // The select has no ordering, paging or extra clauses.
-            request.QuaternaryCommand.CommandText = this.dialect.BuildSelect(columns.ToString(), dbObject.DelimitedName, where.ToString(), null, null, null);
-            request.QuaternaryCommand.CommandType = CommandType.Text;
+            request.SelectCommand.CommandText = this.dialect.BuildSelect(columns.ToString(), dbObject.DelimitedName, where.ToString(), null, null, null);
+            request.SelectCommand.CommandType = CommandType.Text;
         }
 
         void AppendConditions(IList<KeyValuePair<NavigationMapping, object>> keys, StringBuilder where, IList<OdbcParameter> parameters)
