@@ -387,17 +387,15 @@ internal class MetadataReader
                 continue;
             }
 
-            // IsDefaultEntityContainer is stored in IsAbstract and LazyLoadingEnabled in
-            // IsNullable. Consumers must read these fields with that meaning.
             if (NameIs(attribute.LocalName, "IsDefaultEntityContainer"))
             {
-                container.IsAbstract = XmlConvert.ToBoolean(attribute.Value);
+                container.IsDefault = XmlConvert.ToBoolean(attribute.Value);
                 continue;
             }
 
             if (NameIs(attribute.LocalName, "LazyLoadingEnabled"))
             {
-                container.IsNullable = XmlConvert.ToBoolean(attribute.Value);
+                container.IsLazyLoadingEnabled = XmlConvert.ToBoolean(attribute.Value);
                 continue;
             }
 

@@ -5,8 +5,8 @@ using Galtario.Data.ODataModel;
 /// <summary> A container of schema members </summary>
 internal class EntityContainer : SchemaElement
 {
-    bool _nullable;
-    bool _abstract;
+    bool _lazyLoadingEnabled;
+    bool _isDefault;
     bool _frozen;
     string _namespace;
     ObjectCatalog _objects;
@@ -19,26 +19,26 @@ internal class EntityContainer : SchemaElement
     internal EntityContainer(SchemaContainer x) : base(x, SchemaElementKind.EntityContainer)
     {
     }
-    internal bool IsNullable
+    internal bool IsLazyLoadingEnabled
     {
         get
         {
-            return _nullable;
+            return _lazyLoadingEnabled;
         }
         set
         {
-            _nullable = value;
+            _lazyLoadingEnabled = value;
         }
     }
-    internal bool IsAbstract
+    internal bool IsDefault
     {
         get
         {
-            return _abstract;
+            return _isDefault;
         }
         set
         {
-            _abstract = value;
+            _isDefault = value;
         }
     }
     internal bool IsFrozen

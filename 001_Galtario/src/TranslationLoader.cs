@@ -140,19 +140,19 @@ internal class TranslationLoader
             return;
 
         var container = (EntityContainer)element;
-        // The first entity container registered becomes current and is flagged abstract as a
+        // The first entity container registered becomes current and is flagged default as a
         // placeholder marker.
         if (CurrentItem == null)
         {
             CurrentItem = container;
-            container.IsAbstract = true;
+            container.IsDefault = true;
             return;
         }
-        // A later container flagged abstract takes over as current and clears the flag on the
-        // previous one; non-abstract later containers never replace it.
-        if (container.IsAbstract)
+        // A later container flagged default takes over as current and clears the flag on the
+        // previous one; other later containers never replace it.
+        if (container.IsDefault)
         {
-            CurrentItem.IsAbstract = false;
+            CurrentItem.IsDefault = false;
             CurrentItem = container;
         }
     }
