@@ -97,7 +97,7 @@ public class CatalogTests
         model.DatabaseModel = new DatabaseServerInfo("SQLite");
         model.DatabaseModel.Translations.AddEntry("NS", "Customer", null, "de", "Kunde", null, null);
         model.ApplyTranslations("de");
-        Assert.Equal("Kunde", model.CurrentItem.Members.Single().Path);
+        Assert.Equal("Kunde", model.CurrentItem.Members.Single().DisplayName);
     }
 
     /// <summary>

@@ -1,9 +1,9 @@
 class Descriptor
 {
     string m_name;
-    string m_path;
-    string m_url;
-    string m_version;
+    string m_displayName;
+    string m_description;
+    string m_comment;
     SchemaElementKind m_kind;
     EntityContainer m_format;
     SchemaElement m_owner;
@@ -14,11 +14,11 @@ class Descriptor
 
     internal string Name { get => m_name; set => m_name = value; }
 
-    internal string Path { get => m_path; set => m_path = value; }
+    internal string DisplayName { get => m_displayName; set => m_displayName = value; }
 
-    internal string Url { get => m_url; set => m_url = value; }
+    internal string Description { get => m_description; set => m_description = value; }
 
-    internal string Version { get => m_version; set => m_version = value; }
+    internal string Comment { get => m_comment; set => m_comment = value; }
 
     internal SchemaElementKind Kind { get => m_kind; set => m_kind = value; }
 
@@ -29,7 +29,7 @@ class Descriptor
     internal bool? IsEnabled { get => m_isEnabled; set => m_isEnabled = value; }
 
     /// <summary>
-    /// Only format and kind are required; name, path, url, version and owner stay null until
+    /// Only format and kind are required; name, display name, description, comment and owner stay null until
     /// assigned.
     /// </summary>
     internal Descriptor(EntityContainer format, SchemaElementKind kind)

@@ -483,8 +483,8 @@ internal class ModelElement
 {
     SchemaElement _container;
     string _name;
-    string _namespaceName;
-    string _alias;
+    string _displayName;
+    string _description;
     bool _primary;
     bool _sealed;
     int _ordinal;
@@ -516,15 +516,15 @@ internal class ModelElement
     {
         get { return _facets; }
     }
-    internal string NamespaceName
+    internal string DisplayName
     {
-        get { return _namespaceName; }
-        set { _namespaceName = value; }
+        get { return _displayName; }
+        set { _displayName = value; }
     }
-    internal string Alias
+    internal string Description
     {
-        get { return _alias; }
-        set { _alias = value; }
+        get { return _description; }
+        set { _description = value; }
     }
     internal bool IsPrimary
     {

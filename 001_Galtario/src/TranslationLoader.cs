@@ -325,15 +325,15 @@ internal class TranslationLoader
             if (database.Translations.TryGetValue(schemaName, item.LocalName, out translation)
                 || (objectName != null && database.Translations.TryGetValue(schemaName, objectName, out translation)))
             {
-                descriptor.Path = translation.Name;
-                descriptor.Url = translation.Desc;
-                descriptor.Version = translation.Comment;
+                descriptor.DisplayName = translation.Name;
+                descriptor.Description = translation.Desc;
+                descriptor.Comment = translation.Comment;
             }
             else
             {
-                descriptor.Path = null;
-                descriptor.Url = null;
-                descriptor.Version = null;
+                descriptor.DisplayName = null;
+                descriptor.Description = null;
+                descriptor.Comment = null;
             }
 
             var function = item as FunctionDefinition;
@@ -346,13 +346,13 @@ internal class TranslationLoader
                         || (objectName != null && parameter.DatabaseField != null
                             && database.Translations.TryGetValue(schemaName, objectName, parameter.DatabaseField.Name, out parameterTranslation)))
                     {
-                        parameter.NamespaceName = parameterTranslation.Name;
-                        parameter.Alias = parameterTranslation.Desc;
+                        parameter.DisplayName = parameterTranslation.Name;
+                        parameter.Description = parameterTranslation.Desc;
                     }
                     else
                     {
-                        parameter.NamespaceName = null;
-                        parameter.Alias = null;
+                        parameter.DisplayName = null;
+                        parameter.Description = null;
                     }
                 }
 
@@ -375,8 +375,8 @@ internal class TranslationLoader
                 DescriptionEntry memberTranslation;
                 if (database.Translations.TryGetValue(schemaName, item.LocalName, member.Name, out memberTranslation))
                 {
-                    member.NamespaceName = memberTranslation.Name;
-                    member.Alias = memberTranslation.Desc;
+                    member.DisplayName = memberTranslation.Name;
+                    member.Description = memberTranslation.Desc;
                     continue;
                 }
 
@@ -386,13 +386,13 @@ internal class TranslationLoader
                 if (objectName != null && navigation != null && navigation.DatabaseField != null
                     && database.Translations.TryGetValue(schemaName, objectName, navigation.DatabaseField.Name, out memberTranslation))
                 {
-                    member.NamespaceName = memberTranslation.Name;
-                    member.Alias = memberTranslation.Desc;
+                    member.DisplayName = memberTranslation.Name;
+                    member.Description = memberTranslation.Desc;
                 }
                 else
                 {
-                    member.NamespaceName = null;
-                    member.Alias = null;
+                    member.DisplayName = null;
+                    member.Description = null;
                 }
             }
         }
