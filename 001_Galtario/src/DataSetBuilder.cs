@@ -126,7 +126,7 @@ internal static class DataSetBuilder {
         table.Rows.Add(obj.Schema,
                        obj.Name,
                        obj.ObjectType,
-                       obj.remarks,
+                       obj.code,
                        obj.InsertProcedure,
                        obj.UpdateProcedure,
                        obj.DeleteProcedure,
@@ -156,7 +156,7 @@ internal static class DataSetBuilder {
 
       DbObject obj = new DbObject(database, schema, row["Name"].AsObject<string>()) {
         ObjectType = row["Type"].AsObject<string>(),
-        remarks = row["Code"].AsObject<string>(),
+        code = row["Code"].AsObject<string>(),
         InsertProcedure = row["InsertProcedure"].AsObject<string>(),
         UpdateProcedure = row["UpdateProcedure"].AsObject<string>(),
         DeleteProcedure = row["DeleteProcedure"].AsObject<string>()
@@ -419,7 +419,7 @@ internal static class DataSetBuilder {
       } else if (handler.HandlerTypeKind == DbObjectTypeKind.Code) {
         obj = new DbObject(database, handler.HandlerSchema, handler.HandlerName) {
           ObjectType = handler.HandlerType,
-          remarks = handler.HandlerCode,
+          code = handler.HandlerCode,
           IsHidden = true
         };
         handler.Obj = obj;

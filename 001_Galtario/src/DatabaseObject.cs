@@ -16,7 +16,7 @@ class DatabaseObject
     private string delimitedName;
     private string objectType;
     private DbObjectTypeKind objectTypeKind;
-    public string remarks;
+    public string code;
 
     private object tag;
 

@@ -71,14 +71,14 @@ internal abstract class DbLoader
     }
 
     /// <summary>
-    /// One row of GetObjects: schema, name, object type and remarks (the definition text).
+    /// One row of GetObjects: schema, name, object type and code (the definition text).
     /// </summary>
     protected virtual void ReadObjects(IDataReader reader)
     {
         var obj = new DbObject(Database, GetString(reader, 0), GetString(reader, 1))
         {
             ObjectType = GetString(reader, 2),
-            remarks = GetString(reader, 3),
+            code = GetString(reader, 3),
         };
         Database.Objects.Add(obj);
     }

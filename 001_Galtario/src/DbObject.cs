@@ -17,10 +17,10 @@ class DbObject : DatabaseObject
     {
     }
 
-    /// <summary>Set by the parser once remarks (the object's code) has been parsed.</summary>
+    /// <summary>Set by the parser once the object's code has been parsed.</summary>
     internal bool IsParsed { get; set; }
 
-    /// <summary>Set by a loader once it has fetched the object's code into remarks.</summary>
+    /// <summary>Set by a loader once it has fetched the object's code.</summary>
     internal bool IsCodeLoaded { get; set; }
 
     internal bool IsHidden { get; set; }

@@ -13,7 +13,7 @@ internal class MySqlObjectLoader : DbLoader
     }
 
     /// <summary>
-    /// Skips objects already parsed or loaded; views fetch their DDL only while remarks are empty,
+    /// Skips objects already parsed or loaded; views fetch their DDL only while their code is empty,
     /// tables fetch their indexes.
     /// </summary>
     internal override void AddObject(string schema, string name, DbObject obj)
@@ -22,7 +22,7 @@ internal class MySqlObjectLoader : DbLoader
         {
             return;
         }
-        if (string.IsNullOrEmpty(obj.remarks) && obj.ObjectTypeKind == DbObjectTypeKind.View)
+        if (string.IsNullOrEmpty(obj.code) && obj.ObjectTypeKind == DbObjectTypeKind.View)
         {
             TryExecuteConnection(schema, name, CreateViewSqlCommand(obj), reader => LoadView(reader, obj), $@"LoadObjectCode {obj.FriendlyName}");
             // Marked loaded even if the query failed or returned no rows, so it is not retried.
@@ -45,7 +45,7 @@ internal class MySqlObjectLoader : DbLoader
         {
             return;
         }
-        if (string.IsNullOrEmpty(dbObject.remarks) && dbObject.ObjectTypeKind == DbObjectTypeKind.View)
+        if (string.IsNullOrEmpty(dbObject.code) && dbObject.ObjectTypeKind == DbObjectTypeKind.View)
         {
             TryExecuteReader(dbCommand, CreateViewSqlCommand(dbObject), reader => LoadView(reader, dbObject), $@"LoadObjectCode {dbObject.FriendlyName}");
             dbObject.IsCodeLoaded = true;
@@ -80,7 +80,7 @@ internal class MySqlObjectLoader : DbLoader
     {
         // Column 1 of SHOW CREATE VIEW holds the statement text; clearing IsParsed makes it get
         // parsed again.
-        obj.remarks = GetString(reader, 1);
+        obj.code = GetString(reader, 1);
         obj.IsParsed = false;
     }
 

@@ -18,12 +18,12 @@ internal class OracleObjectLoader : DbLoader
     }
 
     /// <summary>
-    /// Fetches DDL only for views, procedures and functions whose remarks are still empty and not
+    /// Fetches DDL only for views, procedures and functions whose code is still empty and not
     /// yet loaded.
     /// </summary>
     internal override void AddObject(string schema, string name, DbObject obj)
     {
-        if (obj == null || !string.IsNullOrEmpty(obj.remarks) || obj.IsCodeLoaded)
+        if (obj == null || !string.IsNullOrEmpty(obj.code) || obj.IsCodeLoaded)
         {
             return;
         }
@@ -48,7 +48,7 @@ internal class OracleObjectLoader : DbLoader
         {
             return;
         }
-        if (!string.IsNullOrEmpty(dbObject.remarks) || dbObject.IsCodeLoaded)
+        if (!string.IsNullOrEmpty(dbObject.code) || dbObject.IsCodeLoaded)
         {
             return;
         }
@@ -70,7 +70,7 @@ internal class OracleObjectLoader : DbLoader
     private static void LoadView(IDataReader reader, DbObject obj)
     {
         // GET_DDL returns a single column, so the text sits at index 0.
-        obj.remarks = GetString(reader, 0);
+        obj.code = GetString(reader, 0);
         obj.IsParsed = false;
     }
 }

@@ -11,22 +11,22 @@ internal class TableObjectLoader : DbLoader
     }
 
     /// <summary>
-    /// Expects columns 0 and 1 as schema and name, 2 as object type and 3 as remarks text.
+    /// Expects columns 0 and 1 as schema and name, 2 as object type and 3 as code text.
     /// </summary>
     protected override void ReadObjects(IDataReader reader)
     {
         var obj = new DbObject(Database, GetString(reader, 0), GetString(reader, 1))
         {
             ObjectType = GetString(reader, 2),
-            remarks = GetString(reader, 3),
+            code = GetString(reader, 3),
         };
         // Added before column import, so the object sits in the collection even when import works
         // only on tables.
         Database.Objects.Add(obj);
         if (obj.ObjectTypeKind == DbObjectTypeKind.Table)
         {
-            // For tables, remarks are handed over as the source from which columns are imported.
-            SchemaImporter.ImportColumns(obj, obj.remarks);
+            // For tables, the code is handed over as the source from which columns are imported.
+            SchemaImporter.ImportColumns(obj, obj.code);
         }
     }
 
@@ -47,8 +47,8 @@ internal class TableObjectLoader : DbLoader
     {
         foreach (var table in Database.Objects.Tables)
         {
-            // Re-processes every table from its stored remarks once the catalog is loaded.
-            SchemaImporter.ImportConstraints(table, table.remarks);
+            // Re-processes every table from its stored code once the catalog is loaded.
+            SchemaImporter.ImportConstraints(table, table.code);
         }
     }
 }

@@ -207,7 +207,7 @@ namespace Galtario.Data.ODataDB
 
             if (dbObject.ObjectTypeKind == DbObjectTypeKind.Code)
             {
-                cmd.CommandText = dbObject.remarks;
+                cmd.CommandText = dbObject.code;
                 cmd.CommandType = CommandType.Text;
             }
             else
