@@ -3,23 +3,23 @@ using System.Globalization;
 
 internal class BatchCommand : DbCommandInfo
 {
-    private DataBinding context;
-    private EntityType options;
-    private DerivedEntityType mode;
+    private DataBinding functionImport;
+    private EntityType entitySet;
+    private DerivedEntityType entityType;
     private bool isBatch;
     private bool isAtomic;
     private bool isAsync;
     private NavigationMapping primary;
-    internal DataBinding Context { get { return context; } set { context = value; } }
-    internal EntityType Options { get { return options; } set { options = value; } }
-    internal DerivedEntityType Mode { get { return mode; } set { mode = value; } }
-    internal System.Collections.Generic.List<NavigationMapping> Changes { get { return changes; } }
+    internal DataBinding FunctionImport { get { return functionImport; } set { functionImport = value; } }
+    internal EntityType EntitySet { get { return entitySet; } set { entitySet = value; } }
+    internal DerivedEntityType EntityType { get { return entityType; } set { entityType = value; } }
+    internal System.Collections.Generic.List<NavigationMapping> Columns { get { return columns; } }
     internal System.Collections.Generic.List<ChildRequest> Children { get { return children; } }
     internal bool IsBatch { get { return isBatch; } set { isBatch = value; } }
     internal bool IsAtomic { get { return isAtomic; } set { isAtomic = value; } }
     internal bool IsAsync { get { return isAsync; } set { isAsync = value; } }
     internal NavigationMapping Primary { get { return primary; } set { primary = value; } }
-    private System.Collections.Generic.List<NavigationMapping> changes = new System.Collections.Generic.List<NavigationMapping>();
+    private System.Collections.Generic.List<NavigationMapping> columns = new System.Collections.Generic.List<NavigationMapping>();
     private System.Collections.Generic.List<ChildRequest> children = new System.Collections.Generic.List<ChildRequest>();
     
     public BatchCommand()
@@ -46,15 +46,15 @@ internal class DbCommandInfo
 internal class ServiceRequest
 {
     private System.Uri address;
-    private EntityType endpoint;
-    private DerivedEntityType format;
+    private EntityType entitySet;
+    private DerivedEntityType entityType;
     private bool hasContent;
     private object argument;
     private string formattedText;
     private string formatTemplate;
     internal System.Uri Address { get { return address; } set { address = value; } }
-    internal EntityType Endpoint { get { return endpoint; } set { endpoint = value; } }
-    internal DerivedEntityType Format { get { return format; } set { format = value; } }
+    internal EntityType EntitySet { get { return entitySet; } set { entitySet = value; } }
+    internal DerivedEntityType EntityType { get { return entityType; } set { entityType = value; } }
     internal DbCommandInfo InsertCommand { get { return insertCommand; } }
     internal DbCommandInfo UpdateCommand { get { return updateCommand; } }
     internal DbCommandInfo DeleteCommand { get { return deleteCommand; } }

@@ -180,14 +180,14 @@ internal class ODataBatchProcessor
         var writer = new ODataJsonWriter(responseMessage);
         // Braces are doubled so {0} stays a placeholder. For example, Address "base/" and endpoint
         // "Orders" give "base/Orders({0})".
-        var resourcePath = $"{_context.ServiceRoot}{commands.Endpoint.Name}({{0}})";
+        var resourcePath = $"{_context.ServiceRoot}{commands.EntitySet.Name}({{0}})";
         _database.PrepareCommand(command, commands.SelectCommand.CommandText, commands.SelectCommand.CommandType, commands.SelectCommand.Parameters);
         _database.BeginTrace(command);
         // The reader is disposed before the writer is flushed, so rows are fully consumed first.
         var reader = command.ExecuteReader(CommandBehavior.Default);
         try
         {
-            ODataRequestProcessor.ReadRows(reader, writer, commands.Format, commands.Changes, resourcePath);
+            ODataRequestProcessor.ReadRows(reader, writer, commands.EntityType, commands.Changes, resourcePath);
         }
         finally
         {
@@ -399,13 +399,13 @@ internal class ODataBatchProcessor
 
             // A keyed format, either directly or through its base type, answers 404 when no row
             // was found to update.
-            if (commands.Format.FromEnd != null)
+            if (commands.EntityType.FromEnd != null)
             {
                 responseMessage.StatusCode = (int)System.Net.HttpStatusCode.NotFound;
                 return true;
             }
 
-            if (commands.Format.ParentType != null && commands.Format.ParentType.FromEnd != null)
+            if (commands.EntityType.ParentType != null && commands.EntityType.ParentType.FromEnd != null)
             {
                 responseMessage.StatusCode = (int)System.Net.HttpStatusCode.NotFound;
                 return true;

@@ -128,13 +128,13 @@ namespace Galtario.Data.ODataDB
 
             if (set != null)
             {
-                request.Endpoint = set;
-                request.Format = set.BaseType;
+                request.EntitySet = set;
+                request.EntityType = set.BaseType;
             }
 
             // Without a resolved type or without keys only a POST can go on; the other operations
             // need a record to address.
-            if (request.Format == null || request.ArgumentPairs.Count == 0)
+            if (request.EntityType == null || request.ArgumentPairs.Count == 0)
             {
                 if (operation != "POST") return null;
             }
@@ -146,15 +146,15 @@ namespace Galtario.Data.ODataDB
                 entry = ReadEntry(reader);
                 // A body without an entry leaves nothing to write.
                 if (entry == null) return null;
-                entry.Type = request.Endpoint;
+                entry.Type = request.EntitySet;
             }
 
             // The type's database object is preferred, then the bound operation's owner.
-            DbObject dbObject = request.Format?.DatabaseObject ?? import?.Operation?.DatabaseObject;
+            DbObject dbObject = request.EntityType?.DatabaseObject ?? import?.Operation?.DatabaseObject;
 
             if (operation == "POST")
             {
-                if (request.Endpoint == null)
+                if (request.EntitySet == null)
                 {
                     // No record type means a bound action or function, always run as a procedure
                     // call.
@@ -291,7 +291,7 @@ namespace Galtario.Data.ODataDB
 
         ServiceRequest BuildSqlCommands(ServiceRequest request, string operation, FeedEntry entry)
         {
-            DerivedEntityType type = request.Format;
+            DerivedEntityType type = request.EntityType;
             DerivedEntityType parentType = type.ParentType;
             DbObject dbObject = type.DatabaseObject;
 
@@ -398,8 +398,8 @@ namespace Galtario.Data.ODataDB
 
         void BuildSelectCommand(FeedEntry entry, ServiceRequest request, List<KeyValuePair<NavigationMapping, object>> keys)
         {
-            EntityType set = request.Endpoint;
-            DerivedEntityType type = request.Format;
+            EntityType set = request.EntitySet;
+            DerivedEntityType type = request.EntityType;
             DerivedEntityType parentType = type.ParentType;
             DbObject dbObject = type.DatabaseObject;
 

@@ -34,7 +34,7 @@ namespace Galtario.Data.ODataDB {
             var placeholderFormat = this.connector.GetParameterPrefix();
             // Counts, raw values and function values skip feed writing and come from a single
             // scalar, the first two as plain text.
-            if (request.IsCount || request.IsRawValue || request.Context != null) {
+            if (request.IsCount || request.IsRawValue || request.FunctionImport != null) {
                 WriteScalarResult(request);
             } else if (!this.connector.ExecuteScalar(string.Empty, System.Data.CommandType.Text, false, this.WriteFeed<QueryRequest>, ref request)) {
                 throw new HttpStatusException(System.Net.HttpStatusCode.InternalServerError, this.connector.LastError);
@@ -53,8 +53,8 @@ namespace Galtario.Data.ODataDB {
                 throw new HttpStatusException(System.Net.HttpStatusCode.InternalServerError, connector.LastError);
             }
             // A function's value is written as OData JSON, in the context of its return type.
-            if (request.Context != null) {
-                TypeReference type = request.Context.Operation.Facets;
+            if (request.FunctionImport != null) {
+                TypeReference type = request.FunctionImport.Operation.Facets;
                 var entry = new FeedEntry();
                 if (state.Accept != null && state.Accept.IndexOf("odata.metadata=none", StringComparison.InvariantCulture) < 0)
                     entry.Properties.Add(new ODataProperty { Name = "@odata.context", Value = new Uri(state.ServiceRoot, "$metadata#" + type.DisplayName).ToString() });
@@ -82,8 +82,8 @@ namespace Galtario.Data.ODataDB {
             // command object is reused and only one reader can be open on it.
             LoadChildren(command, request.Children);
 
-            string collectionPath = request.Options != null ? state.ServiceRoot.ToString() + request.Options.Name + "({0})" : null;
-            string contextUrl = request.NavigationSource?.Name ?? request.Options?.Name;
+            string collectionPath = request.EntitySet != null ? state.ServiceRoot.ToString() + request.EntitySet.Name + "({0})" : null;
+            string contextUrl = request.NavigationSource?.Name ?? request.EntitySet?.Name;
 
             FeedPage result = new FeedPage();
             result.Id = new Uri(state.ServiceRoot, contextUrl);
@@ -91,7 +91,7 @@ namespace Galtario.Data.ODataDB {
             // The metadata context link is written only when a comment is present and does not ask
             // for odata.metadata=none.
             if (state.Accept != null && state.Accept.IndexOf("odata.metadata=none", StringComparison.InvariantCulture) < 0) {
-                string typeName = request.NavigationSource?.TypeName ?? request.NavigationSource?.Path?.Facets.ElementType?.Element?.QualifiedName ?? request.Options?.Name;
+                string typeName = request.NavigationSource?.TypeName ?? request.NavigationSource?.Path?.Facets.ElementType?.Element?.QualifiedName ?? request.EntitySet?.Name;
                 result.ContextLink = new Uri(state.ServiceRoot, "$metadata#" + typeName);
             }
 
@@ -114,7 +114,7 @@ namespace Galtario.Data.ODataDB {
                     long recordCount = result.ItemCount;
                     // ReadRows returns false only when a next link was requested and rows remain
                     // past the page, so NextLink is set only then.
-                    if (!ReadRows(reader, writer, request.Mode, request.Changes, collectionPath, request.Top, request.NextLink != null, request.Children, request.IsReference, ref recordCount)) {
+                    if (!ReadRows(reader, writer, request.EntityType, request.Columns, collectionPath, request.Top, request.NextLink != null, request.Children, request.IsReference, ref recordCount)) {
                         result.NextLink = request.NextLink;
                     }
                     result.ItemCount = recordCount;

@@ -89,8 +89,8 @@ namespace Galtario.Data.ODataDB {
                 }
             }
 
-            request.Options = set;
-            request.Mode = type;
+            request.EntitySet = set;
+            request.EntityType = type;
             request.CommandType = System.Data.CommandType.Text;
 
             AppendCondition(where, new FilterClauseBuilder(dialect, type, alias, options.Filter, request.Parameters, placeholderFormat).Sql);
@@ -111,16 +111,16 @@ namespace Galtario.Data.ODataDB {
                 return;
             }
             if (property != null) {
-                request.Changes.Add(property);
+                request.Columns.Add(property);
                 request.CommandText = dialect.BuildSelect(property.DatabaseField.BuildSelectExpression(alias), from, where.ToString(), null, null, null);
                 return;
             }
 
             if (request.IsReference) {
-                request.Changes.AddRange(KeysOf(type));
+                request.Columns.AddRange(KeysOf(type));
             } else {
-                SelectColumns(type, options.Select, request.Changes);
-                AddExpansions(options.Expand, type, set, from, alias, where.ToString(), request.Parameters, request.Changes, request.Children);
+                SelectColumns(type, options.Select, request.Columns);
+                AddExpansions(options.Expand, type, set, from, alias, where.ToString(), request.Parameters, request.Columns, request.Children);
             }
             string orderBy = BuildOrderBy(type, alias, options.OrderBy);
 
@@ -147,7 +147,7 @@ namespace Galtario.Data.ODataDB {
             }
             if (skip > 0 && !limit.HasValue) limit = long.MaxValue;
 
-            request.CommandText = dialect.BuildSelect(BuildSelectList(request.Changes, alias), from, where.ToString(), orderBy, limit, skip);
+            request.CommandText = dialect.BuildSelect(BuildSelectList(request.Columns, alias), from, where.ToString(), orderBy, limit, skip);
         }
 
         /// <summary>
@@ -169,13 +169,13 @@ namespace Galtario.Data.ODataDB {
             request.CommandType = System.Data.CommandType.Text;
             // A function with result columns is a row source, and its rows are written as a feed.
             if (import.Operation.Facets.Kind == SchemaElementKind.Collection) {
-                AddColumns((StructuredType)import.Operation.Facets.ElementType.Element, request.Changes);
+                AddColumns((StructuredType)import.Operation.Facets.ElementType.Element, request.Columns);
                 string alias = NextAlias();
                 request.NavigationSource = new Property() { Name = import.Name, TypeName = import.Operation.Facets.DisplayName };
-                request.CommandText = dialect.BuildSelect(BuildSelectList(request.Changes, alias), import.Operation.DatabaseObject.DelimitedName + "(" + values.ToString() + ") " + alias, null, null, null, null);
+                request.CommandText = dialect.BuildSelect(BuildSelectList(request.Columns, alias), import.Operation.DatabaseObject.DelimitedName + "(" + values.ToString() + ") " + alias, null, null, null, null);
                 return;
             }
-            request.Context = import;
+            request.FunctionImport = import;
             // Oracle and DB2 take a SELECT only with a FROM, so a scalar call reads their one-row table.
             request.CommandText = "SELECT " + import.Operation.DatabaseObject.DelimitedName + "(" + values.ToString() + ")"
                 + (dialect.ServerType == DbServerType.Oracle ? " FROM DUAL" : dialect.ServerType == DbServerType.DB2 ? " FROM SYSIBM.SYSDUMMY1" : string.Empty);

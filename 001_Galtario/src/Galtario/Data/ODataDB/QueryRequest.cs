@@ -2,8 +2,8 @@ namespace Galtario.Data.ODataDB {
     using System;
 
     /// <summary>
-    /// A read request as ODataRequestTranslator resolves it: the entity set in Options, its type in
-    /// Mode, the selected columns in Changes and the expansions in Children, with the command to
+    /// A read request as ODataRequestTranslator resolves it: the entity set, its type, the
+    /// selected columns and the expansions in Children, with the command to
     /// run, the paging of the result, whether it is one entry and the command counting all rows.
     /// </summary>
     internal class QueryRequest : BatchCommand {
