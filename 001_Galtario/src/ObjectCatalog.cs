@@ -42,50 +42,44 @@ class ObjectCatalog : ObjectCollection<DbObject>
     /// </summary>
     internal IList<DbObject> FilterByKind(DbObjectTypeKind kind)
     {
-        DbObject y;
-        var z = new List<DbObject>();
-        foreach (var f in Objects)
+        var list = new List<DbObject>();
+        foreach (var obj in Objects)
         {
-            y = f;
-            if ((y.ObjectTypeKind & kind) > 0)
+            if ((obj.ObjectTypeKind & kind) > 0)
             {
-                z.Add(y);
+                list.Add(obj);
             }
         }
         // Each call builds a new read-only snapshot, so later registrations do not show up in it.
-        return new System.Collections.ObjectModel.ReadOnlyCollection<DbObject>(z);
+        return new System.Collections.ObjectModel.ReadOnlyCollection<DbObject>(list);
     }
 
     internal IList<DbObject> FilterBySchema(string schema)
     {
-        DbObject y;
-        var z = new List<DbObject>();
-        foreach (var f in Objects)
+        var list = new List<DbObject>();
+        foreach (var obj in Objects)
         {
-            y = f;
             // Only objects marked for the query list are returned; a null schema matches only
             // objects that have no schema.
-            if (string.Equals(schema, y.Schema, StringComparison.OrdinalIgnoreCase) && y.IsInQueryList)
+            if (string.Equals(schema, obj.Schema, StringComparison.OrdinalIgnoreCase) && obj.IsInQueryList)
             {
-                z.Add(y);
+                list.Add(obj);
             }
         }
-        return new System.Collections.ObjectModel.ReadOnlyCollection<DbObject>(z);
+        return new System.Collections.ObjectModel.ReadOnlyCollection<DbObject>(list);
     }
 
     [Conditional("DEBUG")]
     internal void WriteDebugNames(bool showQueryListObjectsOnly = false, string schema = null)
     {
-        DbObject x;
         var sb = new StringBuilder();
-        foreach (var y in Objects)
+        foreach (var obj in Objects)
         {
-            x = y;
-            if (!string.IsNullOrEmpty(schema) && schema.IndexOf(x.FriendlyName, StringComparison.Ordinal) < 0)
+            if (!string.IsNullOrEmpty(schema) && schema.IndexOf(obj.FriendlyName, StringComparison.Ordinal) < 0)
             {
                 continue;
             }
-            sb.AppendLine(x.FriendlyName);
+            sb.AppendLine(obj.FriendlyName);
         }
         Console.WriteLine(sb.ToString());
     }
