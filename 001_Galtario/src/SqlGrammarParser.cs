@@ -151,18 +151,18 @@ internal sealed class SqlGrammarParser
 
                     // The search for " VIEW" is case-sensitive, unlike the later searches, so a
                     // lower-case "view" leaves the text untouched.
-                    int _index = text.IndexOf(" VIEW");
-                    if (_index > 0)
+                    int index = text.IndexOf(" VIEW");
+                    if (index > 0)
                     {
-                        _index = text.IndexOf(" AS ", _index, StringComparison.OrdinalIgnoreCase);
-                        if (_index > 0)
+                        index = text.IndexOf(" AS ", index, StringComparison.OrdinalIgnoreCase);
+                        if (index > 0)
                         {
-                            // The match starts at the space before select, so Substring(_index +
+                            // The match starts at the space before select, so Substring(index +
                             // 1) begins exactly at the select keyword.
-                            _index = text.IndexOf(" select ", _index, StringComparison.OrdinalIgnoreCase);
-                            if (_index > 0)
+                            index = text.IndexOf(" select ", index, StringComparison.OrdinalIgnoreCase);
+                            if (index > 0)
                             {
-                                text = text.Substring(_index + 1);
+                                text = text.Substring(index + 1);
                             }
                         }
                     }
@@ -173,12 +173,12 @@ internal sealed class SqlGrammarParser
                     if (!text.StartsWith("CREATE", StringComparison.OrdinalIgnoreCase))
                         return text;
 
-                    int _index = text.IndexOf(" VIEW ", StringComparison.Ordinal);
-                    if (_index > 0)
+                    int index = text.IndexOf(" VIEW ", StringComparison.Ordinal);
+                    if (index > 0)
                     {
                         // Everything between CREATE and " VIEW " is dropped, so "CREATE OR REPLACE
                         // SECURE VIEW v AS ..." becomes "CREATE VIEW v AS ...".
-                        text = "CREATE" + text.Substring(_index);
+                        text = "CREATE" + text.Substring(index);
                     }
                     return text;
                 }
@@ -187,19 +187,19 @@ internal sealed class SqlGrammarParser
                     if (!text.StartsWith("CREATE", StringComparison.OrdinalIgnoreCase))
                         return text;
 
-                    int _index = text.IndexOf(" VIEW ", StringComparison.Ordinal);
-                    if (_index > 0)
+                    int index = text.IndexOf(" VIEW ", StringComparison.Ordinal);
+                    if (index > 0)
                     {
                         // ") AS" marks the end of a column list after the view name; the SELECT is
                         // cut out only when it comes after that marker, so a SELECT appearing
                         // earlier is never taken.
-                        int _asIndex = text.IndexOf(") AS", StringComparison.Ordinal);
-                        if (_asIndex > 0)
+                        int asIndex = text.IndexOf(") AS", StringComparison.Ordinal);
+                        if (asIndex > 0)
                         {
-                            int _selectIndex = text.IndexOf("SELECT", StringComparison.OrdinalIgnoreCase);
-                            if (_selectIndex > _asIndex)
+                            int selectIndex = text.IndexOf("SELECT", StringComparison.OrdinalIgnoreCase);
+                            if (selectIndex > asIndex)
                             {
-                                text = text.Substring(_selectIndex);
+                                text = text.Substring(selectIndex);
                             }
                         }
                         // A view definition returns here whether or not it was cut, so the
@@ -207,8 +207,8 @@ internal sealed class SqlGrammarParser
                         return text;
                     }
 
-                    _index = text.IndexOf("PROCEDURE", StringComparison.Ordinal);
-                    if (_index > 0 && text.EndsWith("END;", StringComparison.OrdinalIgnoreCase))
+                    index = text.IndexOf("PROCEDURE", StringComparison.Ordinal);
+                    if (index > 0 && text.EndsWith("END;", StringComparison.OrdinalIgnoreCase))
                     {
                         // Keeps what follows OPEN DATA FOR Column to the final END;, which is the
                         // procedure's result query. A body without that phrase is left unchanged
@@ -227,24 +227,24 @@ internal sealed class SqlGrammarParser
                     {
                         // The search starts at index 9 so the "VIEW" inside the leading "VIEWDEF"
                         // keyword is skipped and the next VIEW keyword is found.
-                        int _index = text.IndexOf("VIEW", 9, StringComparison.OrdinalIgnoreCase);
-                        if (_index > 0)
+                        int index = text.IndexOf("VIEW", 9, StringComparison.OrdinalIgnoreCase);
+                        if (index > 0)
                         {
-                            text = "CREATE " + text.Remove(0, _index);
+                            text = "CREATE " + text.Remove(0, index);
                         }
                         return text;
                     }
 
                     if (text.EndsWith("END_PROCEDURE", StringComparison.OrdinalIgnoreCase))
                     {
-                        int _index = text.IndexOf("RETURNS", StringComparison.OrdinalIgnoreCase);
-                        if (_index > 0)
+                        int index = text.IndexOf("RETURNS", StringComparison.OrdinalIgnoreCase);
+                        if (index > 0)
                         {
                             // The back-reference \1 requires the INSERT INTO target to be the same
                             // name declared after RETURNS; group 2 keeps the rows inserted, Column to
                             // END_PROCEDURE.
-                            string _pattern = @"[\s\S]*?RETURNS\s*([\w\d_]+)\s[\S\s]*?INSERT\s*INTO\s*\1[ \s]*(.*)END_PROCEDURE";
-                            text = Regex.Replace(text, _pattern, "$2", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                            string pattern = @"[\s\S]*?RETURNS\s*([\w\d_]+)\s[\S\s]*?INSERT\s*INTO\s*\1[ \s]*(.*)END_PROCEDURE";
+                            text = Regex.Replace(text, pattern, "$2", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                         }
                     }
                     return text;
@@ -254,8 +254,8 @@ internal sealed class SqlGrammarParser
                     // Keeps the body of the cursor declared WITH RETURN, and only when that same
                     // cursor name is later opened; the trailing [\s\S]* drops the rest of the
                     // procedure.
-                    string _pattern = @"[\s\S]*?DECLARE\s+(\S+)\s+CURSOR\s+WITH\s+RETURN\s+FOR\s+([\s\S]*?)OPEN\s+\1\s*;[\s\S]*";
-                    text = Regex.Replace(text, _pattern, "$2", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                    string pattern = @"[\s\S]*?DECLARE\s+(\S+)\s+CURSOR\s+WITH\s+RETURN\s+FOR\s+([\s\S]*?)OPEN\s+\1\s*;[\s\S]*";
+                    text = Regex.Replace(text, pattern, "$2", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                     return text;
                 }
             case "SQLSERVER":
