@@ -291,7 +291,7 @@ internal class MetadataReader
     {
         if (node == null) return;
 
-        var def = new SchemaContainer(_loader);
+        var schema = new SchemaContainer(_loader);
         string alias = null;
 
         foreach (XmlAttribute attribute in node.Attributes)
@@ -301,7 +301,7 @@ internal class MetadataReader
 
             if (NameIs(attribute.LocalName, "Namespace"))
             {
-                def.NamespaceName = attribute.Value;
+                schema.NamespaceName = attribute.Value;
                 continue;
             }
 
@@ -316,54 +316,54 @@ internal class MetadataReader
 
         // An alias is only registered when both Alias and Namespace are present and non-empty.
         // This mapping has no Uri.
-        if (!string.IsNullOrEmpty(alias) && !string.IsNullOrEmpty(def.NamespaceName))
+        if (!string.IsNullOrEmpty(alias) && !string.IsNullOrEmpty(schema.NamespaceName))
         {
-            _loader.TranslationPairs[alias] = new Tuple<string, string>(def.NamespaceName, null);
+            _loader.TranslationPairs[alias] = new Tuple<string, string>(schema.NamespaceName, null);
         }
 
-        _loader.AddContainer(def);
+        _loader.AddContainer(schema);
 
-        foreach (XmlNode n2 in node.ChildNodes)
+        foreach (XmlNode child in node.ChildNodes)
         {
-            if (NameIs(n2.LocalName, "EntityType"))
+            if (NameIs(child.LocalName, "EntityType"))
             {
-                LoadEntityType(n2, def);
+                LoadEntityType(child, schema);
             }
-            else if (NameIs(n2.LocalName, "ComplexType"))
+            else if (NameIs(child.LocalName, "ComplexType"))
             {
-                LoadComplexType(n2, def);
+                LoadComplexType(child, schema);
             }
-            else if (NameIs(n2.LocalName, "EnumType"))
+            else if (NameIs(child.LocalName, "EnumType"))
             {
-                LoadEnumType(n2, def);
+                LoadEnumType(child, schema);
             }
-            else if (NameIs(n2.LocalName, "EntityContainer"))
+            else if (NameIs(child.LocalName, "EntityContainer"))
             {
-                _entityContainerNodes.Add(Tuple.Create<XmlNode, SchemaContainer>(n2, def));
+                _entityContainerNodes.Add(Tuple.Create<XmlNode, SchemaContainer>(child, schema));
             }
-            else if (NameIs(n2.LocalName, "Function"))
+            else if (NameIs(child.LocalName, "Function"))
             {
-                LoadFunction(n2, def);
+                LoadFunction(child, schema);
             }
-            else if (NameIs(n2.LocalName, "Action"))
+            else if (NameIs(child.LocalName, "Action"))
             {
-                LoadAction(n2, def);
+                LoadAction(child, schema);
             }
-            else if (NameIs(n2.LocalName, "Association"))
+            else if (NameIs(child.LocalName, "Association"))
             {
-                LoadAssociation(n2, def);
+                LoadAssociation(child, schema);
             }
-            else if (NameIs(n2.LocalName, "Annotations"))
+            else if (NameIs(child.LocalName, "Annotations"))
             {
-                LoadAnnotations(n2, def);
+                LoadAnnotations(child, schema);
             }
-            else if (NameIs(n2.LocalName, "Annotation"))
+            else if (NameIs(child.LocalName, "Annotation"))
             {
-                LoadSchemaAnnotation(n2, def);
+                LoadSchemaAnnotation(child, schema);
             }
-            else if (!NameIs(n2.LocalName, "Term"))
+            else if (!NameIs(child.LocalName, "Term"))
             {
-                AddNote(n2.OuterXml);
+                AddNote(child.OuterXml);
             }
         }
     }
@@ -371,11 +371,11 @@ internal class MetadataReader
     /// <summary>
     /// Runs only from the deferred pass in LoadRoot, after all schemas have added their types.
     /// </summary>
-    private void LoadEntityContainer(XmlNode node, SchemaContainer def)
+    private void LoadEntityContainer(XmlNode node, SchemaContainer schema)
     {
         if (node == null) return;
 
-        var container = new EntityContainer(def);
+        var container = new EntityContainer(schema);
 
         foreach (XmlAttribute attribute in node.Attributes)
         {
@@ -688,50 +688,50 @@ internal class MetadataReader
         container.AddMember(singleton);
     }
 
-    private void LoadComplexType(XmlNode node, SchemaContainer def)
+    private void LoadComplexType(XmlNode node, SchemaContainer schema)
     {
         if (node == null) return;
 
         // OpenType is stored in IsAbstract. The BaseType name goes through LoadTypeName into Store
         // and may be resolved later.
-        var ty = new ComplexHandler(def);
+        var type = new ComplexHandler(schema);
 
         foreach (XmlAttribute attribute in node.Attributes)
         {
             if (NameIs(attribute.LocalName, "Name"))
             {
-                ty.LocalName = attribute.Value;
+                type.LocalName = attribute.Value;
                 continue;
             }
 
             if (NameIs(attribute.LocalName, "OpenType"))
             {
-                ty.IsAbstract = XmlConvert.ToBoolean(attribute.Value);
+                type.IsAbstract = XmlConvert.ToBoolean(attribute.Value);
                 continue;
             }
 
             if (NameIs(attribute.LocalName, "BaseType"))
             {
-                LoadTypeName(attribute.Value, ty.Store);
+                LoadTypeName(attribute.Value, type.Store);
                 continue;
             }
 
             AddNote(attribute.OuterXml);
         }
 
-        _loader.AddItem(ty);
+        _loader.AddItem(type);
 
         foreach (XmlNode child in node.ChildNodes)
         {
             if (NameIs(child.LocalName, "Property"))
             {
-                LoadProperty(child, ty);
+                LoadProperty(child, type);
             }
             else if (NameIs(child.LocalName, "NavigationProperty"))
             {
                 // Navigation properties are deferred like those of entity types, so their targets
                 // can be declared later.
-                _navigationPropertyNodes.Add(new Tuple<XmlNode, StructuredType>(child, ty));
+                _navigationPropertyNodes.Add(new Tuple<XmlNode, StructuredType>(child, type));
             }
             else
             {
@@ -740,24 +740,24 @@ internal class MetadataReader
         }
     }
 
-    private void LoadEnumType(XmlNode node, SchemaContainer def)
+    private void LoadEnumType(XmlNode node, SchemaContainer schema)
     {
         if (node == null) return;
 
-        var ty = new EnumType(def);
+        var type = new EnumType(schema);
 
         foreach (XmlAttribute attribute in node.Attributes)
         {
             if (NameIs(attribute.LocalName, "Name"))
             {
-                ty.LocalName = attribute.Value;
+                type.LocalName = attribute.Value;
                 continue;
             }
 
             AddNote(attribute.OuterXml);
         }
 
-        _loader.AddItem(ty);
+        _loader.AddItem(type);
 
         // Only Member elements become members; any other child node is noted. Value stays as the
         // raw text.
@@ -788,7 +788,7 @@ internal class MetadataReader
                 AddNote(attribute.OuterXml);
             }
 
-            ty.AddMember(member);
+            type.AddMember(member);
         }
     }
 
@@ -796,17 +796,17 @@ internal class MetadataReader
     /// Reads an EntityType. Key elements are set aside and applied after all Property children are
     /// loaded, so a PropertyRef can name a property declared after the Key element.
     /// </summary>
-    private void LoadEntityType(XmlNode node, SchemaContainer def)
+    private void LoadEntityType(XmlNode node, SchemaContainer schema)
     {
         if (node == null) return;
 
-        var ty = new DerivedEntityType(def);
+        var type = new DerivedEntityType(schema);
 
         foreach (XmlAttribute attribute in node.Attributes)
         {
             if (NameIs(attribute.LocalName, "Name"))
             {
-                ty.LocalName = attribute.Value;
+                type.LocalName = attribute.Value;
                 continue;
             }
 
@@ -818,24 +818,24 @@ internal class MetadataReader
                 // queued with this type, and the deferred pass links it.
                 if (_loader.TryGetEntityType(attribute.Value, out baseType))
                 {
-                    ty.ParentType = baseType;
+                    type.ParentType = baseType;
                     continue;
                 }
 
-                _pendingBaseTypes.Add(new Tuple<string, SchemaElement>(attribute.Value, ty));
+                _pendingBaseTypes.Add(new Tuple<string, SchemaElement>(attribute.Value, type));
                 continue;
             }
 
             if (NameIs(attribute.LocalName, "OpenType"))
             {
                 // OpenType is stored in IsAbstract.
-                ty.IsAbstract = XmlConvert.ToBoolean(attribute.Value);
+                type.IsAbstract = XmlConvert.ToBoolean(attribute.Value);
                 continue;
             }
 
             if (NameIs(attribute.LocalName, "HasStream"))
             {
-                ty.HasStream = XmlConvert.ToBoolean(attribute.Value);
+                type.HasStream = XmlConvert.ToBoolean(attribute.Value);
                 continue;
             }
 
@@ -852,15 +852,15 @@ internal class MetadataReader
             }
             else if (NameIs(child.LocalName, "Property"))
             {
-                LoadProperty(child, ty);
+                LoadProperty(child, type);
             }
             else if (NameIs(child.LocalName, "NavigationProperty"))
             {
-                _navigationPropertyNodes.Add(new Tuple<XmlNode, StructuredType>(child, ty));
+                _navigationPropertyNodes.Add(new Tuple<XmlNode, StructuredType>(child, type));
             }
             else if (NameIs(child.LocalName, "Annotation"))
             {
-                LoadElementAnnotation(child, ty);
+                LoadElementAnnotation(child, type);
             }
             else
             {
@@ -870,7 +870,7 @@ internal class MetadataReader
 
         // The type is registered only after its children are read. A self-referencing Property
         // type within its own declaration is therefore queued and not resolved inline.
-        _loader.AddItem(ty);
+        _loader.AddItem(type);
 
         foreach (var key in keys)
         {
@@ -894,9 +894,9 @@ internal class MetadataReader
 
                     // Key names are matched against this type's own properties. A PropertyRef that
                     // names an inherited or missing property is noted.
-                    if (ty.TryGetChild(attribute.Value, out property))
+                    if (type.TryGetChild(attribute.Value, out property))
                     {
-                        ty.KeyProperties.Add(property);
+                        type.KeyProperties.Add(property);
                         continue;
                     }
 
@@ -906,41 +906,41 @@ internal class MetadataReader
         }
     }
 
-    private void LoadAction(XmlNode node, SchemaContainer def)
+    private void LoadAction(XmlNode node, SchemaContainer schema)
     {
-        var fu = new FunctionDefinition(def, SchemaElementKind.Action);
-        LoadOperation(node, fu);
+        var function = new FunctionDefinition(schema, SchemaElementKind.Action);
+        LoadOperation(node, function);
     }
 
-    private void LoadFunction(XmlNode node, SchemaContainer def)
+    private void LoadFunction(XmlNode node, SchemaContainer schema)
     {
-        var fu = new FunctionDefinition(def, SchemaElementKind.Function);
-        LoadOperation(node, fu);
+        var function = new FunctionDefinition(schema, SchemaElementKind.Function);
+        LoadOperation(node, function);
     }
 
     /// <summary>
     /// Shared by Action and Function. A ReturnType child switches the kind to Function whatever
     /// element it came from. IsBound is stored in IsBindable and EntitySetPath in Schema.
     /// </summary>
-    private void LoadOperation(XmlNode node, FunctionDefinition fu)
+    private void LoadOperation(XmlNode node, FunctionDefinition function)
     {
         foreach (XmlAttribute attribute in node.Attributes)
         {
             if (NameIs(attribute.LocalName, "Name"))
             {
-                fu.LocalName = attribute.Value;
+                function.LocalName = attribute.Value;
                 continue;
             }
 
             if (NameIs(attribute.LocalName, "IsBound"))
             {
-                fu.IsBindable = XmlConvert.ToBoolean(attribute.Value);
+                function.IsBindable = XmlConvert.ToBoolean(attribute.Value);
                 continue;
             }
 
             if (NameIs(attribute.LocalName, "EntitySetPath"))
             {
-                fu.Schema = attribute.Value;
+                function.Schema = attribute.Value;
                 continue;
             }
 
@@ -949,21 +949,21 @@ internal class MetadataReader
 
         // Registered before parameters and return type are read, so an import in a later container
         // can find it by name.
-        _loader.AddItem(fu);
+        _loader.AddItem(function);
 
         foreach (XmlNode child in node.ChildNodes)
         {
             if (NameIs(child.LocalName, "Parameter"))
             {
-                LoadParameter(child, fu);
+                LoadParameter(child, function);
             }
             else if (NameIs(child.LocalName, "ReturnType"))
             {
-                fu.Kind = SchemaElementKind.Function;
+                function.Kind = SchemaElementKind.Function;
 
                 foreach (XmlAttribute attribute in child.Attributes)
                 {
-                    if (!LoadFacet(attribute, fu.Facets))
+                    if (!LoadFacet(attribute, function.Facets))
                     {
                         AddNote(attribute.OuterXml);
                     }
@@ -971,7 +971,7 @@ internal class MetadataReader
             }
             else if (NameIs(child.LocalName, "Annotation"))
             {
-                LoadElementAnnotation(child, fu);
+                LoadElementAnnotation(child, function);
             }
             else
             {
@@ -1220,11 +1220,11 @@ internal class MetadataReader
         }
     }
 
-    private static void LoadAssociation(XmlNode node, SchemaContainer def)
+    private static void LoadAssociation(XmlNode node, SchemaContainer schema)
     {
     }
 
-    private void LoadParameter(XmlNode node, FunctionDefinition fu)
+    private void LoadParameter(XmlNode node, FunctionDefinition function)
     {
         var parameter = new ColumnMapping();
 
@@ -1243,7 +1243,7 @@ internal class MetadataReader
             AddNote(attribute.OuterXml);
         }
 
-        fu.AddParameter(parameter);
+        function.AddParameter(parameter);
 
         foreach (XmlNode child in node.ChildNodes)
         {
@@ -1261,7 +1261,7 @@ internal class MetadataReader
     /// Only ValueAnnotation children are inspected. Their Term, String and Bool attributes are
     /// accepted without being stored.
     /// </summary>
-    private void LoadAnnotations(XmlNode node, SchemaContainer def)
+    private void LoadAnnotations(XmlNode node, SchemaContainer schema)
     {
         foreach (XmlAttribute attribute in node.Attributes)
         {
@@ -1289,7 +1289,7 @@ internal class MetadataReader
         }
     }
 
-    private static void LoadSchemaAnnotation(XmlNode node, SchemaContainer def)
+    private static void LoadSchemaAnnotation(XmlNode node, SchemaContainer schema)
     {
     }
 
